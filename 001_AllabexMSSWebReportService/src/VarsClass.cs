@@ -1,0 +1,58 @@
+using System.Configuration;
+using System.Linq;
+
+namespace Allabex.MSS.Web.ReportService
+{
+    /// <summary>
+    /// Класс, содержащий все необходимые переменные
+    /// </summary>
+    public class VarsClass
+    {
+        /// <summary>
+        /// Строка подключения к базе данных
+        /// (пока пускай будет основной)
+        /// </summary>
+        public static string ConnectionString
+        {
+            // Built on every read from the static Base fields, so ApplyConnectionSettings must run
+            // first; until then each part is null and the pieces are empty.
+            get
+            {
+                string server = Base.Server;
+                string database = Base.DataBase;
+                string user = Base.User;
+                string password = Base.Password;
+                
+                return @"server = " + server
+                       + "; uid = " + user
+                       + "; pwd = " + password
+                       + "; database = " + database
+                       + "; Pooling = false; Connect Timeout=90; Application name=report_service; Connection Lifetime=600; Trusted_Connection=false";
+            }
+        }
+
+        /// <summary>
+        /// A missing "database_{year}" app setting falls back to ConnectionString; when the key
+        /// exists the string is built from the same Base fields, so the year's setting value is
+        /// never read here.
+        /// </summary>
+        public static string ConnectionStringForYear(int year)
+        {
+            var dbSettingsKey = $"database_{year}";
+            
+            if (ConfigurationManager.AppSettings.AllKeys.All(item => item != dbSettingsKey))
+                return ConnectionString;
+
+            var server = Base.Server;
+            var database = Base.DataBase;
+            var user = Base.User;
+            var password = Base.Password;
+            
+            return @"server = " + server
+                   + "; uid = " + user
+                   + "; pwd = " + password
+                   + "; database = " + database
+                   + "; Pooling = false; Connect Timeout=90; Application name=report_service; Connection Lifetime=600; Trusted_Connection=false";
+        }
+    }
+}
