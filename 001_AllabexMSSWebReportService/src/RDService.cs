@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
-using Allabex.MSS.Web.ReportService.db;
 
 namespace Allabex.MSS.Web.ReportService
 {
@@ -495,7 +494,7 @@ namespace Allabex.MSS.Web.ReportService
 
             DataTable result = SqlService.ExecuteDataTable(mainQuery,
                 sqlParameters.ToArray(),
-                queryParams: reportQuery);
+                reportQuery: reportQuery);
 
             if (result == null)
                 throw new Exception("Нет данных");
@@ -518,7 +517,7 @@ namespace Allabex.MSS.Web.ReportService
 
             var baseResult = SqlService.ExecuteDataSet(mainQuery,
                 sqlParameters.ToArray(),
-                queryParams: reportQuery);
+                reportQuery: reportQuery);
 
             // Both constructor paths need incomingParameters; a missing one is reported as no
             // data.
@@ -536,7 +535,7 @@ namespace Allabex.MSS.Web.ReportService
 
             // The variant link is looked up by code; a missing code passes null as @nVarLink.
             var nVarLinkFromVarCode = SqlService.ExecuteScalar(@"select link from object_var where code = @code",
-                new SqlParameter("code", reportQuery.reportCode));
+                new[] { new SqlParameter("code", reportQuery.reportCode) });
 
             var sqlParameters = new List<SqlParameter>();
             var kbpQuery = GenerateKbpQuery(reportQuery.kbp, sqlParameters);
@@ -548,7 +547,7 @@ namespace Allabex.MSS.Web.ReportService
 
             var baseResult = SqlService.ExecuteDataSet(mainQuery,
                 sqlParameters.ToArray(),
-                queryParams: reportQuery);
+                reportQuery: reportQuery);
 
             if (baseResult == null || reportQuery.incomingParameters == null)
                 throw new Exception("Нет данных");
@@ -569,9 +568,9 @@ namespace Allabex.MSS.Web.ReportService
 
             // No KBP filter is applied on this path.
             DataTable result = SqlService.ExecuteDataTable(mainQuery,
-                new SqlParameter("cVarCode", reportQuery.reportCode),
-                new SqlParameter("cParams", cParams),
-                queryParams: reportQuery);
+                new[] { new SqlParameter("cVarCode", reportQuery.reportCode),
+                new SqlParameter("cParams", cParams) },
+                reportQuery: reportQuery);
 
             if (result == null)
                 throw new Exception("Нет данных");
@@ -591,7 +590,7 @@ namespace Allabex.MSS.Web.ReportService
 
             //Необходимо получить линк отчета из кода отчета
             var nVarLinkFromVarCode = SqlService.ExecuteScalar(@"select link from object_var where code = @code",
-                new SqlParameter("code", reportQuery.reportCode));
+                new[] { new SqlParameter("code", reportQuery.reportCode) });
 
             var sqlParameters = new List<SqlParameter>();
             string kbpQuery = GenerateKbpQuery(reportQuery.kbp, sqlParameters);
@@ -603,7 +602,7 @@ namespace Allabex.MSS.Web.ReportService
 
             var result = SqlService.ExecuteDataSet(mainQuery,
                 sqlParameters.ToArray(),
-                queryParams: reportQuery);
+                reportQuery: reportQuery);
 
             if (result == null || result.Tables.Count == 0)
                 throw new Exception("Нет данных");

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using Allabex.Core.Logging;
-using Allabex.MSS.Web.ReportService.db;
 
 namespace Allabex.MSS.Web.ReportService
 {

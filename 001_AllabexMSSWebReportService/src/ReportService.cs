@@ -1,6 +1,5 @@
 using System;
 using Allabex.Core.Logging;
-using Allabex.MSS.Web.ReportService.db;
 
 using Newtonsoft.Json;
 

@@ -36,7 +36,7 @@ namespace web_core
 
         public static async Task<int> Main(string[] args)
         {
-            IConfigurationBuilder loggerConfigBuilder = new ConfigurationBuilder();
+            IConfigurationBuilder loggerConfigBuilder = new ConfigurationBuilder().SetBasePath(Directory.GetCurrentDirectory());
             // A relative name, so it is looked up in the process working directory, not the
             // application folder.
             const string loggerSettingsFile = "loggersettings.json";
@@ -73,9 +73,6 @@ namespace web_core
                 Log.Information("Starting web host");
                 IHost host = CreateHostBuilder(args).Build();
                 await host.RunAsync();
-                // Waits again after RunAsync returns, so shutdown has finished before the exit
-                // code is returned.
-                await host.WaitForShutdownAsync();
                 return 0;
             }
             catch (Exception ex)

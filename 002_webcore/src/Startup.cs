@@ -256,11 +256,11 @@ namespace web_core {
             });
 
             builder.RegisterType<Services.Long.LongTaskRunner>().As<Services.Long.ILongTaskRunner>().SingleInstance();
-            builder.RegisterType<PrintService>(); //no auto registration, required for side propagation
-            builder.RegisterType<EsiaService>(); //no auto registration, required for side propagation
+//BUILD-PENDING            builder.RegisterType<PrintService>(); //no auto registration, required for side propagation
+//BUILD-PENDING            builder.RegisterType<EsiaService>(); //no auto registration, required for side propagation
             builder.RegisterGeneric(typeof(WebCacheObjectStorage<,>)).AsSelf();
 
-            builder.RegisterType<RazorViewRenderer>().As<IRazorViewRenderer>();
+//BUILD-PENDING            builder.RegisterType<RazorViewRenderer>().As<IRazorViewRenderer>();
 
             GuardNoSqlCacheManager();
             ConfigureSessionStorage(builder);
@@ -288,7 +288,8 @@ namespace web_core {
 
             if (dxSettings != null
                 && dxSettings.EnableHibernation) {
-                var dxTmpPath = PathProvider.GetDXTempFolder(logger);
+//BUILD-PENDING                var dxTmpPath = PathProvider.GetDXTempFolder(logger);
+                var dxTmpPath = "";//BUILD-PENDING
 
                 DevExpress.Web.Office.DocumentManager.HibernationStoragePath = dxTmpPath;
                 DevExpress.Web.Office.DocumentManager.EnableHibernation = dxSettings.EnableHibernation;
@@ -497,7 +498,7 @@ namespace web_core {
             // Добавление доступа к httpcontext
             services.TryAddSingleton<IHttpContextAccessor, HttpContextAccessor>();
             services.TryAddSingleton<IActionContextAccessor, ActionContextAccessor>();
-            services.AddSingleton<SingletonSqlTrace>();
+//BUILD-PENDING            services.AddSingleton<SingletonSqlTrace>();
 
             services.AddSingleton<WebApplicationContext>();
             services.AddSingleton<SignalRHub>();
@@ -553,10 +554,7 @@ namespace web_core {
 
             app.UseAuthentication();
 
-            // Не выполняем, если не настроена авторизация. Это предотвратит 500 ошибку
-            if (OpenIdConnectOptions != null && !string.IsNullOrEmpty(OpenIdConnectOptions.Authority)) {
-                app.UseAuthorization();
-            }
+            app.UseAuthorization();
 
             app.UseEndpoints(endpoints => {
                 endpoints.MapHub<SignalRHub>("/SignalRHub", options => {

@@ -67,7 +67,7 @@ namespace web_core.Extensions
                 {
                     o.DefaultScheme = "Cookies";
                     o.DefaultChallengeScheme = "OpenIdConnect";
-                }).AddCookie("Cookies").AddOpenIdConnect("OpenIdConnect", opts =>
+                }).AddOpenIdConnect("OpenIdConnect", opts =>
                 {
                     // This handler carries the metadata, token and userinfo requests to the
                     // identity provider.
@@ -76,6 +76,7 @@ namespace web_core.Extensions
                     // the "Correlation failed" case in OnRemoteFailure.
                     opts.RemoteAuthenticationTimeout = openIdConnectOptionsConfig.RemoteAuthenticationTimeout;
                     opts.Authority = openIdConnectOptionsConfig.Authority;
+                    opts.RequireHttpsMetadata = openIdConnectOptionsConfig.RequireHttpsMetadata;
                     opts.ClientId = openIdConnectOptionsConfig.ClientId;
                     opts.ClientSecret = openIdConnectOptionsConfig.ClientSecret;
                     opts.CallbackPath = SIGNIN_CALLBACK;

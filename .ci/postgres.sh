@@ -1,0 +1,35 @@
+#!/usr/bin/env bash
+# Installs PostgreSQL from Debian's packages if needed, starts it on 127.0.0.1:5432, creates the
+# web_core role and database and loads 002_webcore/db/schema.sql.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+
+if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
+    apt-get update
+    DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
+fi
+
+version=$(ls /usr/lib/postgresql | sort -n | tail -1)
+if ! pg_lsclusters -h | grep -q "^$version main"; then
+    pg_createcluster "$version" main
+fi
+pg_conftool "$version" main set listen_addresses 127.0.0.1
+pg_ctlcluster "$version" main start 2>/dev/null || pg_ctlcluster "$version" main restart
+
+for _ in $(seq 1 30); do
+    pg_isready -h 127.0.0.1 -q && break
+    sleep 1
+done
+
+su postgres -c "psql -v ON_ERROR_STOP=1 -q" <<'SQL'
+DO $$ BEGIN
+    IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'web_core') THEN
+        CREATE ROLE web_core LOGIN PASSWORD 'web_core';
+    END IF;
+END $$;
+SQL
+if ! su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname = 'web_core'\"" | grep -q 1; then
+    su postgres -c "createdb -O web_core web_core"
+fi
+
+PGPASSWORD=web_core psql -h 127.0.0.1 -U web_core -d web_core -v ON_ERROR_STOP=1 -q -f 002_webcore/db/schema.sql

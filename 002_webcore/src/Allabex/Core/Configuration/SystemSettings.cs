@@ -1,0 +1,71 @@
+namespace Allabex.Core.Configuration
+{
+    /// <summary>
+    /// Настройки платформы из раздела SystemSettings.
+    /// </summary>
+    public class SystemSettings
+    {
+        /// <summary>
+        /// Текущие настройки платформы.
+        /// </summary>
+        public static SystemSettings Config => CustomSettings.Config;
+
+        /// <summary>
+        /// Хранилище сессий: sql, nosql или их список через запятую.
+        /// </summary>
+        public string SessionStorage { get; set; }
+
+        /// <summary>
+        /// Тип и строка подключения nosql-кэша (InMemory, Redis=..., Tarantool=...).
+        /// </summary>
+        public string NoSqlCache { get; set; }
+
+        /// <summary>
+        /// Строка подключения sql-кэша.
+        /// </summary>
+        public string SqlCache { get; set; }
+
+        /// <summary>
+        /// Адрес службы лицензирования.
+        /// </summary>
+        public string LicensingService { get; set; }
+
+        public bool UseLicensingService { get; set; }
+
+        public string UserName { get; set; }
+
+        public string UserApplicationName { get; set; }
+
+        public SettingsCollection Settings { get; set; } = new SettingsCollection();
+
+        /// <summary>
+        /// Тип сервера базы данных приложения.
+        /// </summary>
+        public DataSourceTypes DataSourceType { get; set; }
+
+        /// <summary>
+        /// Сервер базы данных приложения.
+        /// </summary>
+        public string Server { get; set; }
+
+        /// <summary>
+        /// База данных приложения.
+        /// </summary>
+        public string DataBase { get; set; }
+
+        /// <summary>
+        /// Разрешённые способы входа.
+        /// </summary>
+        public AuthorizationType AuthorizationMask { get; set; }
+
+        /// <summary>
+        /// Способ входа по умолчанию.
+        /// </summary>
+        public AuthorizationType AuthorizationType { get; set; }
+
+        /// <summary>
+        /// Адрес службы авторизации.
+        /// </summary>
+        public string AuthorizationService { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Allabex.Core.Data
+{
+    /// <summary>
+    /// Результат операции адаптера.
+    /// </summary>
+    public interface IOutcome
+    {
+    }
+}

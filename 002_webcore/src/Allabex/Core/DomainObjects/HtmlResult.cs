@@ -1,0 +1,26 @@
+namespace Allabex.Core.DomainObjects
+{
+    /// <summary>
+    /// Результат операции в виде HTML-протокола: тело, подвал, код результата и данные.
+    /// </summary>
+    public class HtmlResult
+    {
+        public HtmlResult()
+        {
+        }
+
+        public HtmlResult(string htmlBody, int result)
+        {
+            HtmlBody = htmlBody;
+            Result = result;
+        }
+
+        public string HtmlBody { get; set; }
+
+        public string HtmlFooter { get; set; }
+
+        public int Result { get; set; }
+
+        public object Data { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Allabex.Core.Storage.Settings
+{
+    /// <summary>
+    /// Параметры хранилища объектов.
+    /// </summary>
+    public class StorageSettings
+    {
+        public string Name { get; set; }
+    }
+}

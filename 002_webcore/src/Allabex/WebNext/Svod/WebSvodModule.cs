@@ -1,0 +1,11 @@
+using Autofac;
+
+namespace Allabex.WebNext.Svod
+{
+    /// <summary>
+    /// Регистрации проекта "Свод" в контейнере.
+    /// </summary>
+    public class WebSvodModule : Module
+    {
+    }
+}

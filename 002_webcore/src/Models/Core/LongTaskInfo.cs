@@ -1,0 +1,21 @@
+using System;
+
+namespace web_core.Models.Core
+{
+    /// <summary>
+    /// Сведения о длительной задаче, которые получает клиент.
+    /// </summary>
+    public class LongTaskInfo
+    {
+        public string Id { get; set; } = Guid.NewGuid().ToString();
+
+        public string Description { get; set; }
+
+        public string Progress { get; set; }
+
+        /// <summary>
+        /// Клиент опрашивает ход задачи сам, ход сохраняется в сессии.
+        /// </summary>
+        public bool Polling { get; set; }
+    }
+}

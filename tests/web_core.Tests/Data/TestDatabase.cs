@@ -1,0 +1,36 @@
+using System;
+using Allabex.Core.Configuration;
+using Allabex.Core.Data;
+using Npgsql;
+
+namespace web_core.Tests.Data
+{
+    /// <summary>
+    /// The PostgreSQL that .ci/run starts (WEB_CORE_TEST_DB, or web_core on 127.0.0.1), with db/schema.sql loaded.
+    /// </summary>
+    internal static class TestDatabase
+    {
+        public const string DefaultConnectionString = "Host=127.0.0.1;Database=web_core;Username=web_core;Password=web_core";
+
+        public static ConnectionSettings CreateConnectionSettings()
+        {
+            var builder = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEB_CORE_TEST_DB") ?? DefaultConnectionString);
+            return new ConnectionSettings
+            {
+                DataSourceType = DataSourceTypes.PostgreSQL,
+                Server = builder.Port == NpgsqlConnection.DefaultPort ? builder.Host : builder.Host + ":" + builder.Port,
+                DataBase = builder.Database,
+                UserName = builder.Username,
+                Password = builder.Password
+            };
+        }
+
+        /// <summary>
+        /// Arguments that skip the licence check, with the given positional parameters.
+        /// </summary>
+        public static CommandArguments CreateArguments(params object[] arguments)
+        {
+            return new CommandArguments(CreateConnectionSettings(), LicensingMode.None) { Arguments = arguments };
+        }
+    }
+}

@@ -1,0 +1,213 @@
+using System;
+using System.Threading.Tasks;
+using Allabex.Core.Configuration;
+using Allabex.Core.Data;
+using Allabex.Core.Exceptions;
+using CacheManager.Core;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace web_core.Tests.Sessions
+{
+    public class UserSessionTests
+    {
+        private static IUserSessionStorage CreateStorage()
+        {
+            return new NoSqlUserSessionStorage(new InMemoryAsyncCacheManager<UserSession>(), NullLogger<NoSqlUserSessionStorage>.Instance);
+        }
+
+        /// <summary>
+        /// A session opened and saved the way sign-in does it.
+        /// </summary>
+        private static async Task<UserSession> OpenSessionAsync(IUserSessionStorage storage, string clientId, bool authorized,
+            AuthorizationType connectionAuthorization = AuthorizationType.ActiveDirectory)
+        {
+            var session = new UserSession(storage);
+            await session.InitConnectionSetting(null, clientId, "user", "secret", DataSourceTypes.PostgreSQL, "127.0.0.1", "budget",
+                "http://host/app", AuthorizationType.OpenIdConnect, connectionAuthorization, null, null, false, null);
+            session.Authorized = authorized;
+            await session.Save();
+            return session;
+        }
+
+        [Fact]
+        public async Task FindsTheStoredSessionByClientId()
+        {
+            var storage = CreateStorage();
+            await OpenSessionAsync(storage, "client1", true);
+
+            var user = await UserSession.GetCurrentUserAsync("client1", storage);
+
+            Assert.NotNull(user);
+            Assert.Equal("user", user.Name);
+            Assert.Equal("client1", user.ClientId);
+            Assert.True(user.IsAuthorized);
+        }
+
+        [Fact]
+        public async Task UnknownClientGivesNull()
+        {
+            var storage = CreateStorage();
+            await OpenSessionAsync(storage, "client1", true);
+
+            Assert.Null(await UserSession.GetCurrentUserAsync("client2", storage, true, NullLogger.Instance));
+            Assert.Null(await UserSession.GetCurrentUserAsync(null, storage));
+            Assert.Null(await UserSession.GetCurrentUserAsync("client1", null));
+        }
+
+        [Fact]
+        public async Task UnauthorizedSessionIsFoundOnlyWhenNotRequiredAuthorized()
+        {
+            var storage = CreateStorage();
+            await OpenSessionAsync(storage, "client1", false);
+
+            Assert.Null(await UserSession.GetCurrentUserAsync("client1", storage, true, null));
+            Assert.NotNull(await UserSession.GetCurrentUserAsync("client1", storage, false, null));
+        }
+
+        [Fact]
+        public async Task ChangesReachTheStorageOnlyThroughSave()
+        {
+            var storage = CreateStorage();
+            await OpenSessionAsync(storage, "c", true);
+
+            var first = await UserSession.GetCurrentUserAsync("c", storage);
+            first.DataSource = new DataSource(new ConnectionSettings { DataBase = "other" });
+            first.WBVersion = "1";
+            var second = await UserSession.GetCurrentUserAsync("c", storage);
+            Assert.Equal("budget", second.DataBase);
+            Assert.Null(second.WBVersion);
+
+            await first.Save();
+            var third = await UserSession.GetCurrentUserAsync("c", storage);
+            Assert.Equal("other", third.DataBase);
+            Assert.Equal("1", third.WBVersion);
+        }
+
+        [Fact]
+        public async Task LicensingModeHoldsForOneLookupOnly()
+        {
+            var storage = CreateStorage();
+            await OpenSessionAsync(storage, "c", true);
+
+            var user = await UserSession.GetCurrentUserAsync("c", storage);
+            user.CurrentLicensingMode = LicensingMode.Any;
+            await user.Save();
+
+            Assert.Null((await UserSession.GetCurrentUserAsync("c", storage)).CurrentLicensingMode);
+        }
+
+        [Fact]
+        public async Task MainDataSourceKeepsItsIdAcrossLookups()
+        {
+            var storage = CreateStorage();
+            await OpenSessionAsync(storage, "c", true);
+
+            var user = await UserSession.GetCurrentUserAsync("c", storage);
+
+            Assert.Same(user.MainDataSource, user.DataSource);
+            Assert.Equal((await UserSession.GetCurrentUserAsync("c", storage)).MainDataSource.Id, user.MainDataSource.Id);
+        }
+
+        [Fact]
+        public async Task SaveWithoutStorageThrowsUnlessAskedNotTo()
+        {
+            var session = new UserSession();
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => session.Save());
+            await session.Save(false);
+        }
+
+        [Fact]
+        public async Task InitConnectionSettingBuildsTheConnection()
+        {
+            var session = new UserSession();
+            var context = new DefaultHttpContext();
+            context.Connection.RemoteIpAddress = System.Net.IPAddress.Parse("10.0.0.7");
+
+            await session.InitConnectionSetting(context, "c", "user", "secret", DataSourceTypes.PostgreSQL, "srv", "db", "http://host/app",
+                AuthorizationType.UserPassword, AuthorizationType.UserPassword, null, "master", false, "app-1");
+
+            Assert.Equal("http://host/app/", session.RealServerAddress);
+            Assert.Equal("app-1", session.СlientAppId);
+            Assert.False(session.Authorized);
+            var connection = session.ConnectionSettings;
+            Assert.Equal(("user", "secret", "srv", "db"), (connection.UserName, connection.Password, connection.Server, connection.DataBase));
+            Assert.Equal(("10.0.0.7", "master", "app-1"), (connection.UserHostAddress, connection.MasterDatabase, connection.ClientAppId));
+        }
+
+        [Fact]
+        public async Task ConnectionCarriesThePasswordOnlyForUserPasswordConnections()
+        {
+            var storage = CreateStorage();
+            var session = await OpenSessionAsync(storage, "c", true, AuthorizationType.ActiveDirectory);
+
+            Assert.Equal("secret", session.Password);
+            Assert.Null(session.ConnectionSettings.Password);
+        }
+
+        [Fact]
+        public async Task SetCredentialsChangesThePasswordAndSaves()
+        {
+            var storage = CreateStorage();
+            await OpenSessionAsync(storage, "c", true, AuthorizationType.UserPassword);
+            var user = await UserSession.GetCurrentUserAsync("c", storage);
+
+            await user.SetCredentials("new", NullLogger.Instance);
+
+            var stored = await UserSession.GetCurrentUserAsync("c", storage);
+            Assert.Equal("new", stored.Password);
+            Assert.Equal("new", stored.ConnectionSettings.Password);
+        }
+
+        [Fact]
+        public async Task RefusesMissingLoginData()
+        {
+            var session = new UserSession();
+
+            await Assert.ThrowsAsync<SoftException>(() => session.InitConnectionSetting(null, "c", "", null, DataSourceTypes.PostgreSQL,
+                "srv", "db", null, AuthorizationType.OpenIdConnect, AuthorizationType.ActiveDirectory, null, null, false, null));
+        }
+
+        [Fact]
+        public void CheckIsSysAdminRefusesOtherUsers()
+        {
+            var session = new UserSession { DataSource = new DataSource(new ConnectionSettings()) };
+            Assert.Throws<SoftException>(() => session.CheckIsSysAdmin());
+
+            session.ConnectionSettings.UserIsSysAdmin = true;
+            session.CheckIsSysAdmin();
+            Assert.True(session.IsSysAdmin);
+        }
+
+        [Fact]
+        public async Task AccessTokenNeedsUpdateWithinFiveMinutesOfExpiry()
+        {
+            var session = new UserSession();
+            Assert.False(session.NeedUpdateAccessToken());
+
+            await session.SetAccessTokenValidTo(DateTime.UtcNow.AddMinutes(30), false);
+            Assert.False(session.NeedUpdateAccessToken());
+
+            await session.SetAccessTokenValidTo(DateTime.UtcNow.AddMinutes(4), false);
+            Assert.True(session.NeedUpdateAccessToken());
+        }
+
+        [Fact]
+        public async Task TimestampSettersSaveTheSession()
+        {
+            var storage = CreateStorage();
+            await OpenSessionAsync(storage, "c", true);
+            var user = await UserSession.GetCurrentUserAsync("c", storage);
+            var validTo = DateTime.UtcNow.AddHours(1);
+            var checkedAt = new DateTime(2024, 5, 1);
+
+            await user.SetAccessTokenValidTo(validTo, true);
+            await user.SetLastCheckLicense(checkedAt);
+
+            var stored = await UserSession.GetCurrentUserAsync("c", storage);
+            Assert.Equal((validTo, checkedAt), (stored.AccessTokenValidTo, stored.LastCheckLicense));
+        }
+    }
+}
