@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
+using Allabex.Core.DomainObjects;
 using Microsoft.AspNetCore.SignalR;
 using Prometheus;
 
@@ -64,6 +65,14 @@ namespace web_core
         public static IClientProxy GetClientProxy(string clientId)
         {
             return clientId != null && s_hubContext != null && ConnectionMap.TryGetValue(clientId, out var connectionId) ? s_hubContext.Clients.Client(connectionId) : null;
+        }
+
+        /// <summary>
+        /// Отправляет ход фоновой операции клиенту обработчика (метод клиента Progress).
+        /// </summary>
+        public static void OnProgress(PushBackgroundHandler handler, PushProgressChangedEventArgs args)
+        {
+            GetClientProxy(handler.ClientId)?.SendAsync("Progress", handler.SignalRRid, args.ProgressPercentage, args.UserState);
         }
 
         public override Task OnConnectedAsync()

@@ -361,6 +361,13 @@ namespace web_core
             RealServerAddress = ResolveRealServerAddress(context, realServerAddress);
             CultureName = CultureInfo.CurrentUICulture.Name;
 
+            var remoteIp = context?.Connection.RemoteIpAddress;
+            if (remoteIp != null && remoteIp.IsIPv4MappedToIPv6)
+            {
+                // An IPv4 client reached over a dual-stack socket is compared as IPv4.
+                remoteIp = remoteIp.MapToIPv4();
+            }
+
             var settings = new ConnectionSettings
             {
                 UserName = userName,
@@ -368,7 +375,7 @@ namespace web_core
                 DataSourceType = dataSourceType,
                 Server = server,
                 DataBase = dataBase,
-                UserHostAddress = context?.Connection.RemoteIpAddress?.ToString(),
+                UserHostAddress = remoteIp?.ToString(),
                 MasterDatabase = masterDatabase,
                 ClientAppId = СlientAppId
             };
