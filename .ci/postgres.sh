@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs PostgreSQL from Debian's packages if needed, starts it on 127.0.0.1:5432, creates the
-# web_core role and database and loads 002_webcore/db/schema.sql.
+# web_core role and database and loads 002_webcore/db/*.sql (schema.sql first, then the areas' files).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
@@ -32,4 +32,6 @@ if ! su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname = 'web_
     su postgres -c "createdb -O web_core web_core"
 fi
 
-PGPASSWORD=web_core psql -h 127.0.0.1 -U web_core -d web_core -v ON_ERROR_STOP=1 -q -f 002_webcore/db/schema.sql
+for file in 002_webcore/db/*.sql; do
+    PGPASSWORD=web_core psql -h 127.0.0.1 -U web_core -d web_core -v ON_ERROR_STOP=1 -q -f "$file"
+done
