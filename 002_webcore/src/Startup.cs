@@ -263,6 +263,7 @@ namespace web_core {
 //BUILD-PENDING            builder.RegisterType<RazorViewRenderer>().As<IRazorViewRenderer>();
 
             GuardNoSqlCacheManager();
+            builder.RegisterInstance(CreateAsyncCacheFactory()).As<IAsyncCacheFactory>();
             ConfigureSessionStorage(builder);
         }
 

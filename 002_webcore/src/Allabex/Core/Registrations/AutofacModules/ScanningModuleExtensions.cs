@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Allabex.Core.DomainModels.Abstract;
 using Allabex.Core.DomainObjects.Abstract.Adapters;
 using Allabex.Core.DomainObjects.Caching;
 using Autofac;
@@ -17,8 +18,8 @@ namespace Allabex.Core.Registrations.AutofacModules
     public static class ScanningModuleExtensions
     {
         /// <summary>
-        /// Загружает подходящие сборки из папки приложения и регистрирует их адаптеры, а также
-        /// менеджеры кэша через <see cref="IAsyncCacheFactory"/>.
+        /// Загружает подходящие сборки из папки приложения и регистрирует их адаптеры, поставщики
+        /// моделей, службы WebNext и IDM, а также менеджеры кэша через <see cref="IAsyncCacheFactory"/>.
         /// </summary>
         public static void RegisterScanningModule(this ContainerBuilder builder, RegistrationContext context)
         {
@@ -29,7 +30,19 @@ namespace Allabex.Core.Registrations.AutofacModules
                 .AsSelf()
                 .InstancePerDependency();
 
-            builder.RegisterGeneric((componentContext, types) => componentContext.Resolve<IAsyncCacheFactory>().GetType().GetMethod(nameof(IAsyncCacheFactory.Create)).MakeGenericMethod(types).Invoke(componentContext.Resolve<IAsyncCacheFactory>(), null))
+            builder.RegisterAssemblyTypes(assemblies)
+                .Where(type => type.Namespace != null && (type.Namespace.StartsWith("Allabex.Core.WebNext.Models", StringComparison.Ordinal) || type.Namespace.StartsWith("Allabex.IDM.Web.Services", StringComparison.Ordinal)))
+                .AsSelf()
+                .AsImplementedInterfaces()
+                .InstancePerLifetimeScope();
+
+            builder.RegisterGeneric(typeof(ModelProvider<>)).AsSelf().SingleInstance();
+
+            builder.RegisterGeneric((componentContext, types) =>
+                {
+                    var factory = componentContext.Resolve<IAsyncCacheFactory>();
+                    return typeof(IAsyncCacheFactory).GetMethod(nameof(IAsyncCacheFactory.Create)).MakeGenericMethod(types).Invoke(factory, null);
+                })
                 .As(typeof(IAsyncCacheManager<>))
                 .SingleInstance();
         }
