@@ -257,7 +257,7 @@ namespace web_core {
 
             builder.RegisterType<Services.Long.LongTaskRunner>().As<Services.Long.ILongTaskRunner>().SingleInstance();
 //BUILD-PENDING            builder.RegisterType<PrintService>(); //no auto registration, required for side propagation
-//BUILD-PENDING            builder.RegisterType<EsiaService>(); //no auto registration, required for side propagation
+            builder.RegisterType<EsiaService>(); //no auto registration, required for side propagation
             builder.RegisterGeneric(typeof(WebCacheObjectStorage<,>)).AsSelf();
 
 //BUILD-PENDING            builder.RegisterType<RazorViewRenderer>().As<IRazorViewRenderer>();
@@ -499,7 +499,7 @@ namespace web_core {
             // Добавление доступа к httpcontext
             services.TryAddSingleton<IHttpContextAccessor, HttpContextAccessor>();
             services.TryAddSingleton<IActionContextAccessor, ActionContextAccessor>();
-//BUILD-PENDING            services.AddSingleton<SingletonSqlTrace>();
+            services.AddSingleton<SingletonSqlTrace>();
 
             services.AddSingleton<WebApplicationContext>();
             services.AddSingleton<SignalRHub>();

@@ -3,7 +3,7 @@ namespace Allabex.Core.Configuration
     /// <summary>
     /// Настройки платформы из раздела SystemSettings.
     /// </summary>
-    public class SystemSettings
+    public class SystemSettings : CollectionConfigSection
     {
         /// <summary>
         /// Текущие настройки платформы.
@@ -36,8 +36,6 @@ namespace Allabex.Core.Configuration
 
         public string UserApplicationName { get; set; }
 
-        public SettingsCollection Settings { get; set; } = new SettingsCollection();
-
         /// <summary>
         /// Тип сервера базы данных приложения.
         /// </summary>
@@ -67,5 +65,25 @@ namespace Allabex.Core.Configuration
         /// Адрес службы авторизации.
         /// </summary>
         public string AuthorizationService { get; set; }
+
+        /// <summary>
+        /// Логин учётной записи, от имени которой выполняется восстановление пароля.
+        /// </summary>
+        public string AuthorizationAccountLogin { get; set; }
+
+        /// <summary>
+        /// Файл уведомлений экрана входа (JSON); "%app%" — родительская папка приложения.
+        /// </summary>
+        public string WarningMessageFile { get; set; }
+
+        /// <summary>
+        /// Учётная запись базы данных, от имени которой читаются новости экрана входа.
+        /// </summary>
+        public string DbNewsAccount { get; set; }
+
+        /// <summary>
+        /// Пароль учётной записи новостей.
+        /// </summary>
+        public string DbNewsPassword { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using Allabex.Core.Configuration;
+using Allabex.Core.Data.SqlTrace;
 
 namespace Allabex.Core.Data
 {
@@ -66,6 +67,11 @@ namespace Allabex.Core.Data
         /// Идентификатор клиентского приложения, передаваемый серверу базы данных.
         /// </summary>
         public string ClientAppId { get; set; }
+
+        /// <summary>
+        /// Режим трассировки SQL подключения; null — запросы не трассируются.
+        /// </summary>
+        public SqlSniffMode SniffMode { get; set; }
 
         /// <summary>
         /// Создаёт независимую копию параметров подключения.

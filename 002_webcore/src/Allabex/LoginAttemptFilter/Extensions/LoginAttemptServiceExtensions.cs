@@ -1,4 +1,4 @@
-using Allabex.LoginAttemptFilter.Interfaces;
+using Allabex.LoginAttemptFilter.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 

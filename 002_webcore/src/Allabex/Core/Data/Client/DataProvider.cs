@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Allabex.Core.Configuration;
 using Allabex.Core.Data.Client.Cancellable;
+using Allabex.Core.Data.SqlTrace;
 using Allabex.Core.Exceptions;
 
 namespace Allabex.Core.Data.Client
@@ -14,7 +15,8 @@ namespace Allabex.Core.Data.Client
     /// <see cref="CommandArguments"/> открывает своё подключение (после проверки лицензии по
     /// <see cref="CommandArguments.LicensingMode"/>) и закрывает его по завершении. Ошибки сервера
     /// передаются как есть (<see cref="Npgsql.NpgsqlException"/>), а отмена через токен —
-    /// как <see cref="CancelDbCommandException"/>.
+    /// как <see cref="CancelDbCommandException"/>. О выполненных командах подключений с включённой
+    /// трассировкой сообщается <see cref="QueryResultSniffer"/>.
     /// </summary>
     public static class DataProvider
     {
@@ -121,13 +123,22 @@ namespace Allabex.Core.Data.Client
         {
             await using (var command = ResolveDataAccess(args).CreateCommand(connection, transaction, commandType, commandText, null))
             {
+                var beginUtcTime = DateTime.UtcNow;
                 try
                 {
-                    return await command.ExecuteNonQueryAsync(cancellationToken);
+                    var result = await command.ExecuteNonQueryAsync(cancellationToken);
+                    QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, null, null);
+                    return result;
                 }
                 catch (OperationCanceledException ex) when (cancellationToken.IsCancellationRequested)
                 {
+                    QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, null, ex);
                     throw new CancelDbCommandException(ex);
+                }
+                catch (Exception ex)
+                {
+                    QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, null, ex);
+                    throw;
                 }
             }
         }
@@ -195,7 +206,18 @@ namespace Allabex.Core.Data.Client
                 await using (var connection = await dataAccess.GetOpenConnectionAsync(args, cancellationToken))
                 await using (var command = dataAccess.CreateCommand(connection, null, commandType, commandText, args.Arguments))
                 {
-                    return await execute(command);
+                    var beginUtcTime = DateTime.UtcNow;
+                    try
+                    {
+                        var result = await execute(command);
+                        QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, result as DataSet, null);
+                        return result;
+                    }
+                    catch (Exception ex)
+                    {
+                        QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, null, ex);
+                        throw;
+                    }
                 }
             }
             catch (OperationCanceledException ex) when (cancellationToken.IsCancellationRequested)

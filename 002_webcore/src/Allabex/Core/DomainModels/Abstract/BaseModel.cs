@@ -10,6 +10,11 @@ namespace Allabex.Core.DomainModels.Abstract
         public DataSource DataSource { get; set; }
 
         /// <summary>
+        /// Что загружает модель; задаётся при получении модели (<see cref="SimpleModelProvider"/>).
+        /// </summary>
+        public IOutcomeIdentifier Identifier { get; set; }
+
+        /// <summary>
         /// Аргументы команды к источнику модели с режимом лицензирования приложения.
         /// </summary>
         protected CommandArguments CreateArguments(params object[] arguments)

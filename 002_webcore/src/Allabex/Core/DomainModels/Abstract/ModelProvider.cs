@@ -22,5 +22,13 @@ namespace Allabex.Core.DomainModels.Abstract
         {
             return new TModel { DataSource = dataSource };
         }
+
+        /// <summary>
+        /// Модель, привязанная к источнику данных и идентификатору загрузки.
+        /// </summary>
+        public static TModel ResolveModel<TModel>(DataSource dataSource, IOutcomeIdentifier identifier) where TModel : BaseModel, new()
+        {
+            return new TModel { DataSource = dataSource, Identifier = identifier };
+        }
     }
 }

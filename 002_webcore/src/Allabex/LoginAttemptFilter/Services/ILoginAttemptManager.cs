@@ -1,4 +1,4 @@
-namespace Allabex.LoginAttemptFilter.Interfaces
+namespace Allabex.LoginAttemptFilter.Services
 {
     /// <summary>
     /// Учёт неудачных попыток входа.

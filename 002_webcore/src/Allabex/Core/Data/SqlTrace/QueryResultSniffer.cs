@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Diagnostics;
+using System.Linq;
+using Allabex.Core.DomainModels.SQLAdmin;
+
+namespace Allabex.Core.Data.SqlTrace
+{
+    /// <summary>
+    /// Точка трассировки SQL в слое данных. Слой данных сообщает о каждой выполненной команде
+    /// подключения, у которого включён режим трассировки (<see cref="ConnectionSettings.SniffMode"/>);
+    /// запрос достаётся запущенным трассировкам того же клиентского приложения и базы данных, после
+    /// чего вызывается <see cref="QuerySniffed"/>.
+    /// </summary>
+    public static class QueryResultSniffer
+    {
+        /// <summary>
+        /// Пространства имён служебного кода платформы: его запросы скрыты, пока трассировка не
+        /// показывает скрытые.
+        /// </summary>
+        private static readonly string[] HiddenCallerNamespaces =
+        {
+            "Allabex.Core.Configuration.SqlConfig", "Allabex.Core.Chips", "Allabex.Core.Licensing"
+        };
+
+        private static readonly ConcurrentDictionary<SqlTraceModel, ConcurrentQueue<SniffedQueryResult>> s_traces =
+            new ConcurrentDictionary<SqlTraceModel, ConcurrentQueue<SniffedQueryResult>>();
+
+        /// <summary>
+        /// Записан новый запрос.
+        /// </summary>
+        public static event EventHandler QuerySniffed;
+
+        /// <summary>
+        /// Есть ли подписчики на <see cref="QuerySniffed"/>.
+        /// </summary>
+        public static bool isExistEventsQuerySniffed()
+        {
+            return QuerySniffed != null;
+        }
+
+        /// <summary>
+        /// Снимает всех подписчиков <see cref="QuerySniffed"/>.
+        /// </summary>
+        public static void ClearQuerySniffed()
+        {
+            QuerySniffed = null;
+        }
+
+        /// <summary>
+        /// Режим трассировки, запущенной для идентификатора (того же клиентского приложения и базы
+        /// данных); если такой нет — выключенный режим.
+        /// </summary>
+        public static object GetSniffMode(SqlTraceIdentifier identifier)
+        {
+            var model = s_traces.Keys.FirstOrDefault(trace => ReferenceEquals(trace.Identifier, identifier))
+                        ?? s_traces.Keys.FirstOrDefault(trace => Matches(trace.Identifier as SqlTraceIdentifier, identifier?.ClientAppId, identifier?.DatabaseName));
+            return model?.SniffMode ?? new SqlSniffMode();
+        }
+
+        /// <summary>
+        /// Начинает собирать запросы для трассировки.
+        /// </summary>
+        public static void Register(SqlTraceModel model)
+        {
+            s_traces.TryAdd(model, new ConcurrentQueue<SniffedQueryResult>());
+        }
+
+        /// <summary>
+        /// Перестаёт собирать запросы для трассировки; несобранные запросы отбрасываются.
+        /// </summary>
+        public static void Unregister(SqlTraceModel model)
+        {
+            s_traces.TryRemove(model, out _);
+        }
+
+        /// <summary>
+        /// Запросы, собранные для трассировки с прошлого вызова.
+        /// </summary>
+        public static IList<SniffedQueryResult> Take(SqlTraceModel model)
+        {
+            var result = new List<SniffedQueryResult>();
+            if (s_traces.TryGetValue(model, out var queue))
+            {
+                while (queue.TryDequeue(out var query))
+                {
+                    result.Add(query);
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Сообщение слоя данных о выполненной команде. Ничего не делает, если у подключения
+        /// трассировка не включена. Ошибки трассировки на команду не влияют.
+        /// </summary>
+        /// <param name="settings">Параметры подключения команды.</param>
+        /// <param name="command">Выполненная команда.</param>
+        /// <param name="beginUtcTime">Начало выполнения (UTC).</param>
+        /// <param name="result">Наборы строк, которые вернула команда, или null.</param>
+        /// <param name="error">Ошибка команды или null.</param>
+        public static void OnQueryExecuted(ConnectionSettings settings, DbCommand command, DateTime beginUtcTime, DataSet result, Exception error)
+        {
+            var mode = settings?.SniffMode;
+            if (mode == null || !mode.Enabled || s_traces.IsEmpty)
+            {
+                return;
+            }
+
+            try
+            {
+                var query = CreateResult(settings, command, beginUtcTime, mode.WithResults ? result : null, error);
+                var sniffed = false;
+                foreach (var pair in s_traces)
+                {
+                    var traceMode = pair.Key.SniffMode;
+                    if (!Matches(pair.Key.Identifier as SqlTraceIdentifier, settings.ClientAppId, settings.DataBase)
+                        || (query.IsHidden && !traceMode.ShowHidden))
+                    {
+                        continue;
+                    }
+
+                    pair.Value.Enqueue(traceMode.WithResults || query.ReturnedDataSet == null ? query : WithoutResults(query));
+                    sniffed = true;
+                }
+
+                if (sniffed)
+                {
+                    RaiseQuerySniffed();
+                }
+            }
+            catch (Exception)
+            {
+                // A trace that fails must not fail the traced command.
+            }
+        }
+
+        private static void RaiseQuerySniffed()
+        {
+            var handlers = QuerySniffed;
+            if (handlers == null)
+            {
+                return;
+            }
+
+            foreach (EventHandler handler in handlers.GetInvocationList())
+            {
+                try
+                {
+                    handler(null, EventArgs.Empty);
+                }
+                catch (Exception)
+                {
+                    // One subscriber's failure must not stop the others or the traced command.
+                }
+            }
+        }
+
+        private static bool Matches(SqlTraceIdentifier identifier, string clientAppId, string database)
+        {
+            return identifier != null
+                   && !string.IsNullOrEmpty(identifier.ClientAppId)
+                   && string.Equals(identifier.ClientAppId, clientAppId, StringComparison.Ordinal)
+                   && string.Equals(identifier.DatabaseName, database, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static SniffedQueryResult CreateResult(ConnectionSettings settings, DbCommand command, DateTime beginUtcTime, DataSet result, Exception error)
+        {
+            var parameters = new Dictionary<string, object>();
+            var number = 1;
+            foreach (DbParameter parameter in command.Parameters)
+            {
+                var name = string.IsNullOrEmpty(parameter.ParameterName) ? "$" + number : parameter.ParameterName;
+                parameters[name] = parameter.Value is DBNull ? null : parameter.Value;
+                number++;
+            }
+
+            var caller = FindCaller();
+            return new SniffedQueryResult
+            {
+                AppName = settings.ClientAppId,
+                CommandText = command.CommandText,
+                ErrorMessage = error?.Message,
+                ParameterValues = parameters,
+                ReturnedDataSet = result,
+                ServerName = settings.Server,
+                DataBaseName = settings.DataBase,
+                UserName = settings.UserName,
+                DataSourceType = settings.DataSourceType,
+                BeginUtcTime = beginUtcTime,
+                EndUtcTime = DateTime.UtcNow,
+                CallingMethodName = caller == null ? null : caller.DeclaringType?.FullName + "." + caller.Name,
+                IsHidden = caller?.DeclaringType?.Namespace != null && HiddenCallerNamespaces.Any(ns => caller.DeclaringType.Namespace.StartsWith(ns, StringComparison.Ordinal))
+            };
+        }
+
+        private static SniffedQueryResult WithoutResults(SniffedQueryResult query)
+        {
+            var copy = query.Copy();
+            copy.ReturnedDataSet = null;
+            return copy;
+        }
+
+        /// <summary>
+        /// Первый метод стека вне слоя данных, среды выполнения и драйвера (для асинхронных методов —
+        /// метод, а не его конечный автомат).
+        /// </summary>
+        private static System.Reflection.MethodBase FindCaller()
+        {
+            foreach (var frame in new StackTrace(2, false).GetFrames())
+            {
+                var method = frame.GetMethod();
+                var type = method?.DeclaringType;
+                if (type == null)
+                {
+                    continue;
+                }
+
+                // An async method runs as MoveNext of a nested state machine: report the outer method.
+                if (method.Name == "MoveNext" && type.DeclaringType != null && type.Name.StartsWith("<", StringComparison.Ordinal))
+                {
+                    var outerName = type.Name.Substring(1, type.Name.IndexOf('>') - 1);
+                    type = type.DeclaringType;
+                    method = type.GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+                        .FirstOrDefault(m => m.Name == outerName) ?? method;
+                }
+
+                var ns = type.Namespace ?? string.Empty;
+                if (ns.StartsWith("System", StringComparison.Ordinal) || ns.StartsWith("Microsoft", StringComparison.Ordinal)
+                    || ns.StartsWith("Npgsql", StringComparison.Ordinal) || ns.StartsWith("Allabex.Core.Data", StringComparison.Ordinal)
+                    || type.Name.StartsWith("<", StringComparison.Ordinal))
+                {
+                    continue;
+                }
+
+                return method;
+            }
+
+            return null;
+        }
+    }
+}
