@@ -289,8 +289,7 @@ namespace web_core {
 
             if (dxSettings != null
                 && dxSettings.EnableHibernation) {
-//BUILD-PENDING                var dxTmpPath = PathProvider.GetDXTempFolder(logger);
-                var dxTmpPath = "";//BUILD-PENDING
+                var dxTmpPath = PathProvider.GetDXTempFolder(logger);
 
                 DevExpress.Web.Office.DocumentManager.HibernationStoragePath = dxTmpPath;
                 DevExpress.Web.Office.DocumentManager.EnableHibernation = dxSettings.EnableHibernation;

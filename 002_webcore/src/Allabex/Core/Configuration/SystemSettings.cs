@@ -39,6 +39,11 @@ namespace Allabex.Core.Configuration
         public SettingsCollection Settings { get; set; } = new SettingsCollection();
 
         /// <summary>
+        /// Файл уведомлений для страницы входа; %app% заменяется папкой приложения.
+        /// </summary>
+        public string WarningMessageFile { get; set; }
+
+        /// <summary>
         /// Тип сервера базы данных приложения.
         /// </summary>
         public DataSourceTypes DataSourceType { get; set; }
