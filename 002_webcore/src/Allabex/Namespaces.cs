@@ -62,3 +62,7 @@ namespace Allabex.ErrorManager.Client { }
 namespace Allabex.Meta.DomainObjects { }
 namespace Allabex.Meta.ReportParser { }
 namespace Allabex.Core.Native { }
+namespace Allabex.Core.Data.Cryptography { }
+namespace Allabex.Core.Physical { }
+namespace Allabex.Core.Web.Mvc { }
+namespace Allabex.Meta.Images { }

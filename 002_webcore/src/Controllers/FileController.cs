@@ -150,7 +150,7 @@ namespace web_core.Controllers
 			    if (Directory.Exists(filePath))
 				    Directory.Delete(filePath, true);
 		    }
-		    return null;
+		    return Ok();
 	    }
 
 	    public async Task<IActionResult> Get(string id)

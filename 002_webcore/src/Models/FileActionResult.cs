@@ -93,11 +93,10 @@ namespace web_core.Models
                             var ts = watch.Elapsed;
                             // A chunk written in under 300 ms grows the next read by 32 KB; for
                             // example 32768 becomes 65536.
-                            if (ts.Milliseconds < 300) packetSize += 32768;
-                            // Milliseconds is only the millisecond part of the elapsed time, so
-                            // 1.1 s reads as 100 and the chunk grows; a time of exactly 300 ms
-                            // changes nothing.
-                            if (ts.Milliseconds > 300 && packetSize > 32768) packetSize -= 32768;
+                            if (ts.TotalMilliseconds < 300) packetSize += 32768;
+                            // A slower chunk shrinks the next read, never below 32 KB; a time of
+                            // exactly 300 ms changes nothing.
+                            if (ts.TotalMilliseconds > 300 && packetSize > 32768) packetSize -= 32768;
                         }
 
                         r.Close();
@@ -171,8 +170,8 @@ namespace web_core.Models
 
                             watch.Stop();
                             var ts = watch.Elapsed;
-                            if (ts.Milliseconds < 300) packetSize += 32768;
-                            if (ts.Milliseconds > 300 && packetSize > 32768) packetSize -= 32768;
+                            if (ts.TotalMilliseconds < 300) packetSize += 32768;
+                            if (ts.TotalMilliseconds > 300 && packetSize > 32768) packetSize -= 32768;
                         }
 
                         r.Close();

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http.Extensions;
 using System.Text;
 using System.Web;
+using System.Collections.Generic;
 
 namespace web_core.Models
 {

@@ -13,6 +13,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SkiaSharp;
 
 namespace web_core.Models
 {
@@ -54,7 +55,6 @@ namespace web_core.Models
             try
             {
                 var url = GetUploadImageUrl();
-                // When the setting is missing, the lookup returns an empty string instead of null.
                 if (url == null)
                 { 
                         throw new SoftException("Не указан адрес сервиса скриншотов");
@@ -82,7 +82,7 @@ namespace web_core.Models
         private string GetUploadImageUrl()
         {
             var url = GetServiceUploadUrl();
-            if (url == null)
+            if (string.IsNullOrEmpty(url))
                 return null;
             return url + "/api/UpdateScreen";
         }
@@ -95,11 +95,11 @@ namespace web_core.Models
                 var pngStream = new MemoryStream();
 
                 await file.CopyToAsync(memoryStream, cancellationToken);
-                // Image.FromStream decodes any format GDI+ reads, so non-PNG uploads are
-                // re-encoded as PNG.
-                using(var image = Image.FromStream(memoryStream))
+                // SKBitmap.Decode reads any format Skia reads, so non-PNG uploads are re-encoded as
+                // PNG; data it cannot read gives null and fails here.
+                using(var image = SKBitmap.Decode(memoryStream.ToArray()))
                 {
-                    image.Save(pngStream, ImageFormat.Png);
+                    image.Encode(pngStream, SKEncodedImageFormat.Png, 100);
                     imageBase64 += Convert.ToBase64String(pngStream.ToArray());
                 }
             }

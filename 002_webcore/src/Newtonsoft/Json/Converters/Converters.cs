@@ -45,7 +45,7 @@ namespace Newtonsoft.Json.Converters
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            if (DateTimeSerializeFormat == null)
+            if (_dateTimeSerializeFormat == null)
             {
                 if (DateTimeFormats?.Count > 0)
                 {
