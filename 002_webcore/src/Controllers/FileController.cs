@@ -137,7 +137,7 @@ namespace web_core.Controllers
 	    }
 
 
-	    public ActionResult DeleteTempFiles(List<Dictionary<string, object>> files, string uid)
+	    public ActionResult DeleteTempFiles(List<Dictionary<string, string>> files, string uid)
 	    {
 		    if (!UserSession.IsAuthorized)
 			    return BadRequest();
