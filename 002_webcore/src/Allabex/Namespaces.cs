@@ -66,3 +66,12 @@ namespace Allabex.Core.Data.Cryptography { }
 namespace Allabex.Core.Physical { }
 namespace Allabex.Core.Web.Mvc { }
 namespace Allabex.Meta.Images { }
+namespace Allabex.Core.DomainObjects.Adapters.MainMenu { }
+namespace Allabex.Core.DomainObjects.MainMenu.Args { }
+namespace Allabex.Core.DomainObjects.MainMenu.Data { }
+namespace Allabex.Core.DomainObjects.MainMenu.Model { }
+namespace Allabex.Core.DomainObjects.MainMenu.ViewModel { }
+namespace Allabex.Core.DomainObjects.MainMenu.ViewModel.Filter { }
+namespace Allabex.Core.DomainObjects.MainMenu.ViewModel.Rows { }
+namespace Allabex.Core.Helpers { }
+namespace web_core.Helpers { }

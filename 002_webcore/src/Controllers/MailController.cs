@@ -136,25 +136,25 @@ namespace web_core.Controllers
         /// <param name="mailId">Идентификатор сообщения, в котором включен файл вложения</param>
         /// <param name="attachId">Идентификатор файла вложения</param>
         /// <param name="cancellationToken"></param>
-        public async Task<FileResult> GetAttach(int mailId, int attachId, CancellationToken cancellationToken)
+        public async Task<IActionResult> GetAttach(int mailId, int attachId, CancellationToken cancellationToken)
         {
             var fileInfo = await GetMailManager().GetAttachAsync(UserSession, mailId, attachId, cancellationToken);
             if (fileInfo != null) return PhysicalFile(fileInfo.FullName, "application/octet-stream", fileInfo.Name);
-            return null;
+            return NotFound();
         }
         #region ZIP получение
 
         /// <summary>
         /// Zips the attachment folder of mail id into the same incoming folder. The archive is
-        /// deleted after transfer. If the folder is missing, the result is null.
+        /// deleted after transfer. If the folder is missing, the result is 404.
         /// </summary>
         public async Task<IActionResult> GetAllFiles(int id)
         {
-            var currentMainIncomesDirectory = Path.Combine(PathProvider.IncomesFilesPathPhis(UserSession), $"{id}");
+            var currentMainIncomesDirectory = PathProvider.IncomesFilesPathPhis(UserSession, $"{id}");
             if (Directory.Exists(currentMainIncomesDirectory))
             {
                 string fileName = $"AttachFiles_{id}.zip";
-                var fullPath = Path.Combine(PathProvider.IncomesFilesPathPhis(UserSession), fileName);
+                var fullPath = PathProvider.IncomesFilesPathPhis(UserSession, fileName);
                 await Task.Run(() =>
                 {
                     ZipBuiltinArchiver zipArchiver = new ZipBuiltinArchiver();
@@ -164,7 +164,7 @@ namespace web_core.Controllers
                 // repeated calls rebuild it.
                 return new FileActionResult(fullPath, Logger) { DeleteFileAfterTransfer = true };
             }
-            return null;
+            return NotFound();
         }
 
 
