@@ -5,17 +5,17 @@ using Microsoft.Extensions.Configuration;
 namespace Allabex.Core.Configuration
 {
     /// <summary>
-    /// Чтение отдельных настроек с значением по умолчанию.
+    /// Чтение произвольных настроек.
     /// </summary>
     public static class ConfigurationUtils
     {
         /// <summary>
-        /// Значение настройки, или <paramref name="defaultValue"/>, если настройки нет или она пуста.
+        /// Значение настройки, приведённое к типу <typeparamref name="T"/>, или
+        /// <paramref name="defaultValue"/>, если настроек или значения нет.
         /// </summary>
-        public static string Get(SettingsCollection settings, string key, string defaultValue)
+        public static T Get<T>(SettingsCollection settings, string key, T defaultValue = default)
         {
-            var value = settings?[key];
-            return string.IsNullOrEmpty(value) ? defaultValue : value;
+            return settings == null ? defaultValue : settings.Get(key, defaultValue);
         }
 
         /// <summary>

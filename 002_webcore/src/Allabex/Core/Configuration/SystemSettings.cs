@@ -37,6 +37,11 @@ namespace Allabex.Core.Configuration
         public string UserApplicationName { get; set; }
 
         /// <summary>
+        /// Файл уведомлений для страницы входа; %app% заменяется папкой приложения.
+        /// </summary>
+        public string WarningMessageFile { get; set; }
+
+        /// <summary>
         /// Тип сервера базы данных приложения.
         /// </summary>
         public DataSourceTypes DataSourceType { get; set; }
@@ -70,11 +75,6 @@ namespace Allabex.Core.Configuration
         /// Логин учётной записи, от имени которой выполняется восстановление пароля.
         /// </summary>
         public string AuthorizationAccountLogin { get; set; }
-
-        /// <summary>
-        /// Файл уведомлений экрана входа (JSON); "%app%" — родительская папка приложения.
-        /// </summary>
-        public string WarningMessageFile { get; set; }
 
         /// <summary>
         /// Учётная запись базы данных, от имени которой читаются новости экрана входа.
