@@ -13,8 +13,12 @@ version=$(ls /usr/lib/postgresql | sort -n | tail -1)
 if ! pg_lsclusters -h | grep -q "^$version main"; then
     pg_createcluster "$version" main
 fi
-pg_conftool "$version" main set listen_addresses 127.0.0.1
-pg_ctlcluster "$version" main start 2>/dev/null || pg_ctlcluster "$version" main restart
+pg_conftool "$version" main set listen_addresses "'127.0.0.1'"
+if pg_lsclusters -h | grep -q "^$version main .* online"; then
+    pg_ctlcluster "$version" main reload
+else
+    pg_ctlcluster "$version" main start
+fi
 
 for _ in $(seq 1 30); do
     pg_isready -h 127.0.0.1 -q && break
