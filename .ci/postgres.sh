@@ -13,7 +13,7 @@ version=$(ls /usr/lib/postgresql | sort -n | tail -1)
 if ! pg_lsclusters -h | grep -q "^$version main"; then
     pg_createcluster "$version" main
 fi
-pg_conftool "$version" main set listen_addresses "'127.0.0.1'"
+echo "listen_addresses = '127.0.0.1'" > "/etc/postgresql/$version/main/conf.d/listen.conf"
 if pg_lsclusters -h | grep -q "^$version main .* online"; then
     pg_ctlcluster "$version" main reload
 else
