@@ -49,17 +49,24 @@ namespace web_core.Controllers
 
             try
             {
-                // A request with no loadParams gets a null result rather than an error; the
+                // A request with no loadParams gets an empty result rather than an error; the
                 // Content-Type check above has already passed.
-                if (loadParams == null) return null;
+                if (loadParams == null) return new EmptyResult();
                 var clientParams = JsonConvert.DeserializeObject(loadParams);
 
                 var tw = new TaskWrapper(url, clientParams, HttpContext, HttpContext.Session.Id, clientId, rid, true, serviceProvider, m_logger, m_sessionStorage, m_userSessionStorage, m_safeListService);
                 var task = tw.InitTask(dataSourceKey, idObjx, noSession);
-                // UserSession is captured before the await so the catch blocks below can log
-                // against it even if the task fails.
-                UserSession = tw.UserSession;
-                var taskResult = await task;
+                // UserSession is taken once the task has ended, so the catch blocks below can
+                // log against it even if the task fails.
+                object taskResult;
+                try
+                {
+                    taskResult = await task;
+                }
+                finally
+                {
+                    UserSession = tw.UserSession;
+                }
                 await tw.Process(taskResult, true);
 
                 if (tw.Result is ErrorInfo ei)
@@ -78,13 +85,13 @@ namespace web_core.Controllers
             {
                 // отмена запроса на клиенте
                 // возвращаем пустой результат, хотя сюда почти никогда не попадаем, т.к. запрос уже отменен
-                return null;
+                return new EmptyResult();
             }
             catch (OperationCanceledException)
             {
                 // отмена запроса на клиенте
                 // возвращаем пустой результат, хотя сюда почти никогда не попадаем, т.к. запрос уже отменен
-                return null;
+                return new EmptyResult();
             }
             catch (SocketException ex)
             {
@@ -119,8 +126,7 @@ namespace web_core.Controllers
         }
 
         /// <summary>
-        /// Set per request in Load; each request gets a new controller instance, so in CancelTask
-        /// this property is still null unless something else assigns it.
+        /// Set per request: by Load from its task, by CancelTask from the request's client id.
         /// </summary>
         private UserSession UserSession { get; set; }
 
@@ -128,6 +134,7 @@ namespace web_core.Controllers
         public async Task<ActionResult> CancelTask([FromBody] DelTaskModel model)
         {
             var rid = model?.rid;
+            UserSession = await web_core.UserSession.GetCurrentUserAsync(Models.ClientId.GetClientId(HttpContext), m_userSessionStorage);
 
             // Cancelling needs an authorized session and a non-empty request id; otherwise nothing
             // happens, but the client still gets 200.

@@ -40,10 +40,10 @@ namespace web_core.Services.Long
 
             var cts = new CancellationTokenSource();
 
-            // StartNew with an async lambda returns the outer task, which ends at the first await;
-            // the stored Task does not track the whole job. If the token is cancelled before
-            // start, the body never runs and RemoveTask is not called.
-            var task = Task.Factory.StartNew(async () =>
+            // The task is made unstarted, added, then started, so its RemoveTask always comes
+            // after AddTask. Its result is the inner task of the async lambda; the stored Task
+            // ends at the lambda's first await and does not track the whole job.
+            var task = new Task<Task>(async () =>
              {
                  try
                  {
@@ -67,9 +67,8 @@ namespace web_core.Services.Long
                  }
              }, cts.Token);
 
-            // Added after start, so a very fast task may reach RemoveTask before it is added and
-            // then stay in the table.
             AddTask(longTaskInfo.Id, task, cts);
+            task.Start();
 
             return longTaskInfo;
         }
@@ -89,7 +88,7 @@ namespace web_core.Services.Long
 
             var cts = new CancellationTokenSource();
 
-            var task = Task.Factory.StartNew(async () =>
+            var task = new Task<Task>(async () =>
             {
                 try
                 {
@@ -106,6 +105,7 @@ namespace web_core.Services.Long
             }, cts.Token);
 
             AddTask(longTaskInfo.Id, task, cts);
+            task.Start();
 
             return longTaskInfo;
         }
