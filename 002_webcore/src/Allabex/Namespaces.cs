@@ -60,3 +60,5 @@ namespace web_core.Models.Data { }
 namespace web_core.Models.Data.Security { }
 namespace Allabex.ErrorManager.Client { }
 namespace Allabex.Meta.DomainObjects { }
+namespace Allabex.Core.SerilogProvider { }
+namespace Allabex.Core.Logger { }

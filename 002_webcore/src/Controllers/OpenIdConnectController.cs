@@ -258,7 +258,7 @@ namespace web_core.Controllers
             }
             catch (Exception e)
             {
-                Logger.LogError("Ошибка при обновлении токена", e);
+                Logger.LogError(e, "Ошибка при обновлении токена");
             }
             return null;
         }
@@ -338,6 +338,7 @@ namespace web_core.Controllers
                         {
                             throw new SoftException("OpenIdConnect: Сессия пользователя завершена");
                         }
+                        accessToken = new JwtSecurityTokenHandler().ReadJwtToken(await HttpContext.GetTokenAsync("access_token"));
                     }
                     userClaims.UserName = accessToken.Claims.FirstOrDefault(c => c.Type.Equals("preferred_username", StringComparison.OrdinalIgnoreCase))?.Value;
                     userClaims.Server = accessToken.Claims.FirstOrDefault(c => c.Type.Equals("server", StringComparison.OrdinalIgnoreCase))?.Value;
@@ -386,8 +387,8 @@ namespace web_core.Controllers
 
                     Logger.LogInformation($"Вход в комплекс {userClaims.UserName} sid:" + clientId);
 
-                    // ValidTo comes from the token read before any refresh, even when
-                    // RefreshTokens replaced it above.
+                    // ValidTo comes from the token in force: the refreshed one when RefreshTokens
+                    // replaced it above.
                     return accessToken.ValidTo;
                 }
             }

@@ -75,6 +75,10 @@ namespace web_core.Extensions
                     // This bounds the lifetime of the correlation cookie; exceeding it surfaces as
                     // the "Correlation failed" case in OnRemoteFailure.
                     opts.RemoteAuthenticationTimeout = openIdConnectOptionsConfig.RemoteAuthenticationTimeout;
+                    // The correlation and nonce cookies are marked Secure only over https, so a
+                    // sign-in over plain http keeps them.
+                    opts.CorrelationCookie.SecurePolicy = CookieSecurePolicy.SameAsRequest;
+                    opts.NonceCookie.SecurePolicy = CookieSecurePolicy.SameAsRequest;
                     opts.Authority = openIdConnectOptionsConfig.Authority;
                     opts.RequireHttpsMetadata = openIdConnectOptionsConfig.RequireHttpsMetadata;
                     opts.ClientId = openIdConnectOptionsConfig.ClientId;

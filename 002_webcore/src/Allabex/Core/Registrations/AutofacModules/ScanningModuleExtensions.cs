@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using Allabex.Core.DomainModels.Abstract;
 using Allabex.Core.DomainObjects.Abstract.Adapters;
 using Allabex.Core.DomainObjects.Caching;
+using Allabex.Meta.Service.ListCache.Models;
 using Autofac;
 using CacheManager.Core;
 
@@ -19,7 +20,7 @@ namespace Allabex.Core.Registrations.AutofacModules
     {
         /// <summary>
         /// Загружает подходящие сборки из папки приложения и регистрирует их адаптеры, поставщики
-        /// моделей, службы WebNext и IDM, а также менеджеры кэша через <see cref="IAsyncCacheFactory"/>.
+        /// моделей, общую модель кэша списков, службы WebNext и IDM, а также менеджеры кэша через <see cref="IAsyncCacheFactory"/>.
         /// </summary>
         public static void RegisterScanningModule(this ContainerBuilder builder, RegistrationContext context)
         {
@@ -37,6 +38,8 @@ namespace Allabex.Core.Registrations.AutofacModules
                 .InstancePerLifetimeScope();
 
             builder.RegisterGeneric(typeof(ModelProvider<>)).AsSelf().SingleInstance();
+
+            builder.RegisterType<ListCacheModel>().AsSelf().SingleInstance();
 
             builder.RegisterGeneric((componentContext, types) =>
                 {
