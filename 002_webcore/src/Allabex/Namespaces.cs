@@ -68,3 +68,5 @@ namespace Allabex.Core.Data.Cryptography { }
 namespace Allabex.Core.Physical { }
 namespace Allabex.Core.Web.Mvc { }
 namespace Allabex.Meta.Images { }
+namespace Allabex.Core.SerilogProvider { }
+namespace Allabex.Core.Logger { }
