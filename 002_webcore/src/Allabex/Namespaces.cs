@@ -62,6 +62,8 @@ namespace Allabex.ErrorManager.Client { }
 namespace Allabex.Meta.DomainObjects { }
 namespace Allabex.LoginAttemptFilter.Interfaces { }
 namespace Allabex.LoginAttemptFilter { }
+namespace Allabex.Core.DataPipelines { }
+namespace Allabex.Core.ObjectNotify { }
 namespace Allabex.Meta.ReportParser { }
 namespace Allabex.Core.Native { }
 namespace Allabex.Core.Data.Cryptography { }
@@ -77,3 +79,5 @@ namespace Allabex.Core.DomainObjects.MainMenu.ViewModel.Filter { }
 namespace Allabex.Core.DomainObjects.MainMenu.ViewModel.Rows { }
 namespace Allabex.Core.Helpers { }
 namespace web_core.Helpers { }
+namespace Allabex.Core.SerilogProvider { }
+namespace Allabex.Core.Logger { }
