@@ -1,7 +1,6 @@
 using Allabex.Core;
 using Allabex.Core.Configuration;
 using Allabex.Core.DomainObjects;
-using TreeNavigation;
 using System.Diagnostics.CodeAnalysis;
 
 namespace web_core

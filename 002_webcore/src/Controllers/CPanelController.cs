@@ -188,7 +188,7 @@ namespace web_core.Controllers
                 var content = JsonSerializer.Serialize(data);
                 // This overwrites the whole notices file. A null list is serialized as the JSON
                 // text "null".
-                File.WriteAllText(path, content, Encoding.UTF8);
+                System.IO.File.WriteAllText(path, content, Encoding.UTF8);
 
                 return new QueryResult(0);
             }

@@ -19,6 +19,7 @@ namespace Allabex.Core.Configuration
             var settings = new TSettings();
             section.Section?.Bind(settings);
             CustomSettings.Config = settings;
+            CustomSettings.Section = section;
             return settings;
         }
     }
@@ -38,5 +39,10 @@ namespace Allabex.Core.Configuration
     public static class CustomSettings
     {
         public static SystemSettings Config { get; internal set; }
+
+        /// <summary>
+        /// Источник, из которого созданы настройки (корень конфигурации приложения).
+        /// </summary>
+        public static PlatformConfigSection Section { get; internal set; }
     }
 }

@@ -31,6 +31,20 @@ namespace Allabex.Webservice.Lib
         }
 
         /// <summary>
+        /// Клиент настроен на поставщика: у него есть адрес (Authority).
+        /// </summary>
+        public bool IsEnabled => m_httpClient.BaseAddress != null;
+
+        /// <summary>
+        /// Документ обнаружения поставщика.
+        /// </summary>
+        public async Task<OidcConfigModel> GetOidcConfigAsync()
+        {
+            var discovery = await GetJsonAsync(DISCOVERY_PATH);
+            return new OidcConfigModel { AuthorizeEndpoint = (string)discovery["authorization_endpoint"] };
+        }
+
+        /// <summary>
         /// Получает новый набор токенов по токену обновления (grant_type=refresh_token) у конечной
         /// точки токенов, которую называет документ обнаружения поставщика.
         /// </summary>
