@@ -60,6 +60,8 @@ namespace web_core.Models.Data { }
 namespace web_core.Models.Data.Security { }
 namespace Allabex.ErrorManager.Client { }
 namespace Allabex.Meta.DomainObjects { }
+namespace Allabex.Core.DataPipelines { }
+namespace Allabex.Core.ObjectNotify { }
 namespace Allabex.Meta.ReportParser { }
 namespace Allabex.Core.Native { }
 namespace Allabex.Core.Data.Cryptography { }
