@@ -195,6 +195,11 @@ namespace web_core
         public async Task<MailData> SendMailAsync(UserSession user, string id, string theme, string body, string state, string[] files,
             MailRelatedDocumentInfo[] reldocs, int[] sendToUids, string sendToNames, bool isDraft, MailSignInfo signInfo, CancellationToken cancellationToken = default)
         {
+            if (!isDraft && (sendToUids == null || sendToUids.Length == 0))
+            {
+                throw new SoftException("#msg#Не указаны получатели письма");
+            }
+
             var mail = new MailData
             {
                 ID = int.TryParse(id, out var link) ? link : -1,
@@ -249,8 +254,9 @@ namespace web_core
         }
 
         /// <summary>
-        /// Сохраняет файлы формы во временные папки входящих файлов и запоминает их в сессии клиента
-        /// под ключами "{ключ}filepath" и "{ключ}filename"; возвращает ключи файлов.
+        /// Сохраняет файлы формы во временные папки черновиков (Profiles/{база}/{пользователь}/Drafts/{ключ})
+        /// и запоминает их в сессии клиента под ключами "{ключ}filepath" и "{ключ}filename"; возвращает
+        /// ключи файлов.
         /// </summary>
         public static async Task<object> SaveFilesAsync(UserSession user, string clientId, HttpContext context, ISessionStorage sessionStorage, CancellationToken cancellationToken = default)
         {
@@ -258,7 +264,7 @@ namespace web_core
             foreach (var file in context.Request.Form.Files)
             {
                 var key = Guid.NewGuid().ToString("N");
-                var folder = PathProvider.IncomesFilesPathPhis(user, key);
+                var folder = Path.Combine(PathProvider.UserPhysicalProfiles(user), "Drafts", key);
                 Directory.CreateDirectory(folder);
                 var name = Path.GetFileName(UtilsFile.ReplaceInvalidCharacters(file.FileName));
                 var path = Path.Combine(folder, name);

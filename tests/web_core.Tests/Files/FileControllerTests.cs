@@ -11,11 +11,12 @@ using Xunit;
 
 namespace web_core.Tests.Files
 {
-    public class FileControllerTests : IClassFixture<WebApplicationFactory<Program>>
+    [Collection(FilesHost.COLLECTION)]
+    public class FileControllerTests
     {
-        private readonly WebApplicationFactory<Program> m_factory;
+        private readonly FilesHost m_factory;
 
-        public FileControllerTests(WebApplicationFactory<Program> factory)
+        public FileControllerTests(FilesHost factory)
         {
             m_factory = factory;
         }
@@ -36,7 +37,7 @@ namespace web_core.Tests.Files
         [Fact]
         public async Task ChunkedUploadLandsInTheUploadFolderAndIsDeleted()
         {
-            var (client, _) = await FilesSession.SignInAsync(m_factory);
+            var (client, _) = await m_factory.SignInAsync();
             var bytes = new byte[70000];
             new Random(1).NextBytes(bytes);
             var uuid = Guid.NewGuid().ToString("N");
@@ -58,7 +59,7 @@ namespace web_core.Tests.Files
         [Fact]
         public async Task ReportFileIsDownloadedByteForByte()
         {
-            var (client, user) = await FilesSession.SignInAsync(m_factory);
+            var (client, user) = await m_factory.SignInAsync();
             var bytes = new byte[100000];
             new Random(2).NextBytes(bytes);
             var name = Guid.NewGuid().ToString("N") + ".pdf";
@@ -74,7 +75,7 @@ namespace web_core.Tests.Files
         [Fact]
         public async Task UnknownFileIdIsNotFound()
         {
-            var (client, _) = await FilesSession.SignInAsync(m_factory);
+            var (client, _) = await m_factory.SignInAsync();
 
             var response = await client.GetAsync("/File/Get?id=" + Guid.NewGuid().ToString("N"));
 
