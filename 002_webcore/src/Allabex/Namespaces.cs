@@ -77,3 +77,5 @@ namespace Allabex.Core.DomainObjects.MainMenu.ViewModel.Filter { }
 namespace Allabex.Core.DomainObjects.MainMenu.ViewModel.Rows { }
 namespace Allabex.Core.Helpers { }
 namespace web_core.Helpers { }
+namespace Allabex.Core.SerilogProvider { }
+namespace Allabex.Core.Logger { }
