@@ -52,7 +52,7 @@ namespace web_core.Tests.Files
 
             var delete = await client.PostAsync("/File/DeleteTempFiles", new FormUrlEncodedContent(new Dictionary<string, string> { ["files[0][uuid]"] = uuid }));
 
-            Assert.True(delete.StatusCode == HttpStatusCode.OK, await delete.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.OK, delete.StatusCode);
             Assert.False(Directory.Exists(Path.GetDirectoryName(path)));
         }
 

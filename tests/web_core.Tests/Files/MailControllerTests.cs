@@ -62,9 +62,7 @@ namespace web_core.Tests.Files
 
             var sent = await client.PostAsync("/Mail/SendMail", Form(("theme", "Report"), ("body", Convert.ToBase64String(Encoding.UTF8.GetBytes("<p>See the note</p>"))),
                 ("state", "0"), ("sendToUids[0]", group.ToString()), ("files[0]", key)));
-            var text = await sent.Content.ReadAsStringAsync();
-            Assert.True(sent.IsSuccessStatusCode, text.Length > 1500 ? text[..1500] : text);
-            var mail = JObject.Parse(text);
+            var mail = JObject.Parse(await sent.Content.ReadAsStringAsync());
             var id = (int)mail["ID"];
 
             var income = (await MailBoxAsync(client))["Incomes"].Single(m => (int)m["ID"] == id);
@@ -76,9 +74,12 @@ namespace web_core.Tests.Files
             Assert.True((bool)selected["IsRead"]);
             var attachId = (int)selected["Attachments"][0]["ID"];
             Assert.Equal(bytes, await client.GetByteArrayAsync($"/Mail/GetAttach?mailId={id}&attachId={attachId}"));
-            var file = await client.GetAsync($"/File/Get?id={key}");
-            Assert.True(file.IsSuccessStatusCode, (await file.Content.ReadAsStringAsync())[..Math.Min(1500, (int)file.Content.Headers.ContentLength.GetValueOrDefault(1500))]);
-            Assert.Equal(bytes, await file.Content.ReadAsByteArrayAsync());
+            using (var zip = new ZipArchive(new MemoryStream(await client.GetByteArrayAsync($"/Mail/GetAllFiles?id={id}"))))
+            {
+                Assert.Equal("note.txt", Assert.Single(zip.Entries).FullName);
+            }
+
+            Assert.Equal(bytes, await client.GetByteArrayAsync($"/File/Get?id={key}"));
 
             var deleted = JArray.Parse(await (await client.PostAsync("/Mail/DeleteMail", Form(("ids[0]", id.ToString()), ("type", "0")))).Content.ReadAsStringAsync());
             Assert.Contains(id, deleted.Select(d => (int)d));
