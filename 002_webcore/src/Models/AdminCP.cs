@@ -128,8 +128,8 @@ namespace web_core.Models
         }
 
         /// <summary>
-        /// Only rows of the NEWS mail type become login news; the others in the first result table
-        /// are skipped.
+        /// Only rows of the Default mail type become login news, as CreateNews writes them and
+        /// GetLoginNews shows them; the others in the first result table are skipped.
         /// </summary>
         public static List<LoginNews> ConvertMailOutcomeToNews(RelationalOutcome outcome)
         {
@@ -140,7 +140,7 @@ namespace web_core.Models
             foreach (DataRow row in table.Tables[0].Rows)
             {
                 var type = (MailType)Convert.ToInt32(row["TYPE"]);
-                if (type != MailType.NEWS)
+                if (type != MailType.Default)
                     continue;
                 var current = new LoginNews
                 {

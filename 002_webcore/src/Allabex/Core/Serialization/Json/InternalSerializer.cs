@@ -1,9 +1,13 @@
+using System.Globalization;
+using System.IO;
 using Newtonsoft.Json;
 
 namespace Allabex.Core.Serialization.Json
 {
     /// <summary>
-    /// Сериализация объектов платформы в JSON с настройками по умолчанию.
+    /// Сериализация объектов платформы в JSON с настройками Newtonsoft по умолчанию, без
+    /// конвертеров приложения из JsonConvert.DefaultSettings: даты пишутся в ISO 8601, так что
+    /// текст читают и другие сериализаторы (System.Text.Json).
     /// </summary>
     public static class InternalSerializer
     {
@@ -12,7 +16,11 @@ namespace Allabex.Core.Serialization.Json
         /// </summary>
         public static string JsonSerialize(object value)
         {
-            return JsonConvert.SerializeObject(value);
+            using (var writer = new StringWriter(CultureInfo.InvariantCulture))
+            {
+                JsonSerializer.Create().Serialize(writer, value);
+                return writer.ToString();
+            }
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
 {
     /// <summary>
     /// Почтовый ящик текущего участника: входящие (он среди получателей) и исходящие (он
-    /// отправитель), новые сверху.
+    /// отправитель), новые сверху. Письмо самому себе стоит в ящике один раз, среди входящих.
     /// </summary>
     public class MailGroupAdapter : BaseMailAdapter
     {
@@ -25,6 +25,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
             "SELECT m.id, m.type, m.date, m.body, m.theme, m.state, m.sender_uid, m.sender_name, m.send_to, m.is_draft, " +
             "true, 0, NULL, true, (SELECT count(*) FROM dbo.mail_attachment a WHERE a.mail_id = m.id)::integer " +
             "FROM dbo.mail_message m WHERE m.sender_uid = " + CURRENT_UID + " AND NOT m.sender_deleted " +
+            "AND (m.is_draft OR NOT EXISTS (SELECT 1 FROM dbo.mail_receiver s WHERE s.mail_id = m.id AND s.uid = " + CURRENT_UID + ")) " +
             "ORDER BY \"DATE\" DESC, \"ID\" DESC";
 
         /// <summary>
