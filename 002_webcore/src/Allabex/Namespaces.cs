@@ -81,3 +81,5 @@ namespace Allabex.Core.Helpers { }
 namespace web_core.Helpers { }
 namespace Allabex.Core.SerilogProvider { }
 namespace Allabex.Core.Logger { }
+namespace Allabex.Meta.DomainModels.Data { }
+namespace Allabex.Meta.DomainModels.Web { }

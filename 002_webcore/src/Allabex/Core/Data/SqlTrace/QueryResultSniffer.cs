@@ -35,6 +35,13 @@ namespace Allabex.Core.Data.SqlTrace
         public static event EventHandler QuerySniffed;
 
         /// <summary>
+        /// Слой данных выполнил команду (любого подключения, независимо от режима трассировки):
+        /// параметры подключения, команда, начало выполнения (UTC) и ошибка или null. Так запросы
+        /// видит серверная трассировка.
+        /// </summary>
+        public static event Action<ConnectionSettings, DbCommand, DateTime, Exception> CommandExecuted;
+
+        /// <summary>
         /// Есть ли подписчики на <see cref="QuerySniffed"/>.
         /// </summary>
         public static bool isExistEventsQuerySniffed()
@@ -95,8 +102,9 @@ namespace Allabex.Core.Data.SqlTrace
         }
 
         /// <summary>
-        /// Сообщение слоя данных о выполненной команде. Ничего не делает, если у подключения
-        /// трассировка не включена. Ошибки трассировки на команду не влияют.
+        /// Сообщение слоя данных о выполненной команде: передаётся <see cref="CommandExecuted"/>, а
+        /// запущенным трассировкам — если у подключения трассировка включена. Ошибки трассировки на
+        /// команду не влияют.
         /// </summary>
         /// <param name="settings">Параметры подключения команды.</param>
         /// <param name="command">Выполненная команда.</param>
@@ -105,6 +113,22 @@ namespace Allabex.Core.Data.SqlTrace
         /// <param name="error">Ошибка команды или null.</param>
         public static void OnQueryExecuted(ConnectionSettings settings, DbCommand command, DateTime beginUtcTime, DataSet result, Exception error)
         {
+            var listeners = CommandExecuted;
+            if (listeners != null)
+            {
+                foreach (Action<ConnectionSettings, DbCommand, DateTime, Exception> listener in listeners.GetInvocationList())
+                {
+                    try
+                    {
+                        listener(settings, command, beginUtcTime, error);
+                    }
+                    catch (Exception)
+                    {
+                        // A listener's failure must not fail the traced command.
+                    }
+                }
+            }
+
             var mode = settings?.SniffMode;
             if (mode == null || !mode.Enabled || s_traces.IsEmpty)
             {

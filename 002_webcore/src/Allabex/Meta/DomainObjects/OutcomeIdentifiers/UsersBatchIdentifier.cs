@@ -1,0 +1,11 @@
+using Allabex.Core.Data;
+
+namespace Allabex.Meta.DomainObjects.OutcomeIdentifiers
+{
+    /// <summary>
+    /// Идентификатор формы пакетного создания пользователей (параметров у неё нет).
+    /// </summary>
+    public class UsersBatchIdentifier : IOutcomeIdentifier
+    {
+    }
+}
