@@ -1,0 +1,11 @@
+using Allabex.Core.Data;
+
+namespace Allabex.Core.DomainObjects.OutcomeIdentifiers
+{
+    /// <summary>
+    /// Идентификатор загрузки без параметров.
+    /// </summary>
+    public class EmptyIdentifier : IOutcomeIdentifier
+    {
+    }
+}
