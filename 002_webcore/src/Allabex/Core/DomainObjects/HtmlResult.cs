@@ -1,5 +1,3 @@
-using System.Data;
-
 namespace Allabex.Core.DomainObjects
 {
     /// <summary>
@@ -23,6 +21,6 @@ namespace Allabex.Core.DomainObjects
 
         public int Result { get; set; }
 
-        public DataSet Data { get; set; }
+        public object Data { get; set; }
     }
 }
