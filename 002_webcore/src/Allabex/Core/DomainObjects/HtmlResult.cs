@@ -1,3 +1,5 @@
+using System.Data;
+
 namespace Allabex.Core.DomainObjects
 {
     /// <summary>
@@ -21,6 +23,9 @@ namespace Allabex.Core.DomainObjects
 
         public int Result { get; set; }
 
-        public object Data { get; set; }
+        /// <summary>
+        /// Наборы строк результата.
+        /// </summary>
+        public DataSet Data { get; set; }
     }
 }
