@@ -62,3 +62,4 @@ namespace Allabex.ErrorManager.Client { }
 namespace Allabex.Meta.DomainObjects { }
 namespace Allabex.Meta.ReportParser { }
 namespace Allabex.Core.Native { }
+namespace Allabex.Meta.Projects { }

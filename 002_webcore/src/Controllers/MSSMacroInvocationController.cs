@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace web_core.Controllers
 {
@@ -26,7 +27,7 @@ namespace web_core.Controllers
         /// the caller's session. The method has no HTTP attribute, so routing comes from
         /// conventions outside this class.
         /// </summary>
-        public object GetMacro(string macroName, CancellationToken cancellationToken = default)
+        public async Task<object> GetMacro(string macroName, CancellationToken cancellationToken = default)
         {
             // The return value is ignored. An unknown name leaves result as null and still goes on
             // to FunctionList. A null macroName makes Dictionary.TryGetValue throw
@@ -36,7 +37,7 @@ namespace web_core.Controllers
             // UserSession comes from the base controller, so every step in the script acts on the
             // current user's state. The cancellation token comes from the request, so an aborted
             // call can stop the script partway, after earlier steps have already run.
-            return UtilsFunction.FunctionList(result, this.UserSession, cancellationToken);
+            return await UtilsFunction.FunctionList(result, this.UserSession, cancellationToken);
         }
         
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
+using System.Threading.Tasks;
 using Allabex.Core.Data;
 using Allabex.Meta.DomainObjects;
 using Allabex.Meta.DomainObjects.Adapters;
@@ -33,7 +34,7 @@ namespace web_core.Controllers
         /// ASP.NET Core binds cancellationToken to the request-aborted token, so a dropped client
         /// cancels the work handed to FunctionList.
         /// </summary>
-        public object GetMacro(string macroName, CancellationToken cancellationToken = default)
+        public async Task<object> GetMacro(string macroName, CancellationToken cancellationToken = default)
         {
             // The lookup result is not checked. An unknown name leaves macro null, and that null
             // is passed on as is. Keys use the default ordinal, case-sensitive comparer, so
@@ -42,7 +43,7 @@ namespace web_core.Controllers
             Macros.TryGetValue(macroName, out var macro);
             // The raw XML text goes to FunctionList with the caller's session, and whatever comes
             // back is returned unchanged as the action result.
-            return UtilsFunction.FunctionList(macro, UserSession, cancellationToken);
+            return await UtilsFunction.FunctionList(macro, UserSession, cancellationToken);
         }
 
         private static readonly Dictionary<string, string> Macros = new Dictionary<string, string>
@@ -55,7 +56,7 @@ namespace web_core.Controllers
       			<Rel></Rel>
     		</Param>
     		<Param Name=""ctrlIDs"" Type=""string"">
-      			<Value>1.ul_name, 2.inn, 2.ogrn, 2.reg_date,
+      			<Value>2.ul_name, 2.inn, 2.ogrn, 2.reg_date,
 			       2.f_ul_name, 2.f_ul_country, 2.f_ul_reg_date, 2.f_ul_reg_num,
 			       2.gov_code, 2.gov_type</Value>
       			<Rel></Rel>
@@ -425,7 +426,7 @@ namespace web_core.Controllers
 	    </Param>
 	    <Param Name=""ctrlIDs"" Type=""string"">
 	      <Value>3.sbj_type,3.sbj_name,3.sbj_okato,3.sbj_oktmo,3.sbj_phone,3.sbj_email,3.ag_type,3.ag_type_name,3.ag_fm,3.ag_im,3.ag_ot,3.ag_snils,3.ag_doc_kind,3.ag_doc_name,3.ag_doc_s,3.ag_doc_n,3.ag_doc_issue,3.ag_doc_issue_date,3.ag_phone,
-             2.owner,2.fm,2.im,2.ot,2.dob,2.snils,2.doc_name,2.doc_s,2.doc_n,2.doc_issue,2.doc_issue_date,2.ul_name,2.inn,ogrn,2.reg_date,2.f_ul_name,2.f_ul_country,2.f_ul_reg_date,2.f_ul_reg_num,2.gov_code,2.gov_type,2.owner_key,2.doc_kind,
+             2.owner,2.fm,2.im,2.ot,2.dob,2.snils,2.doc_name,2.doc_s,2.doc_n,2.doc_issue,2.doc_issue_date,2.ul_name,2.inn,2.ogrn,2.reg_date,2.f_ul_name,2.f_ul_country,2.f_ul_reg_date,2.f_ul_reg_num,2.gov_code,2.gov_type,2.owner_key,2.doc_kind,
              1.objectType,1.objectRoomUsage,1.objectBuildingUsage,1.objectParselKateg,1.datePeriod,1.date,1.dateStart,1.dateEnd</Value>
 	      <Rel></Rel>
 	    </Param>

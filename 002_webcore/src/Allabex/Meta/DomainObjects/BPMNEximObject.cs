@@ -37,7 +37,7 @@ namespace Allabex.Meta.DomainObjects
         /// <summary>
         /// Псевдонимы объекта (из его настроек).
         /// </summary>
-        public object ObjectAliases { get; set; }
+        public ObjectAliases.ObjectAliases ObjectAliases { get; set; }
 
         /// <summary>
         /// Выгрузка для веб-клиента: результат содержит ссылки на скачивание.

@@ -37,5 +37,15 @@ namespace Allabex.Meta.DomainObjects.OutcomeFilters
         /// Режим своего запроса (код сервисного режима документа).
         /// </summary>
         public string CustomQueryMode { get; set; }
+
+        /// <summary>
+        /// Режим открытия документа для редактирования ("copy" — копия, иначе режим просмотра или редактирования).
+        /// </summary>
+        public string CMode { get; set; }
+
+        /// <summary>
+        /// Не проверять права доступа при загрузке (просмотр).
+        /// </summary>
+        public bool NoCheckAccess { get; set; }
     }
 }

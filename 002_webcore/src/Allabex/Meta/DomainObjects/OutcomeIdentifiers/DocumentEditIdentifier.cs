@@ -1,36 +1,24 @@
-using Allabex.Meta.DomainObjects.OutcomeFilters;
-
 namespace Allabex.Meta.DomainObjects.OutcomeIdentifiers
 {
     /// <summary>
     /// Документ, открываемый для редактирования: код объекта и идентификатор записи.
     /// </summary>
-    public class DocumentEditIdentifier
+    public class DocumentEditIdentifier : DocumentIdentifier
     {
         public DocumentEditIdentifier()
         {
         }
 
         public DocumentEditIdentifier(string objectCode, string link)
+            : base(objectCode)
         {
-            ObjectCode = objectCode;
             Link = link;
         }
-
-        /// <summary>
-        /// Код объекта.
-        /// </summary>
-        public string ObjectCode { get; set; }
 
         /// <summary>
         /// Идентификатор записи; отрицательный — новая запись.
         /// </summary>
         public string Link { get; set; }
-
-        /// <summary>
-        /// Условия загрузки.
-        /// </summary>
-        public DocumentEditFilterData FilterData { get; set; } = new DocumentEditFilterData();
 
         /// <summary>
         /// Не брать документ из кэша.
