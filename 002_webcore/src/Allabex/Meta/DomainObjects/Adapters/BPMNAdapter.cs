@@ -101,17 +101,14 @@ namespace Allabex.Meta.DomainObjects.Adapters
             var onlyActive = Convert.ToBoolean(GetArgument(args, 1) ?? false);
 
             var queryArgs = Copy(args, objCode ?? string.Empty, onlyActive);
-            var table = await DataProvider.GetDataTableAsync(queryArgs, CommandType.Text,
+            var data = await DataProvider.GetDataSetAsync(queryArgs, CommandType.Text,
                 @"SELECT obj_type_code, obj_type_name, type, orders, is_active
                     FROM dbo.bpms_object_type t
                    WHERE (t.obj_code = $1 OR (t.obj_code IS NULL AND NOT EXISTS (SELECT 1 FROM dbo.bpms_object_type o WHERE o.obj_code = $1)))
                      AND (NOT $2 OR t.is_active = 1)
                    ORDER BY orders, obj_type_code",
                 cancellationToken);
-            table.TableName = "bpms_object_type";
-
-            var data = new DataSet();
-            data.Tables.Add(table);
+            data.Tables[0].TableName = "bpms_object_type";
             return new BPMNObject { Data = data };
         }
 
@@ -216,7 +213,8 @@ namespace Allabex.Meta.DomainObjects.Adapters
                          ("bpms_object", "SELECT obj_code, obj_name, type, obj_type_code, subrouter, subrouter_code, subrouter_name FROM dbo.bpms_object WHERE router = $1 ORDER BY orders, obj_code")
                      })
             {
-                var result = DataProvider.GetDataTableAsync(Copy(args, link), CommandType.Text, sql).GetAwaiter().GetResult();
+                var result = DataProvider.GetDataSetAsync(Copy(args, link), CommandType.Text, sql).GetAwaiter().GetResult().Tables[0];
+                result.DataSet.Tables.Remove(result);
                 result.TableName = table;
                 data.Tables.Add(result);
             }

@@ -29,7 +29,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
             {
                 Arguments = new object[] { report.Link, report.ObjCode ?? string.Empty }
             };
-            var table = await DataProvider.GetDataTableAsync(queryArgs, CommandType.Text,
+            var data = await DataProvider.GetDataSetAsync(queryArgs, CommandType.Text,
                 @"SELECT o.obj_code, o.obj_name, o.obj_type_code,
                          (SELECT count(*) FROM dbo.bpms_object_link l WHERE l.router = o.router AND l.objcode_to = o.obj_code)::integer AS links_in,
                          (SELECT count(*) FROM dbo.bpms_object_link l WHERE l.router = o.router AND l.objcode_from = o.obj_code)::integer AS links_out,
@@ -39,10 +39,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
                    WHERE o.router = $1 AND ($2 = '' OR o.obj_code = $2)
                    ORDER BY o.orders, o.obj_code",
                 cancellationToken);
-            table.TableName = "report";
-
-            var data = new DataSet();
-            data.Tables.Add(table);
+            data.Tables[0].TableName = "report";
             return new RelationalOutcome(data);
         }
     }
