@@ -395,3 +395,79 @@ CREATE TABLE IF NOT EXISTS dbo.bpms_license_key
     key_value text      NOT NULL,
     loaded_at timestamp NOT NULL DEFAULT now()
 );
+
+-- Documents passing through a route (BPMS tree document list): the route's GUID (bpms_object), the
+-- route object (node) the document is at, and the document itself.
+CREATE TABLE IF NOT EXISTS dbo.bpms_document
+(
+    link          serial       PRIMARY KEY,
+    bpms_object   varchar(36)  NOT NULL,
+    obj_code      varchar(128),
+    doc_obj_code  varchar(128),
+    doc_link      integer,
+    doc_name      varchar(255),
+    status_name   varchar(255),
+    executer_name varchar(255),
+    date_in       timestamp
+);
+
+CREATE INDEX IF NOT EXISTS ix_bpms_document_object ON dbo.bpms_document (bpms_object);
+
+-- Configuration of a BPMS object's document list (BPMSTreeDocListAdapter.GetObjectConfigAsync): rows of one
+-- configuration (config) of the object; config_code 'grouped_columns' lists the grouping columns.
+CREATE TABLE IF NOT EXISTS dbo.bpms_object_config
+(
+    bpms_object  varchar(36)  NOT NULL,
+    config       integer      NOT NULL,
+    config_code  varchar(128) NOT NULL,
+    config_value text,
+    PRIMARY KEY (bpms_object, config, config_code)
+);
+
+-- Routes as a dictionary (BPMS dictionaries).
+CREATE OR REPLACE FUNCTION dbo.bpms_router_list(p_params jsonb)
+    RETURNS TABLE (link integer, guid varchar, router_code varchar, router_name varchar, is_template integer, objects integer)
+    LANGUAGE sql
+    STABLE
+AS $$
+    SELECT r.link, r.guid, r.router_code, r.router_name, r.is_template,
+           (SELECT count(*)::integer FROM dbo.bpms_object o WHERE o.router = r.link)
+      FROM dbo.bpms_router r
+     WHERE p_params ->> '@IsTemplate' IS NULL OR r.is_template = (p_params ->> '@IsTemplate')::integer
+     ORDER BY r.router_code, r.link
+$$;
+
+-- Documents of a BPMS object (the route with GUID @BpmsObject; all when not given), with the route object's name.
+CREATE OR REPLACE FUNCTION dbo.bpms_tree_doc_list(p_params jsonb)
+    RETURNS TABLE (link integer, bpms_object varchar, router_code varchar, obj_code varchar, obj_name varchar,
+                   doc_obj_code varchar, doc_link integer, doc_name varchar, status_name varchar, executer_name varchar,
+                   date_in timestamp)
+    LANGUAGE sql
+    STABLE
+AS $$
+    SELECT d.link, d.bpms_object, r.router_code, d.obj_code, o.obj_name, d.doc_obj_code, d.doc_link, d.doc_name,
+           d.status_name, d.executer_name, d.date_in
+      FROM dbo.bpms_document d
+           LEFT JOIN dbo.bpms_router r ON r.guid = d.bpms_object
+           LEFT JOIN dbo.bpms_object o ON o.router = r.link AND o.obj_code = d.obj_code
+     WHERE p_params ->> '@BpmsObject' IS NULL OR d.bpms_object = p_params ->> '@BpmsObject'
+     ORDER BY d.date_in, d.link
+$$;
+
+-- The route objects in the metadata (dbo.meta_object of db/10-lists.sql): the route editor's object codes and
+-- the BPMS lists; the aliases name the route tables in the order the editor loads them.
+INSERT INTO dbo.meta_object (obj_code, name, list_proc, close_code)
+VALUES ('BPMS_ROUTER', 'Маршруты бизнес-процессов', 'dbo.bpms_router_list', 'link'),
+       ('DOCUMENT_ROUTER_MODEL', 'Эталонные маршруты', 'dbo.bpms_router_list', 'link'),
+       ('DOCUMENTS_WIDGET_ROUTER', 'Маршруты виджетов', NULL, 'link'),
+       ('BPMS_TREE_DOCS', 'Документы бизнес-процесса', 'dbo.bpms_tree_doc_list', 'link')
+ON CONFLICT (obj_code) DO NOTHING;
+
+INSERT INTO dbo.meta_object_alias (obj_code, ord, name, key_field, parent_ord, parent_column, child_column)
+VALUES ('BPMS_ROUTER', 1, 'bpms_router', 'link', NULL, NULL, NULL),
+       ('BPMS_ROUTER', 2, 'bpms_object', 'obj_code', 1, 'link', 'router'),
+       ('BPMS_ROUTER', 3, 'bpms_object_link', 'objlink_code', 1, 'link', 'router'),
+       ('BPMS_ROUTER', 4, 'bpms_object_link_detail', 'objlink_code', 1, 'link', 'router'),
+       ('DOCUMENT_ROUTER_MODEL', 1, 'bpms_router', 'link', NULL, NULL, NULL),
+       ('DOCUMENTS_WIDGET_ROUTER', 1, 'bpms_wdt_router', 'link', NULL, NULL, NULL)
+ON CONFLICT (obj_code, ord) DO NOTHING;
