@@ -22,13 +22,5 @@ namespace Allabex.Core.DomainModels.Abstract
         {
             return new TModel { DataSource = dataSource };
         }
-
-        /// <summary>
-        /// Модель для источника данных; контекст и идентификатор загрузки модели этого вида не настраивают.
-        /// </summary>
-        public static TModel ResolveModel<TModel>(DataSource dataSource, object context = null, IOutcomeIdentifier identifier = null) where TModel : BaseModel, new()
-        {
-            return ResolveModel<TModel>(dataSource);
-        }
     }
 }
