@@ -60,6 +60,14 @@ namespace web_core.Models.Data { }
 namespace web_core.Models.Data.Security { }
 namespace Allabex.ErrorManager.Client { }
 namespace Allabex.Meta.DomainObjects { }
+namespace Allabex.Core.DataPipelines { }
+namespace Allabex.Core.ObjectNotify { }
 namespace Allabex.Meta.ReportParser { }
 namespace Allabex.Core.Native { }
 namespace Allabex.Meta.Projects { }
+namespace Allabex.Core.Data.Cryptography { }
+namespace Allabex.Core.Physical { }
+namespace Allabex.Core.Web.Mvc { }
+namespace Allabex.Meta.Images { }
+namespace Allabex.Core.SerilogProvider { }
+namespace Allabex.Core.Logger { }
