@@ -1,4 +1,6 @@
 using Allabex.Core.Data;
+using Allabex.Core.DomainModels.Storage;
+using Allabex.Core.DomainObjects.OutcomeIdentifiers;
 
 namespace Allabex.Core.DomainModels.Abstract
 {
@@ -8,6 +10,16 @@ namespace Allabex.Core.DomainModels.Abstract
     public abstract class BaseModel
     {
         public DataSource DataSource { get; set; }
+
+        /// <summary>
+        /// Ключ модели.
+        /// </summary>
+        public ModelKey Key { get; set; }
+
+        /// <summary>
+        /// Идентификатор результата, который загружает модель.
+        /// </summary>
+        public IOutcomeIdentifier OutcomeIdentifier { get; set; }
 
         /// <summary>
         /// Аргументы команды к источнику модели с режимом лицензирования приложения.
