@@ -130,10 +130,9 @@ namespace web_core
                 nameColor = !int.TryParse(treeNodeObject.Color, out var colorInt)
                     ? Color.FromName(treeNodeObject.Color)
                     : Color.FromArgb(colorInt);
-                // The colour name is turned into "#"-prefixed hex by replacing "ff"; for ARGB
-                // 0xFFFF0000 the name "ffff0000" becomes "##0000", and a named colour such as Red
-                // stays "Red".
-                color = nameColor.Name.Replace("ff", "#");
+                // An ARGB colour is written as "#"-prefixed hex without its alpha byte (0xFFFF0000
+                // gives "#ff0000"); a named colour such as Red stays "Red".
+                color = nameColor.IsNamedColor ? nameColor.Name : "#" + nameColor.Name.Substring(2);
             }
 
             return new WebAccessNode
