@@ -22,11 +22,13 @@ namespace Allabex.Core.Data.Client
         }
 
         /// <summary>
-        /// Первый набор строк запроса.
+        /// Первый набор строк запроса, не связанный ни с каким DataSet (его можно добавить в свой).
         /// </summary>
-        public static Task<DataTable> TableAsync(CommandArguments args, string sql, CancellationToken cancellationToken, params object[] parameters)
+        public static async Task<DataTable> TableAsync(CommandArguments args, string sql, CancellationToken cancellationToken, params object[] parameters)
         {
-            return DataProvider.GetDataTableAsync(With(args, parameters), CommandType.Text, sql, cancellationToken);
+            var table = await DataProvider.GetDataTableAsync(With(args, parameters), CommandType.Text, sql, cancellationToken);
+            table.DataSet?.Tables.Remove(table);
+            return table;
         }
 
         /// <summary>
