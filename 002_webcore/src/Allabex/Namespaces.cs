@@ -77,3 +77,5 @@ namespace Allabex.Core.DomainObjects.OutcomeIdentifiers.SqlAdmin { }
 namespace Allabex.Core.DomainObjects.SqlAdmin { }
 namespace Allabex.Core.DomainObjects.SqlAdmin.ServerErrorLogs { }
 namespace Allabex.Core.DomainObjects.Workflow { }
+namespace Allabex.Meta.ReportParser { }
+namespace Allabex.Core.Native { }
