@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Drawing;
+using SkiaSharp;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -36,7 +36,7 @@ namespace web_core
 
                 if (dto != null)
                 {
-                    dto.SetBackgroundImage(Utils.IsStringEmpty(dto.BackgroundImageBase64) ? null : Image.FromFile(dto.BackgroundImageBase64));
+                    dto.SetBackgroundImage(Utils.IsStringEmpty(dto.BackgroundImageBase64) ? null : SKBitmap.Decode(Convert.FromBase64String(dto.BackgroundImageBase64)));
                     DesktopSaveResult dts = await desktopGroupAdapter.DesktopOperationAsync(new CommandArguments(user.DataSource), new DesktopSaveIdentifier(DesktopEnum.Save2Table, dto, null), cancellationToken);
                     return new object[] { "DESKTOP", GetClientDesktop(context, user, dts.Outcome) };
                 }
@@ -266,9 +266,9 @@ namespace web_core
                 await postedFile.CopyToAsync(stream, cancellationToken);
             }
 
-            using (Bitmap img = new Bitmap(Path.GetFullPath(phisicalPath)))
+            using (SKBitmap img = SKBitmap.Decode(Path.GetFullPath(phisicalPath)))
             {
-                var size = img.Size;
+                var size = img.Info.Size;
                 return new[] { PathProvider.DesktopPathVirt(context, user, fileName), size.Width.ToString(), size.Height.ToString() };
             }
         }

@@ -208,7 +208,7 @@ namespace web_core.Controllers
             }
             catch (Exception ex)
             {
-                return Json(new[]
+                return Json(new object[]
                         {
                         "ERROR",
                         await CreateAndLogError(ex, "Ошибка при сохранении картинки на сервере.")
@@ -224,7 +224,7 @@ namespace web_core.Controllers
             }
             catch (Exception ex)
             {
-                return Json(new[]
+                return Json(new object[]
                         {
                         "ERROR",
                         await CreateAndLogError(ex, "Ошибка при переименовании рабочего стола.")
@@ -240,7 +240,7 @@ namespace web_core.Controllers
             }
             catch (Exception ex)
             {
-                return Json(new[]
+                return Json(new object[]
                         {
                         "ERROR",
                         await CreateAndLogError(ex, "Ошибка назначения доступа.")
@@ -259,7 +259,7 @@ namespace web_core.Controllers
             }
             catch (Exception ex)
             {
-                return Json(new[]
+                return Json(new object[]
                         {
                         "ERROR",
                         await CreateAndLogError(ex, "Ошибка назначения доступа.")
@@ -275,7 +275,7 @@ namespace web_core.Controllers
             }
             catch (Exception ex)
             {
-                return Json(new[]
+                return Json(new object[]
                         {
                         "ERROR",
                         await CreateAndLogError(ex, "Ошибка снятия доступа.")
@@ -291,7 +291,7 @@ namespace web_core.Controllers
             }
             catch (Exception ex)
             {
-                return Json(new[]
+                return Json(new object[]
                         {
                         "ERROR",
                         await CreateAndLogError(ex, "Ошибка назначения владельца.")
@@ -307,7 +307,7 @@ namespace web_core.Controllers
             }
             catch (Exception ex)
             {
-                return Json(new[]
+                return Json(new object[]
                         {
                         "ERROR",
                         await CreateAndLogError(ex, "Ошибка при удалении рабочего стола.")
@@ -338,7 +338,7 @@ namespace web_core.Controllers
             {
                 // On failure the response is a two-element array, "ERROR" followed by the logged
                 // error details, the same shape the other actions use.
-                return new[]
+                return new object[]
                             {
                         "ERROR",
                         await CreateAndLogError(ex, "Ошибка при определении списка рабочих столов.")

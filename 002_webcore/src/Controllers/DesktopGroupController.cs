@@ -13,7 +13,7 @@ namespace web_core.Controllers
     using Newtonsoft.Json;
     using System;
     using System.Collections.Generic;
-    using System.Drawing;
+    using SkiaSharp;
     using System.IO;
     using System.Threading;
     using System.Threading.Tasks;
@@ -35,7 +35,7 @@ namespace web_core.Controllers
                 var phisicalPath = PathProvider.DesktopPathPhis(UserSession, fileName);
                 if (System.IO.File.Exists(phisicalPath))
                 {
-                    desktop.SetBackgroundImage(Image.FromFile(phisicalPath));
+                    desktop.SetBackgroundImage(SKBitmap.Decode(phisicalPath));
                 }
             }
 

@@ -243,7 +243,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
 
         internal static T ParseEnum<T>(object value) where T : struct
         {
-            return value is string text && Enum.TryParse<T>(text, true, out var result) ? result : default;
+            return value is string text && System.Enum.TryParse<T>(text, true, out var result) ? result : default;
         }
     }
 }
