@@ -38,10 +38,10 @@ namespace web_core.Controllers
                 data = null;
 
             // Уточняем заголовок для счетов
-            if (data != null && widgetSquery.WidgetType == WidgetType.List)
+            if (data != null && widgetSquery.WidgetType == WidgetType.List && data.Tables.Count > 3)
             {
-                // The list branch reads the fourth table and the first row of the first table, so
-                // a list result needs at least four tables and a title row.
+                // The list branch reads the fourth table and the first row of the first table; a
+                // list result without the fourth table keeps its title.
                 int count = data.Tables[3].Rows.Count;
 
                 var title = data.Tables[0].Rows[0]["Title"];
