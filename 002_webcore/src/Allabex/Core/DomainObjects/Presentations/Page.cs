@@ -1,0 +1,9 @@
+namespace Allabex.Core.DomainObjects.Presentations
+{
+    /// <summary>
+    /// Страница представления объекта.
+    /// </summary>
+    public class Page
+    {
+    }
+}
