@@ -56,7 +56,7 @@ namespace web_core
         /// <param name="uid">Id пользователя - владелеца насторйками. По идее должен быть текущий пользователь или 0/null чтоб узнать системное</param>
         /// <param name="cancellationToken">Токен для асинхронного запуска</param>
         /// <returns>Значение свойства - строка</returns>
-        public static async Task<string> GetObjPropValueAsync(this UserSession userSession, SettingsAdapter settingsAdapter, string codeObj, string prop, int uid,
+        public static async Task<string> GetObjPropValueAsync(this UserSession userSession, SettingsAdapter settingsAdapter, string codeObj, string prop, int uid = 0,
             CancellationToken cancellationToken = default)
         {
             // 0 is replaced by the session user id, so the adapter gets a concrete user rather
@@ -138,7 +138,7 @@ namespace web_core
         /// <param name="disableLicensing">Если истинно, то лицензирование запросов выключается.</param>
         /// <param name="cancellationToken">Токен для асинхронного запуска</param>
         /// <returns>Значение свойства - строка</returns>
-        public static async Task<string> GetObjPropValueAsync(SettingsAdapter settingsAdapter, CommandArguments arguments, string codeObj, string prop, int? uid, bool disableLicensing, CancellationToken cancellationToken = default)
+        public static async Task<string> GetObjPropValueAsync(SettingsAdapter settingsAdapter, CommandArguments arguments, string codeObj, string prop, int? uid = null, bool disableLicensing = true, CancellationToken cancellationToken = default)
         {
 
             // Licensing is switched off on the arguments object the caller passed in, before the

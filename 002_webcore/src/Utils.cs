@@ -157,11 +157,11 @@ namespace web_core
         {
             if (user == null) throw new ArgumentException("параметр UserID обязателен");
             if (string.IsNullOrWhiteSpace(code)) throw new ArgumentException("параметр code обязателен");
-            if (string.IsNullOrWhiteSpace(property)) throw new ArgumentException("параметр code обязателен");
+            if (string.IsNullOrWhiteSpace(property)) throw new ArgumentException("параметр property обязателен");
             var connect = user.ConnectionSettings;
-            // The key is built from server, database and code, so separate databases keep separate
-            // values.
-            var dictKey = $"{connect.Server}_{connect.DataBase}_{code}";
+            // The key is built from server, database, code and property, so separate databases and
+            // properties keep separate values.
+            var dictKey = $"{connect.Server}_{connect.DataBase}_{code}_{property}";
 
             if (m_appSettingsDictionary.TryGetValue(dictKey, out var cachedSettings)) return cachedSettings;
 

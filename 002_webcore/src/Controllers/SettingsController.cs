@@ -105,8 +105,7 @@ namespace web_core.Controllers
             // Here the uid goes unchanged to SetValueAsync, with no CheckUserId or CheckPermission
             // step in this controller.
             await UsersSettings.SetValueAsync(UserSession, OutcomeAdapter, objCode, propCode, value, uid);
-            // This returns a completed Task object as the value, not an awaited result.
-            return Task.FromResult(0);
+            return 0;
         }
         /// <summary>
         /// получает данные для формы 
@@ -223,7 +222,7 @@ namespace web_core.Controllers
         /// <returns></returns>
         public async Task<object> GetKBKSNames(CancellationToken cancellationToken)
         {
-            var arguments = CreateCommandArguments(DataSource);
+            var arguments = CreateCommandArguments();
             // This fills the shared in-memory KBK_NAMES for every key of KBK_SP. A failing key is
             // logged and skipped, so the rest still load and the map may stay partly filled.
             foreach (var key in KBKObject.KBK_SP.Keys)

@@ -1,0 +1,9 @@
+namespace Allabex.Meta.DomainObjects.OutcomeIdentifiers
+{
+    /// <summary>
+    /// Рабочий период пользователя подключения.
+    /// </summary>
+    public class BusinessPeriodIdentifier
+    {
+    }
+}
