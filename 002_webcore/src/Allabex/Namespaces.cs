@@ -88,7 +88,6 @@ namespace Allabex.Core.Globals { }
 namespace Allabex.Core.ObjectAttributes { }
 namespace Allabex.DXCellConvert { }
 namespace Allabex.JsonResult.Builders { }
-namespace Allabex.Meta.DomainModels.Data { }
 namespace Allabex.Meta.DomainModels.Documents { }
 namespace Allabex.Meta.DomainModels.Enumerators { }
 namespace Allabex.Meta.DomainModels.Help { }

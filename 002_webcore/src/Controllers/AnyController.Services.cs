@@ -153,7 +153,7 @@ namespace web_core.Controllers
 			{
 				// EXECUTE_METHOD holds the serialized Functions list for the mode; the
 				// deserializer below receives it as stored, with no check for null or empty.
-				var method = await UsersSettings.GetObjPropValueAsync(this.UserSession, modeCode, "EXECUTE_METHOD");
+				var method = await UsersSettings.GetValueAsync(this.UserSession, modeCode, "EXECUTE_METHOD");
 				macroList[modeCode] = GetFunctionList(method);
 			}
 

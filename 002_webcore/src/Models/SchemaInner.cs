@@ -42,7 +42,7 @@ namespace web_core.Models
             var key = $"{userSession.DataBase}{$"{userSession.Id}{ObjCode}{DocCode}{Link}".GetHashCode()}";
 
             //Получаем из веб-сервиса
-            var answer = (DocumentListSchemaOutcome)await GetFromService(ObjCode, DocCode, Link, "GetListSchema", userSession, cancellationToken);
+            var answer = (DocumentListSchemaOutcome)await GetFromService<DocumentListSchemaOutcome>(ObjCode, DocCode, Link, "GetListSchema", userSession, cancellationToken);
             //Проверяем пришел ли ответ из веб-сервиса - Если не пришел получаем напрямую
             if (answer == null)
             {
@@ -67,7 +67,7 @@ namespace web_core.Models
             var key = $"{userSession.DataBase}{$"{userSession.Id}{ObjCode}{identifier.FilterData.DocCode}{identifier.Link}".GetHashCode()}";
             
             //Получаем из веб-сервиса
-            var answer = (DocumentEditSchemaOutcome)await GetFromService(ObjCode, identifier.FilterData.DocCode, identifier.Link, "GetEditSchema", userSession, cancellationToken);
+            var answer = (DocumentEditSchemaOutcome)await GetFromService<DocumentEditSchemaOutcome>(ObjCode, identifier.FilterData.DocCode, identifier.Link, "GetEditSchema", userSession, cancellationToken);
             
             //проверяем пришел ли ответ из веб-сервиса - если не пришел получаем напрямую
             if (answer == null)
@@ -114,7 +114,7 @@ namespace web_core.Models
 
             //Получаем из веб-сервиса
             if (!needLoad)
-                outcome = (DocumentSettingsOutcome) await GetFromService(objCode, null, null, "GetSettings", userSession, cancellationToken);
+                outcome = (DocumentSettingsOutcome) await GetFromService<DocumentSettingsOutcome>(objCode, null, null, "GetSettings", userSession, cancellationToken);
             //Проверяем, пришли ли настройки из веб-сервиса
             if (outcome == null)
             {
@@ -264,7 +264,7 @@ namespace web_core.Models
         /// <param name="Link"></param>
         /// <param name="method"></param>
         /// <returns></returns>
-        private static async Task<IOutcome> GetFromService(string ObjCode, string DocCode, string Link, string method, UserSession userSession, CancellationToken cancellationToken)
+        private static async Task<IOutcome> GetFromService<TOutcome>(string ObjCode, string DocCode, string Link, string method, UserSession userSession, CancellationToken cancellationToken) where TOutcome : IOutcome
         {
             // A null return tells callers to load from the database; a failed HTTP status throws
             // and does not fall back.
@@ -288,8 +288,8 @@ namespace web_core.Models
                 if (!result.IsSuccessStatusCode) throw new Exception($"Service {BaseServiceSchemaUrl} not success. {result.StatusCode}");
 
                 var outcomeString = await result.Content.ReadAsStringAsync();
-                // The JSON is parsed without a target type and cast to IOutcome.
-                var outcome = (IOutcome) JsonConvert.DeserializeObject(outcomeString);
+                // The JSON is read as the outcome type the caller expects.
+                var outcome = (IOutcome) JsonConvert.DeserializeObject<TOutcome>(outcomeString);
                 return outcome;
             }
         }

@@ -219,6 +219,19 @@ namespace Allabex.Meta.Service.ListCache.Models
         }
 
         /// <summary>
+        /// Столбцы таблицы кэша (имя → тип сервера), кроме "__id".
+        /// </summary>
+        public async Task<Dictionary<string, string>> GetColumnsAsync(CommandArguments cacheArgs, ListCacheObject cache, CancellationToken cancellationToken = default)
+        {
+            var table = await DataProvider.GetDataTableAsync(Query(cacheArgs, cache.CacheSchema ?? CacheSchema, cache.CacheTable), CommandType.Text,
+                "SELECT column_name, data_type FROM information_schema.columns WHERE table_schema = $1 AND table_name = $2 ORDER BY ordinal_position",
+                cancellationToken);
+            return table.Rows.Cast<DataRow>()
+                .Where(row => (string)row["column_name"] != OrderColumn)
+                .ToDictionary(row => (string)row["column_name"], row => (string)row["data_type"], StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
         /// Отметка строк: <paramref name="ids"/> null — всех строк, иначе строк с этими ключами.
         /// </summary>
         /// <returns>Число изменённых строк.</returns>
