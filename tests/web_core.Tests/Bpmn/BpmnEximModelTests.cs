@@ -9,7 +9,6 @@ using Allabex.Core.DomainModels.Abstract;
 using Allabex.Meta.DomainModels;
 using Allabex.Meta.DomainObjects;
 using Allabex.Meta.DomainObjects.Adapters;
-using Microsoft.AspNetCore.Mvc.Testing;
 using web_core.Models.BPMN;
 using web_core.Tests.Data;
 using Xunit;
@@ -20,14 +19,15 @@ namespace web_core.Tests.Bpmn
     /// Export and import of routes behind the licence check (BPMNEximModel, BPMNXPDLRouteConverter),
     /// in the started program, whose licensing mode the model's calls carry.
     /// </summary>
-    public class BpmnEximModelTests : IAsyncLifetime, IClassFixture<WebApplicationFactory<Program>>
+    [Collection(BpmnCollection.NAME)]
+    public class BpmnEximModelTests : IAsyncLifetime
     {
         private readonly string m_code = BpmnRoutes.NewCode();
         private readonly string m_folder = Path.Combine(Path.GetTempPath(), "bpmn-tests-" + Guid.NewGuid().ToString("N"));
 
-        public BpmnEximModelTests(WebApplicationFactory<Program> factory)
+        public BpmnEximModelTests(BpmnHost host)
         {
-            Assert.NotNull(factory.Services);
+            Assert.NotNull(host.Services);
         }
 
         public Task InitializeAsync()

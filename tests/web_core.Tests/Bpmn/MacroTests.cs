@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -10,11 +9,12 @@ namespace web_core.Tests.Bpmn
     /// <summary>
     /// The MSS and SMU macros served by name through /{Controller}/GetMacro.
     /// </summary>
-    public class MacroTests : IClassFixture<WebApplicationFactory<Program>>
+    [Collection(BpmnCollection.NAME)]
+    public class MacroTests
     {
-        private readonly WebApplicationFactory<Program> m_factory;
+        private readonly BpmnHost m_factory;
 
-        public MacroTests(WebApplicationFactory<Program> factory)
+        public MacroTests(BpmnHost factory)
         {
             m_factory = factory;
         }

@@ -54,7 +54,7 @@ namespace web_core.Models.BPMN
         }
 
         private static string GetFileExtByType(BPMNExport type)
-            => type == BPMNExport.Xpdl ? ".xpdl" : ".xml";
+            => type == BPMNExport.XPDL ? ".xpdl" : ".xml";
 
         public BPMNExportTaskModel(UserSession userSession, DocumentSettingsAdapter settingsAdapter)
         {

@@ -28,6 +28,16 @@ namespace Allabex.Meta.DomainObjects.Adapters
         public const string RouterTable = "bpms_router";
 
         /// <summary>
+        /// Режим открытия копии маршрута.
+        /// </summary>
+        private const string CopyMode = "copy";
+
+        /// <summary>
+        /// Идентификатор, который получает копия маршрута до сохранения.
+        /// </summary>
+        private const int CopyLink = -1000;
+
+        /// <summary>
         /// Таблицы маршрута (кроме заголовка) в порядке загрузки и сохранения, с порядком строк.
         /// </summary>
         private static readonly (string Table, string OrderBy)[] m_routeTables =
@@ -120,7 +130,8 @@ namespace Allabex.Meta.DomainObjects.Adapters
         /// Маршрут для редактора: для маршрута бизнес-процесса — таблицы bpms_router и его объектов и
         /// связей; новый маршрут (отрицательный идентификатор) — пустые таблицы и строка заголовка с
         /// этим идентификатором. Для маршрута виджета — таблицы bpms_wdt_* (новому маршруту строку
-        /// заголовка добавляет вызывающий).
+        /// заголовка добавляет вызывающий). В режиме "copy" заголовок маршрута получает идентификатор
+        /// несохранённой копии (-1000).
         /// </summary>
         public override async Task<DocumentEditOutcome> LoadOutcomeAsync(CommandArguments args, DocumentEditIdentifier identifier, CancellationToken cancellationToken = default)
         {
@@ -152,6 +163,16 @@ namespace Allabex.Meta.DomainObjects.Adapters
                 row["start_new_doc"] = 0;
                 row["router_repeat"] = 0;
                 head.Rows.Add(row);
+            }
+
+            if (identifier.FilterData?.CMode == CopyMode)
+            {
+                var head = data.Tables[isWidget ? "bpms_wdt_router" : RouterTable];
+                if (head.Rows.Count > 0)
+                {
+                    head.Rows[0]["link"] = CopyLink;
+                    link = CopyLink;
+                }
             }
 
             return new DocumentEditOutcome { Data = data, Link = link.ToString() };
