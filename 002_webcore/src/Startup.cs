@@ -244,7 +244,7 @@ namespace web_core {
         // ConfigureServices - позволяет регистрировать сервисы в стандартном контейнере 
         // (в общем случае не рекомендуется, для расширяемости системы)
         public void ConfigureContainer(ContainerBuilder builder) {
-            var entryAssemblyName = Assembly.GetEntryAssembly()!.GetName().Name;
+            var entryAssemblyName = typeof(Startup).Assembly.GetName().Name;
 
             builder.RegisterScanningModule(new RegistrationContext {
                 LicenseServiceAddress = CustomSettings.Config.LicensingService,
