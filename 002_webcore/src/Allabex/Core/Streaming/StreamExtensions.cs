@@ -3,7 +3,7 @@ using System.IO;
 namespace Allabex.Core.Streaming
 {
     /// <summary>
-    /// Расширения потоков.
+    /// Работа с потоками.
     /// </summary>
     public static class StreamExtensions
     {
@@ -12,15 +12,10 @@ namespace Allabex.Core.Streaming
         /// </summary>
         public static byte[] ReadFully(this Stream stream)
         {
-            if (stream is MemoryStream memoryStream && memoryStream.Position == 0)
+            using (var memory = new MemoryStream())
             {
-                return memoryStream.ToArray();
-            }
-
-            using (var buffer = new MemoryStream())
-            {
-                stream.CopyTo(buffer);
-                return buffer.ToArray();
+                stream.CopyTo(memory);
+                return memory.ToArray();
             }
         }
     }
