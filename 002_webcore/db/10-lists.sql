@@ -82,7 +82,7 @@ CREATE TABLE IF NOT EXISTS dbo.list_filter
 CREATE INDEX IF NOT EXISTS ix_list_filter_obj ON dbo.list_filter (obj_code, uid);
 
 -- Rights on the records of an object set from a list: for the record set rid, the users (uid) that have the mode.
-CREATE TABLE IF NOT EXISTS dbo.obj_access
+CREATE TABLE IF NOT EXISTS dbo.record_access
 (
     obj_code varchar(128) NOT NULL,
     rid      varchar(64)  NOT NULL,

@@ -49,28 +49,43 @@ namespace web_core.Models
                 }
             }
 
-            var settings = await SchemaInner.GetSettingsAsync(user, identifier.ObjectCode, cancellationToken) ?? new DocumentSettingsOutcome();
             var outcome = await user.GetAdapter<TAdapter>().LoadOutcomeAsync(user.CreateCommandArguments(), identifier, cancellationToken);
-            var table = outcome.Data.Tables[0];
-            var idColumn = FindColumn(table, string.IsNullOrEmpty(relationColumn) ? SchemaInner.GetIdColumn(settings) : relationColumn);
-            var linkColumn = FindColumn(table, SchemaInner.GetLinkColumn(settings));
-            if (idColumn == null)
+            var result = await InitFromOutcome(user, listCacheModel, sessionStorage, identifier, outcome, logger, clientListId, relationColumn, null,
+                SplitIds(checkedOnClient), cancellationToken);
+            if (filters != null && filters.Count > 0)
             {
-                throw new SoftException($"В строках списка {identifier.ObjectCode} нет столбца ключа {relationColumn ?? SchemaInner.GetIdColumn(settings)}.");
+                (_, _, result.filteredRowsCount) = await GetRecords(listCacheModel, user, result.idCache, 0, 1, filters, filtersUnion, sort, cancellationToken);
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Строит кэш списка из уже загруженных строк <paramref name="outcome"/> (<paramref name="clientListId"/> — ключ
+        /// прежнего кэша клиента, который заменяется). Ключ строки — <paramref name="idColumn"/> или столбец ключа из
+        /// настроек объекта, ссылка — <paramref name="linkColumn"/> или столбец ссылки из настроек; строки с ключами
+        /// <paramref name="checkedIds"/> отмечаются.
+        /// </summary>
+        /// <returns>Кэш, число строк, настройки объекта и столбцы списка (без строк).</returns>
+        public static async Task<ListResult> InitFromOutcome(UserSession user, ListCacheModel listCacheModel, ISessionStorage sessionStorage,
+            DocumentListIdentifier identifier, DocumentListOutcome outcome, ILogger logger, string clientListId, string idColumn, string linkColumn,
+            ICollection<string> checkedIds, CancellationToken cancellationToken)
+        {
+            var settings = await SchemaInner.GetSettingsAsync(user, identifier.ObjectCode, cancellationToken) ?? new DocumentSettingsOutcome();
+            var table = outcome.Data.Tables[0];
+            var keyColumn = FindColumn(table, string.IsNullOrEmpty(idColumn) ? SchemaInner.GetIdColumn(settings) : idColumn);
+            var refColumn = FindColumn(table, string.IsNullOrEmpty(linkColumn) ? SchemaInner.GetLinkColumn(settings) : linkColumn);
+            if (keyColumn == null)
+            {
+                throw new SoftException($"В строках списка {identifier.ObjectCode} нет столбца ключа {idColumn ?? SchemaInner.GetIdColumn(settings)}.");
             }
 
             var cacheArgs = SqlCacheManager.GetCommandArguments(user, null);
-            var cacheObject = await listCacheModel.CreateAsync(cacheArgs, user.ClientId, identifier.ObjectCode, idColumn, linkColumn ?? idColumn, table,
-                SplitIds(checkedOnClient), clientListId, cancellationToken);
+            var cacheObject = await listCacheModel.CreateAsync(cacheArgs, user.ClientId, identifier.ObjectCode, keyColumn, refColumn ?? keyColumn, table,
+                checkedIds, clientListId, cancellationToken);
             var cache = new SqlCache(cacheObject) { Outcome = outcome };
             await sessionStorage.PutAsync(user.ClientId, cache.Id, cache);
             logger?.LogDebug("Кэш списка {CacheId} объекта {ObjectCode}: строк {Count}", cache.Id, identifier.ObjectCode, table.Rows.Count);
-
-            var filtered = table.Rows.Count;
-            if (filters != null && filters.Count > 0)
-            {
-                (_, _, filtered) = await GetRecords(listCacheModel, user, cache.Id, 0, 1, filters, filtersUnion, sort, cancellationToken);
-            }
 
             var model = new DataSet();
             model.Tables.Add(table.Clone());
@@ -80,11 +95,11 @@ namespace web_core.Models
                 idCache = cache.Id,
                 totalCount = table.Rows.Count,
                 recordsCount = table.Rows.Count,
-                filteredRowsCount = filtered,
+                filteredRowsCount = table.Rows.Count,
                 Settings = settings,
                 DataModel = new DocumentListOutcome { Data = model, ObjectCode = outcome.ObjectCode, Rid = cache.Id, Schema = outcome.Schema },
                 Identifier = identifier,
-                idColumn = idColumn,
+                idColumn = keyColumn,
                 checkedColumn = ListCacheModel.CheckedColumn,
                 refreshedRecords = new List<string>()
             };
@@ -269,7 +284,7 @@ namespace web_core.Models
         {
             var type = (filter.type ?? string.Empty).ToLowerInvariant();
             var isNumeric = type == "numeric" || type == "number" || type == "int" || (type.Length == 0 && (sqlType == "integer" || sqlType == "bigint" || sqlType == "smallint" || sqlType == "numeric" || sqlType == "double precision" || sqlType == "real"));
-            var isDate = type == "date" || type == "datetime" || (type.Length == 0 && sqlType.StartsWith("timestamp"));
+            var isDate = type == "date" || type == "datetime" || (type.Length == 0 && (sqlType == "date" || sqlType.StartsWith("timestamp")));
             var isBoolean = type == "boolean" || type == "bool" || (type.Length == 0 && sqlType == "boolean");
             var operation = (filter.filterType ?? (isNumeric || isDate || isBoolean ? "eq" : "like")).Trim().ToLowerInvariant();
             if (operation == "like" || operation == "string")

@@ -4,6 +4,7 @@ using System.Linq;
 using Allabex.Configuration.Lib;
 using Allabex.Core;
 using Allabex.Core.Configuration;
+using Allabex.Meta.Service;
 using Allabex.Meta.Service.ListCache.Models;
 using Allabex.Meta.Service.ListCache.Services;
 using Autofac;
@@ -122,6 +123,7 @@ namespace Allabex.Webservice.Lib
             }
 
             services.AddSingleton<ListCacheModel>();
+            services.AddTransient(typeof(DocumentListLoaderTPL<>));
             services.AddHostedService<ListCacheService>();
         }
 

@@ -21,7 +21,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
         public virtual async Task<CalendarOutcome> LoadOutcomeAsync(CommandArguments args, EmptyIdentifier identifier, CancellationToken cancellationToken = default)
         {
             var table = await SelectAsync(args, "SELECT day, day_type FROM dbo.calendar_day ORDER BY day", cancellationToken);
-            var days = table.Rows.Cast<DataRow>().ToDictionary(row => ((DateTime)row["day"]).Date, row => Convert.ToInt32(row["day_type"]));
+            var days = table.Rows.Cast<DataRow>().ToDictionary(row => row["day"] is DateOnly day ? day.ToDateTime(TimeOnly.MinValue) : ((DateTime)row["day"]).Date, row => Convert.ToInt32(row["day_type"]));
             var outcome = new CalendarOutcome();
             foreach (var year in days.Keys.Select(day => day.Year).Distinct().OrderBy(year => year))
             {

@@ -155,14 +155,14 @@ namespace Allabex.Meta.DomainObjects.Adapters
                 int inserted;
                 int deleted;
                 await using (var command = dataAccess.CreateCommand(connection, transaction, CommandType.Text,
-                                 "INSERT INTO dbo.obj_access (obj_code, rid, uid, mode) SELECT $1, $2, u, $3 FROM unnest($4::integer[]) AS u ON CONFLICT DO NOTHING",
+                                 "INSERT INTO dbo.record_access (obj_code, rid, uid, mode) SELECT $1, $2, u, $3 FROM unnest($4::integer[]) AS u ON CONFLICT DO NOTHING",
                                  new object[] { info.ObjectCode, rid, mode, insLinks }))
                 {
                     inserted = await command.ExecuteNonQueryAsync(cancellationToken);
                 }
 
                 await using (var command = dataAccess.CreateCommand(connection, transaction, CommandType.Text,
-                                 "DELETE FROM dbo.obj_access WHERE obj_code = $1 AND rid = $2 AND mode = $3 AND uid = ANY ($4::integer[])",
+                                 "DELETE FROM dbo.record_access WHERE obj_code = $1 AND rid = $2 AND mode = $3 AND uid = ANY ($4::integer[])",
                                  new object[] { info.ObjectCode, rid, mode, delLinks }))
                 {
                     deleted = await command.ExecuteNonQueryAsync(cancellationToken);

@@ -76,6 +76,8 @@ namespace Allabex.Meta.DomainObjects.Scripting
                     return flag ? "TRUE" : "FALSE";
                 case DateTime date:
                     return "#" + date.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture) + "#";
+                case DateOnly dateOnly:
+                    return "#" + dateOnly.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture) + "#";
                 case IConvertible convertible when value is decimal || value is double || value is float || value is int || value is long || value is short:
                     return convertible.ToString(CultureInfo.InvariantCulture);
                 default:

@@ -114,6 +114,11 @@ namespace Allabex.Meta.DomainObjects.Adapters.MacroAdapters
                 return Convert.ToString(value, CultureInfo.InvariantCulture).IndexOf(condition.Value ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0;
             }
 
+            if (value is DateOnly dateOnly)
+            {
+                value = dateOnly.ToDateTime(TimeOnly.MinValue);
+            }
+
             int comparison;
             if (value is DateTime date && DateTime.TryParse(condition.Value, CultureInfo.GetCultureInfo("ru-RU"), DateTimeStyles.None, out var dateValue))
             {

@@ -353,6 +353,8 @@ namespace Allabex.Meta.Service.ListCache.Models
             if (type == typeof(float)) return "real";
             if (type == typeof(bool)) return "boolean";
             if (type == typeof(DateTime)) return "timestamp";
+            if (type == typeof(DateOnly)) return "date";
+            if (type == typeof(TimeOnly)) return "time";
             if (type == typeof(Guid)) return "uuid";
             if (type == typeof(byte[])) return "bytea";
             return "text";
