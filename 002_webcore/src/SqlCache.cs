@@ -85,6 +85,7 @@ namespace web_core
         public async Task<IDictionary<string, string>> GetPropertiesAsync(CommandArguments args, DbConnection connection, UserSession user, string clientId, ILogger logger)
         {
             var cache = await new ListCacheModel().GetRequiredAsync(args, Id, clientId);
+            Describe(cache);
             logger?.LogTrace("Кэш списка {CacheId}: {Table}", Id, cache.CacheTable);
             return new Dictionary<string, string>
             {
@@ -105,6 +106,7 @@ namespace web_core
             var model = new ListCacheModel();
             var listCache = await model.GetRequiredAsync(args, cache.Id, clientId);
             var (rows, _) = await model.ReadAsync(args, listCache, 0, 0, null, null, null);
+            rows.DataSet?.Tables.Remove(rows);
             outcome.Data = new DataSet();
             outcome.Data.Tables.Add(rows);
             outcome.ObjectCode = listCache.ObjectCode;
@@ -116,6 +118,16 @@ namespace web_core
         }
 
         /// <summary>
+        /// Объект и столбцы кэша — из реестра кэшей.
+        /// </summary>
+        private void Describe(ListCacheObject cache)
+        {
+            ObjectCode = cache.ObjectCode;
+            IdColumn = cache.IdColumn;
+            LinkColumn = cache.LinkColumn;
+        }
+
+        /// <summary>
         /// Отмеченные строки кэша по порядку: при <paramref name="onlyIdColumn"/> — только столбец ключа.
         /// </summary>
         public async Task<DataTable> GetCheckedLinksAsync(UserSession user, string clientId, bool onlyIdColumn, CancellationToken cancellationToken = default)
@@ -123,6 +135,7 @@ namespace web_core
             var args = SqlCacheManager.GetCommandArguments(user, this);
             var model = new ListCacheModel();
             var listCache = await model.GetRequiredAsync(args, Id, clientId, cancellationToken);
+            Describe(listCache);
             var table = await model.GetCheckedAsync(args, listCache, onlyIdColumn, cancellationToken);
             m_logger?.LogTrace("Кэш списка {CacheId}: отмечено строк {Count}", Id, table.Rows.Count);
             return table;

@@ -106,3 +106,5 @@ namespace Allabex.WCF.UploadService.Client.Interop { }
 namespace Allabex.WCF.UploadService.Client.Interop.DataContracts { }
 namespace Allabex.WCF.UploadService.Common.Cache { }
 namespace web_core.Models.Help { }
+namespace Allabex.SafeListFilter.Conditions { }
+namespace Allabex.Meta.DomainObjects.Enums { }

@@ -81,9 +81,8 @@ namespace web_core.Controllers
 					closeCode = settings.CloseCode;
 				}
 			}
-			// Each checked row yields the text of its closeCode column; closeCode stays null when
-			// cacheList is null, so the dictionary branch below would then index rows by a null
-			// column name.
+			// Each checked list row yields the text of its closeCode column; dictionary rows are
+			// read by the dictionary's own link column.
 			if (cacheList != null && !Utils.IsStringEmpty(identifier.TableLinks) && (identifier.Links == null || identifier.Links.Count == 0))
 			{
 				var dt = await cacheList.GetCheckedLinksAsync(this.UserSession, this.ClientId, false, cancellationToken);
@@ -99,7 +98,7 @@ namespace web_core.Controllers
 				cacheDict.SetLogger(Logger);
 				var dt = await cacheDict.GetCheckedLinksAsync(this.UserSession, this.ClientId, false, cancellationToken);
 				var rows = dt.Rows;
-				identifier.DictLinks = rows.Cast<DataRow>().Select(row => row[closeCode].ToString()).ToList();
+				identifier.DictLinks = rows.Cast<DataRow>().Select(row => row[cacheDict.LinkColumn].ToString()).ToList();
 			}
 			var commandArguments = new CommandArguments(this.DataSource);
 			var resultOutcome = await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, identifier, cancellationToken);

@@ -34,7 +34,7 @@ namespace Allabex.Meta.DomainModels
             }
 
             var codes = (signs ?? Array.Empty<string>()).Where(code => !string.IsNullOrWhiteSpace(code)).Select(code => code.Trim()).Distinct().ToArray();
-            var known = DataProvider.GetDataTableAsync(CreateArguments(codes), CommandType.Text,
+            var known = DataProvider.GetDataTableAsync(CreateArguments(new object[] { codes }), CommandType.Text,
                 "SELECT code FROM dbo.analytic_sign WHERE code = ANY ($1::text[])").GetAwaiter().GetResult()
                 .Rows.Cast<DataRow>().Select(row => (string)row["code"]).ToList();
             var unknown = codes.Except(known).FirstOrDefault();

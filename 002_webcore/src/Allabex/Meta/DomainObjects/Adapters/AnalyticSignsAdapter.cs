@@ -3,7 +3,6 @@ using System.Data;
 using System.Threading;
 using System.Threading.Tasks;
 using Allabex.Core.Data;
-using Allabex.Core.Data.Client;
 using Allabex.Core.Exceptions;
 using Allabex.Meta.DomainObjects.OutcomeIdentifiers;
 
@@ -26,13 +25,18 @@ namespace Allabex.Meta.DomainObjects.Adapters
                 throw new SoftException("Не указан код объекта.");
             }
 
-            var data = await DataProvider.GetDataSetAsync(Query(args, identifier.ObjectCode.Trim(), (identifier.Links ?? new List<string>()).ToArray()), CommandType.Text,
-                "SELECT code, name, color FROM dbo.analytic_sign ORDER BY code; " +
+            var signs = await SelectAsync(args, "SELECT code, name, color FROM dbo.analytic_sign ORDER BY code", cancellationToken);
+            signs.TableName = "signs";
+            var docs = await SelectAsync(args,
                 "SELECT d.link, d.sign_code, s.name, d.note, d.set_by, d.set_time FROM dbo.analytic_sign_doc d JOIN dbo.analytic_sign s ON s.code = d.sign_code " +
                 "WHERE upper(d.obj_code) = upper($1) AND d.link = ANY ($2::text[]) ORDER BY d.link, d.sign_code",
-                cancellationToken);
-            data.Tables[0].TableName = "signs";
-            data.Tables[1].TableName = "docs";
+                cancellationToken, identifier.ObjectCode.Trim(), (identifier.Links ?? new List<string>()).ToArray());
+            docs.TableName = "docs";
+            signs.DataSet?.Tables.Remove(signs);
+            docs.DataSet?.Tables.Remove(docs);
+            var data = new DataSet();
+            data.Tables.Add(signs);
+            data.Tables.Add(docs);
             return new RelationalOutcome(data);
         }
     }

@@ -211,11 +211,11 @@ namespace Allabex.Meta.Service.ListCache.Models
                 sql.Append(" LIMIT $").Append(parameters.Count);
             }
 
-            sql.Append($"; SELECT count(*) FROM {TableName(cache)} t{condition}");
-            var data = await DataProvider.GetDataSetAsync(Query(cacheArgs, parameters.ToArray()), CommandType.Text, sql.ToString(), cancellationToken);
-            var rows = data.Tables[0];
+            var rows = await DataProvider.GetDataTableAsync(Query(cacheArgs, parameters.ToArray()), CommandType.Text, sql.ToString(), cancellationToken);
             rows.TableName = cache.ObjectCode ?? "Table";
-            return (rows, Convert.ToInt64(data.Tables[1].Rows[0][0]));
+            var count = await DataProvider.ExecuteScalarAsync(Query(cacheArgs, (values ?? Array.Empty<object>()).ToArray()), CommandType.Text,
+                $"SELECT count(*) FROM {TableName(cache)} t{condition}", cancellationToken);
+            return (rows, Convert.ToInt64(count));
         }
 
         /// <summary>
