@@ -10,8 +10,8 @@ using Allabex.Core.Licensing;
 namespace Allabex.Core.DomainModels
 {
     /// <summary>
-    /// Активация (лицензия) комплекса для источника данных и сведения об активации комплекса
-    /// (dbo.complex_activation): только чтение.
+    /// Активация (лицензия) комплекса для источника данных и сведения об активации (dbo.complex_activation,
+    /// только чтение).
     /// </summary>
     public class ActivationModel : BaseModel
     {
