@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Allabex.Core.Configuration;
 using Allabex.Core.Data;
-using Allabex.Core.DomainObjects.Abstract.Adapters;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using web_core.Tests.Data;
 using Xunit;
@@ -21,21 +17,6 @@ namespace web_core.Tests.Bpmn
     /// </summary>
     public class BpmnHost : WebApplicationFactory<Program>
     {
-        /// <summary>
-        /// The scanning module registers the adapters of the entry assembly, which under the test runner is not
-        /// web_core: they are registered here as the running program has them.
-        /// </summary>
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.ConfigureTestServices(services =>
-            {
-                foreach (var type in typeof(Program).Assembly.GetTypes().Where(type => typeof(IAdapter).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface))
-                {
-                    services.AddTransient(type);
-                }
-            });
-        }
-
         /// <summary>
         /// Opens and saves an authorized session as sign-in does.
         /// </summary>
