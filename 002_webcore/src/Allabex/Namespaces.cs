@@ -60,3 +60,8 @@ namespace web_core.Models.Data { }
 namespace web_core.Models.Data.Security { }
 namespace Allabex.ErrorManager.Client { }
 namespace Allabex.Meta.DomainObjects { }
+namespace web_core.Filters { }
+namespace Allabex.Core.Identifiers { }
+namespace Allabex.Core.ReportManager.Enumerators { }
+namespace Allabex.Core.DomainObjects.ReportManager.Structures { }
+namespace Allabex.Core.ReportGenerator { }

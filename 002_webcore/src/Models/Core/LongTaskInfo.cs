@@ -17,5 +17,25 @@ namespace web_core.Models.Core
         /// Клиент опрашивает ход задачи сам, ход сохраняется в сессии.
         /// </summary>
         public bool Polling { get; set; }
+
+        /// <summary>
+        /// Ошибка, на которой задача остановилась.
+        /// </summary>
+        public ErrorInfo ErrorInfo { get; set; }
+
+        /// <summary>
+        /// Результат задачи для клиента.
+        /// </summary>
+        public object Result { get; set; }
+
+        /// <summary>
+        /// Задача выполнена.
+        /// </summary>
+        public bool Completed { get; set; }
+
+        /// <summary>
+        /// Задача прервана (отменена или завершилась без результата).
+        /// </summary>
+        public bool Canceled { get; set; }
     }
 }
