@@ -260,7 +260,7 @@ namespace web_core {
 //BUILD-PENDING            builder.RegisterType<EsiaService>(); //no auto registration, required for side propagation
             builder.RegisterGeneric(typeof(WebCacheObjectStorage<,>)).AsSelf();
 
-//BUILD-PENDING            builder.RegisterType<RazorViewRenderer>().As<IRazorViewRenderer>();
+            builder.RegisterType<RazorViewRenderer>().As<IRazorViewRenderer>();
 
             GuardNoSqlCacheManager();
             builder.RegisterInstance(CreateAsyncCacheFactory()).As<IAsyncCacheFactory>();
