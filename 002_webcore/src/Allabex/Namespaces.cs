@@ -65,3 +65,5 @@ namespace Allabex.Core.Identifiers { }
 namespace Allabex.Core.ReportManager.Enumerators { }
 namespace Allabex.Core.DomainObjects.ReportManager.Structures { }
 namespace Allabex.Core.ReportGenerator { }
+namespace Allabex.Meta.ReportParser { }
+namespace Allabex.Core.Native { }
