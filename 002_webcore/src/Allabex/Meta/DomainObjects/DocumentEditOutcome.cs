@@ -1,15 +1,20 @@
-using System.Data;
+using Allabex.Core.DomainObjects;
 
 namespace Allabex.Meta.DomainObjects
 {
     /// <summary>
-    /// Данные документа для редактирования.
+    /// Данные документа для редактирования: таблицы документа, его ссылка и права на него.
     /// </summary>
-    public class DocumentEditOutcome
+    public class DocumentEditOutcome : SchemableRelationalOutcome
     {
         /// <summary>
-        /// Таблицы данных документа.
+        /// Ссылка документа.
         /// </summary>
-        public DataSet Data { get; set; }
+        public string Link { get; set; }
+
+        /// <summary>
+        /// Маска доступа к документу; больше 1 — только просмотр.
+        /// </summary>
+        public int AccessFlag { get; set; }
     }
 }
