@@ -256,7 +256,7 @@ namespace web_core {
             });
 
             builder.RegisterType<Services.Long.LongTaskRunner>().As<Services.Long.ILongTaskRunner>().SingleInstance();
-//BUILD-PENDING            builder.RegisterType<PrintService>(); //no auto registration, required for side propagation
+            builder.RegisterType<PrintService>(); //no auto registration, required for side propagation
 //BUILD-PENDING            builder.RegisterType<EsiaService>(); //no auto registration, required for side propagation
             builder.RegisterGeneric(typeof(WebCacheObjectStorage<,>)).AsSelf();
 
