@@ -5,12 +5,10 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Allabex.Core.Configuration;
 using Allabex.Core.Data.Client;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using web_core.Tests.Data;
+using web_core.Tests.Desktops;
 using Xunit;
 
 namespace web_core.Tests.Reports
@@ -18,14 +16,14 @@ namespace web_core.Tests.Reports
     /// <summary>
     /// The print-job queue through /ReportService/*, signed in as the database user the tests connect with.
     /// </summary>
-    public class ReportServiceTests : IClassFixture<WebApplicationFactory<Program>>, IAsyncLifetime
+    public class ReportServiceTests : IClassFixture<DeskHost>, IAsyncLifetime
     {
-        private readonly WebApplicationFactory<Program> m_factory;
+        private readonly DeskHost m_host;
         private readonly string m_userName = TestDatabase.CreateConnectionSettings().UserName;
 
-        public ReportServiceTests(WebApplicationFactory<Program> factory)
+        public ReportServiceTests(DeskHost host)
         {
-            m_factory = factory;
+            m_host = host;
         }
 
         public Task InitializeAsync() => ClearTasksAsync();
@@ -49,17 +47,8 @@ namespace web_core.Tests.Reports
         /// </summary>
         private async Task<HttpClient> CreateSignedInClientAsync()
         {
-            var settings = TestDatabase.CreateConnectionSettings();
-            var clientId = Guid.NewGuid().ToString("N");
-            var session = new UserSession(m_factory.Services.GetRequiredService<IUserSessionStorage>());
-            await session.InitConnectionSetting(null, clientId, settings.UserName, settings.Password, DataSourceTypes.PostgreSQL,
-                settings.Server, settings.DataBase, "http://127.0.0.1/", AuthorizationType.UserPassword, AuthorizationType.UserPassword,
-                null, null, false, null);
-            session.Authorized = true;
-            await session.Save();
-
-            var client = m_factory.CreateClient();
-            client.DefaultRequestHeaders.Add("clientId", clientId);
+            var client = m_host.CreateClient();
+            client.DefaultRequestHeaders.Add("clientId", await m_host.OpenSessionAsync());
             return client;
         }
 
@@ -158,7 +147,7 @@ namespace web_core.Tests.Reports
         [Fact]
         public async Task WithoutSessionTheListFails()
         {
-            var response = await m_factory.CreateClient().GetAsync("/ReportService/LoadOutcome");
+            var response = await m_host.CreateClient().GetAsync("/ReportService/LoadOutcome");
 
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         }
