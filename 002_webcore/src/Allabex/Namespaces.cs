@@ -82,5 +82,11 @@ namespace Allabex.Core.DomainObjects.OutcomeIdentifiers.SqlAdmin { }
 namespace Allabex.Core.DomainObjects.SqlAdmin { }
 namespace Allabex.Core.DomainObjects.SqlAdmin.ServerErrorLogs { }
 namespace Allabex.Core.DomainObjects.Workflow { }
+namespace Allabex.Core.DataPipelines { }
+namespace Allabex.Core.ObjectNotify { }
 namespace Allabex.Meta.ReportParser { }
 namespace Allabex.Core.Native { }
+namespace Allabex.Core.Data.Cryptography { }
+namespace Allabex.Core.Physical { }
+namespace Allabex.Core.Web.Mvc { }
+namespace Allabex.Meta.Images { }
