@@ -22,3 +22,8 @@ CREATE INDEX IF NOT EXISTS ix_print_tasks_user ON dbo.print_tasks (user_name, pr
 INSERT INTO dbo.user_nastr (uid, obj_code, sname, value, data_type)
 VALUES (0, 'REPORTS_SERVICE', 'PRINT_MODE', 'Service', 'string')
 ON CONFLICT (uid, obj_code, sname) DO NOTHING;
+
+-- The print-task list as an object of the metadata (dbo.meta_object, 10-lists.sql): /ReportService/LoadSchema
+-- loads its list schema by this code and replaces the columns with the queue's own five.
+INSERT INTO dbo.meta_object (obj_code, name) VALUES ('PRINT_TASKS', 'Задания на печать')
+ON CONFLICT (obj_code) DO NOTHING;

@@ -117,3 +117,4 @@ namespace Allabex.WCF.UploadService.Client.Interop { }
 namespace Allabex.WCF.UploadService.Client.Interop.DataContracts { }
 namespace Allabex.WCF.UploadService.Common.Cache { }
 namespace web_core.Models.Help { }
+namespace Allabex.Core.Domain { }

@@ -95,6 +95,31 @@ namespace web_core.Tests.Reports
         }
 
         [Fact]
+        public async Task SchemaHasTheQueuesFiveColumns()
+        {
+            var client = await CreateSignedInClientAsync();
+
+            var schema = await GetJsonAsync(client, "/ReportService/LoadSchema?ObjectCode=PRINT_TASKS");
+
+            Assert.Equal("PRINT_TASKS", (string)schema["ObjectCode"]);
+            Assert.Equal(new[] { "checked", "name", "state", "msg", "date" },
+                ((JObject)schema["ControlSchemas"]).Properties().Select(column => column.Name).ToArray());
+            Assert.Equal("Дата", (string)schema["ControlSchemas"]["date"]["Title"]);
+            Assert.Equal("gc_datetime", (string)schema["ControlSchemas"]["date"]["AspType"]);
+        }
+
+        [Fact]
+        public async Task SchemaIsSentEvenWhenTheClientsCopyIsNewer()
+        {
+            var client = await CreateSignedInClientAsync();
+
+            var schema = await GetJsonAsync(client, "/ReportService/LoadSchema?ObjectCode=PRINT_TASKS&modificationTime=2999-01-01");
+
+            Assert.False((bool)schema["IsNotModified"]);
+            Assert.Equal(5, ((JObject)schema["ControlSchemas"]).Count);
+        }
+
+        [Fact]
         public async Task DeletedTaskLeavesTheList()
         {
             var client = await CreateSignedInClientAsync();
