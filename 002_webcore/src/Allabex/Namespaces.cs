@@ -69,6 +69,11 @@ namespace Allabex.Core.Data.Cryptography { }
 namespace Allabex.Core.Physical { }
 namespace Allabex.Core.Web.Mvc { }
 namespace Allabex.Meta.Images { }
+namespace web_core.Filters { }
+namespace Allabex.Core.Identifiers { }
+namespace Allabex.Core.ReportManager.Enumerators { }
+namespace Allabex.Core.DomainObjects.ReportManager.Structures { }
+namespace Allabex.Core.ReportGenerator { }
 namespace Allabex.Core.DomainObjects.Adapters.MainMenu { }
 namespace Allabex.Core.DomainObjects.MainMenu.Args { }
 namespace Allabex.Core.DomainObjects.MainMenu.Data { }
@@ -97,8 +102,14 @@ namespace Allabex.Core.DomainObjects.OutcomeIdentifiers.SqlAdmin { }
 namespace Allabex.Core.DomainObjects.SqlAdmin { }
 namespace Allabex.Core.DomainObjects.SqlAdmin.ServerErrorLogs { }
 namespace Allabex.Core.DomainObjects.Workflow { }
+namespace Allabex.Core.DataPipelines { }
+namespace Allabex.Core.ObjectNotify { }
 namespace Allabex.Meta.ReportParser { }
 namespace Allabex.Core.Native { }
+namespace Allabex.Core.Data.Cryptography { }
+namespace Allabex.Core.Physical { }
+namespace Allabex.Core.Web.Mvc { }
+namespace Allabex.Meta.Images { }
 namespace Allabex.Core.Connectors.Oracle { }
 namespace Allabex.Core.Connectors.SQLite { }
 namespace Allabex.Core.DomainModels.Oodbms.Objects { }
@@ -150,3 +161,4 @@ namespace Allabex.Core.Helpers { }
 namespace web_core.Helpers { }
 namespace Allabex.Core.SerilogProvider { }
 namespace Allabex.Core.Logger { }
+namespace Allabex.Core.Domain { }
