@@ -4,6 +4,8 @@ using System.Linq;
 using Allabex.Configuration.Lib;
 using Allabex.Core;
 using Allabex.Core.Configuration;
+using Allabex.Meta.Service;
+using Allabex.Meta.Service.ListCache.Models;
 using Allabex.Meta.Service.ListCache.Services;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
@@ -120,6 +122,8 @@ namespace Allabex.Webservice.Lib
                 services.Configure<KestrelServerOptions>(options => options.Limits.MaxRequestBodySize = limitsSection.GetValue<long?>("MaxRequestBodySize", options.Limits.MaxRequestBodySize));
             }
 
+            services.AddSingleton<ListCacheModel>();
+            services.AddTransient(typeof(DocumentListLoaderTPL<>));
             services.AddHostedService<ListCacheService>();
         }
 

@@ -28,5 +28,13 @@ namespace Allabex.Core.Chips.Archivers
                 Directory.Delete(directory, true);
             }
         }
+
+        /// <summary>
+        /// Распаковывает архив в папку, заменяя файлы с теми же именами.
+        /// </summary>
+        public void UnPack(string zipFile, string targetDirectory)
+        {
+            ZipFile.ExtractToDirectory(zipFile, targetDirectory, true);
+        }
     }
 }

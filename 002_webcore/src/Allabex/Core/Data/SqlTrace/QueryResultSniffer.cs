@@ -63,8 +63,8 @@ namespace Allabex.Core.Data.SqlTrace
         /// </summary>
         public static object GetSniffMode(SqlTraceIdentifier identifier)
         {
-            var model = s_traces.Keys.FirstOrDefault(trace => ReferenceEquals(trace.Identifier, identifier))
-                        ?? s_traces.Keys.FirstOrDefault(trace => Matches(trace.Identifier as SqlTraceIdentifier, identifier?.ClientAppId, identifier?.DatabaseName));
+            var model = s_traces.Keys.FirstOrDefault(trace => ReferenceEquals(trace.OutcomeIdentifier, identifier))
+                        ?? s_traces.Keys.FirstOrDefault(trace => Matches(trace.OutcomeIdentifier as SqlTraceIdentifier, identifier?.ClientAppId, identifier?.DatabaseName));
             return model?.SniffMode ?? new SqlSniffMode();
         }
 
@@ -142,7 +142,7 @@ namespace Allabex.Core.Data.SqlTrace
                 foreach (var pair in s_traces)
                 {
                     var traceMode = pair.Key.SniffMode;
-                    if (!Matches(pair.Key.Identifier as SqlTraceIdentifier, settings.ClientAppId, settings.DataBase)
+                    if (!Matches(pair.Key.OutcomeIdentifier as SqlTraceIdentifier, settings.ClientAppId, settings.DataBase)
                         || (query.IsHidden && !traceMode.ShowHidden))
                     {
                         continue;

@@ -1,4 +1,5 @@
 using Allabex.Core.Configuration;
+using Allabex.Core.DomainObjects.OutcomeIdentifiers;
 
 namespace Allabex.Core.Data.SqlTrace
 {

@@ -1,4 +1,6 @@
 using Allabex.Core.Data;
+using Allabex.Core.DomainModels.Storage;
+using Allabex.Core.DomainObjects.OutcomeIdentifiers;
 
 namespace Allabex.Core.DomainModels.Abstract
 {
@@ -10,9 +12,14 @@ namespace Allabex.Core.DomainModels.Abstract
         public DataSource DataSource { get; set; }
 
         /// <summary>
-        /// Что загружает модель; задаётся при получении модели (<see cref="SimpleModelProvider"/>).
+        /// Ключ модели.
         /// </summary>
-        public IOutcomeIdentifier Identifier { get; set; }
+        public ModelKey Key { get; set; }
+
+        /// <summary>
+        /// Идентификатор результата, который загружает модель.
+        /// </summary>
+        public IOutcomeIdentifier OutcomeIdentifier { get; set; }
 
         /// <summary>
         /// Аргументы команды к источнику модели с режимом лицензирования приложения.

@@ -1,4 +1,6 @@
 using Allabex.Core.Data;
+using Allabex.Core.DomainModels.Storage;
+using Allabex.Core.DomainObjects.OutcomeIdentifiers;
 
 namespace Allabex.Core.DomainModels.Abstract
 {
@@ -24,11 +26,21 @@ namespace Allabex.Core.DomainModels.Abstract
         }
 
         /// <summary>
-        /// Модель, привязанная к источнику данных и идентификатору загрузки.
+        /// Модель для источника данных с ключом (null — ключ типа модели для источника) и
+        /// идентификатором результата, который она загружает.
+        /// </summary>
+        public static TModel ResolveModel<TModel>(DataSource dataSource, ModelKey key, IOutcomeIdentifier identifier) where TModel : BaseModel, new()
+        {
+            return new TModel { DataSource = dataSource, Key = key ?? ModelKey.Resolve<TModel>(dataSource), OutcomeIdentifier = identifier };
+        }
+
+        /// <summary>
+        /// Модель для источника данных с ключом типа модели и идентификатором результата, который
+        /// она загружает.
         /// </summary>
         public static TModel ResolveModel<TModel>(DataSource dataSource, IOutcomeIdentifier identifier) where TModel : BaseModel, new()
         {
-            return new TModel { DataSource = dataSource, Identifier = identifier };
+            return ResolveModel<TModel>(dataSource, null, identifier);
         }
     }
 }

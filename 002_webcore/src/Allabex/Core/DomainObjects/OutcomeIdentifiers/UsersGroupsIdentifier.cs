@@ -1,26 +1,13 @@
-using Allabex.Core.Data;
-
 namespace Allabex.Core.DomainObjects.OutcomeIdentifiers
 {
     /// <summary>
-    /// Что загружает дерево пользователей и групп: режим, пользователь, для которого строится
-    /// дерево, и объект.
+    /// Какой список пользователей и групп загрузить.
     /// </summary>
-    public class UsersGroupsIdentifier : IOutcomeIdentifier
+    public class UsersGroupsIdentifier
     {
-        /// <summary>
-        /// Режим дерева.
-        /// </summary>
         public UsersGroupsMode Mode { get; set; }
 
-        /// <summary>
-        /// Пользователь, для которого строится дерево.
-        /// </summary>
+        /// <summary>Пользователь, для которого строится список.</summary>
         public int UserId { get; set; }
-
-        /// <summary>
-        /// Код объекта, для которого строится дерево (может быть пустым).
-        /// </summary>
-        public string ObjectCode { get; set; }
     }
 }

@@ -1,18 +1,13 @@
 namespace Allabex.Core.DomainObjects.OutcomeIdentifiers
 {
     /// <summary>
-    /// Режим дерева пользователей и групп.
+    /// Вид списка пользователей и групп.
     /// </summary>
     public enum UsersGroupsMode
     {
-        /// <summary>
-        /// Группы с их пользователями и пользователи вне групп.
-        /// </summary>
-        All = 0,
-
-        /// <summary>
-        /// Только группы.
-        /// </summary>
-        Groups = 1
+        /// <summary>Пользователь и его группы.</summary>
+        SimpleNodes,
+        /// <summary>Все пользователи и группы (расширенный режим).</summary>
+        AdvancedNodes
     }
 }

@@ -1,4 +1,4 @@
-using Allabex.Core.Data;
+using Allabex.Core.DomainObjects.OutcomeIdentifiers;
 
 namespace Allabex.Meta.DomainObjects.OutcomeIdentifiers
 {
