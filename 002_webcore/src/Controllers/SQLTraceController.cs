@@ -100,18 +100,23 @@ namespace web_core.Controllers
 		{			
 			foreach (var key in SingletonSqlTrace.Source.Clients)
 			{
-				string modelKey = key.Split(':')[0];
+				// A trace id is "gid:clientId", or only the client id when gid is empty (BuildTraceId).
+				var parts = key.Split(':');
+				string modelKey = parts.Length > 1 ? parts[0] : string.Empty;
 				var model = SingletonSqlTrace.Source.GetModel(key);
 				var dataDto = GetData(model);
 				if (dataDto == null || dataDto.Count == 0)
 				{
 					continue;
 				}
-				string connectionId = key.Split(':')[1];
+				string connectionId = parts[parts.Length - 1];
 				var cl = SignalRHub.GetClientProxy(connectionId);
 				if (cl == null)
 				{
-					Clean(modelKey); 
+					// The trace of a client that is gone is dropped by its own id: this controller's
+					// client id may be another client's.
+					model.StopTrace();
+					SingletonSqlTrace.Source.DeleteModelFromStorage(key);
 				}
 				else cl.SendAsync("SQLTrace", CollectionUtils.Copy(dataDto), modelKey);
 			}
@@ -135,7 +140,7 @@ namespace web_core.Controllers
 
         private void SetSniffFlag(SqlTraceModel model)
         {
-            if (model.DataSource.Name.Equals("DataCache"))
+            if ("DataCache".Equals(model.DataSource.Name))
             {
                 UserSession.DataCacheSniffMode = model.SniffMode;              
 				UserSession.SetLastCheckLicense(DateTime.Now).Wait();
@@ -226,7 +231,7 @@ namespace web_core.Controllers
 					model.SaveTraceToFile(tmp);
 				else
 					model.SaveResultToXml(tmp, queryResults[0]);
-				string contentType = MimeTypes.GetMimeType2("trace");
+				string contentType = MimeTypes.GetMimeType2(xml ? "xml" : "trace");
 				return new FileActionResult(tmp, Path.GetFileName(tmp), contentType, Logger);
 			}
 			catch (Exception e)

@@ -21,5 +21,14 @@ namespace Allabex.Core.Collections
 
             return target;
         }
+
+        /// <summary>
+        /// Новый словарь с теми же парами, что и <paramref name="source"/>: изменения копии не
+        /// затрагивают исходный словарь.
+        /// </summary>
+        public static Dictionary<TKey, TValue> Copy<TKey, TValue>(Dictionary<TKey, TValue> source)
+        {
+            return new Dictionary<TKey, TValue>(source);
+        }
     }
 }

@@ -9,5 +9,8 @@ namespace Allabex.Core.DomainObjects.OutcomeIdentifiers
 
         /// <summary>Пользователь, для которого строится список.</summary>
         public int UserId { get; set; }
+
+        /// <summary>Код объекта, для которого строится список (может быть пустым).</summary>
+        public string ObjectCode { get; set; }
     }
 }
