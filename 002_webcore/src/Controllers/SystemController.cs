@@ -32,8 +32,8 @@ namespace web_core.Controllers
 
         public async Task<object> SaveInCache(string str, string refs)
         {
-            // Unauthorized callers get null (an empty response), not an error status.
-            if (!UserSession.IsAuthorized) return null;
+            // Callers without a signed-in session get null (an empty response), not an error status.
+            if (UserSession?.IsAuthorized != true) return null;
             // Values arrive joined by the literal "_sep_"; "a_sep_b" is stored as ["a","b"], and
             // empty parts are kept.
             var arr = str.Split(new[] {"_sep_"}, StringSplitOptions.None);

@@ -71,6 +71,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
                 }
 
                 var rows = await DataProvider.GetDataTableAsync(With(args, parameters), CommandType.Text, sql, cancellationToken);
+                rows.DataSet?.Tables.Remove(rows);
                 rows.TableName = (string)alias["name"];
                 data.Tables.Add(rows);
                 tablesByOrder[order] = rows;
