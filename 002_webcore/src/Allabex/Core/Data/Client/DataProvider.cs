@@ -121,23 +121,24 @@ namespace Allabex.Core.Data.Client
         public static async Task<int> ExecuteNonQueryAsync(CommandArguments args, DbConnection connection, DbTransaction transaction,
             CommandType commandType, string commandText, CancellationToken cancellationToken = default)
         {
+            var caller = QueryResultSniffer.GetCaller(args.ConnectionSettings);
             await using (var command = ResolveDataAccess(args).CreateCommand(connection, transaction, commandType, commandText, null))
             {
                 var beginUtcTime = DateTime.UtcNow;
                 try
                 {
                     var result = await command.ExecuteNonQueryAsync(cancellationToken);
-                    QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, null, null);
+                    QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, null, null, caller);
                     return result;
                 }
                 catch (OperationCanceledException ex) when (cancellationToken.IsCancellationRequested)
                 {
-                    QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, null, ex);
+                    QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, null, ex, caller);
                     throw new CancelDbCommandException(ex);
                 }
                 catch (Exception ex)
                 {
-                    QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, null, ex);
+                    QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, null, ex, caller);
                     throw;
                 }
             }
@@ -200,6 +201,8 @@ namespace Allabex.Core.Data.Client
         private static async Task<T> RunAsync<T>(CommandArguments args, CommandType commandType, string commandText,
             Func<DbCommand, Task<T>> execute, CancellationToken cancellationToken)
         {
+            // The caller is found before the first await, while its frame is still on the stack.
+            var caller = QueryResultSniffer.GetCaller(args.ConnectionSettings);
             var dataAccess = ResolveDataAccess(args);
             try
             {
@@ -210,12 +213,12 @@ namespace Allabex.Core.Data.Client
                     try
                     {
                         var result = await execute(command);
-                        QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, result as DataSet, null);
+                        QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, result as DataSet, null, caller);
                         return result;
                     }
                     catch (Exception ex)
                     {
-                        QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, null, ex);
+                        QueryResultSniffer.OnQueryExecuted(args.ConnectionSettings, command, beginUtcTime, null, ex, caller);
                         throw;
                     }
                 }

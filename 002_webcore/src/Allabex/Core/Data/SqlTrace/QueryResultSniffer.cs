@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.Common;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using Allabex.Core.DomainModels.SQLAdmin;
 
 namespace Allabex.Core.Data.SqlTrace
@@ -111,7 +112,9 @@ namespace Allabex.Core.Data.SqlTrace
         /// <param name="beginUtcTime">Начало выполнения (UTC).</param>
         /// <param name="result">Наборы строк, которые вернула команда, или null.</param>
         /// <param name="error">Ошибка команды или null.</param>
-        public static void OnQueryExecuted(ConnectionSettings settings, DbCommand command, DateTime beginUtcTime, DataSet result, Exception error)
+        /// <param name="caller">Метод, выполнивший команду (<see cref="GetCaller"/>), или null.</param>
+        public static void OnQueryExecuted(ConnectionSettings settings, DbCommand command, DateTime beginUtcTime, DataSet result, Exception error,
+            MethodBase caller = null)
         {
             var listeners = CommandExecuted;
             if (listeners != null)
@@ -137,7 +140,7 @@ namespace Allabex.Core.Data.SqlTrace
 
             try
             {
-                var query = CreateResult(settings, command, beginUtcTime, mode.WithResults ? result : null, error);
+                var query = CreateResult(settings, command, beginUtcTime, mode.WithResults ? result : null, error, caller);
                 var sniffed = false;
                 foreach (var pair in s_traces)
                 {
@@ -192,7 +195,8 @@ namespace Allabex.Core.Data.SqlTrace
                    && string.Equals(identifier.DatabaseName, database, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static SniffedQueryResult CreateResult(ConnectionSettings settings, DbCommand command, DateTime beginUtcTime, DataSet result, Exception error)
+        private static SniffedQueryResult CreateResult(ConnectionSettings settings, DbCommand command, DateTime beginUtcTime, DataSet result, Exception error,
+            MethodBase caller)
         {
             var parameters = new Dictionary<string, object>();
             var number = 1;
@@ -203,7 +207,6 @@ namespace Allabex.Core.Data.SqlTrace
                 number++;
             }
 
-            var caller = FindCaller();
             return new SniffedQueryResult
             {
                 AppName = settings.ClientAppId,
@@ -230,12 +233,20 @@ namespace Allabex.Core.Data.SqlTrace
         }
 
         /// <summary>
-        /// Первый метод стека вне слоя данных, среды выполнения и драйвера (для асинхронных методов —
-        /// метод, а не его конечный автомат).
+        /// Метод, выполняющий команду подключения, если запросы подключения трассируются (иначе null):
+        /// первый метод стека вне слоя данных, среды выполнения и драйвера (для асинхронного метода —
+        /// сам метод, а не его конечный автомат). Слой данных вызывает его до первого await, пока
+        /// вызывающий метод ещё в стеке.
         /// </summary>
-        private static System.Reflection.MethodBase FindCaller()
+        public static MethodBase GetCaller(ConnectionSettings settings)
         {
-            foreach (var frame in new StackTrace(2, false).GetFrames())
+            var mode = settings?.SniffMode;
+            if (mode == null || !mode.Enabled || s_traces.IsEmpty)
+            {
+                return null;
+            }
+
+            foreach (var frame in new StackTrace(1, false).GetFrames())
             {
                 var method = frame.GetMethod();
                 var type = method?.DeclaringType;
@@ -249,7 +260,7 @@ namespace Allabex.Core.Data.SqlTrace
                 {
                     var outerName = type.Name.Substring(1, type.Name.IndexOf('>') - 1);
                     type = type.DeclaringType;
-                    method = type.GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+                    method = type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                         .FirstOrDefault(m => m.Name == outerName) ?? method;
                 }
 
