@@ -166,3 +166,4 @@ namespace Allabex.Core.Logger { }
 namespace Allabex.Meta.DomainModels.Data { }
 namespace Allabex.Meta.DomainModels.Web { }
 namespace Allabex.Core.Domain { }
+namespace Allabex.Core.Localization { }
