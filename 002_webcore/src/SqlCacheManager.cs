@@ -1,4 +1,5 @@
 using Allabex.Core.Data;
+using Allabex.Core.Data.SqlTrace;
 using Allabex.Core.Exceptions;
 using Allabex.Meta.Service.ListCache.Models;
 
@@ -18,12 +19,17 @@ namespace web_core
         }
 
         /// <summary>
-        /// Аргументы команд к базе кэша для пользователя (с его режимом лицензирования).
+        /// Аргументы команд к базе кэша для пользователя (с его режимом лицензирования и режимом
+        /// трассировки SQL кэша).
         /// </summary>
         /// <exception cref="SoftException">SqlCache не задан.</exception>
         public static CommandArguments GetCommandArguments(UserSession user, SqlCache cache)
         {
             var settings = GetConnectionSettings() ?? throw new SoftException("База кэша списков не задана: установите SystemSettings:SqlCache.");
+            // The session's queries to the cache carry its client application id and the SQL trace's mode for the
+            // data cache (SQLTraceController.InitCacheTrace), so the trace sees them.
+            settings.ClientAppId = user?.СlientAppId;
+            settings.SniffMode = user?.DataCacheSniffMode as SqlSniffMode;
             return new CommandArguments(settings, user?.CurrentLicensingMode);
         }
     }

@@ -42,26 +42,32 @@ namespace web_core.Tests.Admin
         /// Starts a live trace under gid, runs another call that queries the database and waits
         /// for the queries pushed to the client.
         /// </summary>
-        private async Task<(string Gid, List<JObject> Queries)> TraceAnotherCallAsync(string gid)
+        private async Task<(string Gid, List<JObject> Queries)> TraceAnotherCallAsync(string gid, string init = "SQLTrace/Init",
+            string url = "UsersGroups/GetUsersTree", object loadParams = null, Func<string, Dictionary<int, JObject>, Task> beforeClean = null)
         {
             _ = m_factory.Client;
             var clientId = await m_factory.OpenSessionAsync();
             var connection = Connect(clientId);
-            var pushed = new TaskCompletionSource<(string, List<JObject>)>(TaskCreationOptions.RunContinuationsAsynchronously);
-            connection.On<Dictionary<int, JObject>, string>("SQLTrace", (queries, key) => pushed.TrySetResult((key, queries.Values.ToList())));
+            var pushed = new TaskCompletionSource<(string, Dictionary<int, JObject>)>(TaskCreationOptions.RunContinuationsAsynchronously);
+            connection.On<Dictionary<int, JObject>, string>("SQLTrace", (queries, key) => pushed.TrySetResult((key, queries)));
             await connection.StartAsync();
             try
             {
-                var init = await m_factory.LoadAsync(clientId, "SQLTrace/Init", new { gid });
+                var initialized = await m_factory.LoadAsync(clientId, init, new { gid });
                 var start = await m_factory.LoadAsync(clientId, "SQLTrace/Start", new { gid });
-                var call = await m_factory.LoadAsync(clientId, "UsersGroups/GetUsersTree", new { mode = "AdvancedNodes", objCode = "" });
-                var result = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+                var call = await m_factory.LoadAsync(clientId, url, loadParams ?? new { mode = "AdvancedNodes", objCode = "" });
+                var (key, queries) = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+                if (beforeClean != null)
+                {
+                    await beforeClean(clientId, queries);
+                }
+
                 await m_factory.LoadAsync(clientId, "SQLTrace/Clean", new { gid });
 
-                Assert.Equal(HttpStatusCode.OK, init.StatusCode);
+                Assert.Equal(HttpStatusCode.OK, initialized.StatusCode);
                 Assert.Equal(HttpStatusCode.OK, start.StatusCode);
                 Assert.Equal(HttpStatusCode.OK, call.StatusCode);
-                return result;
+                return (key, queries.Values.ToList());
             }
             finally
             {
@@ -89,6 +95,29 @@ namespace web_core.Tests.Admin
 
             Assert.Equal("", gid);
             Assert.Contains(queries, q => ((string)q["CommandText"]).Contains("dbo.users_groups"));
+        }
+
+        [Fact]
+        public async Task ATraceIsSavedToAFile()
+        {
+            string saved = null;
+            await TraceAnotherCallAsync("grid2", beforeClean: async (clientId, queries) =>
+            {
+                var response = await m_factory.PostFormAsync(clientId, "/SQLTrace/Save", ("gid", "grid2"), ("traceJson", JObject.FromObject(queries).ToString()));
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                saved = await response.Content.ReadAsStringAsync();
+            });
+
+            Assert.Contains("dbo.users_groups", saved);
+        }
+
+        [Fact]
+        public async Task TheDataCacheTraceShowsTheListCacheQueries()
+        {
+            var (gid, queries) = await TraceAnotherCallAsync("cache", "SQLTrace/InitCacheTrace", "BPMSTreeList/Close", new { cache = "no-such-cache" });
+
+            Assert.Equal("cache", gid);
+            Assert.Contains(queries, q => ((string)q["CommandText"]).Contains("list_cache.registry"));
         }
 
         [Fact]
