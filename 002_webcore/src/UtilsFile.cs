@@ -17,6 +17,7 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using web_core.Controllers;
 using Utils = Allabex.Core.Utils;
+using HttpContext = Microsoft.AspNetCore.Http.HttpContext;
 
 namespace web_core
 {

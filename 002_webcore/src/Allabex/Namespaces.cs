@@ -85,3 +85,14 @@ namespace Allabex.Core.Data.Cryptography { }
 namespace Allabex.Core.Physical { }
 namespace Allabex.Core.Web.Mvc { }
 namespace Allabex.Meta.Images { }
+namespace Allabex.WCF.UploadService.Common { }
+namespace Allabex.WCF.UploadService.Client { }
+namespace web_core.Hubs { }
+namespace Allabex.Meta.DomainObjects.Images.UploadDownload { }
+namespace Allabex.Errors { }
+namespace Allabex.Meta.Contracts.Models { }
+namespace Allabex.Meta.Contracts.Models.WebSigner { }
+namespace Allabex.Meta.DomainModels.WebSigner { }
+namespace Allabex.Core.Collections.Crypto { }
+namespace web_core.Models.Home { }
+namespace web_core.Middleware { }

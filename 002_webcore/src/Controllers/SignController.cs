@@ -89,9 +89,11 @@ namespace web_core.Controllers
             if (isXml)
             {
                 var signxml = (SignXmlDocController)m_serviceProvider.GetService(typeof(SignXmlDocController));
+                (signxml.ControllerContext, signxml.ClientId, signxml.UserSession) = (ControllerContext, ClientId, UserSession);
                 return await signxml.PrepareDataForShowAndHash(data, objCode, cancellationToken);
             }
             var signdoc = (SignPlainDocWithImagesController)m_serviceProvider.GetService(typeof(SignPlainDocWithImagesController));
+            (signdoc.ControllerContext, signdoc.ClientId, signdoc.UserSession) = (ControllerContext, ClientId, UserSession);
             return await signdoc.PrepareDataForShowAndHash(data, objCode, cancellationToken);
         }
 
@@ -103,12 +105,12 @@ namespace web_core.Controllers
         {
             get
             {
-                // The encoding is worked out once per controller instance: UTF-8 for MsSql, code
-                // page 1251 for all other sources. It must match how the database stores text, or
-                // signed bytes will differ from stored ones.
+                // The encoding is worked out once per controller instance: UTF-8 for MsSql and
+                // PostgreSQL, code page 1251 for all other sources. It must match how the database
+                // stores text, or signed bytes will differ from stored ones.
                 if (m_dbEncoding == null)
                 {
-                    m_dbEncoding = UserSession.ConnectionSettings.DataSourceType == DataSourceTypes.MsSql 
+                    m_dbEncoding = UserSession.ConnectionSettings.DataSourceType is DataSourceTypes.MsSql or DataSourceTypes.PostgreSQL
                         ? Encoding.UTF8
                         : Encoding.GetEncoding(1251);
                 }

@@ -49,7 +49,7 @@ namespace web_core.Controllers
 				{ "certFilters", certFilters },
 			};
 
-			return TuneResult(res, nameof(ShowDataForSignAndHash), nameof(PutHashToSignedInfo));
+			return TuneResult(res, "ShowDataForSignAndHash", nameof(PutHashToSignedInfo));
 		}
 
 		public object PutHashToSignedInfo(List<DataForSign> data, string objCode)
@@ -70,7 +70,7 @@ namespace web_core.Controllers
 				{ "objCode", objCode},
 			};
 
-			return TuneResult(res, nameof(SignSimple), nameof(SaveSignaturesToDb));
+			return TuneResult(res, "SignSimple", nameof(SaveSignaturesToDb));
 		}
 
 		public async Task<object> SaveSignaturesToDb(List<DataForSign> data, string objCode, SerializableStringDictionary objParamsForSave)

@@ -72,5 +72,15 @@ namespace Allabex.Core.Configuration
         /// Адрес службы авторизации.
         /// </summary>
         public string AuthorizationService { get; set; }
+
+        /// <summary>
+        /// Срок действия закрытого ключа подписи (дней), который проверяет клиент подписи.
+        /// </summary>
+        public int SecretKeyValidity { get; set; }
+
+        /// <summary>
+        /// За сколько дней до конца срока действия сертификата предупреждать пользователя.
+        /// </summary>
+        public int NumDaysWarnBeforeCertEnd { get; set; }
     }
 }
