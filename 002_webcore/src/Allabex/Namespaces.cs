@@ -96,3 +96,14 @@ namespace Allabex.Meta.DomainModels.WebSigner { }
 namespace Allabex.Core.Collections.Crypto { }
 namespace web_core.Models.Home { }
 namespace web_core.Middleware { }
+namespace Allabex.Core.DomainObjects.Adapters.MainMenu { }
+namespace Allabex.Core.DomainObjects.MainMenu.Args { }
+namespace Allabex.Core.DomainObjects.MainMenu.Data { }
+namespace Allabex.Core.DomainObjects.MainMenu.Model { }
+namespace Allabex.Core.DomainObjects.MainMenu.ViewModel { }
+namespace Allabex.Core.DomainObjects.MainMenu.ViewModel.Filter { }
+namespace Allabex.Core.DomainObjects.MainMenu.ViewModel.Rows { }
+namespace Allabex.Core.Helpers { }
+namespace web_core.Helpers { }
+namespace Allabex.Core.SerilogProvider { }
+namespace Allabex.Core.Logger { }

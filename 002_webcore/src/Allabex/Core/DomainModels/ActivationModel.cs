@@ -2,13 +2,15 @@ using System;
 using System.Data;
 using System.Threading;
 using System.Threading.Tasks;
+using Allabex.Core.Data;
 using Allabex.Core.Data.Client;
 using Allabex.Core.DomainModels.Abstract;
+using Allabex.Core.Licensing;
 
 namespace Allabex.Core.DomainModels
 {
     /// <summary>
-    /// Сведения об активации комплекса (dbo.complex_activation): только чтение.
+    /// Активация (лицензия) комплекса для источника данных и сведения об активации комплекса (dbo.complex_activation).
     /// </summary>
     public class ActivationModel : BaseModel
     {
@@ -22,6 +24,16 @@ namespace Allabex.Core.DomainModels
             return table.Rows.Count == 0
                 ? Tuple.Create(0, (string)null)
                 : Tuple.Create((int)table.Rows[0]["workplace_count"], table.Rows[0]["registration_data"] as string);
+        }
+
+        /// <summary>
+        /// Проверяет лицензию на работу с базой источника в службе лицензирования, в указанном режиме
+        /// лицензирования (null — режим приложения). Режим, не требующий проверки, её пропускает.
+        /// </summary>
+        /// <exception cref="LicenseException">Служба лицензирования не разрешила работу или недоступна.</exception>
+        public Task CheckActivationAsync(LicensingMode? licensingMode, CancellationToken cancellationToken)
+        {
+            return LicenseVerifier.VerifyAsync(new CommandArguments(DataSource.Connection, licensingMode), cancellationToken);
         }
     }
 }
