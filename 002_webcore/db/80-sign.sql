@@ -170,8 +170,10 @@ JOIN dbo.sign_document d ON d.obj_code = 'DOC_LETTER' AND d.doc_num = v.doc_num
 ON CONFLICT (doc_link, file_path) DO NOTHING;
 
 -- Settings (system values, uid 0): the documents' table of each object; the signing settings (NASTR_EDS):
--- certificate filters, the user's key, the time-stamp service and the crypto provider of the signing client.
+-- certificate filters, the user's key, the time-stamp service and the crypto provider of the signing client; the
+-- file storage of the attached files (NASTR_IMAGES: the storage stand-in stubs/FileServices at its usual address).
 INSERT INTO dbo.user_nastr (uid, obj_code, sname, value) VALUES
+    (0, 'NASTR_IMAGES', 'STORAGE_ADDRESS', 'http://127.0.0.1:5200/UploadService'),
     (0, 'DOC_LETTER', 'SQL_TABLE_NAME', 'sign_document'),
     (0, 'DOC_NOTICE', 'SQL_TABLE_NAME', 'sign_document'),
     (0, 'NASTR_EDS', 'FILTER_OID', '1.3.6.1.5.5.7.3.4'),

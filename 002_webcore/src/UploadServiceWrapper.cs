@@ -5,6 +5,7 @@ using Allabex.Core.Configuration;
 using Allabex.Core.Data;
 using Allabex.Core.DomainModels;
 using Allabex.Core.DomainObjects;
+using Allabex.Core.DomainObjects.Adapters;
 using Allabex.Core.Exceptions;
 using Allabex.Meta.DomainObjects;
 using Allabex.Meta.DomainObjects.Adapters;

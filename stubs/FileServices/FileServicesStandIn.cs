@@ -145,8 +145,9 @@ namespace FileServicesStandIn
         }
 
         /// <summary>
-        /// The hash of a stored file as lowercase hex, for SHA-1 (1.3.14.3.2.26) and SHA-256
-        /// (2.16.840.1.101.3.4.2.1); other algorithms are refused.
+        /// The hash of a stored file as lowercase hex, for SHA-1 (1.3.14.3.2.26), SHA-256
+        /// (2.16.840.1.101.3.4.2.1) and, through BouncyCastle, GOST R 34.11-2012 256/512
+        /// (1.2.643.7.1.1.2.2, 1.2.643.7.1.1.2.3) and GOST R 34.11-94 (1.2.643.2.2.9); other algorithms are refused.
         /// </summary>
         private async Task<IResult> HashAsync(HttpContext context)
         {
@@ -156,7 +157,18 @@ namespace FileServicesStandIn
                 return Results.NotFound();
             }
 
-            HashAlgorithm algorithm = context.Request.Query["alg"].ToString() switch
+            var oid = context.Request.Query["alg"].ToString();
+            if (oid is "1.2.643.7.1.1.2.2" or "1.2.643.7.1.1.2.3" or "1.2.643.2.2.9")
+            {
+                var digest = Org.BouncyCastle.Security.DigestUtilities.GetDigest(oid);
+                var result = new byte[digest.GetDigestSize()];
+                var data = await File.ReadAllBytesAsync(path);
+                digest.BlockUpdate(data, 0, data.Length);
+                digest.DoFinal(result, 0);
+                return Results.Text(Convert.ToHexString(result).ToLowerInvariant());
+            }
+
+            HashAlgorithm algorithm = oid switch
             {
                 "1.3.14.3.2.26" => SHA1.Create(),
                 "2.16.840.1.101.3.4.2.1" => SHA256.Create(),

@@ -107,3 +107,4 @@ namespace Allabex.Core.Helpers { }
 namespace web_core.Helpers { }
 namespace Allabex.Core.SerilogProvider { }
 namespace Allabex.Core.Logger { }
+namespace web_core.Cache { }

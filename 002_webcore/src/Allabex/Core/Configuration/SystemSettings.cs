@@ -74,6 +74,16 @@ namespace Allabex.Core.Configuration
         public string AuthorizationService { get; set; }
 
         /// <summary>
+        /// Логин учётной записи, от имени которой выполняется восстановление пароля.
+        /// </summary>
+        public string AuthorizationAccountLogin { get; set; }
+
+        /// <summary>
+        /// Пароль учётной записи <see cref="AuthorizationAccountLogin"/> (работа без сессии пользователя).
+        /// </summary>
+        public string AuthorizationAccountPassword { get; set; }
+
+        /// <summary>
         /// Срок действия закрытого ключа подписи (дней), который проверяет клиент подписи.
         /// </summary>
         public int SecretKeyValidity { get; set; }
