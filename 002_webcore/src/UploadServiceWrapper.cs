@@ -158,9 +158,9 @@ namespace web_core
         public async Task ClearCacheAsync(UserSession userSession)
         {
             string key = $"{userSession.DataBase}_{userSession.Id}";
-            // Putting null under the same key as GetCachedSettingsAsync makes the next call reload
-            // the settings.
-            await m_sessionStorage.PutAsync(userSession.ClientId, key, null);
+            // Removing the key that GetCachedSettingsAsync reads makes the next call reload the
+            // settings (the storage ignores a null put).
+            await m_sessionStorage.RemoveAsync(userSession.ClientId, key);
         }
 
         /// <summary>
