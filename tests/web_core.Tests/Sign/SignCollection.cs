@@ -3,8 +3,7 @@ using Xunit;
 namespace web_core.Tests.Sign
 {
     /// <summary>
-    /// The signing tests share one host: the program keeps its adapter factory in a static, so two hosts of one
-    /// area must not come and go under each other.
+    /// The signing tests share one running program.
     /// </summary>
     [CollectionDefinition(NAME)]
     public class SignCollection : ICollectionFixture<SignHost>

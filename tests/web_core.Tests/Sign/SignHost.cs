@@ -1,14 +1,10 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Allabex.Core.Configuration;
-using Allabex.Core.DomainObjects.Abstract.Adapters;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -19,24 +15,10 @@ using Xunit;
 namespace web_core.Tests.Sign
 {
     /// <summary>
-    /// The program's own host with its adapters, signed-in sessions for user web_core and calls through POST /Core/Load.
+    /// The program's own host, signed-in sessions for user web_core and calls through POST /Core/Load.
     /// </summary>
     public class SignHost : WebApplicationFactory<Program>
     {
-        /// <summary>
-        /// Under the test runner the entry assembly is not web_core, so its adapters are registered here.
-        /// </summary>
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.ConfigureTestServices(services =>
-            {
-                foreach (var type in typeof(Program).Assembly.GetTypes().Where(type => typeof(IAdapter).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface))
-                {
-                    services.AddTransient(type);
-                }
-            });
-        }
-
         /// <summary>
         /// Opens and saves an authorized session as sign-in does.
         /// </summary>
