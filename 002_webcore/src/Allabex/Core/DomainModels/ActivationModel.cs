@@ -10,10 +10,21 @@ using Allabex.Core.Licensing;
 namespace Allabex.Core.DomainModels
 {
     /// <summary>
-    /// Активация (лицензия) комплекса для источника данных и сведения об активации комплекса (dbo.complex_activation).
+    /// Активация (лицензия) комплекса для источника данных и сведения об активации (dbo.complex_activation,
+    /// только чтение).
     /// </summary>
     public class ActivationModel : BaseModel
     {
+        /// <summary>
+        /// Проверяет лицензию на работу с базой источника в службе лицензирования, в указанном режиме
+        /// лицензирования (null — режим приложения). Режим, не требующий проверки, её пропускает.
+        /// </summary>
+        /// <exception cref="LicenseException">Служба лицензирования не разрешила работу или недоступна.</exception>
+        public Task CheckActivationAsync(LicensingMode? licensingMode, CancellationToken cancellationToken)
+        {
+            return LicenseVerifier.VerifyAsync(new CommandArguments(DataSource.Connection, licensingMode), cancellationToken);
+        }
+
         /// <summary>
         /// Число рабочих мест и данные регистрации комплекса; для комплекса без записи — 0 и null.
         /// </summary>
@@ -24,16 +35,6 @@ namespace Allabex.Core.DomainModels
             return table.Rows.Count == 0
                 ? Tuple.Create(0, (string)null)
                 : Tuple.Create((int)table.Rows[0]["workplace_count"], table.Rows[0]["registration_data"] as string);
-        }
-
-        /// <summary>
-        /// Проверяет лицензию на работу с базой источника в службе лицензирования, в указанном режиме
-        /// лицензирования (null — режим приложения). Режим, не требующий проверки, её пропускает.
-        /// </summary>
-        /// <exception cref="LicenseException">Служба лицензирования не разрешила работу или недоступна.</exception>
-        public Task CheckActivationAsync(LicensingMode? licensingMode, CancellationToken cancellationToken)
-        {
-            return LicenseVerifier.VerifyAsync(new CommandArguments(DataSource.Connection, licensingMode), cancellationToken);
         }
     }
 }

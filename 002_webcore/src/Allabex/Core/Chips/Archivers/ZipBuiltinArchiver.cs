@@ -4,26 +4,29 @@ using System.IO.Compression;
 namespace Allabex.Core.Chips.Archivers
 {
     /// <summary>
-    /// ZIP-архивы средствами .NET (System.IO.Compression).
+    /// Упаковка в zip встроенными средствами .NET.
     /// </summary>
     public class ZipBuiltinArchiver
     {
         /// <summary>
-        /// Упаковывает содержимое папки в архив (существующий архив заменяется).
+        /// Упаковывает папку в архив; существующий архив заменяется.
         /// </summary>
-        /// <param name="sourceDirectory">Папка, содержимое которой упаковывается.</param>
-        /// <param name="zipFile">Файл архива.</param>
+        /// <param name="directory">Папка.</param>
+        /// <param name="archivePath">Файл архива.</param>
         /// <param name="includeBaseDirectory">Класть в архив саму папку, а не только её содержимое.</param>
-        /// <param name="fastest">Сжимать быстрее, но слабее.</param>
-        public void PackDir(string sourceDirectory, string zipFile, bool includeBaseDirectory, bool fastest)
+        /// <param name="deleteDirectory">Удалить папку после упаковки.</param>
+        public void PackDir(string directory, string archivePath, bool includeBaseDirectory, bool deleteDirectory)
         {
-            if (File.Exists(zipFile))
+            if (File.Exists(archivePath))
             {
-                File.Delete(zipFile);
+                File.Delete(archivePath);
             }
 
-            ZipFile.CreateFromDirectory(sourceDirectory, zipFile,
-                fastest ? CompressionLevel.Fastest : CompressionLevel.Optimal, includeBaseDirectory);
+            ZipFile.CreateFromDirectory(directory, archivePath, CompressionLevel.Optimal, includeBaseDirectory);
+            if (deleteDirectory)
+            {
+                Directory.Delete(directory, true);
+            }
         }
 
         /// <summary>
