@@ -79,3 +79,6 @@ namespace Allabex.Core.DomainObjects.SqlAdmin.ServerErrorLogs { }
 namespace Allabex.Core.DomainObjects.Workflow { }
 namespace Allabex.Meta.ReportParser { }
 namespace Allabex.Core.Native { }
+namespace Allabex.DXCellConvert { }
+namespace Allabex.Errors { }
+namespace Allabex.Core.Settings { }

@@ -69,7 +69,7 @@ namespace Allabex.Core.DomainObjects.Adapters
         /// Уровни значений пользователя: 0 — сам пользователь, 1 — его группы (роли, членом которых он является),
         /// 2 — система (uid 0). Пользователь — параметр <paramref name="uidParameter"/> (0 или null — пользователь подключения).
         /// </summary>
-        private static string UserLevels(string uidParameter)
+        internal static string UserLevels(string uidParameter)
         {
             return "WITH target AS (SELECT COALESCE(NULLIF(" + uidParameter + "::integer, 0), dbo.user_id(current_user::text)) AS uid), " +
                    "levels AS (SELECT t.uid, 0 AS level FROM target t " +

@@ -5,6 +5,9 @@ namespace Allabex.Core.DomainObjects.Settings
     /// </summary>
     public class ObjProperty
     {
+        /// <summary>Код объекта (OBJ_CODE).</summary>
+        public string ObjCode { get; set; }
+
         /// <summary>Код настройки (SNAME).</summary>
         public string Code { get; set; }
 

@@ -1,0 +1,9 @@
+namespace Allabex.Core.DomainObjects.OutcomeIdentifiers
+{
+    /// <summary>
+    /// Рабочий календарь целиком.
+    /// </summary>
+    public class WorkSchedulerIdentifier
+    {
+    }
+}
