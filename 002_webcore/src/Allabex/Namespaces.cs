@@ -82,3 +82,13 @@ namespace Allabex.Core.Native { }
 namespace Allabex.DXCellConvert { }
 namespace Allabex.Errors { }
 namespace Allabex.Core.Settings { }
+namespace Allabex.Core.DataPipelines { }
+namespace Allabex.Core.ObjectNotify { }
+namespace Allabex.Meta.ReportParser { }
+namespace Allabex.Core.Native { }
+namespace Allabex.Core.Data.Cryptography { }
+namespace Allabex.Core.Physical { }
+namespace Allabex.Core.Web.Mvc { }
+namespace Allabex.Meta.Images { }
+namespace Allabex.Core.SerilogProvider { }
+namespace Allabex.Core.Logger { }
