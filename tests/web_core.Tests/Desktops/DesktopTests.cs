@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using SkiaSharp;
 using Xunit;
 
 namespace web_core.Tests.Desktops
@@ -149,7 +150,53 @@ namespace web_core.Tests.Desktops
             Assert.True((bool)await GetJsonAsync(clientId, "/Desktop/ResetUsers?link=" + link));
             Assert.Equal(new[] { "0" }, (await GetJsonAsync(clientId, "/Desktop/GetUsers?link=" + link)).Select(user => (string)user));
 
+            Assert.True((bool)await GetJsonAsync(clientId, $"/Desktop/SetOwner?link={link}&owner=999999"));
+            Assert.False((bool)await GetJsonAsync(clientId, $"/Desktop/Delete?links={link}"));
+            await DeskHost.ScalarAsync("DELETE FROM dbo.desktop WHERE link = $1", int.Parse(link));
+        }
+
+        [Fact]
+        public async Task BackgroundImageIsUploadedMeasuredAndKeptInTheDatabase()
+        {
+            var clientId = await m_host.OpenSessionAsync();
+            byte[] png;
+            using (var bitmap = new SKBitmap(64, 48))
+            using (var data = bitmap.Encode(SKEncodedImageFormat.Png, 100))
+            {
+                png = data.ToArray();
+            }
+
+            var id = Guid.NewGuid().ToString("N");
+            var upload = new MultipartFormDataContent { { new ByteArrayContent(png), "file", "bg.png" } };
+            var measured = JToken.Parse(await (await m_host.SendAsync(clientId, HttpMethod.Post, "/Desktop/SaveImage?id=" + id, upload)).Content.ReadAsStringAsync());
+            Assert.EndsWith($"/Desktop/bg_{id}.jpg", (string)measured[0]);
+            Assert.Equal(("64", "48"), ((string)measured[1], (string)measured[2]));
+
+            var fields = new[] { "-1", "'Фон'", "0", "''", "1", "0", $"'{id}'", "1" }
+                .Select((value, i) => new KeyValuePair<string, string>($"changes.Desktop[{i}]", value)).ToList();
+            fields.Add(new KeyValuePair<string, string>("changes.ImageModified", "true"));
+            fields.Add(new KeyValuePair<string, string>("changes.Image", Convert.ToBase64String(new byte[] { 1 })));
+            var saved = await m_host.PostFormAsync(clientId, "/DesktopGroup/SaveChanges", fields);
+            var link = (string)JToken.Parse(await saved.Content.ReadAsStringAsync())["Outcome"]["Link"];
+
+            var image = await m_host.SendAsync(clientId, HttpMethod.Get, $"/DesktopGroup/LoadImage?link={link}&id={id}");
+            Assert.Equal("data:image/png;base64," + Convert.ToBase64String(png), await image.Content.ReadAsStringAsync());
+
+            var shown = await GetJsonAsync(clientId, "/DesktopGroup/GetDesktop?link=" + link);
+            Assert.Equal("someImage", (string)shown["Path"]);
+
             Assert.True((bool)await GetJsonAsync(clientId, $"/Desktop/Delete?links={link}"));
+        }
+
+        [Fact]
+        public async Task ShortcutsGetTheNamesOfTheirSources()
+        {
+            var clientId = await m_host.OpenSessionAsync();
+            var link = Convert.ToString(await DeskHost.ScalarAsync("SELECT link FROM dbo.object_var WHERE code = 'WIDGET_ACCOUNTS'"));
+
+            var nodes = await GetJsonAsync(clientId, $"/Desktop/GetNames?nodes[0].SourceLink={link}&nodes[1].SourceLink=-5&nodes[1].Name=Старое");
+
+            Assert.Equal(new[] { "Остатки на счетах", "Старое" }, nodes.Select(node => (string)node["Name"]));
         }
 
         [Fact]
