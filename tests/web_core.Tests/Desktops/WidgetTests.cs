@@ -72,5 +72,30 @@ namespace web_core.Tests.Desktops
                 await DeskHost.ScalarAsync("DELETE FROM dbo.object_var WHERE link = $1", link);
             }
         }
+    
+        [Fact]
+        public async Task BpmnWidgetGetsTheDocumentsOfItsRoute()
+        {
+            var clientId = await m_host.OpenSessionAsync();
+            var code = "WIDGET_" + Guid.NewGuid().ToString("N");
+            var link = Convert.ToInt32(await DeskHost.ScalarAsync("INSERT INTO dbo.object_var (object, code, name) VALUES (0, $1, 'Маршрут') RETURNING link", code));
+            try
+            {
+                await DeskHost.ScalarAsync("INSERT INTO dbo.widget_query (var_link, ord, query_text) VALUES ($1, 1, 'SELECT -77 AS link'), " +
+                                           "($1, 2, 'SELECT 1 AS step'), ($1, 3, 'SELECT 2 AS step'), ($1, 4, 'SELECT 3 AS step')", link);
+                await DeskHost.ScalarAsync("INSERT INTO dbo.widget_bpmn_doc (router_link, doc_link, obj_code, doc_name, state) VALUES (-77, 5, 'DOC_PAY_ORDER', 'ПП №5', 'В работе') " +
+                                           "ON CONFLICT DO NOTHING");
+
+                var response = await m_host.SendAsync(clientId, HttpMethod.Get, $"/Widget/LoadBPMNWidgetOutcome?widgetSquery.SqueryCode={code}&widgetSquery.WidgetType=4");
+                var result = JToken.Parse(await response.Content.ReadAsStringAsync());
+
+                Assert.Equal("ПП №5", (string)result["Data"]["Table8"][0]["name"]);
+            }
+            finally
+            {
+                await DeskHost.ScalarAsync("DELETE FROM dbo.object_var WHERE link = $1", link);
+                await DeskHost.ScalarAsync("DELETE FROM dbo.widget_bpmn_doc WHERE router_link = -77");
+            }
+        }
     }
 }
