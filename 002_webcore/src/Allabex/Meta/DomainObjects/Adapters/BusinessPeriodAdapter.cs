@@ -25,7 +25,8 @@ namespace Allabex.Meta.DomainObjects.Adapters
         public async Task<BusinessPeriodOutcome> LoadOutcomeAsync(CommandArguments args, BusinessPeriodIdentifier identifier, CancellationToken cancellationToken = default)
         {
             var rows = await AdapterSql.TableAsync(args,
-                "SELECT work_date, begin_date, end_date, is_change_date, selected_period FROM dbo.business_period WHERE uid = " + CURRENT_USER,
+                "SELECT work_date::timestamp AS work_date, begin_date::timestamp AS begin_date, end_date::timestamp AS end_date, is_change_date, selected_period " +
+                "FROM dbo.business_period WHERE uid = " + CURRENT_USER,
                 cancellationToken);
 
             var outcome = new BusinessPeriodOutcome { SelectListOrder = DefaultOrder() };
@@ -97,7 +98,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
         /// </summary>
         public async Task<DateTime> GetWorkDateAsync(CommandArguments args, CancellationToken cancellationToken = default)
         {
-            var date = await AdapterSql.ScalarAsync(args, "SELECT work_date FROM dbo.business_period WHERE uid = " + CURRENT_USER, cancellationToken);
+            var date = await AdapterSql.ScalarAsync(args, "SELECT work_date::timestamp FROM dbo.business_period WHERE uid = " + CURRENT_USER, cancellationToken);
             return date == null ? DateTime.Today : (DateTime)date;
         }
 
