@@ -60,6 +60,8 @@ namespace web_core.Models.Data { }
 namespace web_core.Models.Data.Security { }
 namespace Allabex.ErrorManager.Client { }
 namespace Allabex.Meta.DomainObjects { }
+namespace Allabex.Core.DataPipelines { }
+namespace Allabex.Core.ObjectNotify { }
 namespace Allabex.Core.DomainObjects.Adapters.MainMenu { }
 namespace Allabex.Core.DomainObjects.Adapters.MailManager { }
 namespace Allabex.Core.DomainObjects.MainMenu.Args { }
@@ -90,6 +92,17 @@ namespace Allabex.Core.Data.Cryptography { }
 namespace Allabex.Core.Physical { }
 namespace Allabex.Core.Web.Mvc { }
 namespace Allabex.Meta.Images { }
+namespace Allabex.WCF.UploadService.Common { }
+namespace Allabex.WCF.UploadService.Client { }
+namespace web_core.Hubs { }
+namespace Allabex.Meta.DomainObjects.Images.UploadDownload { }
+namespace Allabex.Errors { }
+namespace Allabex.Meta.Contracts.Models { }
+namespace Allabex.Meta.Contracts.Models.WebSigner { }
+namespace Allabex.Meta.DomainModels.WebSigner { }
+namespace Allabex.Core.Collections.Crypto { }
+namespace web_core.Models.Home { }
+namespace web_core.Middleware { }
 namespace Allabex.Core.DomainObjects.Adapters.MainMenu { }
 namespace Allabex.Core.DomainObjects.MainMenu.Args { }
 namespace Allabex.Core.DomainObjects.MainMenu.Data { }
@@ -128,3 +141,4 @@ namespace Allabex.WCF.UploadService.Client.Interop { }
 namespace Allabex.WCF.UploadService.Client.Interop.DataContracts { }
 namespace Allabex.WCF.UploadService.Common.Cache { }
 namespace web_core.Models.Help { }
+namespace web_core.Cache { }
