@@ -10,7 +10,8 @@ using Allabex.Core.Licensing;
 namespace Allabex.Core.DomainModels
 {
     /// <summary>
-    /// Активация (лицензия) комплекса для источника данных и сведения об активации (dbo.complex_activation).
+    /// Активация (лицензия) комплекса для источника данных и сведения об активации (dbo.complex_activation,
+    /// только чтение).
     /// </summary>
     public class ActivationModel : BaseModel
     {
