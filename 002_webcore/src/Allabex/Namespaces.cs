@@ -102,6 +102,15 @@ namespace Allabex.Core.DomainObjects.OutcomeIdentifiers.SqlAdmin { }
 namespace Allabex.Core.DomainObjects.SqlAdmin { }
 namespace Allabex.Core.DomainObjects.SqlAdmin.ServerErrorLogs { }
 namespace Allabex.Core.DomainObjects.Workflow { }
+namespace Allabex.Core.DataPipelines { }
+namespace Allabex.Core.ObjectNotify { }
+namespace Allabex.Meta.ReportParser { }
+namespace Allabex.Core.Native { }
+namespace Allabex.DXCellConvert { }
+namespace Allabex.Errors { }
+namespace Allabex.Core.Settings { }
+namespace Allabex.Core.DataPipelines { }
+namespace Allabex.Core.ObjectNotify { }
 namespace Allabex.Meta.ReportParser { }
 namespace Allabex.Core.Native { }
 namespace Allabex.Core.Data.Cryptography { }
@@ -119,6 +128,17 @@ namespace Allabex.Meta.DomainModels.WebSigner { }
 namespace Allabex.Core.Collections.Crypto { }
 namespace web_core.Models.Home { }
 namespace web_core.Middleware { }
+namespace Allabex.Core.DomainObjects.Adapters.MainMenu { }
+namespace Allabex.Core.DomainObjects.MainMenu.Args { }
+namespace Allabex.Core.DomainObjects.MainMenu.Data { }
+namespace Allabex.Core.DomainObjects.MainMenu.Model { }
+namespace Allabex.Core.DomainObjects.MainMenu.ViewModel { }
+namespace Allabex.Core.DomainObjects.MainMenu.ViewModel.Filter { }
+namespace Allabex.Core.DomainObjects.MainMenu.ViewModel.Rows { }
+namespace Allabex.Core.Helpers { }
+namespace web_core.Helpers { }
+namespace Allabex.Core.SerilogProvider { }
+namespace Allabex.Core.Logger { }
 namespace Allabex.Core.Connectors.Oracle { }
 namespace Allabex.Core.Connectors.SQLite { }
 namespace Allabex.Core.DomainModels.Oodbms.Objects { }
@@ -146,6 +166,7 @@ namespace Allabex.WCF.UploadService.Client.Interop { }
 namespace Allabex.WCF.UploadService.Client.Interop.DataContracts { }
 namespace Allabex.WCF.UploadService.Common.Cache { }
 namespace web_core.Models.Help { }
+namespace web_core.Cache { }
 namespace Allabex.Core.Data.Enums { }
 namespace Allabex.Core.Logic { }
 namespace Allabex.Meta.Logic { }
@@ -170,5 +191,4 @@ namespace Allabex.Core.Helpers { }
 namespace web_core.Helpers { }
 namespace Allabex.Core.SerilogProvider { }
 namespace Allabex.Core.Logger { }
-namespace web_core.Cache { }
 namespace Allabex.Core.Domain { }

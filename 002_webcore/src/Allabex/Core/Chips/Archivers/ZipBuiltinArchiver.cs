@@ -32,9 +32,9 @@ namespace Allabex.Core.Chips.Archivers
         /// <summary>
         /// Распаковывает архив в папку, заменяя файлы с теми же именами.
         /// </summary>
-        public void UnPack(string zipFile, string targetDirectory)
+        public void UnPack(string archivePath, string directory)
         {
-            ZipFile.ExtractToDirectory(zipFile, targetDirectory, true);
+            ZipFile.ExtractToDirectory(archivePath, directory, true);
         }
     }
 }
