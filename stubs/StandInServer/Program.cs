@@ -1,6 +1,8 @@
 // Stand-in for two outside servers that web_core talks to, run as one program on 127.0.0.1:
 // - the OpenID Connect provider (sign-in service), under /.well-known/openid-configuration and
 //   /connect/* (OidcProvider.cs);
+// - the SMEV 3 interchange, under /smev3 (Smev3Exchange.cs);
+// - the Rosreestr Online reference site, under /roi (RosreestrOnline.cs);
 // - the licence service, which answers every other path (for example /license/..., /licensing/...)
 //   with 403 "refused". No key or setting makes it grant anything.
 // It is a separate program and is not compiled into the web program.
@@ -52,6 +54,8 @@ namespace StandInServer
             app.UseRouting();
 
             provider.MapEndpoints(app);
+            new Smev3Exchange().MapEndpoints(app);
+            RosreestrOnline.MapEndpoints(app);
 
             // The licence service: whatever the licensing client asks, the answer is a refusal.
             // The catch-all has the lowest precedence, so the provider's routes above still win.

@@ -70,3 +70,5 @@ namespace Allabex.Core.Web.Mvc { }
 namespace Allabex.Meta.Images { }
 namespace Allabex.Core.SerilogProvider { }
 namespace Allabex.Core.Logger { }
+namespace Allabex.WebNext.Core { }
+namespace Allabex.Core.DataHelpers { }

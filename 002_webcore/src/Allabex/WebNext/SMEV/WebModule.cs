@@ -1,0 +1,11 @@
+using Autofac;
+
+namespace Allabex.WebNext.SMEV
+{
+    /// <summary>
+    /// Регистрации веб-части обмена СМЭВ в контейнере.
+    /// </summary>
+    public class WebModule : Module
+    {
+    }
+}
