@@ -28,11 +28,11 @@ namespace Allabex.SMEV.DomainModels.Smev3.Adapter
         private static ILifetimeScope s_scope;
 
         /// <summary>
-        /// Контейнер, из которого берутся части обмена; задаётся один раз.
+        /// Контейнер, из которого берутся части обмена.
         /// </summary>
         internal static void Initialize(ILifetimeScope scope)
         {
-            Interlocked.CompareExchange(ref s_scope, scope, null);
+            Volatile.Write(ref s_scope, scope);
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace Allabex.SMEV.DomainModels.Smev3.Adapter
 
         private static (Smev3Adapter, Smev3Transport) Resolve(ILifetimeScope scope)
         {
-            var container = scope ?? s_scope ?? throw new InvalidOperationException("Обмен СМЭВ 3 не запущен (SmevInitializer.Start).");
+            var container = scope ?? Volatile.Read(ref s_scope) ?? throw new InvalidOperationException("Обмен СМЭВ 3 не запущен (SmevInitializer.Start).");
             return (container.Resolve<Smev3Adapter>(), container.Resolve<Smev3Transport>());
         }
     }
