@@ -211,11 +211,24 @@ namespace Allabex.Meta.Service.ListCache.Models
                 sql.Append(" LIMIT $").Append(parameters.Count);
             }
 
-            sql.Append($"; SELECT count(*) FROM {TableName(cache)} t{condition}");
-            var data = await DataProvider.GetDataSetAsync(Query(cacheArgs, parameters.ToArray()), CommandType.Text, sql.ToString(), cancellationToken);
-            var rows = data.Tables[0];
+            var rows = await DataProvider.GetDataTableAsync(Query(cacheArgs, parameters.ToArray()), CommandType.Text, sql.ToString(), cancellationToken);
             rows.TableName = cache.ObjectCode ?? "Table";
-            return (rows, Convert.ToInt64(data.Tables[1].Rows[0][0]));
+            var count = await DataProvider.ExecuteScalarAsync(Query(cacheArgs, (values ?? Array.Empty<object>()).ToArray()), CommandType.Text,
+                $"SELECT count(*) FROM {TableName(cache)} t{condition}", cancellationToken);
+            return (rows, Convert.ToInt64(count));
+        }
+
+        /// <summary>
+        /// Столбцы таблицы кэша (имя → тип сервера), кроме "__id".
+        /// </summary>
+        public async Task<Dictionary<string, string>> GetColumnsAsync(CommandArguments cacheArgs, ListCacheObject cache, CancellationToken cancellationToken = default)
+        {
+            var table = await DataProvider.GetDataTableAsync(Query(cacheArgs, cache.CacheSchema ?? CacheSchema, cache.CacheTable), CommandType.Text,
+                "SELECT column_name, data_type FROM information_schema.columns WHERE table_schema = $1 AND table_name = $2 ORDER BY ordinal_position",
+                cancellationToken);
+            return table.Rows.Cast<DataRow>()
+                .Where(row => (string)row["column_name"] != OrderColumn)
+                .ToDictionary(row => (string)row["column_name"], row => (string)row["data_type"], StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -340,6 +353,8 @@ namespace Allabex.Meta.Service.ListCache.Models
             if (type == typeof(float)) return "real";
             if (type == typeof(bool)) return "boolean";
             if (type == typeof(DateTime)) return "timestamp";
+            if (type == typeof(DateOnly)) return "date";
+            if (type == typeof(TimeOnly)) return "time";
             if (type == typeof(Guid)) return "uuid";
             if (type == typeof(byte[])) return "bytea";
             return "text";
