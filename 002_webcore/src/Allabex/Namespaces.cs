@@ -129,3 +129,4 @@ namespace Allabex.Core.SerilogProvider { }
 namespace Allabex.Core.Logger { }
 namespace Allabex.WebNext.Core { }
 namespace Allabex.Core.DataHelpers { }
+namespace Allabex.SMU.DomainObjects.Extensions { }

@@ -95,7 +95,7 @@ namespace web_core.Controllers
         /// </summary>
         [MostDerivedAction]
         public async Task<object> Refresh(CancellationToken cancelToken, DocumentListIdentifier identifier, SqlCache cache, string filters,
-            string filtersUnion, Sorter[] sorters, string signalRRid, Dictionary<string, object> AddModes, Dictionary<object, int> checkedOnClient,
+            string filtersUnion, QueryModelCommon.Sorter[] sorters, string signalRRid, Dictionary<string, object> AddModes, Dictionary<object, int> checkedOnClient,
             List<string> noCacheColumns, string customFilter, string idProperty, string rou)
         {
             if (cache == null || string.IsNullOrEmpty(cache.Id))

@@ -70,6 +70,29 @@ namespace web_core.Tests.Smev
                     }
                 }
             }
+
+            m_roiAddress = (string)ScalarAsync("SELECT value FROM dbo.user_nastr WHERE uid = 0 AND obj_code = 'ROI' AND sname = 'SERVICE_ADDRESS'").GetAwaiter().GetResult();
+            SetRoiAddressAsync(new Uri(StandInUri, "roi").ToString()).GetAwaiter().GetResult();
+        }
+
+        private readonly string m_roiAddress;
+
+        /// <summary>
+        /// Points the Rosreestr Online loader (system setting ROI SERVICE_ADDRESS) at an address.
+        /// </summary>
+        public static Task SetRoiAddressAsync(string address)
+        {
+            return ScalarAsync("UPDATE dbo.user_nastr SET value = $1 WHERE uid = 0 AND obj_code = 'ROI' AND sname = 'SERVICE_ADDRESS'", address);
+        }
+
+        /// <summary>
+        /// POST /Core/Load with the action's url and its parameters: the answer's status and JSON.
+        /// </summary>
+        public async Task<(HttpStatusCode Status, JToken Body)> LoadAsync(string clientId, string url, object loadParams)
+        {
+            var response = await Dispatch.DispatchFactory.LoadAsync(CreateClient(), clientId, url, loadParams);
+            var body = await response.Content.ReadAsStringAsync();
+            return (response.StatusCode, body.Length == 0 ? null : JToken.Parse(body));
         }
 
         /// <summary>
@@ -167,6 +190,7 @@ namespace web_core.Tests.Smev
 
         private void StopStandIn()
         {
+            SetRoiAddressAsync(m_roiAddress).GetAwaiter().GetResult();
             if (!m_standIn.HasExited)
             {
                 m_standIn.Kill(true);

@@ -14,5 +14,18 @@ namespace Allabex.Core.Exceptions
         public SoftException(string message, Exception innerException) : base(message, innerException)
         {
         }
+
+        /// <summary>
+        /// Ошибка с подробностями для разбора (<see cref="Details"/>).
+        /// </summary>
+        public SoftException(string message, string details) : base(message)
+        {
+            Details = details;
+        }
+
+        /// <summary>
+        /// Подробности ошибки; null, если их нет.
+        /// </summary>
+        public string Details { get; }
     }
 }
