@@ -8,10 +8,8 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Allabex.Core.Configuration;
-using Allabex.Core.DomainObjects.Abstract.Adapters;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -100,20 +98,9 @@ namespace web_core.Tests.Smev
         /// </summary>
         public Uri StandInUri { get; }
 
-        /// <summary>
-        /// The scanning module registers the adapters of the entry assembly, which under the test runner is not
-        /// web_core: they are registered here as the running program has them.
-        /// </summary>
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
             builder.UseSetting("Smev3:Address", new Uri(StandInUri, "smev3").ToString());
-            builder.ConfigureTestServices(services =>
-            {
-                foreach (var type in typeof(Program).Assembly.GetTypes().Where(type => typeof(IAdapter).IsAssignableFrom(type) && !type.IsAbstract))
-                {
-                    services.AddTransient(type);
-                }
-            });
         }
 
         /// <summary>
