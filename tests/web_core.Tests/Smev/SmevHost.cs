@@ -32,6 +32,7 @@ namespace web_core.Tests.Smev
     public sealed class SmevHost : WebApplicationFactory<Program>
     {
         private readonly Process m_standIn;
+        private readonly string m_roiAddress;
 
         public SmevHost()
         {
@@ -72,8 +73,6 @@ namespace web_core.Tests.Smev
             m_roiAddress = (string)ScalarAsync("SELECT value FROM dbo.user_nastr WHERE uid = 0 AND obj_code = 'ROI' AND sname = 'SERVICE_ADDRESS'").GetAwaiter().GetResult();
             SetRoiAddressAsync(new Uri(StandInUri, "roi").ToString()).GetAwaiter().GetResult();
         }
-
-        private readonly string m_roiAddress;
 
         /// <summary>
         /// Points the Rosreestr Online loader (system setting ROI SERVICE_ADDRESS) at an address.
