@@ -191,4 +191,7 @@ namespace Allabex.Core.Helpers { }
 namespace web_core.Helpers { }
 namespace Allabex.Core.SerilogProvider { }
 namespace Allabex.Core.Logger { }
+namespace Allabex.WebNext.Core { }
+namespace Allabex.Core.DataHelpers { }
+namespace Allabex.SMU.DomainObjects.Extensions { }
 namespace Allabex.Core.Domain { }
