@@ -1,13 +1,8 @@
-<<<<<<< HEAD
-using System.Security.Cryptography;
-using System.Text;
-=======
 using System;
 using System.Security.Cryptography;
 using System.Text;
 using Allabex.Core.Configuration;
 using Allabex.Core.Exceptions;
->>>>>>> desk
 
 namespace Allabex.Core.Security
 {
@@ -16,11 +11,8 @@ namespace Allabex.Core.Security
     /// </summary>
     public static class CryptoManager
     {
-<<<<<<< HEAD
-=======
         private const string KEY_SETTING = "CryptoKey";
 
->>>>>>> desk
         /// <summary>
         /// MD5 текста в UTF-8.
         /// </summary>
@@ -28,8 +20,6 @@ namespace Allabex.Core.Security
         {
             return MD5.HashData(Encoding.UTF8.GetBytes(text ?? string.Empty));
         }
-<<<<<<< HEAD
-=======
 
         /// <summary>
         /// Шифрует текст ключом приложения (AES-256, ключ — SHA-256 настройки SystemSettings:Settings:CryptoKey):
@@ -82,6 +72,5 @@ namespace Allabex.Core.Security
             aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(secret));
             return aes;
         }
->>>>>>> desk
     }
 }
