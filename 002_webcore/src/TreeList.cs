@@ -51,7 +51,7 @@ namespace web_core
 
             // Data must be a ListTreeItem; any other item type throws here.
             var treeNodeObject = (ListTreeItem)node.Data;
-            var treeNodeObjectDictionary = UtilsConvert.DictionaryToObject(treeNodeObject.DataRow.ToDictionary());
+            dynamic treeNodeObjectDictionary = UtilsConvert.DictionaryToObject(treeNodeObject.DataRow.ToDictionary());
             // Child presence comes from the "___has_child" column first, then "haschild", and only
             // then from node.HasChild; a column value counts only when it reads "1".
             var leaf = treeNodeObject.DataRow.Table.Columns.Contains("___has_child") ? treeNodeObject.DataRow["___has_child"]?.ToString() == "1" : treeNodeObject.DataRow.Table.Columns.Contains("haschild") ? treeNodeObject.DataRow["haschild"]?.ToString() == "1" : node.HasChild;

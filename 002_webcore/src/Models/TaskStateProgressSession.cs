@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Allabex.Core;
 using Microsoft.AspNetCore.SignalR;
 
 namespace web_core.Models
