@@ -87,6 +87,22 @@ namespace web_core.Tests.Lists
         }
 
         [Fact]
+        public async Task ValidLooksTheValueUpThroughTheDictionarysOwnProcedure()
+        {
+            var clientId = await m_host.OpenSessionAsync();
+
+            var found = await m_host.LoadJsonAsync(clientId, "/BPMSDict/Valid", new
+            {
+                identifier = new { FilterData = new { SPName = "dbo.dict_region_list", SearchText = "южн" } }
+            });
+            var missing = await m_host.LoadErrorAsync(clientId, "/BPMSDict/Valid", new { identifier = new { FilterData = new { SPName = "dbo.no_such_list" } } });
+
+            Assert.True((bool)found["success"]);
+            Assert.Equal("02", (string)Assert.Single(found["records"])["code"]);
+            Assert.Equal("Процедура dbo.no_such_list не найдена.", missing);
+        }
+
+        [Fact]
         public async Task LegacyDictionaryInitsAndRefreshesWithClientChecksAndFilters()
         {
             var clientId = await m_host.OpenSessionAsync();
