@@ -244,7 +244,7 @@ namespace web_core {
         // ConfigureServices - позволяет регистрировать сервисы в стандартном контейнере 
         // (в общем случае не рекомендуется, для расширяемости системы)
         public void ConfigureContainer(ContainerBuilder builder) {
-            var entryAssemblyName = Assembly.GetEntryAssembly()!.GetName().Name;
+            var entryAssemblyName = typeof(Startup).Assembly.GetName().Name;
 
             builder.RegisterScanningModule(new RegistrationContext {
                 LicenseServiceAddress = CustomSettings.Config.LicensingService,
@@ -256,11 +256,11 @@ namespace web_core {
             });
 
             builder.RegisterType<Services.Long.LongTaskRunner>().As<Services.Long.ILongTaskRunner>().SingleInstance();
-//BUILD-PENDING            builder.RegisterType<PrintService>(); //no auto registration, required for side propagation
+            builder.RegisterType<PrintService>(); //no auto registration, required for side propagation
 //BUILD-PENDING            builder.RegisterType<EsiaService>(); //no auto registration, required for side propagation
             builder.RegisterGeneric(typeof(WebCacheObjectStorage<,>)).AsSelf();
 
-//BUILD-PENDING            builder.RegisterType<RazorViewRenderer>().As<IRazorViewRenderer>();
+            builder.RegisterType<RazorViewRenderer>().As<IRazorViewRenderer>();
 
             GuardNoSqlCacheManager();
             builder.RegisterInstance(CreateAsyncCacheFactory()).As<IAsyncCacheFactory>();

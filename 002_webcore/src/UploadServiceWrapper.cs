@@ -5,6 +5,7 @@ using Allabex.Core.Configuration;
 using Allabex.Core.Data;
 using Allabex.Core.DomainModels;
 using Allabex.Core.DomainObjects;
+using Allabex.Core.DomainObjects.Adapters;
 using Allabex.Core.Exceptions;
 using Allabex.Meta.DomainObjects;
 using Allabex.Meta.DomainObjects.Adapters;
@@ -157,9 +158,9 @@ namespace web_core
         public async Task ClearCacheAsync(UserSession userSession)
         {
             string key = $"{userSession.DataBase}_{userSession.Id}";
-            // Putting null under the same key as GetCachedSettingsAsync makes the next call reload
-            // the settings.
-            await m_sessionStorage.PutAsync(userSession.ClientId, key, null);
+            // Removing the key that GetCachedSettingsAsync reads makes the next call reload the
+            // settings (the storage ignores a null put).
+            await m_sessionStorage.RemoveAsync(userSession.ClientId, key);
         }
 
         /// <summary>
