@@ -14,10 +14,10 @@ if ! pg_lsclusters -h | grep -q "^$version main"; then
     pg_createcluster "$version" main
 fi
 echo "listen_addresses = '127.0.0.1'" > "/etc/postgresql/$version/main/conf.d/listen.conf"
-if pg_lsclusters -h | grep -q "^$version main .* online"; then
-    pg_ctlcluster "$version" main reload
-else
+if ! pg_lsclusters -h | grep -q "^$version main .* online"; then
     pg_ctlcluster "$version" main start
+elif [ "$(su postgres -c "psql -tAc 'SHOW listen_addresses'")" != "127.0.0.1" ]; then
+    pg_ctlcluster "$version" main restart
 fi
 
 for _ in $(seq 1 30); do
