@@ -85,5 +85,20 @@ namespace Allabex.Core.Configuration
         /// Пароль учётной записи новостей.
         /// </summary>
         public string DbNewsPassword { get; set; }
+
+        /// <summary>
+        /// Пароль учётной записи <see cref="AuthorizationAccountLogin"/> (работа без сессии пользователя).
+        /// </summary>
+        public string AuthorizationAccountPassword { get; set; }
+
+        /// <summary>
+        /// Срок действия закрытого ключа подписи (дней), который проверяет клиент подписи.
+        /// </summary>
+        public int SecretKeyValidity { get; set; }
+
+        /// <summary>
+        /// За сколько дней до конца срока действия сертификата предупреждать пользователя.
+        /// </summary>
+        public int NumDaysWarnBeforeCertEnd { get; set; }
     }
 }
