@@ -26,10 +26,13 @@ namespace web_core
         public static CommandArguments GetCommandArguments(UserSession user, SqlCache cache)
         {
             var settings = GetConnectionSettings() ?? throw new SoftException("База кэша списков не задана: установите SystemSettings:SqlCache.");
-            // The session's queries to the cache carry its client application id and the SQL trace's mode for the
-            // data cache (SQLTraceController.InitCacheTrace), so the trace sees them.
-            settings.ClientAppId = user?.СlientAppId;
-            settings.SniffMode = user?.DataCacheSniffMode as SqlSniffMode;
+            // While the SQL trace of the data cache runs for the session (SQLTraceController.InitCacheTrace), its
+            // queries to the cache carry its client application id and the trace's mode, so the trace sees them.
+            if (user?.DataCacheSniffMode is SqlSniffMode sniffMode)
+            {
+                settings.ClientAppId = user.СlientAppId;
+                settings.SniffMode = sniffMode;
+            }
             return new CommandArguments(settings, user?.CurrentLicensingMode);
         }
     }

@@ -69,6 +69,8 @@ namespace web_core.Tests.Admin
             {
                 if (m_client == null)
                 {
+                    // Each session's connections have a pool of their own: idle ones of the hosts before this one go.
+                    NpgsqlConnection.ClearAllPools();
                     var previous = Environment.CurrentDirectory;
                     // The content root is named outright: the factory would otherwise look for it from the working folder.
                     Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_WEB_CORE", ContentRoot);
@@ -116,11 +118,19 @@ namespace web_core.Tests.Admin
             }
         }
 
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<(bool, bool), string> m_sessions = new System.Collections.Concurrent.ConcurrentDictionary<(bool, bool), string>();
+
         /// <summary>
-        /// Opens and saves a signed-in session of the test database's user, as sign-in does.
+        /// A signed-in session of the test database's user, as sign-in opens it; one per kind of user
+        /// for the factory (each session's connections have a pool of their own).
         /// </summary>
         public async Task<string> OpenSessionAsync(bool isAdmin = true, bool isSysAdmin = false)
         {
+            if (m_sessions.TryGetValue((isAdmin, isSysAdmin), out var opened))
+            {
+                return opened;
+            }
+
             _ = Client;
             var clientId = Guid.NewGuid().ToString("N");
             var settings = TestDatabase.CreateConnectionSettings();
@@ -131,7 +141,14 @@ namespace web_core.Tests.Admin
             session.DataSource.Connection.UserIsSysAdmin = isSysAdmin;
             session.Authorized = true;
             await session.Save();
-            return clientId;
+            return m_sessions.GetOrAdd((isAdmin, isSysAdmin), clientId);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            // The sessions' idle connections go with the host.
+            NpgsqlConnection.ClearAllPools();
         }
 
         /// <summary>

@@ -134,7 +134,7 @@ namespace web_core.Tests.Admin
             var deleted = await m_factory.LoadAsync(clientId, "SqlTraceFile/Delete", new { key = "", outcome = started });
             var afterDelete = await AdminFactory.ReadJsonAsync(await m_factory.LoadAsync(clientId, "SqlTraceFile/LoadOutcome", new { key = "" }));
 
-            Assert.Equal(HttpStatusCode.OK, stopped.StatusCode);
+            Assert.True(stopped.StatusCode == HttpStatusCode.OK, await stopped.Content.ReadAsStringAsync());
             var trace = list["Data"]["Table"].Single(t => (string)t["tracing_file"] == file);
             Assert.Equal(0, (int)trace["status"]);
             Assert.True((int)trace["event_count"] > 0);
