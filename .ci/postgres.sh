@@ -13,10 +13,12 @@ version=$(ls /usr/lib/postgresql | sort -n | tail -1)
 if ! pg_lsclusters -h | grep -q "^$version main"; then
     pg_createcluster "$version" main
 fi
-echo "listen_addresses = '127.0.0.1'" > "/etc/postgresql/$version/main/conf.d/listen.conf"
+# Each session's client id names its connections (the SQL trace finds them by it), so each has its own pool.
+printf "listen_addresses = '127.0.0.1'\nmax_connections = 300\n" > "/etc/postgresql/$version/main/conf.d/listen.conf"
 if ! pg_lsclusters -h | grep -q "^$version main .* online"; then
     pg_ctlcluster "$version" main start
-elif [ "$(su postgres -c "psql -tAc 'SHOW listen_addresses'")" != "127.0.0.1" ]; then
+elif [ "$(su postgres -c "psql -tAc 'SHOW listen_addresses'")" != "127.0.0.1" ] \
+    || [ "$(su postgres -c "psql -tAc 'SHOW max_connections'")" != "300" ]; then
     pg_ctlcluster "$version" main restart
 fi
 
@@ -37,5 +39,5 @@ if ! su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname = 'web_
 fi
 
 for file in 002_webcore/db/*.sql; do
-    PGPASSWORD=web_core psql -h 127.0.0.1 -U web_core -d web_core -v ON_ERROR_STOP=1 -q -f "$file"
+    PGOPTIONS="--client-min-messages=warning" PGPASSWORD=web_core psql -h 127.0.0.1 -U web_core -d web_core -v ON_ERROR_STOP=1 -q -f "$file"
 done
