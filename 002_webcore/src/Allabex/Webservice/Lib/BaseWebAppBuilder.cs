@@ -4,8 +4,6 @@ using System.Linq;
 using Allabex.Configuration.Lib;
 using Allabex.Core;
 using Allabex.Core.Configuration;
-using Allabex.Meta.Service;
-using Allabex.Meta.Service.ListCache.Models;
 using Allabex.Meta.Service.ListCache.Services;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
@@ -122,8 +120,6 @@ namespace Allabex.Webservice.Lib
                 services.Configure<KestrelServerOptions>(options => options.Limits.MaxRequestBodySize = limitsSection.GetValue<long?>("MaxRequestBodySize", options.Limits.MaxRequestBodySize));
             }
 
-            services.AddSingleton<ListCacheModel>();
-            services.AddTransient(typeof(DocumentListLoaderTPL<>));
             services.AddHostedService<ListCacheService>();
         }
 

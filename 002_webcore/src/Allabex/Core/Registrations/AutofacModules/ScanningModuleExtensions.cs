@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using Allabex.Core.DomainModels.Abstract;
 using Allabex.Core.DomainObjects.Abstract.Adapters;
 using Allabex.Core.DomainObjects.Caching;
+using Allabex.Meta.Service;
 using Allabex.Meta.Service.ListCache.Models;
 using Autofac;
 using CacheManager.Core;
@@ -40,6 +41,8 @@ namespace Allabex.Core.Registrations.AutofacModules
             builder.RegisterGeneric(typeof(ModelProvider<>)).AsSelf().SingleInstance();
 
             builder.RegisterType<ListCacheModel>().AsSelf().SingleInstance();
+
+            builder.RegisterGeneric(typeof(DocumentListLoaderTPL<>)).AsSelf().InstancePerDependency();
 
             builder.RegisterGeneric((componentContext, types) =>
                 {
