@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Threading;
@@ -18,6 +19,11 @@ namespace Allabex.Core.Data.Client
         /// </summary>
         public static CommandArguments With(CommandArguments args, params object[] parameters)
         {
+            if (args == null)
+            {
+                throw new ArgumentNullException(nameof(args));
+            }
+
             return new CommandArguments(args.ConnectionSettings, args.LicensingMode) { Arguments = parameters };
         }
 
@@ -112,6 +118,24 @@ namespace Allabex.Core.Data.Client
                     var result = await command.ExecuteScalarAsync(m_cancellationToken);
                     return result is DBNull ? null : result;
                 }
+            }
+
+            /// <summary>
+            /// Первый столбец (целые числа) всех строк запроса.
+            /// </summary>
+            public async Task<List<int>> IdsAsync(string sql, params object[] parameters)
+            {
+                var ids = new List<int>();
+                await using (var command = m_dataAccess.CreateCommand(m_connection, m_transaction, CommandType.Text, sql, parameters))
+                await using (var reader = await command.ExecuteReaderAsync(m_cancellationToken))
+                {
+                    while (await reader.ReadAsync(m_cancellationToken))
+                    {
+                        ids.Add(reader.GetInt32(0));
+                    }
+                }
+
+                return ids;
             }
 
             /// <summary>

@@ -522,7 +522,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
 
         private static CommandArguments Copy(CommandArguments args, params object[] arguments)
         {
-            return new CommandArguments(args.ConnectionSettings, args.LicensingMode) { Arguments = arguments };
+            return AdapterSql.With(args, arguments);
         }
 
         private static async Task<DataTable> QueryAsync(IDataAccess dataAccess, DbConnection connection, string tableName, string sql, int link, CancellationToken cancellationToken)

@@ -38,7 +38,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
                 throw new ArgumentNullException(nameof(identifier));
             }
 
-            var aliases = await DataProvider.GetDataTableAsync(With(args, identifier.ObjectCode?.Trim()), CommandType.Text, AliasesSql, cancellationToken);
+            var aliases = await DataProvider.GetDataTableAsync(AdapterSql.With(args, identifier.ObjectCode?.Trim()), CommandType.Text, AliasesSql, cancellationToken);
             if (aliases.Rows.Count == 0 || !(aliases.Rows[0]["key_field"] is string keyField))
             {
                 throw new SoftException($"Объект {identifier.ObjectCode} не открывается для редактирования.");
@@ -70,7 +70,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
                     continue;
                 }
 
-                var rows = await DataProvider.GetDataTableAsync(With(args, parameters), CommandType.Text, sql, cancellationToken);
+                var rows = await DataProvider.GetDataTableAsync(AdapterSql.With(args, parameters), CommandType.Text, sql, cancellationToken);
                 rows.DataSet?.Tables.Remove(rows);
                 rows.TableName = (string)alias["name"];
                 data.Tables.Add(rows);
@@ -78,11 +78,6 @@ namespace Allabex.Meta.DomainObjects.Adapters
             }
 
             return new DocumentEditOutcome { Data = data, Link = isNew ? identifier.Link : identifier.Link.Trim() };
-        }
-
-        private static CommandArguments With(CommandArguments args, params object[] parameters)
-        {
-            return new CommandArguments(args.ConnectionSettings, args.LicensingMode) { Arguments = parameters };
         }
 
         /// <summary>

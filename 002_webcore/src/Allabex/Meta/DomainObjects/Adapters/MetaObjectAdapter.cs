@@ -29,7 +29,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
         /// </summary>
         protected static CommandArguments Query(CommandArguments args, params object[] values)
         {
-            return new CommandArguments(args.ConnectionSettings, args.LicensingMode) { Arguments = values };
+            return AdapterSql.With(args, values);
         }
 
         /// <summary>

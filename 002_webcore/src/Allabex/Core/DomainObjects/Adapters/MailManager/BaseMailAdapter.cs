@@ -37,7 +37,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
         public async Task<List<MailParticipant>> LoadSendToFilterAsync(CommandArguments args, CancellationToken cancellationToken = default)
         {
             var uid = args.Arguments != null && args.Arguments.Length > 0 ? args.Arguments[0] : null;
-            var table = await DataProvider.GetDataTableAsync(With(args, uid), CommandType.Text, SendToFilterSql, cancellationToken);
+            var table = await DataProvider.GetDataTableAsync(AdapterSql.With(args, uid), CommandType.Text, SendToFilterSql, cancellationToken);
             var result = new List<MailParticipant>();
             foreach (DataRow row in table.Rows)
             {
@@ -50,85 +50,6 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
             }
 
             return result;
-        }
-
-        /// <summary>
-        /// Аргументы того же подключения и режима лицензирования с другими параметрами.
-        /// </summary>
-        protected static CommandArguments With(CommandArguments args, params object[] parameters)
-        {
-            if (args == null)
-            {
-                throw new ArgumentNullException(nameof(args));
-            }
-
-            return new CommandArguments(args.ConnectionSettings, args.LicensingMode) { Arguments = parameters };
-        }
-
-        /// <summary>
-        /// Выполняет работу в транзакции на своём подключении; при ошибке транзакция откатывается.
-        /// </summary>
-        protected static async Task<T> InTransactionAsync<T>(CommandArguments args, Func<MailCommands, Task<T>> work, CancellationToken cancellationToken)
-        {
-            var dataAccess = DataProvider.ResolveDataAccess(args);
-            await using (var connection = await DataProvider.GetOpenConnectionAsync(args, cancellationToken))
-            await using (var transaction = await connection.BeginTransactionAsync(cancellationToken))
-            {
-                var result = await work(new MailCommands(dataAccess, connection, transaction, cancellationToken));
-                await transaction.CommitAsync(cancellationToken);
-                return result;
-            }
-        }
-
-        /// <summary>
-        /// Команды на подключении и в транзакции одной операции.
-        /// </summary>
-        protected sealed class MailCommands
-        {
-            private readonly IDataAccess m_dataAccess;
-            private readonly DbConnection m_connection;
-            private readonly DbTransaction m_transaction;
-            private readonly CancellationToken m_cancellationToken;
-
-            public MailCommands(IDataAccess dataAccess, DbConnection connection, DbTransaction transaction, CancellationToken cancellationToken)
-            {
-                m_dataAccess = dataAccess;
-                m_connection = connection;
-                m_transaction = transaction;
-                m_cancellationToken = cancellationToken;
-            }
-
-            public async Task<object> ScalarAsync(string sql, params object[] parameters)
-            {
-                await using (var command = m_dataAccess.CreateCommand(m_connection, m_transaction, CommandType.Text, sql, parameters))
-                {
-                    var value = await command.ExecuteScalarAsync(m_cancellationToken);
-                    return value is DBNull ? null : value;
-                }
-            }
-
-            public async Task<int> ExecuteAsync(string sql, params object[] parameters)
-            {
-                await using (var command = m_dataAccess.CreateCommand(m_connection, m_transaction, CommandType.Text, sql, parameters))
-                {
-                    return await command.ExecuteNonQueryAsync(m_cancellationToken);
-                }
-            }
-
-            public async Task<List<int>> IdsAsync(string sql, params object[] parameters)
-            {
-                var ids = new List<int>();
-                await using (var command = m_dataAccess.CreateCommand(m_connection, m_transaction, CommandType.Text, sql, parameters))
-                await using (var reader = await command.ExecuteReaderAsync(m_cancellationToken))
-                {
-                    while (await reader.ReadAsync(m_cancellationToken))
-                    {
-                        ids.Add(reader.GetInt32(0));
-                    }
-                }
-
-                return ids;
-            }
         }
     }
 }

@@ -31,7 +31,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
         /// </summary>
         public async Task<MailData> LoadMailAsync(CommandArguments args, int id, CancellationToken cancellationToken = default)
         {
-            var table = await DataProvider.GetDataTableAsync(With(args, id), CommandType.Text, MailSql, cancellationToken);
+            var table = await DataProvider.GetDataTableAsync(AdapterSql.With(args, id), CommandType.Text, MailSql, cancellationToken);
             if (table.Rows.Count == 0)
             {
                 return null;
@@ -58,7 +58,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
                 Status = row["status"] as string
             };
 
-            var receivers = await DataProvider.GetDataTableAsync(With(args, id), CommandType.Text,
+            var receivers = await DataProvider.GetDataTableAsync(AdapterSql.With(args, id), CommandType.Text,
                 "SELECT uid, name FROM dbo.mail_receiver WHERE mail_id = $1 ORDER BY name", cancellationToken);
             foreach (DataRow receiver in receivers.Rows)
             {
@@ -66,7 +66,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
                 mail.SendTo[(int)receiver["uid"]] = new[] { name, name };
             }
 
-            var attachments = await DataProvider.GetDataTableAsync(With(args, id), CommandType.Text,
+            var attachments = await DataProvider.GetDataTableAsync(AdapterSql.With(args, id), CommandType.Text,
                 "SELECT id, name, length(content)::bigint AS size FROM dbo.mail_attachment WHERE mail_id = $1 ORDER BY id", cancellationToken);
             foreach (DataRow attachment in attachments.Rows)
             {
@@ -75,7 +75,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
 
             mail.FilesCount = mail.Attachments.Count;
 
-            var documents = await DataProvider.GetDataTableAsync(With(args, id), CommandType.Text,
+            var documents = await DataProvider.GetDataTableAsync(AdapterSql.With(args, id), CommandType.Text,
                 "SELECT obj_code, link, name FROM dbo.mail_related_document WHERE mail_id = $1", cancellationToken);
             foreach (DataRow document in documents.Rows)
             {
@@ -90,7 +90,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
         /// </summary>
         public async Task<Tuple<string, byte[]>> GetAttachmentAsync(CommandArguments args, int mailId, int attachId, CancellationToken cancellationToken = default)
         {
-            var table = await DataProvider.GetDataTableAsync(With(args, mailId, attachId), CommandType.Text,
+            var table = await DataProvider.GetDataTableAsync(AdapterSql.With(args, mailId, attachId), CommandType.Text,
                 "SELECT a.name, a.content FROM dbo.mail_attachment a JOIN dbo.mail_message m ON m.id = a.mail_id " +
                 "WHERE a.mail_id = $1 AND a.id = $2 AND " + VisibleSql, cancellationToken);
             return table.Rows.Count == 0 ? null : Tuple.Create((string)table.Rows[0]["name"], (byte[])table.Rows[0]["content"]);
@@ -101,7 +101,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
         /// </summary>
         public Task<int> ReadMailAsync(CommandArguments args, IEnumerable<int> ids, CancellationToken cancellationToken = default)
         {
-            return DataProvider.ExecuteNonQueryAsync(With(args, ids.ToArray()), CommandType.Text,
+            return DataProvider.ExecuteNonQueryAsync(AdapterSql.With(args, ids.ToArray()), CommandType.Text,
                 "UPDATE dbo.mail_receiver SET is_read = true WHERE uid = " + CURRENT_UID + " AND mail_id = ANY($1::integer[])", cancellationToken);
         }
 
@@ -110,7 +110,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
         /// </summary>
         public Task<int> SaveStatusAsync(CommandArguments args, int id, string status, CancellationToken cancellationToken = default)
         {
-            return DataProvider.ExecuteNonQueryAsync(With(args, id, status), CommandType.Text,
+            return DataProvider.ExecuteNonQueryAsync(AdapterSql.With(args, id, status), CommandType.Text,
                 "UPDATE dbo.mail_receiver SET status = $2 WHERE mail_id = $1 AND uid = " + CURRENT_UID, cancellationToken);
         }
 
@@ -122,7 +122,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
         public Task<List<int>> DeleteMailAsync(CommandArguments args, IEnumerable<int> ids, int type, CancellationToken cancellationToken = default)
         {
             var links = ids.ToArray();
-            return InTransactionAsync(args, async commands =>
+            return AdapterSql.InTransactionAsync(args, async commands =>
             {
                 if (type == 1 || type == 2)
                 {

@@ -34,7 +34,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
         /// </summary>
         public async Task<RelationalOutcome> LoadDataAsync(CommandArguments args, CancellationToken cancellationToken = default)
         {
-            var data = await DataProvider.GetDataSetAsync(With(args), CommandType.Text, MailBoxSql, cancellationToken);
+            var data = await DataProvider.GetDataSetAsync(AdapterSql.With(args), CommandType.Text, MailBoxSql, cancellationToken);
             return new RelationalOutcome(data);
         }
 

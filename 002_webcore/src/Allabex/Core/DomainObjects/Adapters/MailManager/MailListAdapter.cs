@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Allabex.Core.Data;
+using Allabex.Core.Data.Client;
 using Allabex.Core.DomainObjects.MailManager;
 using Allabex.Core.Exceptions;
 
@@ -41,7 +42,7 @@ namespace Allabex.Core.DomainObjects.Adapters.MailManager
         /// <exception cref="SoftException">Черновик не найден или у письма (не черновика) нет получателей.</exception>
         public Task<int> SendMailAsync(CommandArguments args, MailData mail, CancellationToken cancellationToken = default)
         {
-            return InTransactionAsync(args, async commands =>
+            return AdapterSql.InTransactionAsync(args, async commands =>
             {
                 int id;
                 if (mail.ID > 0)

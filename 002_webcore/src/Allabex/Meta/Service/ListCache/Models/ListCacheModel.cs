@@ -331,7 +331,7 @@ namespace Allabex.Meta.Service.ListCache.Models
 
         private static CommandArguments Query(CommandArguments args, params object[] values)
         {
-            return new CommandArguments(args.ConnectionSettings, args.LicensingMode) { Arguments = values };
+            return AdapterSql.With(args, values);
         }
 
         private static async Task ExecuteAsync(CommandArguments args, DbConnection connection, DbTransaction transaction, string sql,
