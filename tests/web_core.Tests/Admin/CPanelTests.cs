@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using UploadTools;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Admin
 {

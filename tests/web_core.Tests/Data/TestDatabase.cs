@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Allabex.Core.Configuration;
 using Allabex.Core.Data;
 using Npgsql;
@@ -31,6 +32,29 @@ namespace web_core.Tests.Data
         public static CommandArguments CreateArguments(params object[] arguments)
         {
             return new CommandArguments(CreateConnectionSettings(), LicensingMode.None) { Arguments = arguments };
+        }
+
+        /// <summary>
+        /// Runs SQL on the test database as its user and returns the first value (null for NULL).
+        /// </summary>
+        public static async Task<object> ScalarAsync(string sql, params object[] parameters)
+        {
+            var settings = CreateConnectionSettings();
+            var builder = new NpgsqlConnectionStringBuilder { Host = settings.Server, Database = settings.DataBase, Username = settings.UserName, Password = settings.Password };
+            await using (var connection = new NpgsqlConnection(builder.ConnectionString))
+            {
+                await connection.OpenAsync();
+                await using (var command = new NpgsqlCommand(sql, connection))
+                {
+                    foreach (var parameter in parameters)
+                    {
+                        command.Parameters.Add(new NpgsqlParameter { Value = parameter ?? DBNull.Value });
+                    }
+
+                    var result = await command.ExecuteScalarAsync();
+                    return result is DBNull ? null : result;
+                }
+            }
         }
     }
 }

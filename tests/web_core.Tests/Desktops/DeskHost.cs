@@ -22,21 +22,6 @@ namespace web_core.Tests.Desktops
     public class DeskHost : WebApplicationFactory<Program>
     {
         /// <summary>
-        /// The scanning module registers the adapters of the entry assembly, which under the test runner is not
-        /// web_core: they are registered here as the running program has them.
-        /// </summary>
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.ConfigureTestServices(services =>
-            {
-                foreach (var type in typeof(Program).Assembly.GetTypes().Where(type => typeof(IAdapter).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface))
-                {
-                    services.AddTransient(type);
-                }
-            });
-        }
-
-        /// <summary>
         /// Opens and saves an authorized session as sign-in does; the user id is the database user's id (dbo.user_id).
         /// </summary>
         public async Task<string> OpenSessionAsync(Action<UserSession> configure = null)
@@ -47,7 +32,7 @@ namespace web_core.Tests.Desktops
             await session.InitConnectionSetting(null, clientId, settings.UserName, settings.Password, DataSourceTypes.PostgreSQL, settings.Server,
                 settings.DataBase, "http://127.0.0.1/", AuthorizationType.OpenIdConnect, AuthorizationType.UserPassword, null, null, false, null);
             session.Authorized = true;
-            session.Id = Convert.ToInt32(await ScalarAsync("SELECT dbo.user_id(current_user)"));
+            session.Id = Convert.ToInt32(await TestDatabase.ScalarAsync("SELECT dbo.user_id(current_user)"));
             configure?.Invoke(session);
             await session.Save();
             return clientId;
@@ -69,29 +54,6 @@ namespace web_core.Tests.Desktops
         public Task<HttpResponseMessage> PostFormAsync(string clientId, string path, IEnumerable<KeyValuePair<string, string>> fields)
         {
             return SendAsync(clientId, HttpMethod.Post, path, new FormUrlEncodedContent(fields));
-        }
-
-        /// <summary>
-        /// Runs SQL on the test database as its user and returns the first value.
-        /// </summary>
-        public static async Task<object> ScalarAsync(string sql, params object[] parameters)
-        {
-            var settings = TestDatabase.CreateConnectionSettings();
-            var builder = new NpgsqlConnectionStringBuilder { Host = settings.Server, Database = settings.DataBase, Username = settings.UserName, Password = settings.Password };
-            await using (var connection = new NpgsqlConnection(builder.ConnectionString))
-            {
-                await connection.OpenAsync();
-                await using (var command = new NpgsqlCommand(sql, connection))
-                {
-                    foreach (var parameter in parameters)
-                    {
-                        command.Parameters.Add(new NpgsqlParameter { Value = parameter ?? DBNull.Value });
-                    }
-
-                    var result = await command.ExecuteScalarAsync();
-                    return result is DBNull ? null : result;
-                }
-            }
         }
     }
 }

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Desktops
 {
@@ -119,7 +120,7 @@ namespace web_core.Tests.Desktops
         public async Task OnlyTheOwnerChangesADesktopOthersSee()
         {
             var clientId = await m_host.OpenSessionAsync();
-            var link = Convert.ToString(await DeskHost.ScalarAsync(
+            var link = Convert.ToString(await TestDatabase.ScalarAsync(
                 "INSERT INTO dbo.desktop (id, name, owner, is_global) VALUES ($1, $2, 999999, true) RETURNING link", Guid.NewGuid().ToString(), "Общий стол"));
             try
             {
@@ -129,11 +130,11 @@ namespace web_core.Tests.Desktops
                 Assert.False((bool)await GetJsonAsync(clientId, $"/Desktop/Rename?links={link}&name=x"));
                 Assert.False((bool)await GetJsonAsync(clientId, $"/Desktop/Delete?links={link}"));
                 Assert.False((bool)await GetJsonAsync(clientId, $"/Desktop/SetUsers?link={link}&links=1,2"));
-                Assert.Equal("Общий стол", await DeskHost.ScalarAsync("SELECT name FROM dbo.desktop WHERE link = $1", int.Parse(link)));
+                Assert.Equal("Общий стол", await TestDatabase.ScalarAsync("SELECT name FROM dbo.desktop WHERE link = $1", int.Parse(link)));
             }
             finally
             {
-                await DeskHost.ScalarAsync("DELETE FROM dbo.desktop WHERE link = $1", int.Parse(link));
+                await TestDatabase.ScalarAsync("DELETE FROM dbo.desktop WHERE link = $1", int.Parse(link));
             }
         }
 
@@ -142,7 +143,7 @@ namespace web_core.Tests.Desktops
         {
             var clientId = await m_host.OpenSessionAsync();
             var created = await GetJsonAsync(clientId, "/DesktopGroup/GetDesktop?mode=Service&name=" + Guid.NewGuid().ToString("N"));
-            var link = Convert.ToString(await DeskHost.ScalarAsync("SELECT link FROM dbo.desktop WHERE id = $1", (string)created["Desktop"]["Id"]));
+            var link = Convert.ToString(await TestDatabase.ScalarAsync("SELECT link FROM dbo.desktop WHERE id = $1", (string)created["Desktop"]["Id"]));
 
             Assert.True((bool)await GetJsonAsync(clientId, $"/Desktop/SetUsers?link={link}&links=7,5,7"));
             Assert.Equal(new[] { "5", "7" }, (await GetJsonAsync(clientId, "/Desktop/GetUsers?link=" + link)).Select(user => (string)user));
@@ -152,7 +153,7 @@ namespace web_core.Tests.Desktops
 
             Assert.True((bool)await GetJsonAsync(clientId, $"/Desktop/SetOwner?link={link}&owner=999999"));
             Assert.False((bool)await GetJsonAsync(clientId, $"/Desktop/Delete?links={link}"));
-            await DeskHost.ScalarAsync("DELETE FROM dbo.desktop WHERE link = $1", int.Parse(link));
+            await TestDatabase.ScalarAsync("DELETE FROM dbo.desktop WHERE link = $1", int.Parse(link));
         }
 
         [Fact]
@@ -192,7 +193,7 @@ namespace web_core.Tests.Desktops
         public async Task ShortcutsGetTheNamesOfTheirSources()
         {
             var clientId = await m_host.OpenSessionAsync();
-            var link = Convert.ToString(await DeskHost.ScalarAsync("SELECT link FROM dbo.object_var WHERE code = 'WIDGET_ACCOUNTS'"));
+            var link = Convert.ToString(await TestDatabase.ScalarAsync("SELECT link FROM dbo.object_var WHERE code = 'WIDGET_ACCOUNTS'"));
 
             var nodes = await GetJsonAsync(clientId, $"/Desktop/GetNames?nodes[0].SourceLink={link}&nodes[1].SourceLink=-5&nodes[1].Name=Старое");
 

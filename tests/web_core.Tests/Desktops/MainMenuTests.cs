@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Desktops
 {
@@ -54,7 +55,7 @@ namespace web_core.Tests.Desktops
             var before = await GetMenuAsync(clientId);
             var own = "MENU_" + Guid.NewGuid().ToString("N");
             var foreign = "MENU_" + Guid.NewGuid().ToString("N");
-            await DeskHost.ScalarAsync("INSERT INTO dbo.main_menu (name, code, user_name) VALUES ('Моё', $1, current_user), ('Чужое', $2, 'somebody_else')", own, foreign);
+            await TestDatabase.ScalarAsync("INSERT INTO dbo.main_menu (name, code, user_name) VALUES ('Моё', $1, current_user), ('Чужое', $2, 'somebody_else')", own, foreign);
             try
             {
                 var after = await GetMenuAsync(clientId, (string)before["ModificationTime"]);
@@ -65,7 +66,7 @@ namespace web_core.Tests.Desktops
             }
             finally
             {
-                await DeskHost.ScalarAsync("DELETE FROM dbo.main_menu WHERE code IN ($1, $2)", own, foreign);
+                await TestDatabase.ScalarAsync("DELETE FROM dbo.main_menu WHERE code IN ($1, $2)", own, foreign);
             }
         }
     }

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Desktops
 {
@@ -57,10 +58,10 @@ namespace web_core.Tests.Desktops
         {
             var clientId = await m_host.OpenSessionAsync();
             var code = "WIDGET_" + Guid.NewGuid().ToString("N");
-            var link = Convert.ToInt32(await DeskHost.ScalarAsync("INSERT INTO dbo.object_var (object, code, name) VALUES (0, $1, 'Без счетов') RETURNING link", code));
+            var link = Convert.ToInt32(await TestDatabase.ScalarAsync("INSERT INTO dbo.object_var (object, code, name) VALUES (0, $1, 'Без счетов') RETURNING link", code));
             try
             {
-                await DeskHost.ScalarAsync("INSERT INTO dbo.widget_query (var_link, ord, query_text) VALUES ($1, 1, 'SELECT 1 AS link'), ($1, 2, 'SELECT 5 AS amount')", link);
+                await TestDatabase.ScalarAsync("INSERT INTO dbo.widget_query (var_link, ord, query_text) VALUES ($1, 1, 'SELECT 1 AS link'), ($1, 2, 'SELECT 5 AS amount')", link);
 
                 var result = await LoadAsync(clientId, code, 2);
 
@@ -69,7 +70,7 @@ namespace web_core.Tests.Desktops
             }
             finally
             {
-                await DeskHost.ScalarAsync("DELETE FROM dbo.object_var WHERE link = $1", link);
+                await TestDatabase.ScalarAsync("DELETE FROM dbo.object_var WHERE link = $1", link);
             }
         }
     
@@ -78,12 +79,12 @@ namespace web_core.Tests.Desktops
         {
             var clientId = await m_host.OpenSessionAsync();
             var code = "WIDGET_" + Guid.NewGuid().ToString("N");
-            var link = Convert.ToInt32(await DeskHost.ScalarAsync("INSERT INTO dbo.object_var (object, code, name) VALUES (0, $1, 'Маршрут') RETURNING link", code));
+            var link = Convert.ToInt32(await TestDatabase.ScalarAsync("INSERT INTO dbo.object_var (object, code, name) VALUES (0, $1, 'Маршрут') RETURNING link", code));
             try
             {
-                await DeskHost.ScalarAsync("INSERT INTO dbo.widget_query (var_link, ord, query_text) VALUES ($1, 1, 'SELECT -77 AS link'), " +
+                await TestDatabase.ScalarAsync("INSERT INTO dbo.widget_query (var_link, ord, query_text) VALUES ($1, 1, 'SELECT -77 AS link'), " +
                                            "($1, 2, 'SELECT 1 AS step'), ($1, 3, 'SELECT 2 AS step'), ($1, 4, 'SELECT 3 AS step')", link);
-                await DeskHost.ScalarAsync("INSERT INTO dbo.widget_bpmn_doc (router_link, doc_link, obj_code, doc_name, state) VALUES (-77, 5, 'DOC_PAY_ORDER', 'ПП №5', 'В работе') " +
+                await TestDatabase.ScalarAsync("INSERT INTO dbo.widget_bpmn_doc (router_link, doc_link, obj_code, doc_name, state) VALUES (-77, 5, 'DOC_PAY_ORDER', 'ПП №5', 'В работе') " +
                                            "ON CONFLICT DO NOTHING");
 
                 var response = await m_host.SendAsync(clientId, HttpMethod.Get, $"/Widget/LoadBPMNWidgetOutcome?widgetSquery.SqueryCode={code}&widgetSquery.WidgetType=4");
@@ -93,8 +94,8 @@ namespace web_core.Tests.Desktops
             }
             finally
             {
-                await DeskHost.ScalarAsync("DELETE FROM dbo.object_var WHERE link = $1", link);
-                await DeskHost.ScalarAsync("DELETE FROM dbo.widget_bpmn_doc WHERE router_link = -77");
+                await TestDatabase.ScalarAsync("DELETE FROM dbo.object_var WHERE link = $1", link);
+                await TestDatabase.ScalarAsync("DELETE FROM dbo.widget_bpmn_doc WHERE router_link = -77");
             }
         }
     }

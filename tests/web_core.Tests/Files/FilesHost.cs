@@ -29,21 +29,6 @@ namespace web_core.Tests.Files
         /// </summary>
         public const string COLLECTION = "Files";
 
-        /// <summary>
-        /// The scanning module registers the adapters of the entry assembly, which under the test runner
-        /// is not web_core: they are registered here as the running program has them.
-        /// </summary>
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.ConfigureTestServices(services =>
-            {
-                foreach (var type in typeof(Program).Assembly.GetTypes().Where(type => typeof(IAdapter).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface))
-                {
-                    services.AddTransient(type);
-                }
-            });
-        }
-
         public async Task<(HttpClient Client, UserSession User)> SignInAsync()
         {
             var client = CreateClient();

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using web_core.Tests.Desktops;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Lists
 {
@@ -20,7 +21,7 @@ namespace web_core.Tests.Lists
 
         private static async Task<long> CountAsync(string rid)
         {
-            return (long)await DeskHost.ScalarAsync("SELECT count(*) FROM dbo.record_access WHERE obj_code = 'DOC_PAYMENT' AND rid = $1 AND mode = 'read'", rid);
+            return (long)await TestDatabase.ScalarAsync("SELECT count(*) FROM dbo.record_access WHERE obj_code = 'DOC_PAYMENT' AND rid = $1 AND mode = 'read'", rid);
         }
 
         [Fact]

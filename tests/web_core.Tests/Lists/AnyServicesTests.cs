@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using web_core.Tests.Desktops;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Lists
 {
@@ -83,7 +84,7 @@ namespace web_core.Tests.Lists
         [Fact]
         public async Task ActivationInfoIsForSystemAdministratorsOnly()
         {
-            await DeskHost.ScalarAsync("INSERT INTO dbo.complex_activation (complex_id, workplace_count, registration_data) VALUES (987001, 5, 'рег. 42') " +
+            await TestDatabase.ScalarAsync("INSERT INTO dbo.complex_activation (complex_id, workplace_count, registration_data) VALUES (987001, 5, 'рег. 42') " +
                                        "ON CONFLICT (complex_id) DO UPDATE SET workplace_count = 5, registration_data = 'рег. 42'");
             var user = await m_host.OpenSessionAsync(session => session.ProjectClass = new UserSession.ProjectClassInfo { ComplexId = 987001, Name = "Свод" });
             var admin = await m_host.OpenSessionAsync(session =>

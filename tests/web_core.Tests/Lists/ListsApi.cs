@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using web_core.Tests.Desktops;
 using web_core.Tests.Dispatch;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Lists
 {
@@ -56,7 +57,7 @@ namespace web_core.Tests.Lists
         /// </summary>
         public static async Task<string> PaymentLinkAsync(string docNum)
         {
-            return Convert.ToString(await DeskHost.ScalarAsync("SELECT link FROM dbo.doc_payment WHERE doc_num = $1", docNum));
+            return Convert.ToString(await TestDatabase.ScalarAsync("SELECT link FROM dbo.doc_payment WHERE doc_num = $1", docNum));
         }
 
         /// <summary>
@@ -64,7 +65,7 @@ namespace web_core.Tests.Lists
         /// </summary>
         public static async Task<string> RegionLinkAsync(string code)
         {
-            return Convert.ToString(await DeskHost.ScalarAsync("SELECT link FROM dbo.dict_region WHERE code = $1", code));
+            return Convert.ToString(await TestDatabase.ScalarAsync("SELECT link FROM dbo.dict_region WHERE code = $1", code));
         }
     }
 }

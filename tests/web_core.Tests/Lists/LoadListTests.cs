@@ -2,6 +2,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using web_core.Tests.Desktops;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Lists
 {
@@ -40,7 +41,7 @@ namespace web_core.Tests.Lists
             Assert.Equal(new[] { "П-3", "П-5" }, result["DataModel"]["Data"]["Table"].Select(row => (string)row["doc_num"]));
             var rid = (string)result["DataModel"]["Rid"];
             Assert.Equal(rid, (string)result["Identifier"]["ObjectParameters"]["@SRID"]);
-            Assert.Equal(2L, await DeskHost.ScalarAsync("SELECT count(*) FROM dbo.sys_links WHERE srid = $1", rid));
+            Assert.Equal(2L, await TestDatabase.ScalarAsync("SELECT count(*) FROM dbo.sys_links WHERE srid = $1", rid));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using web_core.Tests.Desktops;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Lists
 {
@@ -63,7 +64,7 @@ namespace web_core.Tests.Lists
         [Fact]
         public async Task DocumentAccessIsTheObjectsMask()
         {
-            await DeskHost.ScalarAsync("INSERT INTO dbo.object_access (obj_code, uid, access) VALUES ('DOC_PAYMENT', 0, 3) ON CONFLICT (obj_code, uid) DO UPDATE SET access = 3");
+            await TestDatabase.ScalarAsync("INSERT INTO dbo.object_access (obj_code, uid, access) VALUES ('DOC_PAYMENT', 0, 3) ON CONFLICT (obj_code, uid) DO UPDATE SET access = 3");
             var clientId = await m_host.OpenSessionAsync();
 
             var access = await m_host.GetJsonAsync(clientId, "/Schema/GetDocumentAccess?objCode=DOC_PAYMENT");

@@ -125,7 +125,7 @@ namespace web_core.Tests.Settings
             }
             finally
             {
-                await DeskHost.ScalarAsync("DELETE FROM dbo.server_job WHERE job_id = $1::uuid", link);
+                await TestDatabase.ScalarAsync("DELETE FROM dbo.server_job WHERE job_id = $1::uuid", link);
             }
         }
 

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using web_core.Tests.Desktops;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Settings
 {
@@ -45,7 +46,7 @@ namespace web_core.Tests.Settings
             }
             finally
             {
-                await DeskHost.ScalarAsync("DELETE FROM dbo.user_nastr WHERE uid = dbo.user_id(current_user) AND obj_code = 'DOC_PAY_ORDER' AND sname = 'NASTR_AUTO_NUMBER'");
+                await TestDatabase.ScalarAsync("DELETE FROM dbo.user_nastr WHERE uid = dbo.user_id(current_user) AND obj_code = 'DOC_PAY_ORDER' AND sname = 'NASTR_AUTO_NUMBER'");
             }
 
             Assert.Equal("PP-{N}", await GetTextAsync(clientId, "/Settings/GetNastrValue?nastr=DOC_PAY_ORDER&prop=NASTR_AUTO_NUMBER"));
@@ -97,7 +98,7 @@ namespace web_core.Tests.Settings
             }
             finally
             {
-                await DeskHost.ScalarAsync("DELETE FROM dbo.business_period WHERE uid = dbo.user_id(current_user)");
+                await TestDatabase.ScalarAsync("DELETE FROM dbo.business_period WHERE uid = dbo.user_id(current_user)");
             }
         }
 
@@ -116,7 +117,7 @@ namespace web_core.Tests.Settings
             });
 
             Assert.Contains("позже его окончания", answer);
-            Assert.Null(await DeskHost.ScalarAsync("SELECT uid FROM dbo.business_period WHERE uid = dbo.user_id(current_user)"));
+            Assert.Null(await TestDatabase.ScalarAsync("SELECT uid FROM dbo.business_period WHERE uid = dbo.user_id(current_user)"));
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using web_core.Tests.Desktops;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Settings
 {
@@ -110,7 +111,7 @@ namespace web_core.Tests.Settings
                 await SendAsync(clientId, HttpMethod.Get,
                     $"/UserSettings/SaveSettingsRefer?objCode={OBJECT}&propCode=USE_TYPE_DOC&uid=0&addedLinksStr=,&removedLinksStr=5&dictCode=DICTIONARY_DOC_TYPE");
 
-                var links = await DeskHost.ScalarAsync(
+                var links = await TestDatabase.ScalarAsync(
                     "SELECT string_agg(link, ',' ORDER BY link) FROM dbo.user_nastr_refer WHERE uid = dbo.user_id(current_user) AND obj_code = $1 AND sname = 'USE_TYPE_DOC'", OBJECT);
                 Assert.Equal("7", links);
             }

@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Security;
 using web_core.Tests.Files;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Sign
 {
@@ -65,7 +66,7 @@ namespace web_core.Tests.Sign
             var result = await m_host.LoadAsync(clientId, "/SignPlainDocWithImages/SaveSignaturesToDb", new { data = new[] { good, bad }, objCode = "DOC_LETTER", objParamsForSave = new { } });
 
             var link = int.Parse((string)result[0]["SignatureLink"]);
-            Assert.Equal(hashed["Data"].ToString(), await SignHost.ScalarAsync("SELECT hash FROM dbo.sign_signature WHERE link = $1 AND file_link IS NOT NULL", link));
+            Assert.Equal(hashed["Data"].ToString(), await TestDatabase.ScalarAsync("SELECT hash FROM dbo.sign_signature WHERE link = $1 AND file_link IS NOT NULL", link));
             Assert.StartsWith("Подпись неверна", (string)result[1]["Error"]);
         }
 
@@ -90,14 +91,14 @@ namespace web_core.Tests.Sign
                 Directory.CreateDirectory(folder);
                 await File.WriteAllTextAsync(Path.Combine(folder, "letter-1-act.txt"), ACT);
                 await File.WriteAllBytesAsync(Path.Combine(folder, "letter-2-list.txt"), Array.Empty<byte>());
-                await SignHost.ScalarAsync(
+                await TestDatabase.ScalarAsync(
                     "INSERT INTO dbo.user_nastr (uid, obj_code, sname, value) VALUES (dbo.user_id(current_user::text), 'NASTR_IMAGES', 'STORAGE_ADDRESS', $1) " +
                     "ON CONFLICT (uid, obj_code, sname) DO UPDATE SET value = excluded.value", m_services.Url + "/UploadService");
             }
 
             public async Task DisposeAsync()
             {
-                await SignHost.ScalarAsync("DELETE FROM dbo.user_nastr WHERE uid = dbo.user_id(current_user::text) AND obj_code = 'NASTR_IMAGES'");
+                await TestDatabase.ScalarAsync("DELETE FROM dbo.user_nastr WHERE uid = dbo.user_id(current_user::text) AND obj_code = 'NASTR_IMAGES'");
                 await m_services.DisposeAsync();
             }
         }

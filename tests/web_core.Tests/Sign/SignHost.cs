@@ -30,7 +30,7 @@ namespace web_core.Tests.Sign
             await session.InitConnectionSetting(null, clientId, settings.UserName, settings.Password, DataSourceTypes.PostgreSQL, settings.Server,
                 settings.DataBase, "http://127.0.0.1/", AuthorizationType.OpenIdConnect, AuthorizationType.UserPassword, null, null, false, null);
             session.Authorized = true;
-            session.Id = Convert.ToInt32(await ScalarAsync("SELECT dbo.user_id(current_user::text)"));
+            session.Id = Convert.ToInt32(await TestDatabase.ScalarAsync("SELECT dbo.user_id(current_user::text)"));
             await session.Save();
             return clientId;
         }
@@ -62,30 +62,7 @@ namespace web_core.Tests.Sign
         /// </summary>
         public static async Task<int> DocumentLinkAsync(string objCode, string docNum)
         {
-            return Convert.ToInt32(await ScalarAsync("SELECT link FROM dbo.sign_document WHERE obj_code = $1 AND doc_num = $2", objCode, docNum));
-        }
-
-        /// <summary>
-        /// Runs SQL on the test database and returns the first value.
-        /// </summary>
-        public static async Task<object> ScalarAsync(string sql, params object[] parameters)
-        {
-            var settings = TestDatabase.CreateConnectionSettings();
-            var builder = new NpgsqlConnectionStringBuilder { Host = settings.Server, Database = settings.DataBase, Username = settings.UserName, Password = settings.Password };
-            await using (var connection = new NpgsqlConnection(builder.ConnectionString))
-            {
-                await connection.OpenAsync();
-                await using (var command = new NpgsqlCommand(sql, connection))
-                {
-                    foreach (var parameter in parameters)
-                    {
-                        command.Parameters.Add(new NpgsqlParameter { Value = parameter ?? DBNull.Value });
-                    }
-
-                    var result = await command.ExecuteScalarAsync();
-                    return result is DBNull ? null : result;
-                }
-            }
+            return Convert.ToInt32(await TestDatabase.ScalarAsync("SELECT link FROM dbo.sign_document WHERE obj_code = $1 AND doc_num = $2", objCode, docNum));
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Sign
 {
@@ -39,7 +40,7 @@ namespace web_core.Tests.Sign
             Assert.Equal(new[] { first, second }, texts.Select(item => (int)item["Link"]));
             foreach (var text in texts)
             {
-                var stored = (string)await SignHost.ScalarAsync("SELECT t_text FROM dbo.sign_document WHERE link = $1", (int)text["Link"]);
+                var stored = (string)await TestDatabase.ScalarAsync("SELECT t_text FROM dbo.sign_document WHERE link = $1", (int)text["Link"]);
                 Assert.Equal(stored, Encoding.UTF8.GetString(Convert.FromBase64String((string)text["Data"])));
             }
             Assert.Equal(new[] { "sign/letter-1-act.txt", "sign/letter-2-list.txt" }, data.Where(item => (bool)item["IsOD"]).Select(item => (string)item["Data"]));
@@ -58,9 +59,9 @@ namespace web_core.Tests.Sign
 
             Assert.Null((string)result["Error"]);
             var link = int.Parse((string)result["SignatureLink"]);
-            Assert.Equal(TestSigner.Serial, await SignHost.ScalarAsync("SELECT cert_serial FROM dbo.sign_signature WHERE link = $1", link));
-            Assert.Equal(Encoding.UTF8.GetString(text), await SignHost.ScalarAsync("SELECT signed_data FROM dbo.sign_signature WHERE link = $1", link));
-            Assert.Equal("Утверждён", await SignHost.ScalarAsync("SELECT d.state FROM dbo.sign_signature s JOIN dbo.sign_document d ON d.link = s.doc_link WHERE s.link = $1", link));
+            Assert.Equal(TestSigner.Serial, await TestDatabase.ScalarAsync("SELECT cert_serial FROM dbo.sign_signature WHERE link = $1", link));
+            Assert.Equal(Encoding.UTF8.GetString(text), await TestDatabase.ScalarAsync("SELECT signed_data FROM dbo.sign_signature WHERE link = $1", link));
+            Assert.Equal("Утверждён", await TestDatabase.ScalarAsync("SELECT d.state FROM dbo.sign_signature s JOIN dbo.sign_document d ON d.link = s.doc_link WHERE s.link = $1", link));
         }
 
         [Fact]
@@ -68,14 +69,14 @@ namespace web_core.Tests.Sign
         {
             var clientId = await m_host.OpenSessionAsync();
             var item = await StartTextAsync(clientId, "П-2");
-            var count = await SignHost.ScalarAsync("SELECT count(*) FROM dbo.sign_signature");
+            var count = await TestDatabase.ScalarAsync("SELECT count(*) FROM dbo.sign_signature");
             item["Signature"] = TestSigner.SignCms(Encoding.UTF8.GetBytes("Другой текст"));
 
             var result = await SignAsync(clientId, item);
 
             Assert.StartsWith("Подпись неверна", (string)result["Error"]);
             Assert.Null((string)result["SignatureLink"]);
-            Assert.Equal(count, await SignHost.ScalarAsync("SELECT count(*) FROM dbo.sign_signature"));
+            Assert.Equal(count, await TestDatabase.ScalarAsync("SELECT count(*) FROM dbo.sign_signature"));
         }
 
         [Fact]
@@ -88,7 +89,7 @@ namespace web_core.Tests.Sign
             Assert.Equal("/SignXmlDoc/PutHashToSignedInfo", (string)start["next"]);
             var item = (JObject)start["params"]["data"][0];
             var transformed = Convert.FromBase64String((string)item["Data"]);
-            Assert.Equal(await SignHost.ScalarAsync("SELECT t_text FROM dbo.sign_document WHERE link = $1", link), Encoding.UTF8.GetString(transformed));
+            Assert.Equal(await TestDatabase.ScalarAsync("SELECT t_text FROM dbo.sign_document WHERE link = $1", link), Encoding.UTF8.GetString(transformed));
             var hash = Convert.ToBase64String(SHA256.HashData(transformed));
             item["Hash"] = hash;
             item["Certificate"] = new JObject { ["pubkeyalgoid"] = "1.2.840.10045.2.1", ["bytesB64"] = TestSigner.CertificateB64 };
@@ -107,7 +108,7 @@ namespace web_core.Tests.Sign
             var saved = await m_host.LoadAsync(clientId, "/SignXmlDoc/SaveSignaturesToDb", new { data = new[] { signed }, objCode = "DOC_NOTICE", objParamsForSave = new { } });
 
             Assert.Null((string)saved[0]["Error"]);
-            Assert.Equal(signedInfo, await SignHost.ScalarAsync("SELECT signed_data FROM dbo.sign_signature WHERE link = $1", int.Parse((string)saved[0]["SignatureLink"])));
+            Assert.Equal(signedInfo, await TestDatabase.ScalarAsync("SELECT signed_data FROM dbo.sign_signature WHERE link = $1", int.Parse((string)saved[0]["SignatureLink"])));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Net;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Smev
 {
@@ -69,7 +70,7 @@ namespace web_core.Tests.Smev
         public async Task AddressIsParsedAndItsObjectsLoaded()
         {
             var clientId = await m_host.OpenSessionAsync();
-            await SmevHost.ScalarAsync("DELETE FROM dbo.roi_object WHERE cad_num = '61:02:0600010:1234'");
+            await TestDatabase.ScalarAsync("DELETE FROM dbo.roi_object WHERE cad_num = '61:02:0600010:1234'");
 
             var load = await LoadOkAsync(clientId, "/MSUROIDictionary/DataLoad", new
             {
@@ -77,7 +78,7 @@ namespace web_core.Tests.Smev
             });
 
             Assert.True((bool)load["success"], (string)load["message"]);
-            Assert.Equal("Здание", await SmevHost.ScalarAsync("SELECT obj_type FROM dbo.roi_object WHERE cad_num = '61:02:0600010:1234'"));
+            Assert.Equal("Здание", await TestDatabase.ScalarAsync("SELECT obj_type FROM dbo.roi_object WHERE cad_num = '61:02:0600010:1234'"));
         }
 
         [Fact]
@@ -102,8 +103,8 @@ namespace web_core.Tests.Smev
         public async Task ValueFromAnotherDictionaryIsNotSaved()
         {
             var clientId = await m_host.OpenSessionAsync();
-            var objectLink = await SmevHost.ScalarAsync("INSERT INTO dbo.roi_object (cad_num) VALUES ('61:44:0000000:1') ON CONFLICT (cad_num) DO UPDATE SET status = NULL RETURNING link");
-            var ownership = await SmevHost.ScalarAsync("SELECT link FROM dbo.dict_param_value WHERE param_code = 'OBJ_OWNERSHIP' AND code = '01'");
+            var objectLink = await TestDatabase.ScalarAsync("INSERT INTO dbo.roi_object (cad_num) VALUES ('61:44:0000000:1') ON CONFLICT (cad_num) DO UPDATE SET status = NULL RETURNING link");
+            var ownership = await TestDatabase.ScalarAsync("SELECT link FROM dbo.dict_param_value WHERE param_code = 'OBJ_OWNERSHIP' AND code = '01'");
 
             var (status, body) = await m_host.LoadAsync(clientId, "/MSUROIDictionary/ObjectsDictsSave", new
             {

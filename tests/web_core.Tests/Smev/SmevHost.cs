@@ -70,7 +70,7 @@ namespace web_core.Tests.Smev
                 }
             }
 
-            m_roiAddress = (string)ScalarAsync("SELECT value FROM dbo.user_nastr WHERE uid = 0 AND obj_code = 'ROI' AND sname = 'SERVICE_ADDRESS'").GetAwaiter().GetResult();
+            m_roiAddress = (string)TestDatabase.ScalarAsync("SELECT value FROM dbo.user_nastr WHERE uid = 0 AND obj_code = 'ROI' AND sname = 'SERVICE_ADDRESS'").GetAwaiter().GetResult();
             SetRoiAddressAsync(new Uri(StandInUri, "roi").ToString()).GetAwaiter().GetResult();
         }
 
@@ -79,7 +79,7 @@ namespace web_core.Tests.Smev
         /// </summary>
         public static Task SetRoiAddressAsync(string address)
         {
-            return ScalarAsync("UPDATE dbo.user_nastr SET value = $1 WHERE uid = 0 AND obj_code = 'ROI' AND sname = 'SERVICE_ADDRESS'", address);
+            return TestDatabase.ScalarAsync("UPDATE dbo.user_nastr SET value = $1 WHERE uid = 0 AND obj_code = 'ROI' AND sname = 'SERVICE_ADDRESS'", address);
         }
 
         /// <summary>
@@ -139,27 +139,6 @@ namespace web_core.Tests.Smev
             var body = await response.Content.ReadAsStringAsync();
             Assert.True(response.StatusCode == HttpStatusCode.OK, $"{(int)response.StatusCode}: {body}");
             return JToken.Parse(body);
-        }
-
-        /// <summary>
-        /// The first value of a query on the test database.
-        /// </summary>
-        public static async Task<object> ScalarAsync(string sql, params object[] parameters)
-        {
-            var builder = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEB_CORE_TEST_DB") ?? TestDatabase.DefaultConnectionString);
-            await using (var connection = new NpgsqlConnection(builder.ConnectionString))
-            {
-                await connection.OpenAsync();
-                await using (var command = new NpgsqlCommand(sql, connection))
-                {
-                    foreach (var parameter in parameters)
-                    {
-                        command.Parameters.Add(new NpgsqlParameter { Value = parameter ?? DBNull.Value });
-                    }
-
-                    return await command.ExecuteScalarAsync();
-                }
-            }
         }
 
         protected override void Dispose(bool disposing)

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Threading.Tasks;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Smev
 {
@@ -19,7 +20,7 @@ namespace web_core.Tests.Smev
 
         private static async Task<string> LinkAsync(string objCode, string num)
         {
-            return (await SmevHost.ScalarAsync("SELECT link::text FROM dbo.smu_document WHERE obj_code = $1 AND num = $2", objCode, num)).ToString();
+            return (await TestDatabase.ScalarAsync("SELECT link::text FROM dbo.smu_document WHERE obj_code = $1 AND num = $2", objCode, num)).ToString();
         }
 
         [Fact]
@@ -36,7 +37,7 @@ namespace web_core.Tests.Smev
             var protocol = (string)shown["HtmlBody"];
             Assert.Contains("EgrnExtractRequest", protocol);
             Assert.Contains("Сведения предоставлены", protocol);
-            Assert.Equal("Ответ получен", await SmevHost.ScalarAsync(
+            Assert.Equal("Ответ получен", await TestDatabase.ScalarAsync(
                 "SELECT response_status FROM dbo.smev3_message WHERE link = $1 AND kind = 'request' ORDER BY created DESC LIMIT 1", link));
         }
 

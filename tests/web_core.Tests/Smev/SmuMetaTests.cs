@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
+using web_core.Tests.Data;
 
 namespace web_core.Tests.Smev
 {
@@ -21,7 +22,7 @@ namespace web_core.Tests.Smev
         public async Task StatusHistoryOfADocumentComesInOrder()
         {
             var clientId = await m_host.OpenSessionAsync();
-            var link = (await SmevHost.ScalarAsync("SELECT link::text FROM dbo.smu_document WHERE obj_code = 'MSUEGRNREQ' AND num = 'З-3'")).ToString();
+            var link = (await TestDatabase.ScalarAsync("SELECT link::text FROM dbo.smu_document WHERE obj_code = 'MSUEGRNREQ' AND num = 'З-3'")).ToString();
 
             var history = await m_host.PostJsonAsync(clientId, "/SMUMeta/Document_StatusHistory", ("code", "msuegrnreq"), ("links", link));
 
@@ -32,7 +33,7 @@ namespace web_core.Tests.Smev
         public async Task QueryKeepsItsLinksOnlyWhenTheyAreAsked()
         {
             var clientId = await m_host.OpenSessionAsync();
-            var link = (await SmevHost.ScalarAsync("SELECT link::text FROM dbo.smu_document WHERE obj_code = 'MSUEGRNREQ' AND num = 'З-3'")).ToString();
+            var link = (await TestDatabase.ScalarAsync("SELECT link::text FROM dbo.smu_document WHERE obj_code = 'MSUEGRNREQ' AND num = 'З-3'")).ToString();
             var query = new[] { ("ObjectCode", "MSUEGRNREQ"), ("QueryCode", "STATUS_SUMMARY"), ("Links", link) };
 
             var narrowed = await m_host.PostJsonAsync(clientId, "/SMUMeta/ExecuteQuery", query.Append(("hasLinks", "true")).ToArray());
