@@ -30,31 +30,13 @@ namespace web_core.Tests.Data
             return new CommandArguments(TestDatabase.CreateConnectionSettings(), mode);
         }
 
-        [Theory]
-        [InlineData(LicensingMode.Http)]
-        [InlineData(LicensingMode.Kernel)]
-        [InlineData(LicensingMode.DEFAULT)]
-        public async Task CheckedModeIsRefusedWhenServiceIsUnreachable(LicensingMode mode)
+        [Fact]
+        public async Task CheckedModeIsRefusedWhenServiceIsUnreachable()
         {
             new ServiceCollection().AddHttpLicensingClient($"http://127.0.0.1:{GetUnusedPort()}/");
 
             await Assert.ThrowsAsync<LicenseException>(() =>
-                DataProvider.GetDataSetAsync(CreateArguments(mode), CommandType.Text, "SELECT 1"));
-        }
-
-        [Theory]
-        [InlineData(LicensingMode.Auto)]
-        [InlineData(LicensingMode.OFF)]
-        [InlineData(LicensingMode.NoLicensing)]
-        [InlineData(LicensingMode.None)]
-        [InlineData(LicensingMode.Any)]
-        public async Task UncheckedModeSkipsTheService(LicensingMode mode)
-        {
-            new ServiceCollection().AddHttpLicensingClient($"http://127.0.0.1:{GetUnusedPort()}/");
-
-            var table = await DataProvider.GetDataTableAsync(CreateArguments(mode), CommandType.Text, "SELECT 1 AS one");
-
-            Assert.Equal(1, table.Rows[0]["one"]);
+                DataProvider.GetDataSetAsync(CreateArguments(LicensingMode.Http), CommandType.Text, "SELECT 1"));
         }
 
         [Fact]

@@ -2,6 +2,8 @@ using System;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
+using Allabex.Core;
+using Allabex.Core.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using web_core.Models;
@@ -141,6 +143,29 @@ namespace web_core.Tests.Dispatch
             var response = await load;
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal(string.Empty, await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task DataSourceKeyKeepsTheLicenceCheck()
+        {
+            var client = m_factory.CreateClient();
+            var clientId = await m_factory.OpenSessionAsync();
+            var applicationMode = ApplicationContext.Current.LicensingMode;
+            // The mode of a Release build, or of a Debug build with UseLicensing = true.
+            ApplicationContext.Current.LicensingMode = LicensingMode.Http;
+            try
+            {
+                var body = new { url = "/WorkScheduler/LoadOutcome", loadParams = "{}", dataSourceKey = "unknown" };
+                var response = await DispatchFactory.PostAsync(client, clientId, "/Core/Load", body);
+
+                Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+                var error = JObject.Parse(await response.Content.ReadAsStringAsync());
+                Assert.StartsWith("Нет лицензии", (string)error["Message"]);
+            }
+            finally
+            {
+                ApplicationContext.Current.LicensingMode = applicationMode;
+            }
         }
 
         [Fact]

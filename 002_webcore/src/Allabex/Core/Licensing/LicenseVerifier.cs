@@ -8,7 +8,8 @@ namespace Allabex.Core.Licensing
     /// <summary>
     /// Решение о лицензии для вызова к базе данных. Режимы сборки Release
     /// (<see cref="LicensingMode.DEFAULT"/>, <see cref="LicensingMode.Http"/>,
-    /// <see cref="LicensingMode.Kernel"/>) спрашивают службу лицензирования; остальные режимы
+    /// <see cref="LicensingMode.Kernel"/>) спрашивают службу лицензирования;
+    /// <see cref="LicensingMode.Any"/> проверяется так же, как режим приложения; остальные режимы
     /// проверку пропускают.
     /// </summary>
     public static class LicenseVerifier
@@ -28,6 +29,11 @@ namespace Allabex.Core.Licensing
         /// </summary>
         public static bool RequiresCheck(LicensingMode mode)
         {
+            if (mode == LicensingMode.Any)
+            {
+                mode = ApplicationContext.Current?.LicensingMode ?? LicensingMode.DEFAULT;
+            }
+
             return mode == LicensingMode.DEFAULT || mode == LicensingMode.Http || mode == LicensingMode.Kernel;
         }
 
