@@ -60,11 +60,6 @@ namespace web_core
         public List<MailData> Drafts { get; } = new List<MailData>();
 
         /// <summary>
-        /// Число непрочитанных полученных писем.
-        /// </summary>
-        public int Unread => Incomes.Count(m => !m.IsRead) + Saved.Count(m => !m.IsRead);
-
-        /// <summary>
         /// Сведения о письме, связанном с документом.
         /// </summary>
         public class MailRelatedDocumentInfo

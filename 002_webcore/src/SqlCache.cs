@@ -58,11 +58,6 @@ namespace web_core
         public string LinkColumn { get; set; }
 
         /// <summary>
-        /// Справочник не кэшируется: строки различаются по порядку "__id", а не по ключу.
-        /// </summary>
-        public bool IsNoCacheDict { get; set; }
-
-        /// <summary>
         /// Время построения кэша.
         /// </summary>
         public DateTime ModifiedTime { get; set; }

@@ -390,26 +390,6 @@ namespace web_core
             }
         }
 
-        /// <summary>
-        /// Запоминает новый пароль пользователя (после его смены) в сессии и в подключениях,
-        /// открытых от имени пользователя, и сохраняет сессию.
-        /// </summary>
-        public async Task SetCredentials(string password, ILogger logger)
-        {
-            Password = password;
-            foreach (var dataSource in new[] { MainDataSource, DataSource })
-            {
-                var connection = dataSource?.Connection;
-                if (connection != null && connection.Password != null && string.Equals(connection.UserName, Name, StringComparison.OrdinalIgnoreCase))
-                {
-                    connection.Password = password;
-                }
-            }
-
-            logger?.LogInformation("Пароль пользователя {UserName} в сессии обновлён", Name);
-            await Save().ConfigureAwait(false);
-        }
-
         #endregion
 
         #region Сохранение

@@ -60,14 +60,6 @@ namespace SqlServerTrace.StandIn
             s_running.TryRemove(traceId, out _);
         }
 
-        /// <summary>
-        /// Трассировка запущена.
-        /// </summary>
-        public static bool IsRunning(int traceId)
-        {
-            return s_running.ContainsKey(traceId);
-        }
-
         private static void OnCommandExecuted(ConnectionSettings settings, DbCommand command, DateTime beginUtcTime, Exception error)
         {
             if (settings == null || s_running.IsEmpty)

@@ -148,20 +148,6 @@ namespace web_core.Tests.Sessions
         }
 
         [Fact]
-        public async Task SetCredentialsChangesThePasswordAndSaves()
-        {
-            var storage = CreateStorage();
-            await OpenSessionAsync(storage, "c", true, AuthorizationType.UserPassword);
-            var user = await UserSession.GetCurrentUserAsync("c", storage);
-
-            await user.SetCredentials("new", NullLogger.Instance);
-
-            var stored = await UserSession.GetCurrentUserAsync("c", storage);
-            Assert.Equal("new", stored.Password);
-            Assert.Equal("new", stored.ConnectionSettings.Password);
-        }
-
-        [Fact]
         public async Task RefusesMissingLoginData()
         {
             var session = new UserSession();

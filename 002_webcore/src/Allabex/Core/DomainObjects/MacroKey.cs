@@ -1,7 +1,7 @@
 namespace Allabex.Core.DomainObjects
 {
     /// <summary>
-    /// Ключ макроса, из которого вызван объект: код макроса и его шаг.
+    /// Ключ макроса, из которого вызван объект: код макроса.
     /// </summary>
     public class MacroKey
     {
@@ -9,10 +9,5 @@ namespace Allabex.Core.DomainObjects
         /// Код макроса.
         /// </summary>
         public string Code { get; set; }
-
-        /// <summary>
-        /// Шаг макроса.
-        /// </summary>
-        public string Step { get; set; }
     }
 }

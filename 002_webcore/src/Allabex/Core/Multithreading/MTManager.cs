@@ -1,5 +1,3 @@
-using System;
-
 namespace Allabex.Core.Multithreading
 {
     /// <summary>
@@ -7,14 +5,8 @@ namespace Allabex.Core.Multithreading
     /// </summary>
     public static class MTManager
     {
-        /// <summary>
-        /// Тип зарегистрированного обработчика фоновых задач.
-        /// </summary>
-        public static Type BackgroundHandlerType { get; private set; }
-
         public static void RegisterBGHandler<THandler>() where THandler : new()
         {
-            BackgroundHandlerType = typeof(THandler);
         }
     }
 

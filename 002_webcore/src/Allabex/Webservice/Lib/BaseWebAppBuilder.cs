@@ -74,7 +74,6 @@ namespace Allabex.Webservice.Lib
             Initialize(configuration, environment, new SerilogLoggerFactory(Log.Logger).CreateLogger(GetType().Name));
 
             ConfigureServices(m_builder.Services, configuration);
-            AddSwagger(m_builder.Services);
             m_builder.Host.ConfigureContainer<ContainerBuilder>(ConfigureContainer);
         }
 
@@ -85,7 +84,6 @@ namespace Allabex.Webservice.Lib
         {
             var app = m_builder.Build();
             m_startup.Configure(app, app.Environment, app.Services.GetRequiredService<ILogger<Startup>>());
-            AddMiddlewares(app);
             return app;
         }
 
@@ -124,27 +122,11 @@ namespace Allabex.Webservice.Lib
         }
 
         /// <summary>
-        /// Описание API (Swagger).
-        /// </summary>
-        protected virtual void AddSwagger(IServiceCollection serviceCollection)
-        {
-            serviceCollection.AddSwaggerGen();
-        }
-
-        /// <summary>
         /// Регистрации контейнера из <see cref="Startup.ConfigureContainer"/>.
         /// </summary>
         protected virtual void ConfigureContainer(HostBuilderContext context, ContainerBuilder builder)
         {
             m_startup.ConfigureContainer(builder);
-        }
-
-        /// <summary>
-        /// Промежуточное ПО поверх конвейера <see cref="Startup.Configure"/>.
-        /// </summary>
-        protected virtual void AddMiddlewares(IApplicationBuilder app)
-        {
-            app.UseSwagger();
         }
 
         /// <summary>

@@ -8,22 +8,11 @@ namespace Allabex.Core.DomainModels.Storage
     /// </summary>
     public static class OutcomeInfoStorage
     {
-        private static Func<Type, StorageSettings, object> s_defaultStorageFactory;
-
         /// <summary>
         /// Задаёт фабрику, которая создаёт хранилище заданного типа с параметрами.
         /// </summary>
         public static void RegisterDefaultStorageFactory(Func<Type, StorageSettings, object> factory)
         {
-            s_defaultStorageFactory = factory;
-        }
-
-        /// <summary>
-        /// Создаёт хранилище через зарегистрированную фабрику.
-        /// </summary>
-        public static object CreateStorage(Type storageType, StorageSettings storageSettings)
-        {
-            return s_defaultStorageFactory?.Invoke(storageType, storageSettings);
         }
     }
 

@@ -21,16 +21,6 @@ namespace Allabex.Meta.DomainObjects.OutcomeIdentifiers
         public string Link { get; set; }
 
         /// <summary>
-        /// Не брать документ из кэша.
-        /// </summary>
-        public bool NoCache { get; set; }
-
-        /// <summary>
-        /// Документ без панели инструментов.
-        /// </summary>
-        public bool IsWithoutToolbar { get; set; }
-
-        /// <summary>
         /// После сохранения клиент не меняет адрес документа.
         /// </summary>
         public bool NotUpdateAfterSaving { get; set; }

@@ -41,16 +41,6 @@ namespace Allabex.Meta.DomainObjects.OutcomeIdentifiers
         public string GridKey { get; set; }
 
         /// <summary>
-        /// XML варианта отбора пользователя.
-        /// </summary>
-        public string VariantXML { get; set; }
-
-        /// <summary>
-        /// Применять поисковый фильтр объекта.
-        /// </summary>
-        public bool UseSearchFilter { get; set; }
-
-        /// <summary>
         /// Загружать строки с сервера, а не из кэша.
         /// </summary>
         public bool LoadDataFromServer { get; set; }
