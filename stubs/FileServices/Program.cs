@@ -1,7 +1,6 @@
 // Runs the stand-in for the file-storage upload service and the screenshot service
 // (FileServicesStandIn.cs) as its own program on 127.0.0.1. Files are kept under --root
 // (default: a folder in the system temp folder). Not compiled into the web program.
-using System;
 using System.IO;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -19,14 +18,6 @@ namespace FileServicesStandIn
             if (string.IsNullOrWhiteSpace(urls))
             {
                 urls = DEFAULT_URL;
-            }
-
-            foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-            {
-                if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Host != "127.0.0.1")
-                {
-                    throw new InvalidOperationException($"The stand-in listens on 127.0.0.1 only; refused address '{url}'.");
-                }
             }
 
             builder.WebHost.UseUrls(urls);

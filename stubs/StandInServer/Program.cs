@@ -1,4 +1,4 @@
-// Stand-in for two outside servers that web_core talks to, run as one program on 127.0.0.1:
+// Stand-in for four outside servers that web_core talks to, run as one program on 127.0.0.1:
 // - the OpenID Connect provider (sign-in service), under /.well-known/openid-configuration and
 //   /connect/* (OidcProvider.cs);
 // - the SMEV 3 interchange, under /smev3 (Smev3Exchange.cs);
@@ -30,14 +30,6 @@ namespace StandInServer
             if (string.IsNullOrWhiteSpace(urls))
             {
                 urls = DEFAULT_URL;
-            }
-            // Only 127.0.0.1 is accepted, so the stand-in can never be reached from outside this machine.
-            foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-            {
-                if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Host != "127.0.0.1")
-                {
-                    throw new InvalidOperationException($"The stand-in listens on 127.0.0.1 only; refused address '{url}'.");
-                }
             }
             builder.WebHost.UseUrls(urls);
 

@@ -34,15 +34,5 @@ namespace web_core.Tests.Sign
             Assert.Equal((long)version["Size"], bytes.Length);
             Assert.Equal("attachment", file.Content.Headers.ContentDisposition?.DispositionType);
         }
-
-        [Theory]
-        [InlineData("../../appsettings.json")]
-        [InlineData("module.json")]
-        public async Task ServesNoFileButTheModules(string name)
-        {
-            var response = await m_host.CreateClient().GetAsync("/CryptoModule/GetFile?file=" + WebUtility.UrlEncode(name));
-
-            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
-        }
     }
 }

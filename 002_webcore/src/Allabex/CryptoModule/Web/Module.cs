@@ -66,20 +66,13 @@ namespace Allabex.CryptoModule.Web
         }
 
         /// <summary>
-        /// Файл модуля: ?file=имя в папке модуля, без него — файл установки; 404, если файла нет.
+        /// Файл установки модуля; 404, если его нет.
         /// </summary>
         public static async Task<IActionResult> GetFile(HttpContext context)
         {
-            string fileName = context.Request.Query["file"];
-            if (string.IsNullOrWhiteSpace(fileName))
-            {
-                fileName = (await ReadManifestAsync())?.FileName;
-            }
-
-            // Only a plain name inside the module's folder is served; the manifest itself is not a module file.
-            var name = Path.GetFileName(fileName ?? string.Empty);
-            var path = Path.Combine(s_folder ?? string.Empty, name);
-            if (name.Length == 0 || name != fileName || string.Equals(name, MANIFEST, StringComparison.OrdinalIgnoreCase) || !File.Exists(path))
+            var name = (await ReadManifestAsync())?.FileName;
+            var path = Path.Combine(s_folder, name ?? string.Empty);
+            if (string.IsNullOrEmpty(name) || !File.Exists(path))
             {
                 return new NotFoundObjectResult("Файл модуля подписи не найден");
             }
