@@ -9,7 +9,7 @@ namespace web_core.Controllers
     /// <summary>
     /// Справочник через кэш списков (прежний вид действий).
     /// </summary>
-    public class DictionaryController : DocumentListController<DictionaryController, DictionaryAdapter>
+    public abstract class DictionaryController : DocumentListController<DictionaryController, DictionaryAdapter>
     {
         public DictionaryController(DictionaryAdapter outcomeAdapter, DocumentListLoaderTPL<DictionaryAdapter> dataLoader, ListCacheModel listCacheModel,
             ISessionStorage sessionStorage, IUserSessionStorage userSessionStorage, ILogger<DocumentListController<DictionaryController, DictionaryAdapter>> logger)

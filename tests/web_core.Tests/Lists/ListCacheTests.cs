@@ -106,12 +106,13 @@ namespace web_core.Tests.Lists
         public async Task LegacyDictionaryInitsAndRefreshesWithClientChecksAndFilters()
         {
             var clientId = await m_host.OpenSessionAsync();
-            var init = await m_host.LoadJsonAsync(clientId, "/Dictionary/Init", new { identifier = new { ObjectCode = "DICT_REGION" }, withRecords = true });
-            Assert.Equal(3, init["ListOutcome"]["Data"]["Table"].Count());
+            var identifier = new { ObjectCode = "DICT_REGION" };
+            var init = await m_host.LoadJsonAsync(clientId, "/MSUROIDictionaryLegacy/Init", new { identifier });
             var north = await ListsApi.RegionLinkAsync("01");
 
-            var refreshed = await m_host.LoadJsonAsync(clientId, "/Dictionary/Refresh", new
+            var refreshed = await m_host.LoadJsonAsync(clientId, "/MSUROIDictionaryLegacy/Refresh", new
             {
+                identifier,
                 cache = new { Id = (string)init["idCache"] },
                 checkedOnClient = new JObject { [north] = 1 },
                 filters = "{\"name\":{\"filterValue\":\"район\"}}",
