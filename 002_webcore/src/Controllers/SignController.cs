@@ -89,11 +89,15 @@ namespace web_core.Controllers
             if (isXml)
             {
                 var signxml = (SignXmlDocController)m_serviceProvider.GetService(typeof(SignXmlDocController));
-                (signxml.ControllerContext, signxml.ClientId, signxml.UserSession) = (ControllerContext, ClientId, UserSession);
+                signxml.ControllerContext = ControllerContext;
+                signxml.ClientId = ClientId;
+                signxml.UserSession = UserSession;
                 return await signxml.PrepareDataForShowAndHash(data, objCode, cancellationToken);
             }
             var signdoc = (SignPlainDocWithImagesController)m_serviceProvider.GetService(typeof(SignPlainDocWithImagesController));
-            (signdoc.ControllerContext, signdoc.ClientId, signdoc.UserSession) = (ControllerContext, ClientId, UserSession);
+            signdoc.ControllerContext = ControllerContext;
+            signdoc.ClientId = ClientId;
+            signdoc.UserSession = UserSession;
             return await signdoc.PrepareDataForShowAndHash(data, objCode, cancellationToken);
         }
 
@@ -110,7 +114,7 @@ namespace web_core.Controllers
                 // stores text, or signed bytes will differ from stored ones.
                 if (m_dbEncoding == null)
                 {
-                    m_dbEncoding = UserSession.ConnectionSettings.DataSourceType is DataSourceTypes.MsSql or DataSourceTypes.PostgreSQL
+                    m_dbEncoding = UserSession.ConnectionSettings.DataSourceType == DataSourceTypes.MsSql || UserSession.ConnectionSettings.DataSourceType == DataSourceTypes.PostgreSQL
                         ? Encoding.UTF8
                         : Encoding.GetEncoding(1251);
                 }
