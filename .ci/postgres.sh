@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs PostgreSQL from Debian's packages if needed, starts it on 127.0.0.1:5432, creates the
-# web_core role and database and loads 002_webcore/db/*.sql (schema.sql first, then the areas' files).
+# web_core role and database and loads 002_webcore/db/*.sql (00-schema.sql first, then the areas' files).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 

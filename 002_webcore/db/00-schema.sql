@@ -1,7 +1,7 @@
 -- Schema of the web_core database on PostgreSQL: the tables and dbo functions the jobs use.
 -- Plain SQL, safe to run again. Load it as the database owner:
 --   PGPASSWORD=web_core psql -h 127.0.0.1 -U web_core -d web_core -v ON_ERROR_STOP=1 -f 002_webcore/db/00-schema.sql
--- Later issues add the tables their jobs need to this folder.
+-- The numbered files beside it add the tables, views and functions of each area's jobs.
 
 CREATE SCHEMA IF NOT EXISTS dbo;
 

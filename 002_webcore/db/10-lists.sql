@@ -1,5 +1,5 @@
 -- Lists, dictionaries, object settings and schemas, saved filters, find document, access rights from a list,
--- service modes, analytic signs, the production calendar and the list cache (issue 5).
+-- service modes, analytic signs, the production calendar and the list cache.
 -- Plain SQL, safe to run again:
 --   PGPASSWORD=web_core psql -h 127.0.0.1 -U web_core -d web_core -v ON_ERROR_STOP=1 -f 002_webcore/db/10-lists.sql
 

@@ -1,4 +1,4 @@
--- Document signing (issue 11): the documents offered for signing, their attached files and the signatures made
+-- Document signing: the documents offered for signing, their attached files and the signatures made
 -- on them; the data a signed object gives for signing (its service mode SIGN_DATA); the signing settings.
 -- Plain SQL, safe to run again; needs 10-lists.sql (meta_object, service_mode):
 --   PGPASSWORD=web_core psql -h 127.0.0.1 -U web_core -d web_core -v ON_ERROR_STOP=1 -f 002_webcore/db/80-sign.sql

@@ -1,5 +1,5 @@
--- SMEV 3 exchange, SMU document status history and metadata queries, the Rosreestr Online (ROI) dictionary
--- (issue 12). Plain SQL, safe to run again:
+-- SMEV 3 exchange, SMU document status history and metadata queries, the Rosreestr Online (ROI) dictionary.
+-- Plain SQL, safe to run again:
 --   PGPASSWORD=web_core psql -h 127.0.0.1 -U web_core -d web_core -v ON_ERROR_STOP=1 -f 002_webcore/db/90-smev.sql
 -- Needs 10-lists.sql (dbo.meta_object and its columns).
 

@@ -7,7 +7,7 @@ using Npgsql;
 namespace web_core.Tests.Data
 {
     /// <summary>
-    /// The PostgreSQL that .ci/run starts (WEB_CORE_TEST_DB, or web_core on 127.0.0.1), with db/schema.sql loaded.
+    /// The PostgreSQL that .ci/run starts (WEB_CORE_TEST_DB, or web_core on 127.0.0.1), with db/*.sql loaded.
     /// </summary>
     internal static class TestDatabase
     {
