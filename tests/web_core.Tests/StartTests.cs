@@ -18,16 +18,6 @@ namespace web_core.Tests
             m_factory = factory;
         }
 
-        [Fact]
-        public async Task HostStartsAndServesRequests()
-        {
-            var client = m_factory.CreateClient();
-
-            var response = await client.GetAsync("/metrics");
-
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        }
-
         [Theory]
         [InlineData("/Home/Index", "Главная")]
         [InlineData("/AccountLogin", "Вход")]

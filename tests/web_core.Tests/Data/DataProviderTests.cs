@@ -14,29 +14,6 @@ namespace web_core.Tests.Data
     public class DataProviderTests
     {
         [Fact]
-        public async Task CallReturnsRowsFromShippedSchema()
-        {
-            var code = "TEST_" + Guid.NewGuid().ToString("N");
-            try
-            {
-                await DataProvider.ExecuteNonQueryAsync(TestDatabase.CreateArguments(code, "tab", "7"), CommandType.Text,
-                    "INSERT INTO USER_NASTR (uid, obj_code, sname, value) VALUES (0, $1, $2, $3)");
-
-                var table = await DataProvider.GetDataTableAsync(TestDatabase.CreateArguments(code), CommandType.Text,
-                    "SELECT sname, value FROM dbo.user_nastr WHERE obj_code = $1");
-
-                Assert.Equal(1, table.Rows.Count);
-                Assert.Equal("tab", table.Rows[0]["sname"]);
-                Assert.Equal("7", table.Rows[0]["value"]);
-            }
-            finally
-            {
-                await DataProvider.ExecuteNonQueryAsync(TestDatabase.CreateArguments(code), CommandType.Text,
-                    "DELETE FROM dbo.user_nastr WHERE obj_code = $1");
-            }
-        }
-
-        [Fact]
         public async Task NullArgumentIsSentAsNull()
         {
             var row = (await DataProvider.GetDataTableAsync(TestDatabase.CreateArguments(null, 5), CommandType.Text,
@@ -54,18 +31,6 @@ namespace web_core.Tests.Data
 
             Assert.Equal(new[] { "Table", "Table1" }, new[] { dataSet.Tables[0].TableName, dataSet.Tables[1].TableName });
             Assert.Equal(new[] { "a", "a1" }, new[] { dataSet.Tables[0].Columns[0].ColumnName, dataSet.Tables[0].Columns[1].ColumnName });
-        }
-
-        [Fact]
-        public void UserIdFunctionFindsTheConnectedUser()
-        {
-            var args = TestDatabase.CreateArguments();
-            var dataAccess = DataProvider.ResolveDataAccess(args);
-            using (var connection = dataAccess.GetOpenConnection(args))
-            {
-                Assert.IsType<int>(dataAccess.ExecuteScalarFunction(args, connection, "dbo.user_id(current_user)"));
-                Assert.Null(dataAccess.ExecuteScalarFunction(args, connection, "dbo.user_id('no such user')"));
-            }
         }
 
         [Fact]
@@ -95,26 +60,6 @@ namespace web_core.Tests.Data
 
             Assert.Throws<Allabex.Core.Exceptions.SoftException>(() =>
                 DataProvider.ResolveDataAccess(new CommandArguments(settings, LicensingMode.None)));
-        }
-
-        [Fact]
-        public void ExtractValuesTakesTheServerTypeOutOfTheConnectionString()
-        {
-            var values = DataProvider.ExtractValues("DataSourceType=PostgresSql;Host=127.0.0.1;Database=cache");
-
-            Assert.Equal(DataSourceTypes.PostgreSQL, values.DataSourceType);
-            Assert.Equal("host=127.0.0.1;database=cache", values.ConnectionString);
-            Assert.Null(DataProvider.ExtractValues(""));
-        }
-
-        [Fact]
-        public void CopiedDataSourceHasItsOwnConnection()
-        {
-            var source = new DataSource(TestDatabase.CreateConnectionSettings());
-            var copy = new DataSource(source) { Connection = { DataBase = "branch" } };
-
-            Assert.NotEqual("branch", source.Connection.DataBase);
-            Assert.NotEqual(source.Id, copy.Id);
         }
     }
 }

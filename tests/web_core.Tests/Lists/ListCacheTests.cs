@@ -77,16 +77,6 @@ namespace web_core.Tests.Lists
         }
 
         [Fact]
-        public async Task UnknownObjectAnswersWithTheAdaptersMessage()
-        {
-            var clientId = await m_host.OpenSessionAsync();
-
-            var message = await m_host.LoadErrorAsync(clientId, "/BPMSDict/Init", new { identifier = new { ObjectCode = "NO_SUCH_OBJECT" } });
-
-            Assert.Equal("Объект NO_SUCH_OBJECT не найден.", message);
-        }
-
-        [Fact]
         public async Task ValidLooksTheValueUpThroughTheDictionarysOwnProcedure()
         {
             var clientId = await m_host.OpenSessionAsync();

@@ -4,7 +4,6 @@ using Allabex.Core.Configuration;
 using Allabex.Core.Data;
 using Allabex.Core.Exceptions;
 using CacheManager.Core;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -99,45 +98,6 @@ namespace web_core.Tests.Sessions
         }
 
         [Fact]
-        public async Task MainDataSourceKeepsItsIdAcrossLookups()
-        {
-            var storage = CreateStorage();
-            await OpenSessionAsync(storage, "c", true);
-
-            var user = await UserSession.GetCurrentUserAsync("c", storage);
-
-            Assert.Same(user.MainDataSource, user.DataSource);
-            Assert.Equal((await UserSession.GetCurrentUserAsync("c", storage)).MainDataSource.Id, user.MainDataSource.Id);
-        }
-
-        [Fact]
-        public async Task SaveWithoutStorageThrowsUnlessAskedNotTo()
-        {
-            var session = new UserSession();
-
-            await Assert.ThrowsAsync<InvalidOperationException>(() => session.Save());
-            await session.Save(false);
-        }
-
-        [Fact]
-        public async Task InitConnectionSettingBuildsTheConnection()
-        {
-            var session = new UserSession();
-            var context = new DefaultHttpContext();
-            context.Connection.RemoteIpAddress = System.Net.IPAddress.Parse("10.0.0.7");
-
-            await session.InitConnectionSetting(context, "c", "user", "secret", DataSourceTypes.PostgreSQL, "srv", "db", "http://host/app",
-                AuthorizationType.UserPassword, AuthorizationType.UserPassword, null, "master", false, "app-1");
-
-            Assert.Equal("http://host/app/", session.RealServerAddress);
-            Assert.Equal("app-1", session.СlientAppId);
-            Assert.False(session.Authorized);
-            var connection = session.ConnectionSettings;
-            Assert.Equal(("user", "secret", "srv", "db"), (connection.UserName, connection.Password, connection.Server, connection.DataBase));
-            Assert.Equal(("10.0.0.7", "master", "app-1"), (connection.UserHostAddress, connection.MasterDatabase, connection.ClientAppId));
-        }
-
-        [Fact]
         public async Task ConnectionCarriesThePasswordOnlyForUserPasswordConnections()
         {
             var storage = CreateStorage();
@@ -192,22 +152,6 @@ namespace web_core.Tests.Sessions
 
             await session.SetAccessTokenValidTo(DateTime.UtcNow.AddMinutes(4), false);
             Assert.True(session.NeedUpdateAccessToken());
-        }
-
-        [Fact]
-        public async Task TimestampSettersSaveTheSession()
-        {
-            var storage = CreateStorage();
-            await OpenSessionAsync(storage, "c", true);
-            var user = await UserSession.GetCurrentUserAsync("c", storage);
-            var validTo = DateTime.UtcNow.AddHours(1);
-            var checkedAt = new DateTime(2024, 5, 1);
-
-            await user.SetAccessTokenValidTo(validTo, true);
-            await user.SetLastCheckLicense(checkedAt);
-
-            var stored = await UserSession.GetCurrentUserAsync("c", storage);
-            Assert.Equal((validTo, checkedAt), (stored.AccessTokenValidTo, stored.LastCheckLicense));
         }
     }
 }

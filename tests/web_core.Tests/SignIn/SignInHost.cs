@@ -15,8 +15,7 @@ using Xunit;
 namespace web_core.Tests.SignIn
 {
     /// <summary>
-    /// The signin tests run one at a time and apart from the others: each starts its own processes,
-    /// and the AllowIP tests change the process-wide settings.
+    /// The signin tests run one at a time and apart from the others: each starts its own processes.
     /// </summary>
     [CollectionDefinition(NAME, DisableParallelization = true)]
     public class SignInCollection
