@@ -141,7 +141,7 @@ CREATE TABLE IF NOT EXISTS dbo.widget_bpmn_doc
     PRIMARY KEY (router_link, doc_link)
 );
 
--- The shipped menu (for every user) and a list widget's variant.
+-- The shipped menu (for every user).
 INSERT INTO dbo.main_menu (menu_code, parent_link, name, image, code, sort_order)
 SELECT 'smart', NULL, v.name, v.image, v.code, v.sort_order
 FROM (VALUES ('Документы', 'folder', 'MENU_DOCUMENTS', 1),
@@ -156,18 +156,3 @@ FROM (VALUES ('MENU_DOCUMENTS', 'Платёжные поручения', 'doc', 
              ('MENU_DICTIONARIES', 'Организации', 'dict', 'DICTIONARY_ORG', 1)) AS v (parent_code, name, image, code, sort_order)
 JOIN dbo.main_menu p ON p.menu_code = 'smart' AND p.code = v.parent_code
 WHERE NOT EXISTS (SELECT 1 FROM dbo.main_menu m WHERE m.menu_code = 'smart' AND m.code = v.code);
-
-INSERT INTO dbo.object_var (object, code, name)
-SELECT 0, 'WIDGET_ACCOUNTS', 'Остатки на счетах'
-WHERE NOT EXISTS (SELECT 1 FROM dbo.object_var WHERE code = 'WIDGET_ACCOUNTS');
-
-INSERT INTO dbo.widget_query (var_link, ord, query_text)
-SELECT v.link, q.ord, q.query_text
-FROM dbo.object_var v
-CROSS JOIN (VALUES
-    (1, 'SELECT link, code FROM dbo.object_var WHERE code = ''WIDGET_ACCOUNTS'''),
-    (2, 'SELECT a.caccount, a.rest FROM (VALUES (''40201810000000000001'', 1500.00), (''40201810000000000002'', 250.50)) AS a (caccount, rest)'),
-    (3, 'SELECT a.caccount FROM (VALUES (''40201810000000000001''), (''40201810000000000002'')) AS a (caccount)')
-) AS q (ord, query_text)
-WHERE v.code = 'WIDGET_ACCOUNTS'
-ON CONFLICT (var_link, ord) DO NOTHING;

@@ -150,25 +150,6 @@ INSERT INTO dbo.service_mode (obj_code, mode_code, name, proc) VALUES
     ('DOC_NOTICE', 'SIGN_DATA', 'Данные для подписи', 'dbo.sign_document_data')
 ON CONFLICT (obj_code, mode_code) DO NOTHING;
 
-INSERT INTO dbo.sign_document (obj_code, doc_num, doc_date, type_doc, doc_note, t_text, signed_info) VALUES
-    ('DOC_LETTER', 'П-1', '2024-03-01', 'LETTER', 'Письмо о сверке',
-     'Письмо № П-1 от 01.03.2024. Просим провести сверку расчётов за февраль.', NULL),
-    ('DOC_LETTER', 'П-2', '2024-03-04', 'LETTER', 'Письмо с пустым приложением',
-     'Письмо № П-2 от 04.03.2024. Приложение: опись.', NULL),
-    ('DOC_NOTICE', 'У-1', '2024-03-05', 'NOTICE', 'Уведомление о приёме',
-     '<Notice xmlns="urn:web-core:notice" Id="notice-1"><Number>У-1</Number><Date>2024-03-05</Date><Text>Документы приняты</Text></Notice>',
-     '<ds:SignedInfo xmlns:ds="http://www.w3.org/2000/09/xmldsig#"><ds:CanonicalizationMethod Algorithm="http://www.w3.org/2001/10/xml-exc-c14n#"/><ds:SignatureMethod Algorithm=""/><ds:Reference URI=""><ds:Transforms><ds:Transform Algorithm="http://www.w3.org/2000/09/xmldsig#enveloped-signature"/><ds:Transform Algorithm="http://www.w3.org/2001/10/xml-exc-c14n#"/></ds:Transforms><ds:DigestMethod Algorithm=""/><ds:DigestValue></ds:DigestValue></ds:Reference></ds:SignedInfo>')
-ON CONFLICT (obj_code, doc_num) DO NOTHING;
-
-INSERT INTO dbo.sign_document_file (doc_link, file_path, file_type)
-SELECT d.link, v.file_path, v.file_type
-FROM (VALUES
-    ('П-1', 'sign/letter-1-act.txt', 'ACT'),
-    ('П-2', 'sign/letter-2-list.txt', 'LIST')
-) AS v (doc_num, file_path, file_type)
-JOIN dbo.sign_document d ON d.obj_code = 'DOC_LETTER' AND d.doc_num = v.doc_num
-ON CONFLICT (doc_link, file_path) DO NOTHING;
-
 -- Settings (system values, uid 0): the documents' table of each object; the signing settings (NASTR_EDS):
 -- certificate filters, the user's key, the time-stamp service and the crypto provider of the signing client; the
 -- file storage of the attached files (NASTR_IMAGES: the storage stand-in stubs/FileServices at its usual address).

@@ -3,7 +3,7 @@
 --   PGPASSWORD=web_core psql -h 127.0.0.1 -U web_core -d web_core -v ON_ERROR_STOP=1 -f 002_webcore/db/90-smev.sql
 -- Needs 10-lists.sql (dbo.meta_object and its columns).
 
--- SMU applications (municipal services): the sample documents that the exchange and the status history use.
+-- SMU applications (municipal services): the documents that the exchange and the status history use.
 CREATE TABLE IF NOT EXISTS dbo.smu_document
 (
     link      serial       PRIMARY KEY,
@@ -117,25 +117,6 @@ AS $$
     ORDER BY d.status
 $$;
 
-INSERT INTO dbo.smu_document (obj_code, num, doc_date, status, cad_num, declarant, address) VALUES
-    ('MSUEGRNREQ', 'З-1', '2024-03-01', 'Новый', '61:44:0050706:58', 'Администрация района', 'Ростовская обл, г Ростов-на-Дону, ул Садовая, д 10'),
-    ('MSUEGRNREQ', 'З-2', '2024-03-04', 'Новый', '61:44:0050706:59', 'Администрация района', 'Ростовская обл, г Ростов-на-Дону, ул Садовая, д 12'),
-    ('MSUEGRNREQ', 'З-3', '2024-03-05', 'Исполнен', '61:44:0050706:60', 'Администрация района', NULL),
-    ('MSUINFOANS', 'О-1', '2024-03-06', 'Подготовлен', NULL, 'Управление Росреестра', 'Ростовская обл, г Ростов-на-Дону, ул Садовая, д 10')
-ON CONFLICT (obj_code, num) DO NOTHING;
-
-INSERT INTO dbo.document_status_history (obj_code, link, status_code, status_name, changed_at, changed_by, note)
-SELECT d.obj_code, d.link::text, v.status_code, v.status_name, v.changed_at::timestamp, 'web_core', v.note
-FROM (VALUES
-    ('З-1', 'NEW', 'Новый', '2024-03-01 09:00:00', 'Заявление зарегистрировано'),
-    ('З-3', 'NEW', 'Новый', '2024-03-05 10:00:00', 'Заявление зарегистрировано'),
-    ('З-3', 'SENT', 'Запрос отправлен', '2024-03-05 11:30:00', NULL),
-    ('З-3', 'DONE', 'Исполнен', '2024-03-06 15:00:00', 'Выписка получена')
-) AS v (num, status_code, status_name, changed_at, note)
-JOIN dbo.smu_document d ON d.obj_code = 'MSUEGRNREQ' AND d.num = v.num
-WHERE NOT EXISTS (SELECT 1 FROM dbo.document_status_history h
-                  WHERE h.obj_code = d.obj_code AND h.link = d.link::text AND h.status_code = v.status_code);
-
 INSERT INTO dbo.meta_query (obj_code, query_code, name, proc) VALUES
     ('MSUEGRNREQ', 'STATUS_SUMMARY', 'Документы по состояниям', 'dbo.smu_status_summary')
 ON CONFLICT (obj_code, query_code) DO NOTHING;
@@ -144,15 +125,6 @@ INSERT INTO dbo.smev3_service (obj_code, name, request_proc, response_proc) VALU
     ('MSUEGRNREQ', 'Запрос выписки из ЕГРН', 'dbo.smu_egrn_request_xml', NULL),
     ('MSUINFOANS', 'Ответ на запрос сведений', NULL, 'dbo.smu_info_answer_xml')
 ON CONFLICT (obj_code) DO NOTHING;
-
--- The request that MSUINFOANS's sample document answers, as the exchange delivered it.
-INSERT INTO dbo.smev3_message (message_id, obj_code, link, kind, content, status)
-SELECT '6f1d3c2a-9b7e-4c55-8a10-2d4e6f8a0b01', d.obj_code, d.link::text, 'incoming',
-       '<MunicipalInfoRequest xmlns="urn://x-artefacts-smev-gov-ru/municipal-info"><CadastralNumber>61:44:0050706:58</CadastralNumber></MunicipalInfoRequest>',
-       'received'
-FROM dbo.smu_document d
-WHERE d.obj_code = 'MSUINFOANS' AND d.num = 'О-1'
-ON CONFLICT (message_id) DO NOTHING;
 
 -- Address classifier (KLADR) for the address parser: regions (level 1), districts (2), settlements (3) and streets (4),
 -- with their OKATO codes and abbreviations (socr).

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Allabex.Core.Configuration;
 using Allabex.Core.Data;
@@ -7,11 +9,25 @@ using Npgsql;
 namespace web_core.Tests.Data
 {
     /// <summary>
-    /// The PostgreSQL that .ci/run starts (WEB_CORE_TEST_DB, or web_core on 127.0.0.1), with db/schema.sql loaded.
+    /// The PostgreSQL that .ci/run starts (WEB_CORE_TEST_DB, or web_core on 127.0.0.1), with db/*.sql loaded.
     /// </summary>
     internal static class TestDatabase
     {
         public const string DefaultConnectionString = "Host=127.0.0.1;Database=web_core;Username=web_core;Password=web_core";
+
+        /// <summary>
+        /// Loads Data/TestData.sql, the rows only the tests read, once a run before the first test.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void LoadTestData()
+        {
+            using (var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("WEB_CORE_TEST_DB") ?? DefaultConnectionString))
+            using (var command = new NpgsqlCommand(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "TestData.sql")), connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
+        }
 
         public static ConnectionSettings CreateConnectionSettings()
         {
