@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Allabex.Core.Configuration;
 using Allabex.Core.Data;
@@ -12,6 +14,20 @@ namespace web_core.Tests.Data
     internal static class TestDatabase
     {
         public const string DefaultConnectionString = "Host=127.0.0.1;Database=web_core;Username=web_core;Password=web_core";
+
+        /// <summary>
+        /// Loads Data/TestData.sql, the rows only the tests read, once a run before the first test.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void LoadTestData()
+        {
+            using (var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("WEB_CORE_TEST_DB") ?? DefaultConnectionString))
+            using (var command = new NpgsqlCommand(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "TestData.sql")), connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
+        }
 
         public static ConnectionSettings CreateConnectionSettings()
         {
