@@ -194,7 +194,7 @@ namespace web_core.Tests.Admin
         /// </summary>
         public static async Task<object> SqlAsync(string sql, params object[] parameters)
         {
-            await using var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("WEB_CORE_TEST_DB") ?? TestDatabase.DefaultConnectionString);
+            await using var connection = new NpgsqlConnection(TestDatabase.ConnectionString);
             await connection.OpenAsync();
             await using var command = new NpgsqlCommand(sql, connection);
             foreach (var parameter in parameters)

@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using web_core.Tests.Data;
 using Xunit;
 
 namespace web_core.Tests.Admin
@@ -83,7 +84,7 @@ namespace web_core.Tests.Admin
             Assert.Equal("grid1", gid);
             var query = queries.Single(q => ((string)q["CommandText"]).Contains("dbo.users_groups"));
             Assert.StartsWith("SELECT g.link, 0 AS parent_link", (string)query["QueryText"]);
-            Assert.Equal("web_core", (string)query["DataBaseName"]);
+            Assert.Equal(TestDatabase.CreateConnectionSettings().DataBase, (string)query["DataBaseName"]);
             Assert.Equal(true, (bool)query["ParameterValues"]["$1"]);
             Assert.Contains("UsersGroupsAdapter.LoadOutcomeAsync", (string)query["CallingMethodName"]);
         }

@@ -15,13 +15,15 @@ namespace web_core.Tests.Data
     {
         public const string DefaultConnectionString = "Host=127.0.0.1;Database=web_core;Username=web_core;Password=web_core";
 
+        public static string ConnectionString => Environment.GetEnvironmentVariable("WEB_CORE_TEST_DB") ?? DefaultConnectionString;
+
         /// <summary>
         /// Loads Data/TestData.sql, the rows only the tests read, once a run before the first test.
         /// </summary>
         [ModuleInitializer]
         internal static void LoadTestData()
         {
-            using (var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("WEB_CORE_TEST_DB") ?? DefaultConnectionString))
+            using (var connection = new NpgsqlConnection(ConnectionString))
             using (var command = new NpgsqlCommand(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "TestData.sql")), connection))
             {
                 connection.Open();
@@ -31,7 +33,7 @@ namespace web_core.Tests.Data
 
         public static ConnectionSettings CreateConnectionSettings()
         {
-            var builder = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEB_CORE_TEST_DB") ?? DefaultConnectionString);
+            var builder = new NpgsqlConnectionStringBuilder(ConnectionString);
             return new ConnectionSettings
             {
                 DataSourceType = DataSourceTypes.PostgreSQL,

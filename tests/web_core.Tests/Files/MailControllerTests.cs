@@ -30,7 +30,7 @@ namespace web_core.Tests.Files
         /// </summary>
         private static async Task<int> CreateGroupAsync()
         {
-            await using var connection = new NpgsqlConnection(TestDatabase.DefaultConnectionString);
+            await using var connection = new NpgsqlConnection(TestDatabase.ConnectionString);
             await connection.OpenAsync();
             await using var command = new NpgsqlCommand(
                 "WITH g AS (INSERT INTO dbo.mail_group (name) VALUES ($1) RETURNING id) " +

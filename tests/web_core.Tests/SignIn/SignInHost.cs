@@ -57,7 +57,7 @@ namespace web_core.Tests.SignIn
         /// <param name="programSettings">Settings of the program over its appsettings.json.</param>
         public static async Task<SignInHost> StartAsync(IDictionary<string, string> providerSettings = null, IDictionary<string, string> programSettings = null)
         {
-            var database = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEB_CORE_TEST_DB") ?? TestDatabase.DefaultConnectionString);
+            var database = new NpgsqlConnectionStringBuilder(TestDatabase.ConnectionString);
             var connection = TestDatabase.CreateConnectionSettings();
             var root = FindRepositoryRoot();
             // bin/<configuration>/net10.0: the program and the stand-in are built in the same configuration.
