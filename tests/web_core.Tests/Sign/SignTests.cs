@@ -112,6 +112,24 @@ namespace web_core.Tests.Sign
         }
 
         [Fact]
+        public async Task AnXmlSignatureOverTheDigestOfOtherContentIsRefused()
+        {
+            var clientId = await m_host.OpenSessionAsync();
+            var link = await SignHost.DocumentLinkAsync("DOC_NOTICE", "У-1");
+            var item = (JObject)(await m_host.LoadAsync(clientId, "/Sign/Start", new { links = new[] { link }, objCode = "DOC_NOTICE", settings = new { } }))["params"]["data"][0];
+            item["Hash"] = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("<Notice>Другое</Notice>")));
+            item["Certificate"] = new JObject { ["pubkeyalgoid"] = "1.2.840.10045.2.1", ["bytesB64"] = TestSigner.CertificateB64 };
+            var put = await m_host.LoadAsync(clientId, "/SignXmlDoc/PutHashToSignedInfo", new { data = new[] { item }, objCode = "DOC_NOTICE" });
+            var signed = (JObject)put["params"]["data"][0];
+            signed["Signature"] = TestSigner.SignPlain(Convert.FromBase64String((string)signed["Data"]));
+
+            var saved = await m_host.LoadAsync(clientId, "/SignXmlDoc/SaveSignaturesToDb", new { data = new[] { signed }, objCode = "DOC_NOTICE", objParamsForSave = new { } });
+
+            Assert.Equal("Подписаны другие данные", (string)saved[0]["Error"]);
+            Assert.Null((string)saved[0]["SignatureLink"]);
+        }
+
+        [Fact]
         public async Task GetOpenDataGivesTheSigningSettingsOfTheObject()
         {
             var clientId = await m_host.OpenSessionAsync();

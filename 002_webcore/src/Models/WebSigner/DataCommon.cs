@@ -135,8 +135,8 @@ namespace web_core.Models.WebSigner
         /// <summary>
         /// Проверяет подписи элементов и записывает их в базу с параметрами записи. Текст проверяется по байтам,
         /// которые получил клиент (в кодировке <paramref name="dbEncoding"/>, как текст хранится в базе), файл — по
-        /// хэшу из хранилища, SignedInfo документа XML — по сертификату подписавшего. Элемент с ошибкой не
-        /// записывается: ошибка остаётся в его Error, у записанного — ссылка подписи в SignatureLink.
+        /// хэшу из хранилища, SignedInfo документа XML — по сертификату подписавшего и хэшу текста документа в базе.
+        /// Элемент с ошибкой не записывается: ошибка остаётся в его Error, у записанного — ссылка подписи в SignatureLink.
         /// </summary>
         /// <returns>Элементы с результатом записи.</returns>
         public static async Task<object> SaveSignaturesToDb(List<DataForSign> data, string objCode, SerializableStringDictionary objParamsForSave,
@@ -159,7 +159,7 @@ namespace web_core.Models.WebSigner
 
                 try
                 {
-                    var record = await CheckAsync(item, user, dbEncoding, wrapper, cancellationToken);
+                    var record = await CheckAsync(item, objCode, user, dbEncoding, wrapper, cancellationToken);
                     record.Item = item.Id;
                     record.Signature = item.Signature;
                     record.Level = item.Level;
@@ -196,7 +196,7 @@ namespace web_core.Models.WebSigner
         /// <summary>
         /// The signature check of one item; the record carries what was signed and by whom.
         /// </summary>
-        private static async Task<SignatureRecord> CheckAsync(DataForSign item, UserSession user, Encoding dbEncoding, UploadServiceWrapper wrapper,
+        private static async Task<SignatureRecord> CheckAsync(DataForSign item, string objCode, UserSession user, Encoding dbEncoding, UploadServiceWrapper wrapper,
             CancellationToken cancellationToken)
         {
             if (string.IsNullOrEmpty(item.Signature))
@@ -207,9 +207,13 @@ namespace web_core.Models.WebSigner
             var signature = SignatureCheck.FromBase64(item.Signature, "подписи");
             if (!string.IsNullOrEmpty(item.SignedInfo))
             {
-                // XML: the client signed the canonical SignedInfo that PutHashToSignedInfo gave it.
+                // XML: the client signed the canonical SignedInfo that PutHashToSignedInfo gave it; its digest must be
+                // that of the stored text, transformed as PrepareDataForShowAndHash transformed it.
                 var signedInfo = SignatureCheck.FromBase64(item.Data, "SignedInfo");
                 var record = SignatureCheck.VerifyXml(signature, signedInfo, item.Certificate?.BytesB64);
+                var stored = (await GetDataForSign(user, item.Link.ToString(), objCode, null, user.GetAdapter<ServiceModuleAdapter>(), cancellationToken))
+                    .FirstOrDefault(data => data.Id == item.Id) ?? throw new SignatureCheckException("Подписаны другие данные");
+                SignatureCheck.VerifyXmlDigest(signedInfo, Encoding.UTF8.GetBytes(dbEncoding.GetString(Convert.FromBase64String(stored.Data))));
                 record.SignedData = Encoding.UTF8.GetString(signedInfo);
                 record.SignedInfoType = item.SignedInfoType;
                 record.Hash = item.Hash;

@@ -41,6 +41,18 @@ namespace web_core.Models.WebSigner
             ["http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256"] = "SHA-256WITHPLAIN-ECDSA"
         };
 
+        /// <summary>
+        /// OID алгоритмов хэширования по алгоритму DigestMethod XMLDSig.
+        /// </summary>
+        private static readonly Dictionary<string, string> m_xmlDigests = new Dictionary<string, string>
+        {
+            ["urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256"] = HashAlgorithmOids.Gost2012_256,
+            ["urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512"] = HashAlgorithmOids.Gost2012_512,
+            ["http://www.w3.org/2001/04/xmldsig-more#gostr3411"] = HashAlgorithmOids.Gost94,
+            ["http://www.w3.org/2001/04/xmlenc#sha256"] = HashAlgorithmOids.Sha256,
+            ["http://www.w3.org/2000/09/xmldsig#sha1"] = HashAlgorithmOids.Sha1
+        };
+
         public static byte[] FromBase64(string value, string what)
         {
             try
@@ -162,6 +174,37 @@ namespace web_core.Models.WebSigner
             }
 
             return CreateRecord(certificate);
+        }
+
+        /// <summary>
+        /// Проверяет, что DigestValue первой ссылки SignedInfo — хэш (по её DigestMethod) документа
+        /// <paramref name="document"/> после преобразований этой ссылки.
+        /// </summary>
+        public static void VerifyXmlDigest(byte[] signedInfo, byte[] document)
+        {
+            try
+            {
+                var text = System.Text.Encoding.UTF8.GetString(signedInfo);
+                var info = new SignedInfo(text, null, true);
+                if (info.DigestMethod == null || !m_xmlDigests.TryGetValue(info.DigestMethod, out var oid))
+                {
+                    throw new SignatureCheckException($"Неизвестный алгоритм хэширования {info.DigestMethod}");
+                }
+
+                using (var input = new MemoryStream(document))
+                using (var output = new MemoryStream())
+                {
+                    SignedInfo.TransformData(text, input, output);
+                    if (!HashAlgorithmOids.ComputeHash(oid, output.ToArray()).SequenceEqual(FromBase64(info.HashValueB64, "хэша")))
+                    {
+                        throw new SignatureCheckException("Подписаны другие данные");
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is ArgumentException || ex is System.Xml.XmlException || ex is NotSupportedException || ex is InvalidOperationException)
+            {
+                throw new SignatureCheckException("Неверный SignedInfo: " + ex.Message, ex);
+            }
         }
 
         private static bool Verify(string algorithm, X509Certificate certificate, byte[] data, byte[] signature)

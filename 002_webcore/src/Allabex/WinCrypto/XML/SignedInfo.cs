@@ -87,6 +87,11 @@ namespace Allabex.WinCrypto.XML
         public string SignatureMethod => (m_document.DocumentElement.SelectSingleNode("ds:SignatureMethod", m_namespaces) as XmlElement)?.GetAttribute("Algorithm");
 
         /// <summary>
+        /// Алгоритм хэширования первой ссылки (DigestMethod).
+        /// </summary>
+        public string DigestMethod => (FirstReference.SelectSingleNode("ds:DigestMethod", m_namespaces) as XmlElement)?.GetAttribute("Algorithm");
+
+        /// <summary>
         /// Вид подписи для записи в базу: enveloped, если первая ссылка снимает подпись с подписанного элемента.
         /// </summary>
         public SignedInfoType TypeForDB => GetTransforms(FirstReference).Contains(EnvelopedTransform)
