@@ -59,6 +59,7 @@ namespace web_core.Tests.Sign
             var file = await StartFileAsync(clientId, "П-1");
             var hashed = (JObject)(await m_host.LoadAsync(clientId, "/Sign/GetDownloadedHash", new { data = new[] { file }, hashAlgOid = "2.16.840.1.101.3.4.2.1" }))[0];
             var good = (JObject)hashed.DeepClone();
+            good["Data"] = "00000000deadbeef";
             good["Signature"] = TestSigner.SignCms(Encoding.UTF8.GetBytes(ACT));
             var bad = (JObject)hashed.DeepClone();
             bad["Signature"] = TestSigner.SignCms(Encoding.UTF8.GetBytes(ACT + " (изменён)"));

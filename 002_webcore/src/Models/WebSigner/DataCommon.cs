@@ -224,9 +224,10 @@ namespace web_core.Models.WebSigner
             {
                 // A file is checked against its hash in the storage, not against what the client sent.
                 var path = item.Url;
+                string storageHash = null;
                 var fileRecord = await SignatureCheck.VerifyCmsAsync(signature, null, async oid =>
-                    Convert.FromHexString((await wrapper.GetFileHashAsync(user, path, oid, cancellationToken)).Item1), item.Certificate?.BytesB64);
-                fileRecord.Hash = item.Data;
+                    Convert.FromHexString(storageHash = (await wrapper.GetFileHashAsync(user, path, oid, cancellationToken)).Item1), item.Certificate?.BytesB64);
+                fileRecord.Hash = storageHash;
                 return fileRecord;
             }
 
