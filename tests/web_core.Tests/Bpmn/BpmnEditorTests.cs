@@ -53,16 +53,22 @@ namespace web_core.Tests.Bpmn
         }
 
         [Fact]
-        public async Task CloneMakesACopyOfTheRoute()
+        public async Task CloneMakesACopyOfTheRouteWithItsSchedule()
         {
             var clientId = await m_host.OpenSessionAsync();
-            var link = await BpmnRoutes.SaveRouteAsync(m_code);
+            var data = await BpmnRoutes.CreateRouteDataAsync(m_code);
+            var schedule = data.Tables["bpms_schedules"].Rows.Add();
+            schedule["bpms_object"] = data.Tables["bpms_router"].Rows[0]["guid"];
+            schedule["freq_type"] = 4;
+            var link = await new BPMNAdapter().SaveRouteAsync(TestDatabase.CreateArguments(), data);
 
             var result = await PostAsync(clientId, "/BPMN/Clone", new Dictionary<string, string> { ["code"] = m_code + "_2", ["link"] = link.ToString() });
 
             var copy = await new BPMNAdapter().LoadRouteAsync(TestDatabase.CreateArguments(), (int)result["Result"]);
             Assert.Equal(m_code + "_2", copy.Tables["bpms_router"].Rows[0]["router_code"]);
             Assert.Equal(3, copy.Tables["bpms_object"].Rows.Count);
+            Assert.Equal(4, copy.Tables["bpms_schedules"].Rows.Cast<DataRow>().Single()["freq_type"]);
+            Assert.Single((await new BPMNAdapter().LoadRouteAsync(TestDatabase.CreateArguments(), link)).Tables["bpms_schedules"].Rows);
         }
 
         [Fact]

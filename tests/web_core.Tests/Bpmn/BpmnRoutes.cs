@@ -64,7 +64,7 @@ namespace web_core.Tests.Bpmn
         public static async Task DeleteRoutesAsync(string codePrefix)
         {
             await DataProvider.ExecuteNonQueryAsync(TestDatabase.CreateArguments(codePrefix + "%"), CommandType.Text,
-                "DELETE FROM dbo.bpms_router WHERE router_code LIKE $1");
+                "WITH r AS (DELETE FROM dbo.bpms_router WHERE router_code LIKE $1 RETURNING guid) DELETE FROM dbo.bpms_schedules WHERE bpms_object IN (SELECT guid FROM r)");
         }
 
         public static string NewCode()

@@ -217,6 +217,11 @@ namespace Allabex.Meta.DomainObjects.Adapters
 
             head.Rows[0]["router_code"] = code;
             head.Rows[0]["guid"] = Guid.NewGuid().ToString();
+            foreach (DataRow schedule in data.Tables["bpms_schedules"].Rows)
+            {
+                schedule["bpms_object"] = head.Rows[0]["guid"];
+            }
+
             var newLink = await SaveRouteAsync(args, data, cancellationToken);
             return new QueryResult(newLink, $"Маршрут {code} создан копированием маршрута {link}.");
         }
