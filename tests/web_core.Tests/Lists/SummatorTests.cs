@@ -55,7 +55,8 @@ namespace web_core.Tests.Lists
                 cache = new { Id = cache },
                 subTotalFields = new[] { "region_name" },
                 groupFields = new[] { "state" },
-                sumFields = new[] { "amount" }
+                sumFields = new[] { "amount" },
+                clCode = "link"
             });
 
             var rows = summary["Data"]["summary"];

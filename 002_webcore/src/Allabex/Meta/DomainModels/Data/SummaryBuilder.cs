@@ -32,8 +32,8 @@ namespace Allabex.Meta.DomainModels.Data
         /// Строит итоги по строкам <paramref name="outcome"/> (первая таблица): группы по полям
         /// <paramref name="grouping"/> в их порядке; поле со значением true получает ещё и промежуточные итоги.
         /// Суммируются поля <paramref name="sumFields"/>. Если <paramref name="checkedData"/> содержит строки,
-        /// берутся только строки списка, значение поля <paramref name="clCode"/> (по умолчанию — первого столбца
-        /// <paramref name="checkedData"/>) которых есть среди отмеченных.
+        /// берутся только строки списка, значение поля <paramref name="clCode"/> (если его нет в списке или в
+        /// <paramref name="checkedData"/> — первого столбца <paramref name="checkedData"/>) которых есть среди отмеченных.
         /// </summary>
         /// <returns>Итоги: таблица "summary" с полями групп, суммами, числом строк и видом строки;
         /// Rid — "схема.таблица" кэша.</returns>
@@ -61,9 +61,10 @@ namespace Allabex.Meta.DomainModels.Data
             IEnumerable<DataRow> rows = source.Rows.Cast<DataRow>();
             if (checkedData != null && checkedData.Columns.Count > 0 && checkedData.Rows.Count > 0)
             {
-                var idColumn = !string.IsNullOrEmpty(clCode) && source.Columns.Contains(clCode) ? clCode : checkedData.Columns[0].ColumnName;
-                var checkedColumn = checkedData.Columns.Contains(idColumn) ? idColumn : checkedData.Columns[0].ColumnName;
-                var ids = new HashSet<string>(checkedData.Rows.Cast<DataRow>().Select(row => Convert.ToString(row[checkedColumn])));
+                var idColumn = !string.IsNullOrEmpty(clCode) && source.Columns.Contains(clCode) && checkedData.Columns.Contains(clCode)
+                    ? clCode
+                    : checkedData.Columns[0].ColumnName;
+                var ids = new HashSet<string>(checkedData.Rows.Cast<DataRow>().Select(row => Convert.ToString(row[idColumn])));
                 rows = rows.Where(row => ids.Contains(Convert.ToString(row[idColumn])));
             }
 
