@@ -38,7 +38,7 @@ namespace web_core.Tests.Admin
 
             Assert.False(string.IsNullOrEmpty((string)info["Version"]));
             Assert.True((bool)info["IsRequiredPassword"]);
-            Assert.StartsWith("nosql (InMemory", (string)info["SessionStorage"]);
+            Assert.Equal("nosql (InMemory)", (string)info["SessionStorage"]);
             Assert.Equal((int)PreviewPrimaryImage.True, (int)info["PreviewPrimaryImage"]);
             Assert.False((bool)info["IsAuthenticated"]);
             Assert.False((bool)info["IsEsiaAuthenticated"]);

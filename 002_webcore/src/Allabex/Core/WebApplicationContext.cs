@@ -22,7 +22,7 @@ namespace Allabex.Core
         public static string GetCacheInfo(object _)
         {
             var config = Configuration.CustomSettings.Config;
-            return config == null ? null : $"{config.SessionStorage} ({config.NoSqlCache}{config.SqlCache})";
+            return config == null ? null : $"{config.SessionStorage} ({config.NoSqlCache})";
         }
     }
 }
