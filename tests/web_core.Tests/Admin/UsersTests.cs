@@ -101,7 +101,7 @@ namespace web_core.Tests.Admin
             var response = await m_factory.LoadAsync(clientId, "UsersBatch/Save", new { saveData = new { maskName = m_prefix + "_dup{counter}", countUsers = 2 } });
 
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
-            Assert.Contains("уже существует", (string)(await AdminFactory.ReadJsonAsync(response))["Message"]);
+            Assert.EndsWith("уже существует: " + m_prefix + "_dup1", (string)(await AdminFactory.ReadJsonAsync(response))["Message"]);
             Assert.Equal(0L, await AdminFactory.SqlAsync("SELECT count(*) FROM dbo.users_groups WHERE name = $1", m_prefix + "_dup2"));
         }
 
