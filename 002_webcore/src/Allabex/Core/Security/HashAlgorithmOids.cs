@@ -11,6 +11,12 @@ namespace Allabex.Core.Security
     /// </summary>
     public static class HashAlgorithmOids
     {
+        public const string Gost2012_256 = "1.2.643.7.1.1.2.2";
+        public const string Gost2012_512 = "1.2.643.7.1.1.2.3";
+        public const string Gost94 = "1.2.643.2.2.9";
+        public const string Sha256 = "2.16.840.1.101.3.4.2.1";
+        public const string Sha1 = "1.3.14.3.2.26";
+
         /// <summary>
         /// Хэш потока по алгоритму <paramref name="oid"/>.
         /// </summary>
