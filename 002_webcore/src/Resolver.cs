@@ -22,7 +22,11 @@ namespace web_core
 
         private static readonly ConcurrentDictionary<string, Type> s_classes = new ConcurrentDictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
 
-        private static readonly JsonSerializer s_serializer = JsonSerializer.Create(new JsonSerializerSettings { Converters = { new JsonDataSetConverter() } });
+        /// <summary>
+        /// The serializer the dispatcher writes results with (TaskCore.Process): the program's default settings,
+        /// with the date converters Startup registers, and the DataSet converter.
+        /// </summary>
+        private static JsonSerializer Serializer => JsonSerializer.CreateDefault(new JsonSerializerSettings { Converters = { new JsonDataSetConverter() } });
 
         /// <summary>
         /// The controller class named by the url's next-to-last segment ("/Filters/Save" gives
@@ -117,7 +121,7 @@ namespace web_core
                     return DefaultOf(type);
                 }
 
-                return token.ToObject(type, s_serializer);
+                return token.ToObject(type, Serializer);
             }
             catch (Exception e) when (e is JsonException || e is FormatException || e is InvalidCastException || e is ArgumentException || e is OverflowException)
             {

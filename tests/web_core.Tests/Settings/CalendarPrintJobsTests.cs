@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using web_core.Tests.Data;
 using web_core.Tests.Desktops;
@@ -70,6 +72,29 @@ namespace web_core.Tests.Settings
 
             Assert.True((bool)saved["Fail"]);
             Assert.DoesNotContain((await SendAsync(clientId, HttpMethod.Get, "/WorkScheduler/LoadOutcome"))["Events"], e => (string)e["Title"] == "Наоборот");
+        }
+
+        [Fact]
+        public async Task DatesAreReadThroughCoreLoadAsItWritesThem()
+        {
+            var clientId = await m_host.OpenSessionAsync();
+            var title = "Совещание " + Guid.NewGuid().ToString("N");
+            async Task<JToken> LoadAsync(string url, object loadParams)
+            {
+                var body = JsonConvert.SerializeObject(new { url, loadParams = JsonConvert.SerializeObject(loadParams) });
+                var response = await m_host.SendAsync(clientId, HttpMethod.Post, "/Core/Load", new StringContent(body, Encoding.UTF8, "application/json"));
+                var text = await response.Content.ReadAsStringAsync();
+                Assert.True(response.StatusCode == HttpStatusCode.OK, text);
+                return JToken.Parse(text);
+            }
+
+            await LoadAsync("/WorkScheduler/Save", new { updated = new[] { new { Title = title, StartDate = "18.01.2031", EndDate = "2031-01-18T12:30:00", AllDay = false } } });
+            var workEvent = (await LoadAsync("/WorkScheduler/LoadOutcome", new { }))["Events"].Single(e => (string)e["Title"] == title);
+            Assert.Equal(("18.01.2031", "18.01.2031"), ((string)workEvent["StartDate"], (string)workEvent["EndDate"]));
+            Assert.Equal(new DateTime(2031, 1, 18, 12, 30, 0), await TestDatabase.ScalarAsync("DELETE FROM dbo.work_event WHERE title = $1 RETURNING end_date", title));
+
+            var time = (string)(await LoadAsync("/MainMenu/Get", new { }))["ModificationTime"];
+            Assert.Equal(time, (string)(await LoadAsync("/MainMenu/Get", new { modificationTime = time }))["ModificationTime"]);
         }
 
         [Fact]
