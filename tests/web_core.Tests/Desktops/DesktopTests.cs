@@ -139,6 +139,20 @@ namespace web_core.Tests.Desktops
         }
 
         [Fact]
+        public async Task ServiceDesktopOpensAgain()
+        {
+            var clientId = await m_host.OpenSessionAsync();
+            var path = "/DesktopGroup/GetDesktop?mode=Service&name=" + Guid.NewGuid().ToString("N");
+            var created = await GetJsonAsync(clientId, path);
+
+            var again = await GetJsonAsync(clientId, path);
+
+            Assert.Equal((string)created["Desktop"]["Id"], (string)again["Desktop"]["Id"]);
+            Assert.Equal(1m, (decimal)again["Desktop"]["Ratio"]);
+            await TestDatabase.ScalarAsync("DELETE FROM dbo.desktop WHERE id = $1", (string)created["Desktop"]["Id"]);
+        }
+
+        [Fact]
         public async Task SharingSetsAndResetsTheDesktopsUsers()
         {
             var clientId = await m_host.OpenSessionAsync();

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -149,6 +150,8 @@ namespace Allabex.Meta.DomainObjects.Adapters
             }
 
             var link = DesktopStore.Literal(row, 0);
+            // Desktop.GetDesktopAsync пишет Ratio в культуре программы ("1,0000" в ru-RU).
+            var ratio = DesktopStore.Literal(row, 7)?.Replace(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, ".");
             if (DesktopStore.IsNew(link))
             {
                 return Convert.ToInt32(await session.ScalarAsync(
@@ -156,7 +159,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
                     "COALESCE(NULLIF($3, '')::integer, " + DesktopStore.CURRENT_USER + "), COALESCE($4::boolean, true), COALESCE($5::boolean, false), " +
                     "COALESCE(NULLIF($6, ''), gen_random_uuid()::varchar), COALESCE($7::numeric, 1)) RETURNING link",
                     DesktopStore.Literal(row, 1), DesktopStore.Literal(row, 2), DesktopStore.Literal(row, 3), DesktopStore.Literal(row, 4),
-                    DesktopStore.Literal(row, 5), DesktopStore.Literal(row, 6), DesktopStore.Literal(row, 7)));
+                    DesktopStore.Literal(row, 5), DesktopStore.Literal(row, 6), ratio));
             }
 
             var desktopLink = DesktopStore.ParseLink(link);
@@ -165,7 +168,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
                 "is_global = COALESCE($5::boolean, is_global), ratio = COALESCE($6::numeric, ratio), modified = now() " +
                 "WHERE link = $1 AND owner = " + DesktopStore.CURRENT_USER,
                 desktopLink, DesktopStore.Literal(row, 1), DesktopStore.Literal(row, 2), DesktopStore.Literal(row, 4),
-                DesktopStore.Literal(row, 5), DesktopStore.Literal(row, 7));
+                DesktopStore.Literal(row, 5), ratio);
             if (updated == 0)
             {
                 throw new SoftException(DesktopStore.NOT_OWNER_MESSAGE);
