@@ -31,7 +31,7 @@ namespace web_core.Controllers
         {
             // DateTime.MinValue marks a session with no recorded login, so registration runs once
             // per session until the value is set.
-            if (m_userSessionAccessor.UserSession.UserLastEntry == DateTime.MinValue)
+            if (m_userSessionAccessor.UserSession?.UserLastEntry == DateTime.MinValue)
             {
                 var model = m_modelProviderRegistrationModel.ResolveModel(m_userSessionAccessor.UserSession.DataSource);
                 // The login must be stored on the session before Save, or the next request would
