@@ -265,6 +265,9 @@ namespace web_core {
             GuardNoSqlCacheManager();
             builder.RegisterInstance(CreateAsyncCacheFactory()).As<IAsyncCacheFactory>();
             ConfigureSessionStorage(builder);
+
+            // The municipal modules (SMEV 3, SMU, SMEV, MSS): their controllers are served by this program too, under both starts.
+            new CustomModuleRegistrations(Configuration, builder).Register();
         }
 
         #endregion

@@ -29,9 +29,6 @@ namespace web_core
 			// Module registrations follow the base ones, so later registrations of the same
 			// service win in Autofac.
 			builder.RegisterModule<WebSvodModule>();
-
-			// The municipal modules (SMEV 3, SMU, SMEV, MSS): their controllers are served by this program too.
-			new CustomModuleRegistrations(context.Configuration, builder).Register();
 		}
 
 		protected override ProjectNumbers ProjectNumber => ProjectNumbers.Svod;
