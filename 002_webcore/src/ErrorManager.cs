@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 
@@ -58,6 +59,12 @@ namespace web_core
         public static Task<ErrorInfo> CreateAndLogErrorAsync(Exception exception, ILogger logger, UserSession userSession, string text = "", string addInfo = "", ExceptionGroup group = ExceptionGroup.Default, object data = null)
         {
             var error = new ErrorInfo(exception) { Text = text, AddInfo = addInfo, Group = group, Data = data };
+            if (string.IsNullOrEmpty(addInfo))
+            {
+                // AddInfo — текст протокола ошибки (HTML, FileController.UploadFileFine): без своего он называет id и текст ошибки.
+                error.AddInfo = WebUtility.HtmlEncode($"Ошибка {error.Id}: {text} {error.Message}");
+            }
+
             logger?.LogError(exception, "Error {ErrorId} of user {UserName}: {Text} {AddInfo}", error.Id, userSession?.Name, text, addInfo);
             return Task.FromResult(error);
         }
