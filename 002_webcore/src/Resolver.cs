@@ -20,7 +20,7 @@ namespace web_core
     {
         private const string CONTROLLER_SUFFIX = "Controller";
 
-        private static readonly ConcurrentDictionary<string, Type> s_classes = new ConcurrentDictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+        private static readonly ConcurrentDictionary<string, Type> m_classes = new ConcurrentDictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// The serializer the dispatcher writes results with (TaskCore.Process): the program's default settings,
@@ -35,11 +35,11 @@ namespace web_core
         public static Type GetClass(string url)
         {
             var name = GetSegments(url)[0];
-            var type = s_classes.GetOrAdd(name, FindClass);
+            var type = m_classes.GetOrAdd(name, FindClass);
             if (type == null)
             {
                 // An unknown name is looked up again next time: its assembly may load later.
-                s_classes.TryRemove(name, out _);
+                m_classes.TryRemove(name, out _);
                 throw new SoftException($"Не найден контроллер для адреса \"{url}\"");
             }
 

@@ -13,7 +13,7 @@ namespace web_core
     /// </summary>
     public class SignalRHub : Hub
     {
-        private static IHubContext<SignalRHub> s_hubContext;
+        private static IHubContext<SignalRHub> m_hubContext;
 
         /// <summary>
         /// Результаты задач по clientId (и по id подключения), затем по rid запроса.
@@ -36,7 +36,7 @@ namespace web_core
 
         public SignalRHub(IHubContext<SignalRHub> hubContext)
         {
-            s_hubContext = hubContext;
+            m_hubContext = hubContext;
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace web_core
         /// </summary>
         public static Task ConnectionProxy(string connectionId, string method, object[] args)
         {
-            return connectionId == null || s_hubContext == null ? Task.CompletedTask : s_hubContext.Clients.Client(connectionId).SendCoreAsync(method, args);
+            return connectionId == null || m_hubContext == null ? Task.CompletedTask : m_hubContext.Clients.Client(connectionId).SendCoreAsync(method, args);
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace web_core
         /// </summary>
         public static IClientProxy GetClientProxy(string clientId)
         {
-            return clientId != null && s_hubContext != null && ConnectionMap.TryGetValue(clientId, out var connectionId) ? s_hubContext.Clients.Client(connectionId) : null;
+            return clientId != null && m_hubContext != null && ConnectionMap.TryGetValue(clientId, out var connectionId) ? m_hubContext.Clients.Client(connectionId) : null;
         }
 
         /// <summary>

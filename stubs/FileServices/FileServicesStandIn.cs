@@ -20,8 +20,8 @@ namespace FileServicesStandIn
 {
     public sealed class FileServicesStandIn
     {
-        private static readonly Regex s_dataUrl = new Regex(@"^data:image/png;base64,(?<data>.+)$", RegexOptions.Compiled | RegexOptions.Singleline);
-        private static readonly byte[] s_pngSignature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
+        private static readonly Regex m_dataUrl = new Regex(@"^data:image/png;base64,(?<data>.+)$", RegexOptions.Compiled | RegexOptions.Singleline);
+        private static readonly byte[] m_pngSignature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
 
         private readonly string m_root;
         private long m_number;
@@ -63,14 +63,14 @@ namespace FileServicesStandIn
         private async Task<IResult> UpdateScreenAsync(HttpContext context)
         {
             var form = await context.Request.ReadFormAsync();
-            var match = s_dataUrl.Match(form["files"].ToString());
+            var match = m_dataUrl.Match(form["files"].ToString());
             if (!match.Success)
             {
                 return Results.BadRequest("files: a PNG data URL is expected");
             }
 
             var bytes = Convert.FromBase64String(match.Groups["data"].Value);
-            if (bytes.Length < s_pngSignature.Length || !bytes.AsSpan(0, s_pngSignature.Length).SequenceEqual(s_pngSignature))
+            if (bytes.Length < m_pngSignature.Length || !bytes.AsSpan(0, m_pngSignature.Length).SequenceEqual(m_pngSignature))
             {
                 return Results.BadRequest("files: not a PNG image");
             }

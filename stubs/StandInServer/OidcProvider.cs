@@ -73,7 +73,7 @@ namespace StandInServer
         public const string USERINFO_PATH = "/connect/userinfo";
         public const string END_SESSION_PATH = "/connect/endsession";
 
-        private static readonly TimeSpan s_codeLifetime = TimeSpan.FromMinutes(2);
+        private static readonly TimeSpan m_codeLifetime = TimeSpan.FromMinutes(2);
 
         private sealed record AuthorizationCode(string ClientId, string RedirectUri, string Scope, string Nonce, string CodeChallenge, DateTime Expires);
 
@@ -212,7 +212,7 @@ namespace StandInServer
             }
 
             var code = NewHandle();
-            m_codes[code] = new AuthorizationCode(clientId, redirectUri, scope, Param(p, "nonce"), codeChallenge, DateTime.UtcNow.Add(s_codeLifetime));
+            m_codes[code] = new AuthorizationCode(clientId, redirectUri, scope, Param(p, "nonce"), codeChallenge, DateTime.UtcNow.Add(m_codeLifetime));
             var query = new Dictionary<string, string> { ["code"] = code };
             if (state != null)
             {

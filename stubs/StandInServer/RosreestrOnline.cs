@@ -16,7 +16,7 @@ namespace StandInServer
         private sealed record RealtyObject(string CadNum, string ObjType, string RegionOkato, string NPunktOkato, string Street, string House,
             string Apartment, string Address, decimal Area, decimal CadCost, string Status);
 
-        private static readonly RealtyObject[] s_objects =
+        private static readonly RealtyObject[] m_objects =
         {
             new("61:44:0050706:58", "Помещение", "60000000000", "60401000000", "Садовая", "10", "5",
                 "Ростовская обл, г Ростов-на-Дону, ул Садовая, д 10, кв 5", 54.3m, 3250000m, "Ранее учтенный"),
@@ -42,8 +42,8 @@ namespace StandInServer
 
             var cadNum = Get("cadNum");
             var found = cadNum != null
-                ? s_objects.Where(o => o.CadNum == cadNum)
-                : s_objects.Where(o => Matches(o.RegionOkato, Get("regionOkato")) && Matches(o.NPunktOkato, Get("npunktOkato"))
+                ? m_objects.Where(o => o.CadNum == cadNum)
+                : m_objects.Where(o => Matches(o.RegionOkato, Get("regionOkato")) && Matches(o.NPunktOkato, Get("npunktOkato"))
                                        && Matches(o.Street, Get("street")) && Matches(o.House, Get("house")) && Matches(o.Apartment, Get("apartment")));
             if (cadNum == null && new[] { "regionOkato", "npunktOkato", "street", "house" }.All(name => Get(name) == null))
             {

@@ -32,22 +32,22 @@ namespace SqlServerTrace.StandIn
             "INSERT INTO dbo.trace_standin_event (trace_id, event_class, text_data, login_name, database_name, application_name, start_time, duration_ms, error) " +
             "SELECT t.trace_id, $2, $3, $4, $5, $6, $7, $8, $9 FROM unnest($1::integer[]) AS t(trace_id)";
 
-        private static readonly ConcurrentDictionary<int, string> s_running = new ConcurrentDictionary<int, string>();
-        private static readonly object s_subscribeLock = new object();
-        private static bool s_subscribed;
+        private static readonly ConcurrentDictionary<int, string> m_running = new ConcurrentDictionary<int, string>();
+        private static readonly object m_subscribeLock = new object();
+        private static bool m_subscribed;
 
         /// <summary>
         /// Запускает запись событий трассировки для базы данных.
         /// </summary>
         public static void Start(int traceId, string database)
         {
-            s_running[traceId] = database;
-            lock (s_subscribeLock)
+            m_running[traceId] = database;
+            lock (m_subscribeLock)
             {
-                if (!s_subscribed)
+                if (!m_subscribed)
                 {
                     QueryResultSniffer.CommandExecuted += OnCommandExecuted;
-                    s_subscribed = true;
+                    m_subscribed = true;
                 }
             }
         }
@@ -57,17 +57,17 @@ namespace SqlServerTrace.StandIn
         /// </summary>
         public static void Stop(int traceId)
         {
-            s_running.TryRemove(traceId, out _);
+            m_running.TryRemove(traceId, out _);
         }
 
         private static void OnCommandExecuted(ConnectionSettings settings, DbCommand command, DateTime beginUtcTime, Exception error)
         {
-            if (settings == null || s_running.IsEmpty)
+            if (settings == null || m_running.IsEmpty)
             {
                 return;
             }
 
-            var traces = s_running.Where(pair => string.Equals(pair.Value, settings.DataBase, StringComparison.OrdinalIgnoreCase)).Select(pair => pair.Key).ToArray();
+            var traces = m_running.Where(pair => string.Equals(pair.Value, settings.DataBase, StringComparison.OrdinalIgnoreCase)).Select(pair => pair.Key).ToArray();
             if (traces.Length == 0)
             {
                 return;

@@ -39,7 +39,7 @@ AeVYBhkPO45HMOliCBzxeMybjqBzAXA0ZcAY3w+xT0f9roVqghQAt62a
 
         public static readonly X509Certificate Certificate = new X509CertificateParser().ReadCertificate(System.Text.Encoding.ASCII.GetBytes(CertificatePem));
 
-        private static readonly AsymmetricKeyParameter s_key = (AsymmetricKeyParameter)new PemReader(new StringReader(KeyPem)).ReadObject();
+        private static readonly AsymmetricKeyParameter m_key = (AsymmetricKeyParameter)new PemReader(new StringReader(KeyPem)).ReadObject();
 
         public static string CertificateB64 => Convert.ToBase64String(Certificate.GetEncoded());
 
@@ -54,7 +54,7 @@ AeVYBhkPO45HMOliCBzxeMybjqBzAXA0ZcAY3w+xT0f9roVqghQAt62a
         public static string SignCms(byte[] data)
         {
             var generator = new CmsSignedDataGenerator();
-            generator.AddSignerInfoGenerator(new SignerInfoGeneratorBuilder().Build(new Asn1SignatureFactory("SHA256WITHECDSA", s_key), Certificate));
+            generator.AddSignerInfoGenerator(new SignerInfoGeneratorBuilder().Build(new Asn1SignatureFactory("SHA256WITHECDSA", m_key), Certificate));
             generator.AddCertificates(CollectionUtilities.CreateStore(new[] { Certificate }));
             return Convert.ToBase64String(generator.Generate(new CmsProcessableByteArray(data), false).GetEncoded());
         }
@@ -65,7 +65,7 @@ AeVYBhkPO45HMOliCBzxeMybjqBzAXA0ZcAY3w+xT0f9roVqghQAt62a
         public static string SignPlain(byte[] data)
         {
             var signer = SignerUtilities.GetSigner("SHA-256WITHPLAIN-ECDSA");
-            signer.Init(true, s_key);
+            signer.Init(true, m_key);
             signer.BlockUpdate(data, 0, data.Length);
             return Convert.ToBase64String(signer.GenerateSignature());
         }

@@ -31,7 +31,7 @@ namespace web_core.Tests.SignIn
     /// </summary>
     internal sealed class SignInHost : IAsyncDisposable
     {
-        private static readonly TimeSpan s_startTimeout = TimeSpan.FromSeconds(120);
+        private static readonly TimeSpan m_startTimeout = TimeSpan.FromSeconds(120);
 
         private readonly List<(Process Process, StringBuilder Output)> m_processes = new List<(Process, StringBuilder)>();
 
@@ -210,7 +210,7 @@ namespace web_core.Tests.SignIn
             using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) })
             {
                 var watch = Stopwatch.StartNew();
-                while (watch.Elapsed < s_startTimeout)
+                while (watch.Elapsed < m_startTimeout)
                 {
                     if (m_processes.Any(item => item.Process.HasExited))
                     {

@@ -31,7 +31,7 @@ namespace web_core.Models.WebSigner
         /// <summary>
         /// Алгоритмы проверки BouncyCastle по алгоритму подписи XMLDSig.
         /// </summary>
-        private static readonly Dictionary<string, string> s_xmlAlgorithms = new Dictionary<string, string>
+        private static readonly Dictionary<string, string> m_xmlAlgorithms = new Dictionary<string, string>
         {
             ["urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-256"] = "GOST3411-2012-256WITHECGOST3410-2012-256",
             ["urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-512"] = "GOST3411-2012-512WITHECGOST3410-2012-512",
@@ -154,7 +154,7 @@ namespace web_core.Models.WebSigner
                 throw new SignatureCheckException("Неверный SignedInfo: " + ex.Message, ex);
             }
 
-            if (method == null || !s_xmlAlgorithms.TryGetValue(method, out var algorithm))
+            if (method == null || !m_xmlAlgorithms.TryGetValue(method, out var algorithm))
             {
                 throw new SignatureCheckException($"Неизвестный алгоритм подписи {method}");
             }

@@ -7,7 +7,7 @@ namespace Allabex.Core.Utils
     /// </summary>
     public static class TrueStringExtensions
     {
-        private static readonly string[] s_trueValues = { "1", "true", "yes", "y", "on", "да" };
+        private static readonly string[] m_trueValues = { "1", "true", "yes", "y", "on", "да" };
 
         /// <summary>
         /// Истина для "1", "true", "yes", "y", "on", "да" (без учёта регистра и пробелов по краям).
@@ -20,7 +20,7 @@ namespace Allabex.Core.Utils
             }
 
             var trimmed = value.Trim();
-            return Array.Exists(s_trueValues, item => string.Equals(item, trimmed, StringComparison.OrdinalIgnoreCase));
+            return Array.Exists(m_trueValues, item => string.Equals(item, trimmed, StringComparison.OrdinalIgnoreCase));
         }
     }
 }

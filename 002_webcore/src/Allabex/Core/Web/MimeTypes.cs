@@ -12,7 +12,7 @@ namespace Allabex.Core.Web
         /// </summary>
         public const string DEFAULT_MIME_TYPE = "application/octet-stream";
 
-        private static readonly FileExtensionContentTypeProvider s_provider = new FileExtensionContentTypeProvider();
+        private static readonly FileExtensionContentTypeProvider m_provider = new FileExtensionContentTypeProvider();
 
         /// <summary>
         /// Тип содержимого по расширению, с точкой или без ("pdf", ".pdf"); для неизвестного —
@@ -26,7 +26,7 @@ namespace Allabex.Core.Web
             }
 
             var name = "file" + (extension.StartsWith(".") ? extension : "." + extension);
-            return s_provider.TryGetContentType(name, out var contentType) ? contentType : DEFAULT_MIME_TYPE;
+            return m_provider.TryGetContentType(name, out var contentType) ? contentType : DEFAULT_MIME_TYPE;
         }
     }
 }

@@ -24,7 +24,7 @@ namespace Allabex.CryptoModule.Web
         /// </summary>
         public const string MANIFEST = "module.json";
 
-        private static string s_folder;
+        private static string m_folder;
 
         /// <summary>
         /// Версия модуля, которую раздаёт сервер, и его файл установки.
@@ -46,7 +46,7 @@ namespace Allabex.CryptoModule.Web
         /// </summary>
         public static void Init(string physicalPath)
         {
-            s_folder = Path.Combine(physicalPath ?? throw new ArgumentNullException(nameof(physicalPath)), FOLDER);
+            m_folder = Path.Combine(physicalPath ?? throw new ArgumentNullException(nameof(physicalPath)), FOLDER);
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace Allabex.CryptoModule.Web
                 return new NotFoundObjectResult("Модуль подписи не выложен на сервере");
             }
 
-            var file = new FileInfo(Path.Combine(s_folder, manifest.FileName ?? string.Empty));
+            var file = new FileInfo(Path.Combine(m_folder, manifest.FileName ?? string.Empty));
             manifest.Size = file.Exists ? file.Length : 0;
             return manifest;
         }
@@ -71,7 +71,7 @@ namespace Allabex.CryptoModule.Web
         public static async Task<IActionResult> GetFile(HttpContext context)
         {
             var name = (await ReadManifestAsync())?.FileName;
-            var path = Path.Combine(s_folder, name ?? string.Empty);
+            var path = Path.Combine(m_folder, name ?? string.Empty);
             if (string.IsNullOrEmpty(name) || !File.Exists(path))
             {
                 return new NotFoundObjectResult("Файл модуля подписи не найден");
@@ -85,7 +85,7 @@ namespace Allabex.CryptoModule.Web
 
         private static async Task<GetVersionResult> ReadManifestAsync()
         {
-            var path = Path.Combine(s_folder ?? throw new InvalidOperationException("Модуль подписи не инициализирован (Module.Init)."), MANIFEST);
+            var path = Path.Combine(m_folder ?? throw new InvalidOperationException("Модуль подписи не инициализирован (Module.Init)."), MANIFEST);
             if (!File.Exists(path))
             {
                 return null;

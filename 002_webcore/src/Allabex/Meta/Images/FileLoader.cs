@@ -13,7 +13,7 @@ namespace Allabex.Meta.Images
     /// </summary>
     public class FileLoader
     {
-        private static readonly ConcurrentDictionary<string, FileLoader> s_loaders = new ConcurrentDictionary<string, FileLoader>(StringComparer.OrdinalIgnoreCase);
+        private static readonly ConcurrentDictionary<string, FileLoader> m_loaders = new ConcurrentDictionary<string, FileLoader>(StringComparer.OrdinalIgnoreCase);
 
         private readonly ImagesSettings m_settings;
 
@@ -27,12 +27,12 @@ namespace Allabex.Meta.Images
         /// </summary>
         public static FileLoader Get(DataSource dataSource)
         {
-            return dataSource?.Connection == null ? null : s_loaders.TryGetValue(Key(dataSource), out var loader) ? loader : null;
+            return dataSource?.Connection == null ? null : m_loaders.TryGetValue(Key(dataSource), out var loader) ? loader : null;
         }
 
         internal static void Register(DataSource dataSource, FileLoader loader)
         {
-            s_loaders[Key(dataSource)] = loader;
+            m_loaders[Key(dataSource)] = loader;
         }
 
         /// <summary>

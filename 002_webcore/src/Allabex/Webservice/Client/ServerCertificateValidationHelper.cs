@@ -11,7 +11,7 @@ namespace Allabex.Webservice.Client
     /// </summary>
     public static class ServerCertificateValidationHelper
     {
-        private static readonly ConcurrentDictionary<string, (bool CheckHost, bool CheckRevocation)> s_trustedServers = new ConcurrentDictionary<string, (bool, bool)>(StringComparer.OrdinalIgnoreCase);
+        private static readonly ConcurrentDictionary<string, (bool CheckHost, bool CheckRevocation)> m_trustedServers = new ConcurrentDictionary<string, (bool, bool)>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Сертификат принимается без ошибок, а для доверенного сервера — с ошибками, которые для него
@@ -24,7 +24,7 @@ namespace Allabex.Webservice.Client
                 return true;
             }
 
-            if (request?.RequestUri == null || !s_trustedServers.TryGetValue(request.RequestUri.Host, out var trust))
+            if (request?.RequestUri == null || !m_trustedServers.TryGetValue(request.RequestUri.Host, out var trust))
             {
                 return false;
             }
@@ -44,7 +44,7 @@ namespace Allabex.Webservice.Client
         {
             if (Uri.TryCreate(address, UriKind.Absolute, out var uri))
             {
-                s_trustedServers[uri.Host] = (checkRemoteCertificateHost, checkRemoteCertificateRevocationList);
+                m_trustedServers[uri.Host] = (checkRemoteCertificateHost, checkRemoteCertificateRevocationList);
             }
         }
     }

@@ -30,7 +30,7 @@ namespace Allabex.WinCrypto.XML
         /// <summary>
         /// Алгоритмы подписи и хэширования XMLDSig по OID алгоритма открытого ключа.
         /// </summary>
-        private static readonly Dictionary<string, (string Signature, string Digest)> s_algorithms = new Dictionary<string, (string, string)>
+        private static readonly Dictionary<string, (string Signature, string Digest)> m_algorithms = new Dictionary<string, (string, string)>
         {
             ["1.2.643.7.1.1.1.1"] = ("urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-256",
                 "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256"),
@@ -59,7 +59,7 @@ namespace Allabex.WinCrypto.XML
 
             if (!keepAlgorithms)
             {
-                if (pubkeyAlgOid == null || !s_algorithms.TryGetValue(pubkeyAlgOid.Trim(), out var algorithms))
+                if (pubkeyAlgOid == null || !m_algorithms.TryGetValue(pubkeyAlgOid.Trim(), out var algorithms))
                 {
                     throw new ArgumentException($"Неизвестный алгоритм открытого ключа {pubkeyAlgOid}.", nameof(pubkeyAlgOid));
                 }

@@ -15,7 +15,7 @@ namespace Allabex.Core.Configuration.SqlConfig
     {
         public static readonly TimeSpan Lifetime = TimeSpan.FromMinutes(30);
 
-        private static readonly JsonSerializerSettings s_serializerSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All };
+        private static readonly JsonSerializerSettings m_serializerSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All };
 
         private readonly string m_connectionString;
         private volatile bool m_tableCreated;
@@ -59,13 +59,13 @@ namespace Allabex.Core.Configuration.SqlConfig
             using var command = await CreateCommandAsync("SELECT value FROM session_cache WHERE client_id = @client AND cache_key = @key AND expires_at > @now", ("client", clientId ?? ""), ("key", key), ("now", Now)).ConfigureAwait(false);
             using var connection = command.Connection;
             var value = await command.ExecuteScalarAsync().ConfigureAwait(false) as string;
-            return value == null ? null : JsonConvert.DeserializeObject(value, s_serializerSettings);
+            return value == null ? null : JsonConvert.DeserializeObject(value, m_serializerSettings);
         }
 
         protected async Task WriteAsync(string clientId, string key, object value)
         {
             using var command = await CreateCommandAsync("INSERT INTO session_cache (client_id, cache_key, value, expires_at) VALUES (@client, @key, @value, @expires) ON CONFLICT (client_id, cache_key) DO UPDATE SET value = excluded.value, expires_at = excluded.expires_at",
-                ("client", clientId ?? ""), ("key", key), ("value", JsonConvert.SerializeObject(value, s_serializerSettings)), ("expires", Now + (long)Lifetime.TotalSeconds)).ConfigureAwait(false);
+                ("client", clientId ?? ""), ("key", key), ("value", JsonConvert.SerializeObject(value, m_serializerSettings)), ("expires", Now + (long)Lifetime.TotalSeconds)).ConfigureAwait(false);
             using var connection = command.Connection;
             await command.ExecuteNonQueryAsync().ConfigureAwait(false);
         }

@@ -27,7 +27,7 @@ namespace Allabex.Core.Data.SqlTrace
             "Allabex.Core.Configuration.SqlConfig", "Allabex.Core.Chips", "Allabex.Core.Licensing"
         };
 
-        private static readonly ConcurrentDictionary<SqlTraceModel, ConcurrentQueue<SniffedQueryResult>> s_traces =
+        private static readonly ConcurrentDictionary<SqlTraceModel, ConcurrentQueue<SniffedQueryResult>> m_traces =
             new ConcurrentDictionary<SqlTraceModel, ConcurrentQueue<SniffedQueryResult>>();
 
         /// <summary>
@@ -64,8 +64,8 @@ namespace Allabex.Core.Data.SqlTrace
         /// </summary>
         public static object GetSniffMode(SqlTraceIdentifier identifier)
         {
-            var model = s_traces.Keys.FirstOrDefault(trace => ReferenceEquals(trace.OutcomeIdentifier, identifier))
-                        ?? s_traces.Keys.FirstOrDefault(trace => Matches(trace.OutcomeIdentifier as SqlTraceIdentifier, identifier?.ClientAppId, identifier?.DatabaseName));
+            var model = m_traces.Keys.FirstOrDefault(trace => ReferenceEquals(trace.OutcomeIdentifier, identifier))
+                        ?? m_traces.Keys.FirstOrDefault(trace => Matches(trace.OutcomeIdentifier as SqlTraceIdentifier, identifier?.ClientAppId, identifier?.DatabaseName));
             return model?.SniffMode ?? new SqlSniffMode();
         }
 
@@ -74,7 +74,7 @@ namespace Allabex.Core.Data.SqlTrace
         /// </summary>
         public static void Register(SqlTraceModel model)
         {
-            s_traces.TryAdd(model, new ConcurrentQueue<SniffedQueryResult>());
+            m_traces.TryAdd(model, new ConcurrentQueue<SniffedQueryResult>());
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace Allabex.Core.Data.SqlTrace
         /// </summary>
         public static void Unregister(SqlTraceModel model)
         {
-            s_traces.TryRemove(model, out _);
+            m_traces.TryRemove(model, out _);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace Allabex.Core.Data.SqlTrace
         public static IList<SniffedQueryResult> Take(SqlTraceModel model)
         {
             var result = new List<SniffedQueryResult>();
-            if (s_traces.TryGetValue(model, out var queue))
+            if (m_traces.TryGetValue(model, out var queue))
             {
                 while (queue.TryDequeue(out var query))
                 {
@@ -133,7 +133,7 @@ namespace Allabex.Core.Data.SqlTrace
             }
 
             var mode = settings?.SniffMode;
-            if (mode == null || !mode.Enabled || s_traces.IsEmpty)
+            if (mode == null || !mode.Enabled || m_traces.IsEmpty)
             {
                 return;
             }
@@ -142,7 +142,7 @@ namespace Allabex.Core.Data.SqlTrace
             {
                 var query = CreateResult(settings, command, beginUtcTime, mode.WithResults ? result : null, error, caller);
                 var sniffed = false;
-                foreach (var pair in s_traces)
+                foreach (var pair in m_traces)
                 {
                     var traceMode = pair.Key.SniffMode;
                     if (!Matches(pair.Key.OutcomeIdentifier as SqlTraceIdentifier, settings.ClientAppId, settings.DataBase)
@@ -241,7 +241,7 @@ namespace Allabex.Core.Data.SqlTrace
         public static MethodBase GetCaller(ConnectionSettings settings)
         {
             var mode = settings?.SniffMode;
-            if (mode == null || !mode.Enabled || s_traces.IsEmpty)
+            if (mode == null || !mode.Enabled || m_traces.IsEmpty)
             {
                 return null;
             }

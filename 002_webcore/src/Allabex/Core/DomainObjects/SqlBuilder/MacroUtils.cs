@@ -7,7 +7,7 @@ namespace Allabex.Core.DomainObjects.SqlBuilder
     /// </summary>
     public static class MacroUtils
     {
-        private static readonly Regex s_declaration = new Regex(@"^\s*<\?xml[^>]*\?>", RegexOptions.Compiled);
+        private static readonly Regex m_declaration = new Regex(@"^\s*<\?xml[^>]*\?>", RegexOptions.Compiled);
 
         /// <summary>
         /// Убирает из текста макроса объявление XML (его кодировка относится к файлу, а не к строке)
@@ -20,7 +20,7 @@ namespace Allabex.Core.DomainObjects.SqlBuilder
                 return null;
             }
 
-            return s_declaration.Replace(macro, string.Empty).Trim();
+            return m_declaration.Replace(macro, string.Empty).Trim();
         }
     }
 }

@@ -8,14 +8,14 @@ namespace Allabex.Core.Serialization.Json
     /// </summary>
     public static class JsonInitializer
     {
-        private static readonly List<JsonConverter> s_converters = new List<JsonConverter>();
+        private static readonly List<JsonConverter> m_converters = new List<JsonConverter>();
 
         /// <summary>
         /// Устанавливает настройки JsonConvert по умолчанию с зарегистрированными конвертерами.
         /// </summary>
         public static void RegisterConverters()
         {
-            JsonConvert.DefaultSettings = () => new JsonSerializerSettings { Converters = new List<JsonConverter>(s_converters) };
+            JsonConvert.DefaultSettings = () => new JsonSerializerSettings { Converters = new List<JsonConverter>(m_converters) };
         }
 
         /// <summary>
@@ -23,7 +23,7 @@ namespace Allabex.Core.Serialization.Json
         /// </summary>
         public static void RegisterConverters(params JsonConverter[] converters)
         {
-            s_converters.AddRange(converters);
+            m_converters.AddRange(converters);
             RegisterConverters();
         }
     }

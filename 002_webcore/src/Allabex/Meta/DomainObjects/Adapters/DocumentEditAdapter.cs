@@ -21,7 +21,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
     /// </summary>
     public class DocumentEditAdapter : IAdapter
     {
-        private static readonly Regex s_identifier = new Regex("^[A-Za-z_][A-Za-z0-9_]*$", RegexOptions.Compiled);
+        private static readonly Regex m_identifier = new Regex("^[A-Za-z_][A-Za-z0-9_]*$", RegexOptions.Compiled);
 
         private const string AliasesSql =
             "SELECT a.ord, a.name, a.key_field, a.parent_ord, a.parent_column, a.child_column " +
@@ -85,7 +85,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
         /// </summary>
         private static string Identifier(string name)
         {
-            if (string.IsNullOrEmpty(name) || !s_identifier.IsMatch(name))
+            if (string.IsNullOrEmpty(name) || !m_identifier.IsMatch(name))
             {
                 throw new SoftException($"Недопустимое имя в метаданных объекта: '{name}'.");
             }

@@ -22,7 +22,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
     /// </summary>
     public abstract class MetaObjectAdapter : IAdapter
     {
-        private static readonly Regex s_procedureName = new Regex(@"^dbo\.[A-Za-z_][A-Za-z0-9_]*$", RegexOptions.Compiled);
+        private static readonly Regex m_procedureName = new Regex(@"^dbo\.[A-Za-z_][A-Za-z0-9_]*$", RegexOptions.Compiled);
 
         /// <summary>
         /// Аргументы запроса на подключении и с режимом лицензирования вызова.
@@ -91,7 +91,7 @@ namespace Allabex.Meta.DomainObjects.Adapters
         protected static async Task<string> AssertProcedureAsync(CommandArguments args, string name, CancellationToken cancellationToken)
         {
             var trimmed = name?.Trim();
-            if (string.IsNullOrEmpty(trimmed) || !s_procedureName.IsMatch(trimmed))
+            if (string.IsNullOrEmpty(trimmed) || !m_procedureName.IsMatch(trimmed))
             {
                 throw new SoftException($"Недопустимое имя процедуры '{name}'.");
             }

@@ -13,7 +13,7 @@ namespace Allabex.Meta.DomainObjects.Scripting
     /// </summary>
     public static class LogicalAnalyzer
     {
-        private static readonly Regex s_field = new Regex(@"\[([^\]]+)\]", RegexOptions.Compiled);
+        private static readonly Regex m_field = new Regex(@"\[([^\]]+)\]", RegexOptions.Compiled);
 
         /// <summary>
         /// Вычисляет условие: поля [имя] берутся из значений документа <paramref name="info"/> или из
@@ -49,7 +49,7 @@ namespace Allabex.Meta.DomainObjects.Scripting
                 }
             }
 
-            var expression = s_field.Replace(condition, match =>
+            var expression = m_field.Replace(condition, match =>
             {
                 var name = match.Groups[1].Value.Trim();
                 if (!values.TryGetValue(name, out var value))

@@ -16,7 +16,7 @@ namespace Allabex.Meta.DomainObjects.Adapters.MacroAdapters
     /// </summary>
     public class GetDocFilterAdapter : MetaObjectAdapter
     {
-        private static readonly Dictionary<string, string> s_operations = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        private static readonly Dictionary<string, string> m_operations = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             { "=", "равно" },
             { "<>", "не равно" },
@@ -76,7 +76,7 @@ namespace Allabex.Meta.DomainObjects.Adapters.MacroAdapters
             foreach (var condition in conditions)
             {
                 var title = titles.Values.FirstOrDefault(schema => string.Equals(schema.ColumnName, condition.Column, StringComparison.OrdinalIgnoreCase))?.Title ?? condition.Column;
-                var line = $"«{title}» {s_operations[condition.Operation.Trim()]} {condition.Value}";
+                var line = $"«{title}» {m_operations[condition.Operation.Trim()]} {condition.Value}";
                 outcome.StrList.Add(outcome.StrList.Count == 0 ? line : union + " " + line);
             }
 
@@ -91,7 +91,7 @@ namespace Allabex.Meta.DomainObjects.Adapters.MacroAdapters
                 throw new SoftException("Не заданы условия поиска документа.");
             }
 
-            var unknown = conditions.FirstOrDefault(condition => condition.Operation == null || !s_operations.ContainsKey(condition.Operation.Trim()));
+            var unknown = conditions.FirstOrDefault(condition => condition.Operation == null || !m_operations.ContainsKey(condition.Operation.Trim()));
             if (unknown != null)
             {
                 throw new SoftException($"Неизвестная операция '{unknown.Operation}' в условии на поле {unknown.Column}.");

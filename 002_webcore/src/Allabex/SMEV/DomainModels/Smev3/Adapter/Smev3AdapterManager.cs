@@ -25,14 +25,14 @@ namespace Allabex.SMEV.DomainModels.Smev3.Adapter
     /// </summary>
     public static class Smev3AdapterManager
     {
-        private static ILifetimeScope s_scope;
+        private static ILifetimeScope m_scope;
 
         /// <summary>
         /// Контейнер, из которого берутся части обмена.
         /// </summary>
         internal static void Initialize(ILifetimeScope scope)
         {
-            Volatile.Write(ref s_scope, scope);
+            Volatile.Write(ref m_scope, scope);
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace Allabex.SMEV.DomainModels.Smev3.Adapter
 
         private static (Smev3Adapter, Smev3Transport) Resolve(ILifetimeScope scope)
         {
-            var container = scope ?? Volatile.Read(ref s_scope) ?? throw new InvalidOperationException("Обмен СМЭВ 3 не запущен (SmevInitializer.Start).");
+            var container = scope ?? Volatile.Read(ref m_scope) ?? throw new InvalidOperationException("Обмен СМЭВ 3 не запущен (SmevInitializer.Start).");
             return (container.Resolve<Smev3Adapter>(), container.Resolve<Smev3Transport>());
         }
     }

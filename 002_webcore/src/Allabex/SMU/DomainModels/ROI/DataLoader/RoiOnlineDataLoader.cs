@@ -31,7 +31,7 @@ namespace Allabex.SMU.DomainModels.ROI.DataLoader
         /// </summary>
         public const string SERVICE_ADDRESS = "SERVICE_ADDRESS";
 
-        private static readonly Regex s_cadastralNumber = new Regex(@"^\d{2}:\d{2}:\d{6,7}:\d{1,}$", RegexOptions.Compiled);
+        private static readonly Regex m_cadastralNumber = new Regex(@"^\d{2}:\d{2}:\d{6,7}:\d{1,}$", RegexOptions.Compiled);
 
         private string m_address;
         private TimeSpan m_timeout = TimeSpan.FromSeconds(30);
@@ -74,7 +74,7 @@ namespace Allabex.SMU.DomainModels.ROI.DataLoader
                     return new RoiDataResult { Cancel = true, Message = "Не заданы кадастровые номера." };
                 }
 
-                var wrong = numbers.FirstOrDefault(number => !s_cadastralNumber.IsMatch(number));
+                var wrong = numbers.FirstOrDefault(number => !m_cadastralNumber.IsMatch(number));
                 if (wrong != null)
                 {
                     return new RoiDataResult { Cancel = true, Message = $"Неверный кадастровый номер «{wrong}»: ожидается вид АА:ББ:ВВВВВВВ:КК." };
