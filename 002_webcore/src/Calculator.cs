@@ -71,9 +71,9 @@ namespace web_core
                 : cs.Attributes.ContainsKey("autostrcalculation") ? cs.Attributes["autostrcalculation"]
                 : null;
             if (calcString.IsStringEmpty()) return;
-            // True when only a string formula exists: referenced values are then quoted as text
-            // and never defaulted to "0".
-            bool noPlusgetbktext = !cs.Attributes.ContainsKey("autonumcalculation");
+            // True when the string formula is used (the numeric one is missing or empty): referenced
+            // values are then quoted as text and never defaulted to "0".
+            bool noPlusgetbktext = !cs.Attributes.ContainsKey("autonumcalculation") || cs.Attributes["autonumcalculation"].IsStringEmpty();
             // Recognises getbktext(n), column(...), gridrow(...), gridrowh(...), gridallrow(...),
             // gridgrouprow(...) and gridallrowexcept(...). An argument may carry a table prefix
             // such as '2.sum'.
@@ -99,9 +99,9 @@ namespace web_core
                 {
                     string arg = m.Captures.ToList()[0].Value;
                     var fargs = arg.Replace(")", "").Replace("'", "").Split('(');
-                    // When there is no "n." prefix, the current table is used, though here it is
-                    // given as the 0-based index rather than the 1-based order.
-                    var tableOrder = fargs[1].IndexOf('.') > -1 ? fargs[1].Split('.')[0] : myTableIndex.ToString();
+                    // When there is no "n." prefix, the current table is used, given by its 1-based
+                    // order like a prefix.
+                    var tableOrder = fargs[1].IndexOf('.') > -1 ? fargs[1].Split('.')[0] : (myTableIndex + 1).ToString();
                     var column = fargs[1].IndexOf('.') > -1 ? fargs[1].Split('.')[1] : fargs[1];
                     string val = "";
 
@@ -118,7 +118,7 @@ namespace web_core
                             Calc(ctrl);
 
                             // Определяем, что это вычисляемая колонка в текущей таблице. Если да, то берем значения из той же строки;
-                            if (tableOrder.IsStringsEqual(myTableIndex))
+                            if (tableOrder.IsStringsEqual(myTableIndex + 1))
                             {
                                 val = GetValue(excludeRow, column);
                             }
@@ -126,9 +126,9 @@ namespace web_core
                             {
                                 DataTable tableL = deo.Data.Tables[Convert.ToInt32(tableOrder) - 1];
                                 // For another table, the row with the same index is used; once i
-                                // reaches that table's last row, row 0 is used instead. For
-                                // example, with 3 rows, i=2 reads row 0.
-                                var rowL = tableL.Rows[tableL.Rows.Count - 1 <= i ? 0 : i];
+                                // is past that table's last row, row 0 is used instead, and an
+                                // empty table gives no row. For example, with 3 rows, i=3 reads row 0.
+                                var rowL = tableL.Rows.Count == 0 ? null : tableL.Rows[tableL.Rows.Count <= i ? 0 : i];
                                 val = GetValue(rowL, column);
                             }
 
@@ -176,9 +176,10 @@ namespace web_core
                                 {
                                     // When the grouped table is a child of the current table, the
                                     // filter also limits rows to those linked to the current row's
-                                    // parent key.
+                                    // parent key. Both are compared as text, so an empty or textual
+                                    // key is a valid filter too.
                                     if ((myTableIndex + 1).IsStringsEqual(al.Relation.ParentTableOrder))
-                                        condition += $" AND {al.Relation.ChildColumnName}={GetValue(excludeRow, al.Relation.ParentColumnName)}";
+                                        condition += $" AND Convert({al.Relation.ChildColumnName}, 'System.String')='{GetValue(excludeRow, al.Relation.ParentColumnName).Replace("'", "''")}'";
                                 }
                                 DataRow[] rows = deo.Data.Tables[Convert.ToInt32(gcola[0]) - 1].Select(condition);
                                 decimal sma = 0;
