@@ -211,10 +211,14 @@ namespace web_core.Models.SMU
 
                             if (!objectArea.IsNullOrDBNullOrEmpty())
                             {
+                                var objectAreaUnit = Allabex.SMU.Utils.Utils.DataSetUtils.GetCellValue(dataSet, 1, 0, "ObjectAreaUnit");
+
                                 tRequiredObjectObject.Area = new Allabex.SMU.XML.Data.XML.Rosreestr.RRTRUslugi.RequestGRP.STDRequestGRP.tArea
                                 {
                                     Value = objectArea.To<decimal>(),
-                                    Unit = Allabex.SMU.Utils.Utils.DataSetUtils.GetCellValue(dataSet, 1, 0, "ObjectAreaUnit").ToString().GetEnumValueByXmlEnumValue<Allabex.SMU.XML.Data.XML.Rosreestr.RRTRUslugi.SubSchemas.Unit.dUnit>()
+                                    Unit = (!objectAreaUnit.IsNullOrDBNullOrEmpty()
+                                        ? objectAreaUnit.ToString()
+                                        : "055").GetEnumValueByXmlEnumValue<Allabex.SMU.XML.Data.XML.Rosreestr.RRTRUslugi.SubSchemas.Unit.dUnit>()
                                 };
                             }
 

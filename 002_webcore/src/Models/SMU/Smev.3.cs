@@ -171,12 +171,15 @@ namespace web_core.Models.SMU
                                     (int) Allabex.SMU.DomainObjects.Cadastre.FlatAssignationType.NotUsed)
                                     ? Allabex.SMU.XML.Data.XML.Rosreestr.Commons.Directories.AssFlat_v1_0_1.dAssFlat.
                                         Другое
+                                    : flatAssignationId == (int) Allabex.SMU.DomainObjects.Cadastre.FlatAssignationType.Nonliving
+                                    ? Allabex.SMU.XML.Data.XML.Rosreestr.Commons.Directories.AssFlat_v1_0_1.dAssFlat.
+                                        Нежилое
                                     : Allabex.SMU.XML.Data.XML.Rosreestr.Commons.Directories.AssFlat_v1_0_1.dAssFlat.
                                         Жилое
                         };
                 // flatAssignationId cannot be null here, because of the early return above.
-                // AssignationCode was already chosen: Misc and NotUsed give Другое, and every
-                // other id, Nonliving included, gives Жилое. Ids outside the four cases leave Item
+                // AssignationCode was already chosen: Misc and NotUsed give Другое, Nonliving gives
+                // Нежилое, and every other id gives Жилое. Ids outside the four cases leave Item
                 // unset.
                 switch (flatAssignationId)
                 {

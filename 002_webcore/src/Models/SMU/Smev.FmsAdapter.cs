@@ -215,7 +215,8 @@ namespace web_core.Models.SMU
 
                 /// <summary>
                 /// Builds the base parameters first, then appends the parsed address. LPLACE_REGION
-                /// is always added. The finer address parts are added only when they are non-empty.
+                /// is always added. The finer address parts are added only when they are non-empty;
+                /// the settlement goes into LPLACE_CITY only when there is no city.
                 /// </summary>
                 private static List<taskParameter> FmsCheckAdr(Smev2Data smev2Data)
                 {
@@ -224,7 +225,7 @@ namespace web_core.Models.SMU
                     AddParameter(parameters, "LPLACE_REGION", address.RegionOkato);
                     if (!string.IsNullOrEmpty(address.Rayon)) AddParameter(parameters, "LPLACE_DISTRICT", address.Rayon);
                     if (!string.IsNullOrEmpty(address.City)) AddParameter(parameters, "LPLACE_CITY", address.City);
-                    if (!string.IsNullOrEmpty(address.Npunkt)) AddParameter(parameters, "LPLACE_CITY", address.Npunkt);
+                    else if (!string.IsNullOrEmpty(address.Npunkt)) AddParameter(parameters, "LPLACE_CITY", address.Npunkt);
                     if (!string.IsNullOrEmpty(address.Street)) AddParameter(parameters, "LPLACE_STREET", address.Street);
                     if (!string.IsNullOrEmpty(address.House)) AddParameter(parameters, "LPLACE_HOUSE", address.House);
                     if (!string.IsNullOrEmpty(address.Corp)) AddParameter(parameters, "LPLACE_BUILDING", address.Corp);

@@ -114,7 +114,7 @@ namespace web_core.Models.SMU
 
     public static class BaseSmevAdapter
     {
-      public static async void GetEditOutcomeData(DocumentController documentController, BaseSmevData smevData)
+      public static async Task GetEditOutcomeData(DocumentController documentController, BaseSmevData smevData)
       {
         smevData.Data = await GetEditOutcomeData(documentController, smevData.ObjCode, smevData.Link);
       }
