@@ -60,11 +60,8 @@ namespace web_core
             dbName = dbName.Replace(":", "_");
             dbName = dbName.Replace(".", "_");
 
-            string randDigits = System.DateTime.Now.ToString("yyMMddHHmmss");
-            if (randDigits.Length > 6)
-            {
-                randDigits = randDigits.Substring(0, 5);
-            }
+            // The whole time stamp, down to the tick, keeps keys of the same database name apart.
+            string randDigits = System.DateTime.Now.ToString("yyMMddHHmmssfffffff");
             return string.Format("db_{0}_{1}", dbName, randDigits);
         }
 

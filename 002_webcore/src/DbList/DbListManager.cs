@@ -228,11 +228,11 @@ namespace web_core.DbList
 
 		void InitOutcome()
 		{
-			// Loads with m_dataSource directly, so GetDataSource must have run first or the
-			// arguments carry null.
+			// Loads with the data source that GetDataSource resolves, so the outcome may be the
+			// first thing a fresh manager loads.
 			m_outcome =
 				UserSession.GetAdapter<DbListAdapter>()
-				.LoadOutcome(new CommandArguments(m_dataSource), null);
+				.LoadOutcome(new CommandArguments(GetDataSource()), null);
 
 			// Stores the access mask under the current key so a later request with the same key
 			// can rebuild it without reloading the outcome.

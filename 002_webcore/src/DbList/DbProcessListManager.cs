@@ -31,16 +31,20 @@ namespace web_core.DbList
             // A server node yields an empty name, so the whole server is listed; any other node or
             // null uses the current database.
             string dbName = sqlAdminNavigationItem != null && sqlAdminNavigationItem.SqlAdminNodeType == SqlAdminNodeType.DBServer ? "" : m_dbDataSource.Connection.DataBase;
-            // This rewrites the connection on the shared data source instance, so it stays on the
-            // master database after this call.
-            m_dbDataSource.Connection.DataBase = m_masterDataSource.Connection.DataBase;
+            // The sessions are queried through a copy switched to the master database, so the shared
+            // data source instance keeps its own database.
+            var masterDbDataSource = new DataSource(m_dbDataSource)
+            {
+                Id = m_dbDataSource.Id,
+                Connection = { DataBase = m_masterDataSource.Connection.DataBase }
+            };
 
             var identifier = new SqlAdminDatabaseIdentifier(m_dbDataSource.Id, dbName, SqlAdminMode.PROCESS_TREE)
             {
                 MasterDataSource = m_masterDataSource
             };
 
-            var commandParams = new CommandArguments(m_dbDataSource);
+            var commandParams = new CommandArguments(masterDbDataSource);
 
             return m_adapter.LoadOutcome(commandParams, identifier);
         }
