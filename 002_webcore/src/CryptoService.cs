@@ -41,7 +41,7 @@ namespace web_core
                 cert = null;
                 logger.LogWarning(ex, "Ошибка получения сертификата из контекста");
             }
-            return cert == null || cert.Subject.Length > 0 ? string.Empty : cert.SerialNumber ?? string.Empty;
+            return cert == null || cert.Subject.Length == 0 ? string.Empty : cert.SerialNumber ?? string.Empty;
         }
         public static string GetWarningMessageBeforeCertEnd(HttpContext context, ILogger logger)
         {

@@ -63,7 +63,7 @@ namespace web_core.Extensions
 
         public CspDirectiveBuilder AllowNone()
         {
-            return Allow("none");
+            return Allow("'none'");
         }
 
         public CspDirectiveBuilder AllowAny()

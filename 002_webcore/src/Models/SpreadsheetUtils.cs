@@ -48,8 +48,10 @@ namespace web_core.Models {
                         worProcessor.LoadDocument(razorViewRendererParams.Path);
                         // The file is loaded through the document server and handed to the editor
                         // as UTF-8 RTF. The browser editor then gets one format whatever the file
-                        // type on disk.
-                        richbuilder.Open(() => System.Text.Encoding.UTF8.GetBytes(worProcessor.RtfText), DevExpress.AspNetCore.RichEdit.DocumentFormat.Rtf);
+                        // type on disk. The text is read here, since the callback runs after the
+                        // server is disposed.
+                        var rtfText = worProcessor.RtfText;
+                        richbuilder.Open(() => System.Text.Encoding.UTF8.GetBytes(rtfText), DevExpress.AspNetCore.RichEdit.DocumentFormat.Rtf);
 
                     }
                 }

@@ -37,7 +37,7 @@ namespace web_core.Models.Print
 
             file = UtilsFile.ReplaceInvalidCharacters(file);
 
-            return CompareReport2Async(UserSession, token, file, outcome, identifier, shablon, outcome.VariantName, childCode);
+            return await CompareReport2Async(UserSession, token, file, outcome, identifier, shablon, outcome.VariantName, childCode);
         }
 
         private async Task<object> CompareReport2Async(UserSession user, string token, string file, ReportOutcome outcome,
