@@ -22,7 +22,7 @@ namespace Allabex.MSS.Web.ReportService
             var newCParams = cParams;
 
             // Only when no cParams is given are they built from the period; with neither date set
-            // newCParams stays null and the Split below throws.
+            // newCParams stays null, which like an empty string yields null below.
             if (string.IsNullOrEmpty(cParams))
             {
                 try
@@ -50,7 +50,7 @@ namespace Allabex.MSS.Web.ReportService
             // The parameter string must have exactly three '@'-separated parts: names, types and
             // values, each comma-separated with equal counts, e.g.
             // "dDate1,dDate2@1,1@20240101,20240131"; anything else yields null.
-            var p = newCParams.Split('@');
+            var p = (newCParams ?? string.Empty).Split('@');
 
             if (p.Length != 3)
                 return null;
@@ -357,9 +357,9 @@ namespace Allabex.MSS.Web.ReportService
                 for (int i = 0; i < treeColumns.Length; i++)
                 {
                     var sourceTreeColumn = treeColumns[i];
-                    // Non-string cells read as null, so such a level matches null and never opens
-                    // a node after the first.
-                    var currentHeadValue = row[sourceTreeColumn] as string;
+                    // Cells are compared as the text the node is named with, so numbers, dates and
+                    // empty cells open nodes as strings do.
+                    var currentHeadValue = row[sourceTreeColumn].ToString();
 
                     if (treeValues[i] == currentHeadValue) //если данные найдены
                         continue;
@@ -409,9 +409,10 @@ namespace Allabex.MSS.Web.ReportService
                         continue;
 
                     var valueType = row[valuesTypeColumn].ToString();
-                    // A type here was collected in the first pass, so the lookup cannot miss
-                    // except for an empty string, which throws.
-                    var realColumnName = valuesTypeDictionary[valueType];
+                    // Every non-empty type was collected in the first pass; an empty one has no
+                    // column, so its value is skipped.
+                    if (!valuesTypeDictionary.TryGetValue(valueType, out var realColumnName))
+                        continue;
 
                     if (row[valuesColumns[0]] == DBNull.Value)
                         continue;
