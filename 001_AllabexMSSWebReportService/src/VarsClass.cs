@@ -33,8 +33,7 @@ namespace Allabex.MSS.Web.ReportService
 
         /// <summary>
         /// A missing "database_{year}" app setting falls back to ConnectionString; when the key
-        /// exists the string is built from the same Base fields, so the year's setting value is
-        /// never read here.
+        /// exists its value names the database, with the server and credentials of the Base fields.
         /// </summary>
         public static string ConnectionStringForYear(int year)
         {
@@ -44,7 +43,7 @@ namespace Allabex.MSS.Web.ReportService
                 return ConnectionString;
 
             var server = Base.Server;
-            var database = Base.DataBase;
+            var database = ConfigurationManager.AppSettings[dbSettingsKey];
             var user = Base.User;
             var password = Base.Password;
             
