@@ -110,11 +110,11 @@ namespace Allabex.MSS.Web.ReportService
                 }
                 #endregion
 
-                // The connection is closed only on the success path; an exception thrown before
-                // Close leaves it for the pool to reclaim.
+                // The connection is disposed on leaving the try, also when Open or Fill throws.
+                using SqlConnection conn = new SqlConnection(connectionString);
                 SqlCommand cmdParm = new SqlCommand()
                 {
-                    Connection = new SqlConnection(connectionString),
+                    Connection = conn,
                     CommandType = CommandType.Text,
                     CommandText = queryString,
                     CommandTimeout = 3600
@@ -185,9 +185,10 @@ namespace Allabex.MSS.Web.ReportService
 
             try
             {
+                using SqlConnection conn = new SqlConnection(VarsClass.ConnectionString);
                 SqlCommand cmdParm = new SqlCommand()
                 {
-                    Connection = new SqlConnection(VarsClass.ConnectionString),
+                    Connection = conn,
                     CommandType = CommandType.Text,
                     CommandText = queryString,
                     CommandTimeout = 3600
