@@ -24,7 +24,7 @@ namespace web_core
             {
                 var treeNode = GetNode(node);
 
-                if (node.DirectChildCount > 0 && !proxyNode)
+                if (node?.DirectChildCount > 0 && !proxyNode)
                 {
                     treeNode.children = GetTree(node.DirectChildren.Nodes, proxyNode);
                 }

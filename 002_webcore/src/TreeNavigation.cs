@@ -20,7 +20,8 @@ namespace web_core
             {
                 var treeNode = GetNode(node, parentNode, expandedNodes);
 
-                if (node.DirectChildCount > 0)
+                // A null node became the "no access" leaf and has no children to read.
+                if (node?.DirectChildCount > 0)
                 {
                     // The node just built is passed down so each child links back to it.
                     treeNode.children = GetTree(node.DirectChildren.Nodes, treeNode, expandedNodes);
@@ -98,7 +99,7 @@ namespace web_core
             {
                 var treeNode = GetNode(node, expandedNodes);
 
-                if (node.DirectChildCount > 0)
+                if (node?.DirectChildCount > 0)
                     treeNode.children = GetTree(node.DirectChildren.Nodes, expandedNodes);
 
                 result.Add(treeNode);

@@ -34,7 +34,7 @@ namespace web_core
                 UsersGroupsTreeNode usersGroupsTreeNode = GetNode(node);
                 // With proxyNode set, only the given level is returned and children are never
                 // built, so deeper levels must be fetched separately.
-                if ((node.DirectChildCount > 0) && !proxyNode)
+                if ((node?.DirectChildCount > 0) && !proxyNode)
                 {
                     usersGroupsTreeNode.children = GetTree(node.DirectChildren.Nodes, proxyNode);
                 }

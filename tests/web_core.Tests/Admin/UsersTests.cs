@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using Allabex.Core.DomainObjects.Nodes;
+using Allabex.Core.Tree;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -135,6 +137,26 @@ namespace web_core.Tests.Admin
             Assert.Equal(m_prefix + "_doc1", (string)outcome["Data"]["users_groups"][0]["name"]);
             Assert.Equal(m_group, (int)outcome["Data"]["users_group_member"][0]["group_link"]);
             Assert.Equal(7, (int)outcome["Data"]["users_bcorr"][0]["bcorr"]);
+        }
+
+        [Fact]
+        public void ANodeTheUserMayNotSeeBecomesTheNoAccessLeafInEachTree()
+        {
+            var nodes = new INode<INavigationItem>[] { null };
+
+            Assert.Equal("-1", TreeNavigation.GetTree(nodes).Single().id);
+            Assert.Equal("-1", TreeNavigationCheck.GetTree(nodes, null).Single().id);
+            Assert.Equal("-1", (string)JToken.FromObject(TreeList.GetTree(nodes).Single())["id"]);
+            Assert.Equal("-1", UsersTreeList.GetTree(nodes).Single().id);
+        }
+
+        [Fact]
+        public void TheCheckedTreeWritesANumericColourAsHex()
+        {
+            var tree = new NodeTree<INavigationItem>();
+            tree.AddChild(new NavigationItem { NodeId = "1", Name = "Красный", Color = "-65536" });
+
+            Assert.Equal("#ff0000", TreeNavigationCheck.GetTree(tree.DirectChildren.Nodes, null).Single().nodeTextColor);
         }
     }
 }
