@@ -62,10 +62,10 @@ namespace web_core
                 result += (result.Length == 1 ? "" : ",") + "{";
                 //сначала поля
                 result = dc.Cast<DataColumn>().Where(column => column.ColumnName != "LINK" && column.ColumnName != "LINK_SELF")
-                .Aggregate(result, (current, column) => current + string.Format("\"{0}\":\"{1}\",", column.ColumnName, row[column.ColumnName]));
+                .Aggregate(result, (current, column) => current + string.Format("\"{0}\":{1},", column.ColumnName, JsonConvert.ToString(row[column.ColumnName].ToString())));
 
                 string key = row["link"].ToString();
-                result += string.Format("id: '{1}', cls: 'ks-tree-node tree-node{0}'", depth, idPrefix + "_node_" + key);
+                result += string.Format("id: {1}, cls: 'ks-tree-node tree-node{0}'", depth, JsonConvert.ToString(idPrefix + "_node_" + key, '\''));
                 // Only the "cnt" values of the rows in this call are summed, not those of their
                 // descendants; a missing column or a DBNull adds zero. The cast requires the
                 // column to hold an int.

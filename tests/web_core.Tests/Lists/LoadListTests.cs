@@ -1,6 +1,8 @@
+using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using web_core.Tests.Desktops;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using web_core.Tests.Data;
 
@@ -52,6 +54,20 @@ namespace web_core.Tests.Lists
             var message = await m_host.LoadErrorAsync(clientId, "/LoadList/LoadList", new { identifier = new { ObjectCode = "NO_SUCH_OBJECT" } });
 
             Assert.Equal("Объект NO_SUCH_OBJECT не найден.", message);
+        }
+
+        [Fact]
+        public void TreeOfRowsKeepsQuotesBackslashesAndLineBreaksOfTheirValues()
+        {
+            var table = new DataTable();
+            table.Columns.Add("link");
+            table.Columns.Add("LINK_SELF");
+            table.Columns.Add("name");
+            table.Rows.Add("1", null, "ООО \"Север\"\\юг\nфилиал");
+
+            var tree = JArray.Parse(UtilsConvert.GetJsonTreeFromDataTable(table, "all", false, "t"));
+
+            Assert.Equal("ООО \"Север\"\\юг\nфилиал", (string)tree[0]["name"]);
         }
     }
 }
