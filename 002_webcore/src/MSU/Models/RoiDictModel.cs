@@ -90,11 +90,15 @@ namespace web_core.MSU.Models
 
             // Returned as is when there are no loaders.
             RoiDataResult dataResult = new RoiDataResult { Cancel = true, Message = "Нет загрузчиков данных"};
-            // Loaders run one after another, and each one parses the address again. Each result
-            // replaces the last, so only the final loader's result is returned.
+            // Loaders run one after another, and each one parses the address again. The first
+            // loader that succeeds gives the result; a failed one hands over to the next.
             foreach (RoiDataLoaderBase loader in loaders)
             {
                 dataResult = await dataLoadAsync(dataSource, loader, identifier, cancellationToken);
+                if (!dataResult.Cancel && string.IsNullOrEmpty(dataResult.Message))
+                {
+                    break;
+                }
             }
            
             return dataResult;
