@@ -108,7 +108,7 @@ namespace web_core
                 default:
                     // Any other explicit dbo. name has to pass DictionaryAdapter.AssertSpName, and
                     // its result replaces SPName.
-                    if (di.FilterData.SPName.StartsWith("dbo."))
+                    if (di.FilterData.SPName.StartsWith("dbo.", StringComparison.OrdinalIgnoreCase))
                     {
                         string result = DictionaryAdapter.AssertSpName(CoreManager.CreateCommandArguments(userSession), di);
                         di.FilterData.SPName = result;
