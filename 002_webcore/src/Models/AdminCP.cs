@@ -84,8 +84,8 @@ namespace web_core.Models
         }
 
         /// <summary>
-        /// "%app%" expands to the parent of the startup folder, and the resolved path must contain
-        /// that folder.
+        /// "%app%" expands to the parent of the startup folder, and the resolved path must lie
+        /// inside that folder.
         /// </summary>
         public static void ValidateNotificationsFilePath(string filePath)
         {
@@ -97,8 +97,9 @@ namespace web_core.Models
             var rootDir = Directory.GetParent(ApplicationContext.Current.StartupPath).FullName;
             var fullPath = filePath.Replace("%app%", rootDir);
             fullPath = Path.GetFullPath(fullPath);
-            // Resolving the full path first collapses ".." segments before the folder check.
-            var isFileExists = fullPath.Contains(rootDir);
+            // Resolving the full path first collapses ".." segments before the folder check; the
+            // folder is matched with its separator, so a sibling folder with a longer name is outside.
+            var isFileExists = fullPath.StartsWith(rootDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal);
             if (!isFileExists)
             {
                 throw new Exception("Некорректный путь");

@@ -130,8 +130,10 @@ namespace web_core.Tests.Admin
             var key = await SignInAsync(clientId);
 
             var result = await AdminFactory.ReadJsonAsync(await m_factory.PostFormAsync(clientId, "/CPanel/SaveNotificationPath", ("key", key), ("filePath", "%app%/../../outside.json")));
+            var sibling = await AdminFactory.ReadJsonAsync(await m_factory.PostFormAsync(clientId, "/CPanel/SaveNotificationPath", ("key", key), ("filePath", "%app%-copy/notices.json")));
 
             Assert.Equal(-1, (int)result["Result"]);
+            Assert.Equal(-1, (int)sibling["Result"]);
         }
 
         [Fact]
