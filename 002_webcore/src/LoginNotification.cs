@@ -1,5 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
+using Ganss.Xss;
 
 namespace web_core
 {
@@ -21,16 +22,12 @@ namespace web_core
             }
             set
             {
-                // Whole script and style blocks are removed first, then every quoted javascript:
-                // value is replaced with an empty quoted string. A match needs both the opening
-                // and the closing tag.
+                // The HTML sanitizer keeps only allowed tags, attributes and URL schemes: script
+                // and style blocks, event handlers and javascript: links are removed, the
+                // formatting stays.
                 if (value != null)
                 {
-                    Regex regex = new Regex(@"(\<script(.+?)\</script\>)|(\<style(.+?)\</style\>)", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-                    _html = regex.Replace(value, "");
-                    
-                    Regex r2 = new Regex(@"(""|')javascript:(.+?)(""|')", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-                    _html = r2.Replace(_html, "\"\"");
+                    _html = new HtmlSanitizer().Sanitize(value);
                 }
                 else
                 {

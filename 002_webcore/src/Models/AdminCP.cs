@@ -4,6 +4,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Ganss.Xss;
 using Allabex.Core;
 using Allabex.Core.Configuration;
 using Allabex.Core.Data;
@@ -118,13 +119,12 @@ namespace web_core.Models
 
         public static void RemoveXSSFromNotifications(List<LoginNotification> notifications)
         {
-            // Cuts script and style blocks, matching across lines and ignoring case; each block is
-            // non-greedy, so text between two blocks is kept.
-            var scriptRegEx = new Regex(@"(\<script(.+?)\</script\>)|(\<style(.+?)\</style\>)",
-                RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            // The HTML sanitizer keeps only allowed tags, attributes and URL schemes: script and
+            // style blocks, event handlers and script links go, the formatting stays.
+            var sanitizer = new HtmlSanitizer();
             foreach (var notification in notifications)
             {
-                notification.html = scriptRegEx.Replace(notification.html, "");
+                notification.html = sanitizer.Sanitize(notification.html);
             }
         }
 
