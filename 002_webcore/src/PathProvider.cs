@@ -355,6 +355,9 @@ namespace web_core
 
 		public static string IncomesBPMNEodFolderPathPhis(string folderName, string fileName)
 		{
+			folderName = UtilsFile.ReplaceInvalidCharacters(folderName);
+			fileName = UtilsFile.ReplaceInvalidCharacters(fileName);
+
 			string path = Path.GetFullPath(PhysicalPath + "/temp/BPMNEOD/" + folderName);
 			if (!Directory.Exists(path))
 				Directory.CreateDirectory(path);

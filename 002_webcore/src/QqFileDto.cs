@@ -11,12 +11,12 @@ namespace web_core
         public int Size { get; set; }
 
         /// <summary>
-        /// Path.GetFileName strips any directory part from Uuid and Name, so both stay one level
-        /// under the uploads root.
+        /// Path.GetFileName strips any directory part from Uuid and Name, and the upload folder's
+        /// name loses "..", as the upload's own does, so both stay under the uploads root.
         /// </summary>
         public string GetFullName()
         {
-            return Path.GetFullPath(Path.Combine(PathProvider.GetCommonPhysicalToUploads() , Path.GetFileName(Uuid), Path.GetFileName(Name)));
+            return Path.GetFullPath(Path.Combine(PathProvider.GetCommonPhysicalToUploads() , UtilsFile.ReplaceInvalidCharacters(Path.GetFileName(Uuid)), Path.GetFileName(Name)));
         }
     }
 }
