@@ -86,7 +86,7 @@ namespace web_core.Controllers
 			catch (Exception ex)
 			{
 				Logger.LogWarning(ex, "Ошибка загрузки файла");
-				return NotFound(ex);
+				return NotFound();
 			}
 
 			FileInfo info = new FileInfo(PathToFile) { IsReadOnly = false };
@@ -119,6 +119,8 @@ namespace web_core.Controllers
 				{
 					fstream.Seek(qqpartbyteoffset, SeekOrigin.Begin);
 					await stream.CopyToAsync(fstream);
+					// The last (or only) part ends the file: what a longer earlier upload of the same name left goes.
+					if (qqpartindex >= qqtotalparts - 1) fstream.SetLength(fstream.Position);
 				}
 
 				if (qqpartindex == qqtotalparts - 1)

@@ -73,13 +73,16 @@ namespace web_core.Tests.Files
         }
 
         [Fact]
-        public async Task UnknownFileIdIsNotFound()
+        public async Task UnknownFileIdAndADownloadWithoutASessionAreNotFound()
         {
             var (client, _) = await m_factory.SignInAsync();
 
             var response = await client.GetAsync("/File/Get?id=" + Guid.NewGuid().ToString("N"));
+            var download = await m_factory.CreateClient().PostAsync("/File/DownLoad", new FormUrlEncodedContent(new Dictionary<string, string> { ["fileName"] = "report.pdf" }));
 
             Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, download.StatusCode);
+            Assert.DoesNotContain("Exception", await download.Content.ReadAsStringAsync());
         }
     }
 }
