@@ -52,9 +52,9 @@ namespace web_core.Models
                     throw new FileNotFoundException("The file was not found.", PathToFile);
                 }
 
-                // The file opens with default sharing for reading only, so another writer cannot
-                // open it during the transfer.
-                await using (var file = new FileStream(PathToFile, FileMode.Open))
+                // The file opens for reading, with default sharing for reading only, so another
+                // writer cannot open it during the transfer.
+                await using (var file = new FileStream(PathToFile, FileMode.Open, FileAccess.Read))
                 {
                     using (var r = new BinaryReader(file))
                     {
@@ -137,7 +137,7 @@ namespace web_core.Models
                     throw new FileNotFoundException("The file was not found.", PathToFile);
                 }
 
-                using (var file = new FileStream(PathToFile, FileMode.Open))
+                using (var file = new FileStream(PathToFile, FileMode.Open, FileAccess.Read))
                 {
                     context.HttpContext.Response.StatusCode = 200;
                     using (var r = new BinaryReader(file))

@@ -60,7 +60,7 @@ namespace web_core.Models
             
             // The filename is percent-encoded as UTF-8 in the filename* form so that non-ASCII
             // names survive in the header.
-            context.HttpContext.Response.Headers.TryAdd("Content-Disposition", $"attachment; filename*=UTF-8''{HttpUtility.UrlEncode(result.FileName, Encoding.UTF8)}");
+            context.HttpContext.Response.Headers.TryAdd("Content-Disposition", $"attachment; filename*=UTF-8''{Uri.EscapeDataString(result.FileName)}");
             context.HttpContext.Response.Headers.TryAdd("Content-Length", $"{file.Length - startBytes}");
             context.HttpContext.Response.Headers.TryAdd("Connection", "Keep-Alive");
 
