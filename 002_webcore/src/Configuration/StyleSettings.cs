@@ -22,9 +22,8 @@ namespace web_core.Configuration {
             try {
                 var builder = new StringBuilder();
                 foreach (var element in FavIcons) {
-                    // The pre-formatted text is used again as a format string, so a brace inside a
-                    // tag's attributes throws and the whole result becomes empty.
-                    builder.AppendFormat(string.Format("{0}\r\n", element));
+                    // Each tag is written as it is, one per line; a brace in its attributes is kept.
+                    builder.AppendFormat("{0}\r\n", element);
                 }
                 return builder.ToString();
             } catch {

@@ -25,9 +25,8 @@ namespace web_core.Controllers
         [HttpPost("~/cspreport")]
         public IActionResult CspReport([FromBody] CspReportRequest request)
         {
-            // Throws if the body lacks a csp-report object, since CspReport is dereferenced
-            // without a check.
-            Logger.LogWarning("CSP Violation: " + request.CspReport.DocumentUri + ", " + request.CspReport.BlockedUri);
+            // A body without a csp-report object (or none) is logged with empty addresses.
+            Logger.LogWarning("CSP Violation: " + request?.CspReport?.DocumentUri + ", " + request?.CspReport?.BlockedUri);
 
             return Ok();
         }

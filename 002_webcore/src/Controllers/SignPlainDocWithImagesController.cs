@@ -28,10 +28,9 @@ namespace web_core.Controllers
         {
             foreach (var item in data)
             {
-                if (!item.IsOD)
+                // As in GetDataForSign, empty text stays empty, not base64.
+                if (!item.IsOD && !String.IsNullOrEmpty(item.Data))
                 {
-                    // Unlike GetDataForSign, there is no empty check here, so null Data on a text
-                    // item makes GetBytes throw.
                     item.Data = Convert.ToBase64String(SigningDbTextEncoding.GetBytes(item.Data));
                 }
             }
