@@ -4,6 +4,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Ganss.Xss;
 using Allabex.Core;
 using Allabex.Core.Configuration;
 using Allabex.Core.Data;
@@ -84,8 +85,8 @@ namespace web_core.Models
         }
 
         /// <summary>
-        /// "%app%" expands to the parent of the startup folder, and the resolved path must contain
-        /// that folder.
+        /// "%app%" expands to the parent of the startup folder, and the resolved path must lie
+        /// inside that folder.
         /// </summary>
         public static void ValidateNotificationsFilePath(string filePath)
         {
@@ -97,8 +98,9 @@ namespace web_core.Models
             var rootDir = Directory.GetParent(ApplicationContext.Current.StartupPath).FullName;
             var fullPath = filePath.Replace("%app%", rootDir);
             fullPath = Path.GetFullPath(fullPath);
-            // Resolving the full path first collapses ".." segments before the folder check.
-            var isFileExists = fullPath.Contains(rootDir);
+            // Resolving the full path first collapses ".." segments before the folder check; the
+            // folder is matched with its separator, so a sibling folder with a longer name is outside.
+            var isFileExists = fullPath.StartsWith(rootDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal);
             if (!isFileExists)
             {
                 throw new Exception("Некорректный путь");
@@ -117,13 +119,12 @@ namespace web_core.Models
 
         public static void RemoveXSSFromNotifications(List<LoginNotification> notifications)
         {
-            // Cuts script and style blocks, matching across lines and ignoring case; each block is
-            // non-greedy, so text between two blocks is kept.
-            var scriptRegEx = new Regex(@"(\<script(.+?)\</script\>)|(\<style(.+?)\</style\>)",
-                RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            // The HTML sanitizer keeps only allowed tags, attributes and URL schemes: script and
+            // style blocks, event handlers and script links go, the formatting stays.
+            var sanitizer = new HtmlSanitizer();
             foreach (var notification in notifications)
             {
-                notification.html = scriptRegEx.Replace(notification.html, "");
+                notification.html = sanitizer.Sanitize(notification.html);
             }
         }
 
