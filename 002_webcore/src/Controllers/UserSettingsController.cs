@@ -35,6 +35,7 @@ namespace web_core.Controllers
         public async Task<object> GetData(string ObjCode, int uid)
         {
             uid = CheckUserId(uid);
+            CheckPermission(uid);
             var identifier = new ObjSettingsIdentifier
                              {
                                  ObjCode = ObjCode,
@@ -246,7 +247,7 @@ namespace web_core.Controllers
         /// <returns></returns>
         public string DecryptPassword(string pass)
         {
-            if (!UserSession.IsAuthorized) return null;
+            if (!UserSession.IsAuthorized || !UserSession.IsAdmin) return null;
             return CryptoManager.Decrypt(pass);
         }
 

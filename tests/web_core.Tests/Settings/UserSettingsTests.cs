@@ -98,6 +98,11 @@ namespace web_core.Tests.Settings
 
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Contains("Ошибка доступа", await response.Content.ReadAsStringAsync());
+
+            var tree = await m_host.SendAsync(clientId, HttpMethod.Get, $"/UserSettings/GetData?ObjCode={OBJECT}&uid=424242");
+
+            Assert.Equal(HttpStatusCode.InternalServerError, tree.StatusCode);
+            Assert.Contains("Ошибка доступа", await tree.Content.ReadAsStringAsync());
         }
 
         [Fact]
@@ -136,12 +141,16 @@ namespace web_core.Tests.Settings
         public async Task PasswordsAreEncryptedWithTheApplicationKey()
         {
             var clientId = await m_host.OpenSessionAsync();
+            var admin = await m_host.OpenSessionAsync(session => session.IsAdmin = true);
 
             var cipher = await (await m_host.SendAsync(clientId, HttpMethod.Get, "/UserSettings/EncryptPassword?text=secret")).Content.ReadAsStringAsync();
-            var plain = await (await m_host.SendAsync(clientId, HttpMethod.Get, "/UserSettings/DecryptPassword?pass=" + System.Uri.EscapeDataString(cipher))).Content.ReadAsStringAsync();
+            var decrypt = "/UserSettings/DecryptPassword?pass=" + System.Uri.EscapeDataString(cipher);
+            var plain = await (await m_host.SendAsync(admin, HttpMethod.Get, decrypt)).Content.ReadAsStringAsync();
+            var refused = await (await m_host.SendAsync(clientId, HttpMethod.Get, decrypt)).Content.ReadAsStringAsync();
 
             Assert.NotEqual("secret", cipher);
             Assert.Equal("secret", plain);
+            Assert.DoesNotContain("secret", refused);
         }
     }
 }
