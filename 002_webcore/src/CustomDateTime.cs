@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace web_core
 {
@@ -67,12 +68,12 @@ namespace web_core
 
         public static string ConvertToDMY(DateTime dt)
         {
-            return dt.ToShortDateString();
+            return dt.ToString("ddMMyyyy", CultureInfo.InvariantCulture);
         }
 
         public static string ConvertToDMYP(DateTime dt)
         {
-            return $"{dt.Day}.{dt.Month}.{dt.Year}";
+            return dt.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
         }
 
         public static string ConvertToYMD(DateTime dt)

@@ -5,6 +5,7 @@ namespace web_core
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
 
@@ -15,8 +16,8 @@ namespace web_core
     public static class UsersSettings
     {
         /// <summary>
-        /// Shared by all sessions. Keys are "objCode.propCode" for system settings and
-        /// "objCode.propCode.uid" for user settings, so one cached system value answers every user.
+        /// Shared by all sessions. Keys are "objCode.propCode.uid": a setting, system ones included, is
+        /// read for a user (his own value first), so each user's value has its own entry.
         /// </summary>
         public static readonly ConcurrentDictionary<string, string> SettingsCache = new ConcurrentDictionary<string, string>();
 
@@ -43,7 +44,7 @@ namespace web_core
         /// <param name="cancellationToken">Токен для асинхронного запуска</param>
         /// <returns>Значение свойства - строка</returns>
         public static async Task<string> GetObjPropValueAsync(this UserSession userSession, string codeObj, string prop, int uid, CancellationToken cancellationToken = default) =>
-            await GetObjPropValueAsync(userSession, codeObj, prop, uid, true, cancellationToken);
+            await GetObjPropValueAsync(userSession, userSession.GetAdapter<SettingsAdapter>(), codeObj, prop, uid, cancellationToken);
 
         /// <summary>
         /// Возвращает значение свойства объекта из настроек, строковое с принудительной проверкой прав чужих доменов - запрещены
@@ -76,7 +77,7 @@ namespace web_core
         /// <param name="objCode">Код объекта у настроек</param>
         /// <param name="propCode">Код свойства у настроек</param>
         /// <param name="uid">ИД пользователя</param>
-        /// <param name="isSystem">Это системная настройка</param>
+        /// <param name="isSystem">Это системная настройка (читается и кэшируется, как и другие, для пользователя uid)</param>
         /// <param name="cancellationToken">Токен для остановки операции.</param>
         /// <returns>Значение настройки</returns>
         public static async Task<string> GetCachedSettings(UserSession userSession, SettingsAdapter settingsAdapter, string objCode, string propCode, int uid, bool isSystem, CancellationToken cancellationToken = default)
@@ -84,13 +85,9 @@ namespace web_core
             uid = CheckUserId(userSession, uid);
             CheckPermission(userSession, uid);
 
-            // Example: objCode "grid", propCode "pageSize" and uid 15 give "grid.pageSize.15". A
-            // system setting gives "grid.pageSize".
-            var cacheKey = objCode + "." + propCode;
-            if (!isSystem)
-            {
-                cacheKey += "." + uid;
-            }
+            // Example: objCode "grid", propCode "pageSize" and uid 15 give "grid.pageSize.15", for a
+            // system setting too, since the value read is the user's when he has one.
+            var cacheKey = objCode + "." + propCode + "." + uid;
 
             if (SettingsCache.ContainsKey(cacheKey) && SettingsCache.TryGetValue(cacheKey, out var value))
             {
@@ -100,7 +97,7 @@ namespace web_core
             var serverValue = await GetObjPropValueAsync(userSession, settingsAdapter, objCode, propCode, uid, cancellationToken);
             // TryAdd keeps the first stored value. If two callers miss at once, both query the
             // server, and the later caller gets its own value without storing it. Entries are not
-            // refreshed here, and SetValueAsync does not write to this cache.
+            // refreshed here; SetValueAsync removes the entries of the setting it writes.
             SettingsCache.TryAdd(cacheKey, serverValue);
             return serverValue;
         }
@@ -153,8 +150,8 @@ namespace web_core
             if (res.DataType == "DATETIME")
             {
                 // A DATETIME value of exactly 8 characters with no dot is read as year-month-day
-                // digits and converted. A value that already contains a dot is returned as stored.
-                if (!res.Value.Contains(".") && res.Value.Length == 8)
+                // digits and converted. A value that already contains a dot, or none, is returned as stored.
+                if (res.Value != null && !res.Value.Contains(".") && res.Value.Length == 8)
                     res.Value = CustomDateTime.ConvertToDMYP(res.Value, CustomDateTime.DF.YMD);
             }
 
@@ -177,6 +174,11 @@ namespace web_core
 
             var args = CoreManager.CreateCommandArguments(userSession, codeObj, prop, value, uid);
             await settingsAdapter.SetValueAsync(args);
+            // The setting's cached values (its user's, and his group members' if uid is a group) are read again.
+            foreach (var cacheKey in SettingsCache.Keys.Where(key => key.StartsWith(codeObj + "." + prop + ".")))
+            {
+                SettingsCache.TryRemove(cacheKey, out _);
+            }
         }
 
         /// <summary>

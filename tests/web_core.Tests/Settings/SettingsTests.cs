@@ -4,6 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Allabex.Core.DomainObjects.Adapters;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using web_core.Tests.Desktops;
 using Xunit;
@@ -73,6 +75,51 @@ namespace web_core.Tests.Settings
 
             var admin = await m_host.OpenSessionAsync(session => session.IsGeneralAdmin = true);
             Assert.Equal("PP-{N}", await GetTextAsync(admin, "/Settings/GetNastrValue?nastr=DOC_PAY_ORDER&prop=NASTR_AUTO_NUMBER&uid=424242"));
+        }
+
+        [Fact]
+        public async Task CachedSettingIsEachUsersOwnAndFollowsChanges()
+        {
+            // Fresh user ids: the settings cache lives as long as the process.
+            var uid = 900000 + new Random().Next(90000);
+            var storage = m_host.Services.GetRequiredService<IUserSessionStorage>();
+            var owner = await storage.GetAsync(await m_host.OpenSessionAsync(session => session.Id = uid));
+            var other = await storage.GetAsync(await m_host.OpenSessionAsync(session => session.Id = uid + 1));
+            var adapter = owner.GetAdapter<SettingsAdapter>();
+            try
+            {
+                await owner.SetValueAsync(adapter, "DOCUMENTS_MONITOR", "NASTR_REFRESH_PERIOD", "30");
+                Assert.Equal("30", await UsersSettings.GetCachedSettings(owner, adapter, "DOCUMENTS_MONITOR", "NASTR_REFRESH_PERIOD", 0, true));
+                Assert.Equal("60", await UsersSettings.GetCachedSettings(other, adapter, "DOCUMENTS_MONITOR", "NASTR_REFRESH_PERIOD", 0, true));
+
+                await owner.SetValueAsync(adapter, "DOCUMENTS_MONITOR", "NASTR_REFRESH_PERIOD", "45");
+                Assert.Equal("45", await UsersSettings.GetCachedSettings(owner, adapter, "DOCUMENTS_MONITOR", "NASTR_REFRESH_PERIOD", 0, true));
+
+                await Assert.ThrowsAsync<InvalidOperationException>(() => other.GetObjPropValueAsync("DOCUMENTS_MONITOR", "NASTR_REFRESH_PERIOD", uid));
+            }
+            finally
+            {
+                await TestDatabase.ScalarAsync("DELETE FROM dbo.user_nastr WHERE uid = $1", uid);
+            }
+        }
+
+        [Fact]
+        public async Task ClearedDateSettingIsReadAndDatesConvert()
+        {
+            var uid = 900000 + new Random().Next(90000);
+            var clientId = await m_host.OpenSessionAsync(session => session.Id = uid);
+            try
+            {
+                await GetTextAsync(clientId, "/UserSettings/ClearProperty?objCode=DOCUMENTS_MONITOR&propCode=START_DATE&userId=0&dataType=DATETIME");
+
+                Assert.Equal("", await GetTextAsync(clientId, "/Settings/GetNastrValue?nastr=DOCUMENTS_MONITOR&prop=START_DATE", HttpStatusCode.NoContent));
+            }
+            finally
+            {
+                await TestDatabase.ScalarAsync("DELETE FROM dbo.user_nastr WHERE uid = $1", uid);
+            }
+
+            Assert.Equal(("05032024", "05.03.2024"), (CustomDateTime.ConvertToDMY(new DateTime(2024, 3, 5)), CustomDateTime.ConvertToDMYP(new DateTime(2024, 3, 5))));
         }
 
         [Fact]
