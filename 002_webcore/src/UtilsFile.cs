@@ -170,7 +170,7 @@ namespace web_core
 
         public static async Task CopyFileAsync(string sourceFile, string destFile)
         {
-            await using FileStream sourceStream = File.Open(sourceFile, FileMode.Open);
+            await using FileStream sourceStream = File.Open(sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
             // An existing target is deleted first, and File.Create then truncates or creates it.
             if (File.Exists(destFile)) await DeleteAsync(destFile);
             await using FileStream destinationStream = File.Create(destFile);

@@ -81,5 +81,27 @@ namespace web_core.Tests.Files
 
             Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
         }
+
+        [Fact]
+        public async Task FileOpenForReadingIsCopied()
+        {
+            var source = Path.GetTempFileName();
+            var target = source + ".copy";
+            await File.WriteAllTextAsync(source, "data");
+            try
+            {
+                await using (File.OpenRead(source))
+                {
+                    await UtilsFile.CopyFileAsync(source, target);
+                }
+
+                Assert.Equal("data", await File.ReadAllTextAsync(target));
+            }
+            finally
+            {
+                File.Delete(source);
+                File.Delete(target);
+            }
+        }
     }
 }
