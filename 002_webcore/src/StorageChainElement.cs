@@ -50,8 +50,8 @@ namespace web_core
             }
 
             // For example a Redis store with a Server property gives "Redis[Server=x;]"; other
-            // codes get no brackets.
-            var dedicatedSection = string.Format("{0}{1}", StorageTypeCode, PrivatePropertiesConfig == null ? string.Empty : PrivatePropertiesConfig.GetShortDescription(StorageTypeCode));
+            // codes get no brackets. Without a code the full type name is recorded in its place.
+            var dedicatedSection = string.Format("{0}{1}", string.IsNullOrEmpty(StorageTypeCode) ? StorageTypeName : StorageTypeCode, PrivatePropertiesConfig == null ? string.Empty : PrivatePropertiesConfig.GetShortDescription(StorageTypeCode));
             var sbKey = new StringBuilder();
             // For example a ttl of 30 gives "#removePolicy:30", appended after any isolation
             // policy.
@@ -72,14 +72,14 @@ namespace web_core
 
         /// <summary>
         /// Rebuilds the add element from a record made by BuildAdd; the text before the first '['
-        /// is the type code.
+        /// is the type code, or a full type name (with its namespace dots), written back as the type.
         /// </summary>
         public string ToString(WebConfigProcessor.add add)
         {
             var addStrings = add.Value.Split(new char[] { '[' }, StringSplitOptions.RemoveEmptyEntries);
             var typeCode = addStrings[0];
 
-            var sb = new StringBuilder(string.Format("{0}<add name=\"{1}\" typecode=\"{2}\">\r\n", new string(' ', 12), add.label, typeCode));
+            var sb = new StringBuilder(string.Format("{0}<add name=\"{1}\" {3}=\"{2}\">\r\n", new string(' ', 12), add.label, typeCode, typeCode.Contains(".") ? "type" : "typecode"));
             var parts = add.Key.Split(new char[] { '#' }, StringSplitOptions.RemoveEmptyEntries);
             foreach(var part in parts)
             {

@@ -68,14 +68,14 @@ namespace web_core
                 case Storage.TYPE_CODE_FILE:
                 case Storage.TYPE_CODE_REDIS:
                 case Storage.TYPE_CODE_REDIS_SE:
-                    // Each "name=value" pair is split on '='; a repeated name makes Add throw, and
-                    // a pair without '=' fails on the index.
+                    // Each "name=value" pair is split at its first '=', so the value keeps its own
+                    // '=' signs; a repeated name makes Add throw, and a pair without '=' fails on the index.
                     if (!string.IsNullOrEmpty(valuableProperties))
                     {
                         var props = valuableProperties.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                         foreach (var prop in props)
                         {
-                            var eqParts = prop.Split('=');
+                            var eqParts = prop.Split(new char[] { '=' }, 2);
                             dict.Add(eqParts[0], eqParts[1]);
                         }
                     }
