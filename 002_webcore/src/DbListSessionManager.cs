@@ -60,8 +60,12 @@ namespace web_core
             dbName = dbName.Replace(":", "_");
             dbName = dbName.Replace(".", "_");
 
-            // The whole time stamp, down to the tick, keeps keys of the same database name apart.
+            // The time of day down to the tick (the date's digits cut off) keeps keys of the same database name apart.
             string randDigits = System.DateTime.Now.ToString("yyMMddHHmmssfffffff");
+            if (randDigits.Length > 6)
+            {
+                randDigits = randDigits.Substring(6);
+            }
             return string.Format("db_{0}_{1}", dbName, randDigits);
         }
 
