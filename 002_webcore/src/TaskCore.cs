@@ -53,10 +53,14 @@ namespace web_core {
                     } else if (value is JsonResult jsonResult) {
                         value = jsonResult.Value;
                     } else if (value is FileActionResult || value is FileResult || value is string) {
-                    } else if (value is Task) {
+                    } else if (value is Task task) {
                         // Recursion unwraps nested tasks, so a Task<JsonResult> ends up as its
-                        // Value; noCallBack is carried through so only one push happens.
-                        await Process(await value, noCallBack);
+                        // Value; noCallBack is carried through so only one push happens. A Task
+                        // without a value (a plain Task, or an async method's
+                        // Task<VoidTaskResult>) is processed as null.
+                        await task;
+                        var resultProperty = task.GetType().GetProperty("Result");
+                        await Process(resultProperty == null || resultProperty.PropertyType.Name == "VoidTaskResult" ? null : resultProperty.GetValue(task), noCallBack);
                         return;
                     } else {
                         string json = JsonConvert.SerializeObject(value, new JsonDataSetConverter());

@@ -195,9 +195,13 @@ namespace web_core
                                 var res = method.Invoke(controller, procedureParams);
                                 if (res is Task task)
                                 {
-                                    // The result goes through dynamic so that a Task<T> of any T
-                                    // yields its value without knowing T at compile time.
-                                    Result = await (dynamic)task;
+                                    // The result is read through reflection so that a Task<T> of
+                                    // any T yields its value without knowing T at compile time. A
+                                    // Task without a value (a plain Task, or an async method's
+                                    // Task<VoidTaskResult>) yields null.
+                                    await task;
+                                    var resultProperty = task.GetType().GetProperty("Result");
+                                    Result = resultProperty == null || resultProperty.PropertyType.Name == "VoidTaskResult" ? null : resultProperty.GetValue(task);
                                 }
                                 else
                                 {

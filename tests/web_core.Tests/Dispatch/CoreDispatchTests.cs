@@ -120,6 +120,22 @@ namespace web_core.Tests.Dispatch
             Assert.NotNull((string)error["Id"]);
         }
 
+        [Theory]
+        [InlineData("/DispatchProbe/Store")]
+        [InlineData("/DispatchProbe/StoreLater")]
+        public async Task ActionWithoutAValueRunsAndAnswersNull(string url)
+        {
+            var client = m_factory.CreateClient();
+            var clientId = await m_factory.OpenSessionAsync();
+            var key = Guid.NewGuid().ToString("N");
+
+            var response = await DispatchFactory.LoadAsync(client, clientId, url, new { key, text = "saved" });
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("null", await response.Content.ReadAsStringAsync());
+            Assert.Equal("saved", DispatchProbeController.Stored[key]);
+        }
+
         [Fact]
         public async Task CancelTaskCancelsTheRunningTaskOfItsRidOnlyForASession()
         {

@@ -10,7 +10,8 @@ namespace web_core.Tests.Dispatch
 {
     /// <summary>
     /// A controller the tests run through POST /Core/Load: it echoes its bound parameters, waits for
-    /// cancellation, reports progress, asks for the signed-in user or fails.
+    /// cancellation, reports progress, asks for the signed-in user, stores a text without returning a
+    /// value, or fails.
     /// </summary>
     public class DispatchProbeController : BaseController<DispatchProbeController>
     {
@@ -45,6 +46,22 @@ namespace web_core.Tests.Dispatch
         public object Fail()
         {
             throw new InvalidOperationException("probe failure");
+        }
+
+        /// <summary>
+        /// The texts Store was given, by their key.
+        /// </summary>
+        public static readonly ConcurrentDictionary<string, string> Stored = new ConcurrentDictionary<string, string>();
+
+        public async Task Store(string key, string text)
+        {
+            await Task.Yield();
+            Stored[key] = text;
+        }
+
+        public Task<Task> StoreLater(string key, string text)
+        {
+            return Task.FromResult(Store(key, text));
         }
 
         public string Progress(string text)
