@@ -52,10 +52,10 @@ namespace web_core.Models
         }
 
         /// <summary>
-        /// async void: callers cannot await it, and exceptions raised here are not passed back to
-        /// them.
+        /// The send and progress methods above do not wait for it; a failure stays on the returned
+        /// task and is not passed back to them.
         /// </summary>
-        public async void SendState(string method, string sessionId, object obj)
+        public async Task SendState(string method, string sessionId, object obj)
         {
             if (m_clientId == null) return;
             // Without a live proxy the state is stored under sessionId so the client can poll it
