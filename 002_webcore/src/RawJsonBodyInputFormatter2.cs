@@ -29,17 +29,30 @@ namespace web_core
                 Type type = context.ModelType;
                 MediaTypeHeaderValue.TryParse(request.ContentType, out MediaTypeHeaderValue requestContentType);
                 
-                // JObject.Parse throws if the body is empty or is not a JSON object, for example
-                // an array. The parsed type and content type above are not used here.
-                object result = JObject.Parse(content);
+                // A body that is empty or is not a JSON object, for example an array, fails the
+                // binding instead of throwing. The parsed type and content type above are not
+                // used here.
+                object result;
+                try
+                {
+                    result = JObject.Parse(content);
+                }
+                catch (JsonReaderException e)
+                {
+                    context.ModelState.TryAddModelError(context.ModelName, e.Message);
+                    return await InputFormatterResult.FailureAsync();
+                }
 
                 return await InputFormatterResult.SuccessAsync(result);
             }
         }
 
+        /// <summary>
+        /// Only JObject parameters use this formatter, since it gives a JObject.
+        /// </summary>
         protected override bool CanReadType(Type type)
         {
-            return type == typeof(string);
+            return type == typeof(JObject);
         }
     }
 }
