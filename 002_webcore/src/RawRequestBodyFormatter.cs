@@ -33,8 +33,9 @@ namespace web_core
         {
             var request = context.HttpContext.Request;
             var contentType = context.HttpContext.Request.ContentType;
-            // A request without a content type is read as text.
-            if (string.IsNullOrEmpty(contentType) || contentType == "text/plain")
+            // A request without a content type, or with the JSON one CanRead accepts, is read as
+            // text.
+            if (string.IsNullOrEmpty(contentType) || contentType == "text/plain" || contentType == "application/json; charset=UTF-8")
             {
                 using (var reader = new StreamReader(request.Body))
                 {
