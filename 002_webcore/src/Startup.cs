@@ -484,9 +484,10 @@ namespace web_core {
                 opts.RequestCultureProviders.Insert(1, new CookieRequestCultureProvider());
                 opts.RequestCultureProviders.Insert(2, new AcceptLanguageHeaderRequestCultureProvider());
                 opts.RequestCultureProviders.Insert(3, new RouteDataRequestCultureProvider());
-
-                services.AddSingleton<RequestLocalizationOptions>(opts);
             });
+            // The configured options themselves, registered with the services rather than from the
+            // callback above, which runs only once the container is built.
+            services.AddSingleton<RequestLocalizationOptions>(provider => provider.GetRequiredService<IOptions<RequestLocalizationOptions>>().Value);
 
             // https://github.com/aspnet/SignalR/blob/dev/src/Microsoft.AspNetCore.SignalR.Protocols.NewtonsoftJson/NewtonsoftJsonHubProtocolOptions.cs
             services.AddSignalR(opt => {
