@@ -17,7 +17,7 @@ namespace Newtonsoft.Json.Converters
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             // Writes the dictionary as two parallel arrays. For example, {a:1, b:2} becomes
-            // {'keys':["a","b"], 'values':["1","2"]}.
+            // {"keys":["a","b"], "values":["1","2"]}.
             var dict = value as SerializableDictionary<string, string>;
             var strKeys = string.Empty;
             var strValues = string.Empty;
@@ -25,12 +25,13 @@ namespace Newtonsoft.Json.Converters
             // belongs to the same entry.
             foreach (var key in dict.Keys)
             {
-                strKeys += string.Format("\"{0}\",", key);
-                strValues += string.Format("\"{0}\",", dict[key]);
+                // Each text is written as an escaped JSON string; a null value gives "".
+                strKeys += JsonConvert.ToString(key) + ",";
+                strValues += JsonConvert.ToString(dict[key]) + ",";
             }
-            // Trim removes the trailing comma. An empty dictionary gives {'keys':[], 'values':[]}.
+            // Trim removes the trailing comma. An empty dictionary gives {"keys":[], "values":[]}.
             // The text is written raw, exactly as built.
-            writer.WriteRawValue(string.Format("{{'keys':[{0}], 'values':[{1}]}}", strKeys.Trim(','), strValues.Trim(',')));
+            writer.WriteRawValue(string.Format("{{\"keys\":[{0}], \"values\":[{1}]}}", strKeys.Trim(','), strValues.Trim(',')));
         }
 
         /// <summary>
