@@ -35,6 +35,9 @@ namespace Newtonsoft.Json.Converters
         /// <returns>Instance of object represented by JSON.</returns>
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
+            // A JSON null gives no control; the reader stays on the null token.
+            if (reader.TokenType == JsonToken.Null)
+                return null;
             // Skips any tokens ahead of the object, so the reader may start on the property name
             // or before the object.
             while (reader.TokenType != JsonToken.StartObject)
