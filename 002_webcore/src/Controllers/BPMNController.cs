@@ -64,7 +64,6 @@ namespace web_core.Controllers {
 				identifier.FilterData.CMode = documentMode;
 			}
 			if(isShow) {
-				identifier.FilterData.NoCheckAccess = true;   // #6585. условие, что если мы в режиме просмотра, мы игнорируем проверку на доступ
 				identifier.NotUpdateAfterSaving = true;       // #10789 загрузка маршрута в открытом режиме не должна менять адрес маршрута в адресной строке
 			}
 
