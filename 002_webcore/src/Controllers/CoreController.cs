@@ -117,7 +117,7 @@ namespace web_core.Controllers
                     return Json(new TimeoutException("Ошибка таймаута кэша. Измените конфигурацию"));
                 }
 
-                return new BadRequestObjectResult(ex);
+                return new BadRequestObjectResult(await ErrorManager.CreateAndLogErrorAsync(ex, m_logger, UserSession));
             }
             catch (Exception ex)
             {
