@@ -75,9 +75,8 @@ namespace web_core.Controllers
             // прочитать нстройку метод инициализации объекта
             string oimxml = settings != null && settings.Properties.ContainsKey("OBJECT_INIT_METHOD") ? settings.Properties["OBJECT_INIT_METHOD"] : null;
 
-            // Only the exact string "1" turns the flag on; any other value or a missing key gives
-            // false.
-            var useOim = settings != null && settings.Properties.ContainsKey("USE_SEARCH_FILTER") && settings.Properties["USE_SEARCH_FILTER"] == "1" ? true : false;
+            // The init method is used when the object has one.
+            var useOim = !string.IsNullOrEmpty(oimxml);
 
             var filter = settings != null && settings.Properties.ContainsKey("SEARCH_FILTER") ? settings.Properties["SEARCH_FILTER"] : null;
 
