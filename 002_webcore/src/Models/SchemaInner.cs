@@ -130,8 +130,9 @@ namespace web_core.Models
             }
 
             // Only full loads without a modificationTime and with Properties are cached, so
-            // verification replies never replace a cached entry.
-            if (outcome != null && modificationTime == null && outcome.Properties != null)
+            // verification replies never replace a cached entry, and an entry served from the
+            // cache is not stamped again.
+            if (!needLoad && outcome != null && modificationTime == null && outcome.Properties != null)
             {
                 // The time is stamped on storing, and the five-minute expiry counts from this
                 // moment.
