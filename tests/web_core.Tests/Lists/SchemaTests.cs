@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using web_core.Tests.Desktops;
@@ -34,6 +35,17 @@ namespace web_core.Tests.Lists
         }
 
         [Fact]
+        public async Task CachedListSettingsKeepTheTimeTheyWereLoaded()
+        {
+            var clientId = await m_host.OpenSessionAsync();
+
+            var first = await m_host.GetJsonAsync(clientId, "/Schema/GetListSettings?objCode=DOC_PAYMENT");
+            var second = await m_host.GetJsonAsync(clientId, "/Schema/GetListSettings?objCode=DOC_PAYMENT");
+
+            Assert.Equal((DateTime)first["ModificationTime"], (DateTime)second["ModificationTime"]);
+        }
+
+        [Fact]
         public async Task InitObjectFollowsTheMacroExecuterToTheFunctionsItNames()
         {
             var clientId = await m_host.OpenSessionAsync();
@@ -56,6 +68,19 @@ namespace web_core.Tests.Lists
             var clientId = await m_host.OpenSessionAsync();
 
             var init = await m_host.GetJsonAsync(clientId, "/Schema/InitObject?objCode=NO_SUCH_OBJECT");
+
+            Assert.Null((object)init["FuncList"].ToObject<object>());
+            Assert.False((bool)init["UseOim"]);
+        }
+
+        [Fact]
+        public async Task SearchFilterWithoutAnInitMethodDoesNotUseTheInitMethod()
+        {
+            await TestDatabase.ScalarAsync("INSERT INTO dbo.meta_object (obj_code, name) VALUES ('SCHEMA_SEARCH_ONLY', 'Поиск без метода инициализации') ON CONFLICT (obj_code) DO NOTHING");
+            await TestDatabase.ScalarAsync("INSERT INTO dbo.user_nastr (uid, obj_code, sname, value) VALUES (0, 'SCHEMA_SEARCH_ONLY', 'USE_SEARCH_FILTER', '1') ON CONFLICT (uid, obj_code, sname) DO NOTHING");
+            var clientId = await m_host.OpenSessionAsync();
+
+            var init = await m_host.GetJsonAsync(clientId, "/Schema/InitObject?objCode=SCHEMA_SEARCH_ONLY");
 
             Assert.Null((object)init["FuncList"].ToObject<object>());
             Assert.False((bool)init["UseOim"]);
