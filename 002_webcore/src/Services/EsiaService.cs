@@ -88,9 +88,11 @@ namespace web_core.Services
             try
             {
                 // The callback is accepted only if its state matches one cached by
-                // GetEsiaAuthInfo; an unknown state or a missing code gives null.
+                // GetEsiaAuthInfo; an unknown state or a missing code gives null. A state is
+                // accepted once: it leaves the cache with its callback.
                 if (!string.IsNullOrEmpty(state) && !string.IsNullOrEmpty(code) && m_memoryCache.TryGetValue(state, out EsiaAuthInfo esiaAuthInfo))
                 {
+                    m_memoryCache.Remove(state);
                     const string logoutCallbackUri = "";
                     // Server, database and source type come from the global configuration; the
                     // dataSourceType, server and database arguments of this method are not used.
