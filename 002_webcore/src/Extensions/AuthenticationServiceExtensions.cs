@@ -169,8 +169,8 @@ namespace web_core.Extensions
 
         /// <summary>
         /// Copies every posted form field into the error page query string. A field with several
-        /// values is passed as one comma-joined string. Returns an empty string when no form fields
-        /// were posted.
+        /// values is passed as one comma-joined string. Without posted form fields it is the error
+        /// page's own address.
         /// </summary>
         private static string BuildQueryString(HttpRequest request)
         {
@@ -187,7 +187,7 @@ namespace web_core.Extensions
                 }
                 return queryParamDetail.Count > 0 ? basePath + $"/{ERROR_URL}/?" + string.Join("&", queryParamDetail) : basePath + $"/{ERROR_URL}";
             }
-            return string.Empty;
+            return request.PathBase.Value + $"/{ERROR_URL}";
         }
 
         /// <summary>
