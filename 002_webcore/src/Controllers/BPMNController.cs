@@ -64,15 +64,11 @@ namespace web_core.Controllers {
 				identifier.FilterData.CMode = documentMode;
 			}
 			if(isShow) {
-				identifier.FilterData.NoCheckAccess = true;   // #6585. условие, что если мы в режиме просмотра, мы игнорируем проверку на доступ
 				identifier.NotUpdateAfterSaving = true;       // #10789 загрузка маршрута в открытом режиме не должна менять адрес маршрута в адресной строке
 			}
 
 			BPMNLoader loader = new BPMNLoader(OutcomeAdapter, m_documentSettingsAdapter, userid, identifier);
 			var result = await loader.Load(cancellationToken);
-			if(isShow) {
-				identifier.FilterData.NoCheckAccess = false;
-			}
 			return new {
 				identifier,
 				Outcome = result.Outcome,
