@@ -69,6 +69,9 @@ namespace web_core.Controllers {
 
 			BPMNLoader loader = new BPMNLoader(OutcomeAdapter, m_documentSettingsAdapter, userid, identifier);
 			var result = await loader.Load(cancellationToken);
+			if(isShow) {
+				identifier.FilterData.NoCheckAccess = false;
+			}
 			return new {
 				identifier,
 				Outcome = result.Outcome,
