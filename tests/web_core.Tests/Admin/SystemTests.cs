@@ -52,6 +52,9 @@ namespace web_core.Tests.Admin
             var callback = QueryHelpers.ParseQuery(new Uri(authInfo.Url).Query);
             var account = await esia.GetAccountDescriptionAsync(callback["code"], callback["state"], DataSourceTypes.PostgreSQL, null, null, "127.0.0.1", CancellationToken.None);
             var replay = await esia.GetAccountDescriptionAsync(callback["code"], callback["state"], DataSourceTypes.PostgreSQL, null, null, "127.0.0.1", CancellationToken.None);
+            // The state went with its callback: another login's code does not bring it back.
+            var second = QueryHelpers.ParseQuery(new Uri(esia.GetEsiaAuthInfo("127.0.0.1", "web_core", "http://127.0.0.1/esia-callback").Url).Query);
+            var stateReplay = await esia.GetAccountDescriptionAsync(second["code"], callback["state"], DataSourceTypes.PostgreSQL, null, null, "127.0.0.1", CancellationToken.None);
 
             var request = new HttpRequestMessage(HttpMethod.Post, "/System/GetInfo");
             request.Headers.Add("Cookie", SignInCookie(esia.GetClaims(account)));
@@ -60,6 +63,7 @@ namespace web_core.Tests.Admin
             Assert.Equal(callback["state"], authInfo.State);
             Assert.Equal("esia_user", account.Login);
             Assert.Null(replay);
+            Assert.Null(stateReplay);
             Assert.True((bool)info["IsEsiaAuthenticated"]);
             Assert.False((bool)info["IsAuthenticated"]);
         }
