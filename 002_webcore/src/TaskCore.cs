@@ -56,11 +56,8 @@ namespace web_core {
                     } else if (value is Task task) {
                         // Recursion unwraps nested tasks, so a Task<JsonResult> ends up as its
                         // Value; noCallBack is carried through so only one push happens. A Task
-                        // without a value (a plain Task, or an async method's
-                        // Task<VoidTaskResult>) is processed as null.
-                        await task;
-                        var resultProperty = task.GetType().GetProperty("Result");
-                        await Process(resultProperty == null || resultProperty.PropertyType.Name == "VoidTaskResult" ? null : resultProperty.GetValue(task), noCallBack);
+                        // without a value is processed as null.
+                        await Process(await GetTaskResultAsync(task), noCallBack);
                         return;
                     } else {
                         string json = JsonConvert.SerializeObject(value, new JsonDataSetConverter());
@@ -88,6 +85,17 @@ namespace web_core {
                 if (!noCallBack)
                     await CallBack();
             }
+        }
+
+        /// <summary>
+        /// Awaits the task and gives its value, read through reflection so that a Task&lt;T&gt; of any T
+        /// yields it without knowing T at compile time; a Task without a value (a plain Task, or an
+        /// async method's Task&lt;VoidTaskResult&gt;) gives null.
+        /// </summary>
+        protected static async Task<object> GetTaskResultAsync(Task task) {
+            await task;
+            var resultProperty = task.GetType().GetProperty("Result");
+            return resultProperty == null || resultProperty.PropertyType.Name == "VoidTaskResult" ? null : resultProperty.GetValue(task);
         }
 
         private async Task CallBack() {

@@ -195,13 +195,8 @@ namespace web_core
                                 var res = method.Invoke(controller, procedureParams);
                                 if (res is Task task)
                                 {
-                                    // The result is read through reflection so that a Task<T> of
-                                    // any T yields its value without knowing T at compile time. A
-                                    // Task without a value (a plain Task, or an async method's
-                                    // Task<VoidTaskResult>) yields null.
-                                    await task;
-                                    var resultProperty = task.GetType().GetProperty("Result");
-                                    Result = resultProperty == null || resultProperty.PropertyType.Name == "VoidTaskResult" ? null : resultProperty.GetValue(task);
+                                    // A Task<T> of any T yields its value, a Task without a value null.
+                                    Result = await GetTaskResultAsync(task);
                                 }
                                 else
                                 {
