@@ -62,7 +62,7 @@ namespace Allabex.MSS.Web.ReportService
                     Connection = conn,
                     CommandType = CommandType.Text,
                     CommandText = queryString,
-                    CommandTimeout = 3600
+                    CommandTimeout = Base.Constants.commandTimeout
                 };
                 cmdParm.Connection.Open();
                 cmdParm.Parameters.AddRange(commandParameters);
@@ -117,7 +117,7 @@ namespace Allabex.MSS.Web.ReportService
                     Connection = conn,
                     CommandType = CommandType.Text,
                     CommandText = queryString,
-                    CommandTimeout = 3600
+                    CommandTimeout = Base.Constants.commandTimeout
                 };
 
                 cmdParm.Connection.Open();
@@ -156,7 +156,7 @@ namespace Allabex.MSS.Web.ReportService
                         Connection = conn,
                         CommandType = CommandType.Text,
                         CommandText = queryString,
-                        CommandTimeout = 3600
+                        CommandTimeout = Base.Constants.commandTimeout
                     };
                     cmdParm.Connection.Open();
                     SqlDataAdapter da = new SqlDataAdapter(cmdParm);
@@ -191,7 +191,7 @@ namespace Allabex.MSS.Web.ReportService
                     Connection = conn,
                     CommandType = CommandType.Text,
                     CommandText = queryString,
-                    CommandTimeout = 3600
+                    CommandTimeout = Base.Constants.commandTimeout
                 };
                 cmdParm.Connection.Open();
                 cmdParm.Parameters.AddRange(parameters);
@@ -225,7 +225,7 @@ namespace Allabex.MSS.Web.ReportService
                         Connection = conn,
                         CommandType = CommandType.Text,
                         CommandText = queryString,
-                        CommandTimeout = 3600
+                        CommandTimeout = Base.Constants.commandTimeout
                     };
                     cmdParm.Connection.Open();
                     object result = cmdParm.ExecuteScalar();
