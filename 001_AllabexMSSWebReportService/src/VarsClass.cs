@@ -18,15 +18,10 @@ namespace Allabex.MSS.Web.ReportService
             // first; until then each part is null and the pieces are empty.
             get
             {
-                string server = Base.Server;
-                string database = Base.DataBase;
-                string user = Base.User;
-                string password = Base.Password;
-                
-                return @"server = " + server
-                       + "; uid = " + user
-                       + "; pwd = " + password
-                       + "; database = " + database
+                return @"server = " + Base.Server
+                       + "; uid = " + Base.User
+                       + "; pwd = " + Base.Password
+                       + "; database = " + Base.DataBase
                        + "; Pooling = false; Connect Timeout=90; Application name=report_service; Connection Lifetime=600; Trusted_Connection=false";
             }
         }
@@ -42,14 +37,11 @@ namespace Allabex.MSS.Web.ReportService
             if (ConfigurationManager.AppSettings.AllKeys.All(item => item != dbSettingsKey))
                 return ConnectionString;
 
-            var server = Base.Server;
             var database = ConfigurationManager.AppSettings[dbSettingsKey];
-            var user = Base.User;
-            var password = Base.Password;
             
-            return @"server = " + server
-                   + "; uid = " + user
-                   + "; pwd = " + password
+            return @"server = " + Base.Server
+                   + "; uid = " + Base.User
+                   + "; pwd = " + Base.Password
                    + "; database = " + database
                    + "; Pooling = false; Connect Timeout=90; Application name=report_service; Connection Lifetime=600; Trusted_Connection=false";
         }
