@@ -174,23 +174,23 @@ namespace Allabex.MSS.Web.ReportService
             foreach (var valuesColumn in valuesColumns)
                 resultDS.Tables[0].Columns.Add(valuesColumn, typeof(decimal));
 
-            foreach (var t in sourceTable)
+            foreach (var row in sourceTable)
             {
-                var newRow = t[groupedColumn].ToString();
+                var newValue = row[groupedColumn].ToString();
 
-                if (current == null || currentValue != newRow)
+                if (current == null || currentValue != newValue)
                 {
                     if (current != null)
                         resultDS.Tables[0].Rows.Add(current);
 
                     current = resultDS.Tables[0].NewRow();
-                    currentValue = newRow;
+                    currentValue = newValue;
 
                     // Name and first values come from the first row of each group; later rows only
                     // add to the sums.
-                    current[nameColumn] = t[nameColumn];
+                    current[nameColumn] = row[nameColumn];
                     foreach (string valuesColumn in valuesColumns)
-                        current[valuesColumn] = t[valuesColumn];
+                        current[valuesColumn] = row[valuesColumn];
                 }
                 else
                 {
@@ -201,8 +201,8 @@ namespace Allabex.MSS.Web.ReportService
                         if (current[valuesColumn] == DBNull.Value)
                             current[valuesColumn] = 0;
 
-                        if (t[valuesColumn] != DBNull.Value)
-                            current[valuesColumn] = Convert.ToDouble(current[valuesColumn]) + Convert.ToDouble(t[valuesColumn]);
+                        if (row[valuesColumn] != DBNull.Value)
+                            current[valuesColumn] = Convert.ToDouble(current[valuesColumn]) + Convert.ToDouble(row[valuesColumn]);
                     }
                 }
             }
@@ -240,10 +240,10 @@ namespace Allabex.MSS.Web.ReportService
                     resultDS.Tables[0].Columns.Add(cross, typeof(string));
             }
 
-            foreach (var pair in valuesTypeDictionary.Keys)
+            foreach (var valueType in valuesTypeDictionary.Keys)
             {
-                string key = valuesTypeDictionary[pair];
-                var column = new DataColumn(key, typeof(decimal)) { Caption = pair };
+                string columnName = valuesTypeDictionary[valueType];
+                var column = new DataColumn(columnName, typeof(decimal)) { Caption = valueType };
 
                 resultDS.Tables[0].Columns.Add(column);
             }
@@ -277,14 +277,14 @@ namespace Allabex.MSS.Web.ReportService
                     currentValue = newValueCode;
                 }
 
-                object valuesTypeRow = row[valuesTypeColumn];
+                object valueType = row[valuesTypeColumn];
 
-                if (valuesTypeRow == null || valuesTypeRow == DBNull.Value || !valuesTypeDictionary.ContainsKey(valuesTypeRow.ToString() ?? string.Empty))
+                if (valueType == null || valueType == DBNull.Value || !valuesTypeDictionary.ContainsKey(valueType.ToString() ?? string.Empty))
                 {
                     continue;
                 }
 
-                var realColumnName = valuesTypeDictionary[valuesTypeRow.ToString() ?? string.Empty];
+                var realColumnName = valuesTypeDictionary[valueType.ToString() ?? string.Empty];
 
                 // Only the first values column counts; text that does not parse with the current
                 // culture is skipped silently.
@@ -340,10 +340,10 @@ namespace Allabex.MSS.Web.ReportService
                     resultDS.Tables[0].Columns.Add(cross, typeof(string));
             }
 
-            foreach (string pair in valuesTypeDictionary.Keys)
+            foreach (string valueType in valuesTypeDictionary.Keys)
             {
-                string key = valuesTypeDictionary[pair];
-                var column = new DataColumn(key, typeof(decimal)) { Caption = pair };
+                string columnName = valuesTypeDictionary[valueType];
+                var column = new DataColumn(columnName, typeof(decimal)) { Caption = valueType };
 
                 resultDS.Tables[0].Columns.Add(column);
             }
@@ -505,9 +505,7 @@ namespace Allabex.MSS.Web.ReportService
 
         public static ReportData GetDataFromSPConstructor(ReportQuery reportQuery)
         {
-            const string cParams = null;
-            
-            var procedureParams = GenerateProcedureParameters(cParams, reportQuery);
+            var procedureParams = GenerateProcedureParameters(null, reportQuery);
             var sqlParameters = new List<SqlParameter>();
             var kbpQuery = GenerateKbpQuery(reportQuery.kbp, sqlParameters);
             
