@@ -1,5 +1,5 @@
-// Platform namespaces that the first commit's files import but that hold no type this build needs.
-// Declaring them keeps those using directives valid without empty placeholder types.
+// Platform namespaces that the application's files import but that hold no type of their own here.
+// Declaring them keeps those using directives valid without empty types.
 namespace Allabex.Composite.Control.Configuration { }
 namespace Allabex.Configuration.Lib.Debug { }
 namespace Allabex.Core.Chips.DataProviders.MSSQL { }
