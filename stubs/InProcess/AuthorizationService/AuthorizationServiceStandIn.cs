@@ -1,6 +1,6 @@
 // Stand-in for the platform's authorization service (the server AuthorizationServiceHelper talks to)
 // together with the state-services portal (ESIA) behind it. Neither can be had here: ESIA needs a
-// registered system and GOST signing. Written from the callers in Allabex.Webservice.Lib:
+// registered system and GOST signing. What the callers in Allabex.Webservice.Lib use:
 // - AuthorizeEsia(redirectUri) answers with the JSON of an ESIA sign-in request: the portal address
 //   and a new state. The stand-in has no sign-in page; the person signs in at once, so the address
 //   points straight back to redirectUri with a one-time code and the state.

@@ -1,6 +1,6 @@
 // Stand-in for CacheManager.Core.IAsyncCacheManager<TCacheValue> (the asynchronous cache manager of the
-// CacheManager.Core library as the platform uses it; no registry serves that API). Written from its
-// callers, NoSqlSessionStorage and NoSqlUserSessionStorage: lazy initialization, then get, put, exists and
+// CacheManager.Core library as the platform uses it; no registry serves that API). What its callers,
+// NoSqlSessionStorage and NoSqlUserSessionStorage, use: lazy initialization, then get, put, exists and
 // remove of a value under a key inside a region.
 using System.Threading.Tasks;
 

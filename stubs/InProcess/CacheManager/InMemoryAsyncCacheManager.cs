@@ -1,5 +1,5 @@
 // Stand-in for CacheManager.Core's in-process cache handle behind IAsyncCacheManager<TCacheValue> (the
-// CacheManager.Core library, which no registry serves). Written from its callers: the session storages put,
+// CacheManager.Core library, which no registry serves). Its callers: the session storages put,
 // read, test and remove values by key and region; Allabex.Core.Chips.CacheManager.AsyncL1MemoryCache creates
 // it for the "InMemory" NoSqlCache setting. Values are kept in this process's memory as they are given
 // (references, not copies).

@@ -1,6 +1,5 @@
 // Stand-in for Allabex.DXCellConvert (the platform's cell conversion library built on DevExpress's
-// spreadsheet engine, which cannot be had). Only the members RazorViewRenderer calls; Helper is partial
-// so other areas' calls can join it.
+// spreadsheet engine, which cannot be had). Only the members RazorViewRenderer calls.
 using DevExpress.Spreadsheet;
 
 namespace Allabex.DXCellConvert
