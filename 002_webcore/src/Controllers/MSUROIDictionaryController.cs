@@ -144,7 +144,7 @@ public class MSUROIDictionaryController : ListDictController
             if (row == null) continue;
             var rowDictionary = new Dictionary<string, object>()
             {
-                { "link", ((int)ObjectUtils.To<int>(row["link"])) },
+                { "link", ObjectUtils.To<int>(row["link"]) },
                 { "code", ObjectUtils.To<string>(row["code"]) },
                 { "name", ObjectUtils.To<string>(row["name"]) },
             };

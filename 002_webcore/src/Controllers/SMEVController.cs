@@ -29,8 +29,7 @@ namespace web_core.Controllers
             // The first argument is passed as null; the data source comes from the current user
             // session.
             var ret = Smev3AdapterManager.SendRequest(null, UserSession.DataSource, objCode, links);
-            var htmlRes = Smev3.MakeSendProtocol(ret);
-            return htmlRes;
+            return Smev3.MakeSendProtocol(ret);
         }
 
         public HtmlResult Smev3SendResponse(string objCode, List<string> links)
@@ -38,8 +37,7 @@ namespace web_core.Controllers
             // Same call shape as the request path; only the send operation differs, and the same
             // protocol builder renders the result.
             var ret = Smev3AdapterManager.SendResponse(null, UserSession.DataSource, objCode, links);
-            var htmlRes = Smev3.MakeSendProtocol(ret);
-            return htmlRes;
+            return Smev3.MakeSendProtocol(ret);
         }
 
         public HtmlResult Smev3ShowResponse(string objCode, List<string> links, string showResponseModeString)
@@ -52,10 +50,8 @@ namespace web_core.Controllers
                 showResponseMode = ShowResponseMode.baseNdx;
             }
 
-            List<Smev3RequestInfo> ret = (Smev3AdapterManager.ShowResponse(null, UserSession.DataSource, objCode, links, showResponseMode));
-            var htmlRes = Smev3.GetSmev3ShowResponseProtocol(ret);
-
-            return htmlRes;
+            List<Smev3RequestInfo> ret = Smev3AdapterManager.ShowResponse(null, UserSession.DataSource, objCode, links, showResponseMode);
+            return Smev3.GetSmev3ShowResponseProtocol(ret);
         }
     }
 }

@@ -32,8 +32,7 @@ namespace web_core.Controllers
 
             var arguments = new CommandArguments(UserSession.DataSource);
             var adapter = GetAdapter<DocumentStatusAdapter>();
-            var result = await adapter.GetHistoryAsync(arguments, identifier, cancellationToken);
-            return result;
+            return await adapter.GetHistoryAsync(arguments, identifier, cancellationToken);
         }
 
         public async Task<object> ExecuteQuery(ExecuteQueryIdentifier identifier, bool hasLinks, CancellationToken cancellationToken)
@@ -43,8 +42,7 @@ namespace web_core.Controllers
             if (!hasLinks)
                 identifier.Links = null;
             var arguments = new CommandArguments(UserSession.DataSource);
-            var outcome = await GetAdapter<ExecuteQueryAdapter>().LoadOutcomeAsync(arguments, identifier, cancellationToken);
-            return outcome;
+            return await GetAdapter<ExecuteQueryAdapter>().LoadOutcomeAsync(arguments, identifier, cancellationToken);
         }
     }
 }

@@ -66,9 +66,7 @@ namespace web_core.MSU.Models
             RoiSearchSettings searchSettings = (RoiSearchSettings)identifier.SearchSettings.Clone();
 
             await configureSearchAsync(dataSource, loader, searchSettings, identifier, cancellationToken);
-            var dataResult  = loader.Load(dataSource, null, searchSettings);
-
-            return dataResult;
+            return loader.Load(dataSource, null, searchSettings);
         }
         
         public async Task<RoiDataResult> DataLoadAsync(DataSource dataSource, RosreestrOnlineInfoIdentifier identifier, CancellationToken cancellationToken = default)

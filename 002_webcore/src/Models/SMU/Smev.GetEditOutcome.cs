@@ -38,8 +38,7 @@ namespace web_core.Models.SMU
 
             private async Task<DataSet> GetData(string objCode, string link)
             {
-                var dict = await GetOutcomeData(objCode, link);
-                return dict;
+                return await GetOutcomeData(objCode, link);
             }
 
             public async Task<Dictionary<string, DataSet>> GetData(List<string> links)

@@ -98,8 +98,7 @@ namespace web_core.SMEV.Models
             if (responseList == null || responseList.Count == 0)
                 return null;
             
-            var result = responseList[0].HtmlProtocol;
-            return result;
+            return responseList[0].HtmlProtocol;
         }
     }
 }
