@@ -136,8 +136,8 @@ public class MSUROIDictionaryController : ListDictController
     private List<object>? GetDictValues(DocumentListOutcome outcome)
     {
         var values = new List<object>();
-        var table = outcome.Data?.Tables;
-        if (table == null || table.Count == 0) return null;
+        var tables = outcome.Data?.Tables;
+        if (tables == null || tables.Count == 0) return null;
 
         foreach (DataRow row in outcome.Data.Tables[0].Rows)
         {

@@ -35,12 +35,12 @@ namespace web_core.SMEV.Models
             {
                 // A request with any error, at its own level or in a nested protocol, shows the
                 // error list in red; otherwise it is marked green as ready to send.
-                var staus = GetProtocolErrors(data.Protocol, out var htmlProtocol) ? "<font color=#F00000>" + htmlProtocol + "</font>" : @"<font color=#008040>К отправке</font>";
+                var status = GetProtocolErrors(data.Protocol, out var htmlProtocol) ? "<font color=#F00000>" + htmlProtocol + "</font>" : @"<font color=#008040>К отправке</font>";
                 
                 build.Append(@"<TR class=""ODD"">"
                              + "<TD STYLE=\"\">" + string.Format("{0}", count) + "</TD>" +
                              "<TD STYLE=\"\">" + data.Link + "</TD>" +
-                             "<TD STYLE=\"\">" + staus +
+                             "<TD STYLE=\"\">" + status +
                              "</TD></TR>");
 
                 count++;
