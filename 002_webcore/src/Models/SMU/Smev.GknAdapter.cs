@@ -62,8 +62,8 @@ namespace web_core.Models.SMU
             private static tOwner GetDeclarant(Smev2Data smev2Data)
             {
                 var settingsModel = SimpleModelProvider.ResolveModel<SmuSettingsModel>(smev2Data.DataSource);
-                var nastr = settingsModel.GetValueAsync(smev2Data.DataSource, smev2Data.ObjCode, "NASTR_DECLARANT_CERT_TYPE").GetAwaiter().GetResult();
-                var declarantKind = nastr == "Орган гос.власти субъектов РФ" ? dDeclarantKind.Item20 : dDeclarantKind.Item21;
+                var declarantCertType = settingsModel.GetValueAsync(smev2Data.DataSource, smev2Data.ObjCode, "NASTR_DECLARANT_CERT_TYPE").GetAwaiter().GetResult();
+                var declarantKind = declarantCertType == "Орган гос.власти субъектов РФ" ? dDeclarantKind.Item20 : dDeclarantKind.Item21;
                 
                 var owner = new tOwner
                 {

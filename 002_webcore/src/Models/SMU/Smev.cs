@@ -236,10 +236,10 @@ namespace web_core.Models.SMU
       {
         var orgSettings = SimpleModelProvider.ResolveModel<SmuSettingsModel>(smev2Data.DataSource);
         // Blocks on the async settings call to stay synchronous.
-        var which_type = orgSettings.GetValueAsync(smev2Data.DataSource, smev2Data.ObjCode, "NASTR_DECLARANT_CERT_TYPE").GetAwaiter().GetResult();
+        var declarantCertType = orgSettings.GetValueAsync(smev2Data.DataSource, smev2Data.ObjCode, "NASTR_DECLARANT_CERT_TYPE").GetAwaiter().GetResult();
         // Only an exact match of this setting text gives Item20; any other value, including a
         // missing setting, gives Item21.
-        var declarantKind = which_type == "Орган гос.власти субъектов РФ" ? dDeclarantKind.Item20 : dDeclarantKind.Item21;
+        var declarantKind = declarantCertType == "Орган гос.власти субъектов РФ" ? dDeclarantKind.Item20 : dDeclarantKind.Item21;
         var toReturn = new tDeclarant
         {
           Item = GetGovernance(smev2Data.Data),
