@@ -322,27 +322,27 @@ namespace web_core.Models.SMU
 
             private static tMunicipalService Get3MunicipalService(Smev2Data smev2Data)
             {
-                var nstr = RosreestrAdapter.GetRosreestrServiceNastr(smev2Data);
+                var serviceNastr = RosreestrAdapter.GetRosreestrServiceNastr(smev2Data);
 
                 var model = new tMunicipalService();
 
                 // Если нет ни одного значения
-                if (string.IsNullOrWhiteSpace(nstr.ServiceCode) && string.IsNullOrWhiteSpace(nstr.ServiceName) && string.IsNullOrWhiteSpace(nstr.NormativeAct)) return null;
+                if (string.IsNullOrWhiteSpace(serviceNastr.ServiceCode) && string.IsNullOrWhiteSpace(serviceNastr.ServiceName) && string.IsNullOrWhiteSpace(serviceNastr.NormativeAct)) return null;
 
                 // Сведения услуги Росреестра
-                if (!string.IsNullOrWhiteSpace(nstr.ServiceCode) && !string.IsNullOrWhiteSpace(nstr.ServiceName))
+                if (!string.IsNullOrWhiteSpace(serviceNastr.ServiceCode) && !string.IsNullOrWhiteSpace(serviceNastr.ServiceName))
                 {
                     model.Service = new tMunicipalServiceService
                     {
-                        CodeService = nstr.ServiceCode,
-                        NameService = nstr.ServiceName
+                        CodeService = serviceNastr.ServiceCode,
+                        NameService = serviceNastr.ServiceName
                     };
                 }
 
                 // Сведения нормативно-правового акта
-                if (!string.IsNullOrWhiteSpace(nstr.NormativeAct))
+                if (!string.IsNullOrWhiteSpace(serviceNastr.NormativeAct))
                 {
-                    model.ItemNormativeAct = nstr.NormativeAct;
+                    model.ItemNormativeAct = serviceNastr.NormativeAct;
                 }
 
                 return model;

@@ -191,20 +191,20 @@ namespace web_core.Models.SMU
             private static MunicipalService GetMunicipalService(Smev2Data smev2Data)
             {
                 var municipalService = new MunicipalService();
-                var nastr = RosreestrAdapter.GetRosreestrServiceNastr(smev2Data);
+                var serviceNastr = RosreestrAdapter.GetRosreestrServiceNastr(smev2Data);
                 // The service element is set only when both the code and the name are configured,
                 // so a partial setting leaves Service unset. The normative act is set
                 // independently of them.
-                if (!string.IsNullOrEmpty(nastr.ServiceCode) && !string.IsNullOrEmpty(nastr.ServiceName))
+                if (!string.IsNullOrEmpty(serviceNastr.ServiceCode) && !string.IsNullOrEmpty(serviceNastr.ServiceName))
                 {
                     var service = new Service
                     {
-                        CodeService = nastr.ServiceCode,
-                        NameService = nastr.ServiceName
+                        CodeService = serviceNastr.ServiceCode,
+                        NameService = serviceNastr.ServiceName
                     };
                     municipalService.Service = service;
                 }
-                if (!string.IsNullOrEmpty(nastr.NormativeAct)) municipalService.NormativeAct = nastr.NormativeAct;
+                if (!string.IsNullOrEmpty(serviceNastr.NormativeAct)) municipalService.NormativeAct = serviceNastr.NormativeAct;
                 return municipalService;
             }
         }
