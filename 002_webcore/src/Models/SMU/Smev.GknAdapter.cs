@@ -163,7 +163,7 @@ namespace web_core.Models.SMU
             /// </summary>
             private static List<tApplied_Document> GetAppliedDocuments()
             {
-                var appliedDoc = new tQuantityAttribute
+                var quantityAttribute = new tQuantityAttribute
                 {
                     Quantity = "1",
                     QuantitySheet = "1"
@@ -171,9 +171,9 @@ namespace web_core.Models.SMU
                 var quantity = new tQuantity
                 {
                     ItemElementName = tQuantityItemChoiceType3.QuantitySheet,
-                    Item = appliedDoc
+                    Item = quantityAttribute
                 };
-                var request = new tApplied_Document
+                var appliedDocument = new tApplied_Document
                 {
                     CodeDocument = dAllDocuments.Item74,
                     Name = "Запрос о предоставлении сведений, внесенных в государственный кадастр недвижимости",
@@ -181,11 +181,11 @@ namespace web_core.Models.SMU
                     Date = System.DateTime.Now,
                     Quantity = quantity
                 };
-                var appldedDocs = new List<tApplied_Document>
+                var appliedDocuments = new List<tApplied_Document>
                 {
-                    request
+                    appliedDocument
                 };
-                return appldedDocs;
+                return appliedDocuments;
             }
 
             private static MunicipalService GetMunicipalService(Smev2Data smev2Data)
