@@ -268,7 +268,7 @@ namespace web_core.Models.SMU
                             #region Физическое лицо
 
                             // ФИО
-                            tFIO owner_fio = new tFIO
+                            tFIO ownerFio = new tFIO
                             {
                                 Surname = DataSetUtils.GetCellValue(data, 1, 0, "fm").ToString(),
                                 First = DataSetUtils.GetCellValue(data, 1, 0, "im").ToString(),
@@ -297,7 +297,7 @@ namespace web_core.Models.SMU
 
                             tPersonOwner ownerFl = new tPersonOwner
                             {
-                                FIO = owner_fio, // Фамилия имя отчество
+                                FIO = ownerFio, // Фамилия имя отчество
                                 DateBirth = DataSetUtils.GetCellValue(data, 1, 0, "dob")
                                     .To<DateTime>(), // Дата рождения
                                 Document = ownerDocument, // Документ, удостоверяющий личность
