@@ -438,14 +438,14 @@ namespace web_core.Models.SMU
                 /// </summary>
                 private static List<pIdentityPersonDocument_v1_new> GetOldPersonDocuments(DataSet data)
                 {
-                    DataTable fioTable = data.Tables["old_docs"];
+                    DataTable docsTable = data.Tables["old_docs"];
 
-                    if (fioTable.Rows.Count == 0)
+                    if (docsTable.Rows.Count == 0)
                         return null;
 
-                    List<pIdentityPersonDocument_v1_new> fioList = new List<pIdentityPersonDocument_v1_new>(fioTable.Rows.Count);
+                    List<pIdentityPersonDocument_v1_new> documentList = new List<pIdentityPersonDocument_v1_new>(docsTable.Rows.Count);
 
-                    foreach (DataRow row in fioTable.Rows.Cast<DataRow>())
+                    foreach (DataRow row in docsTable.Rows.Cast<DataRow>())
                     {
                         var document = new pIdentityPersonDocument_v1_new
                         {
@@ -467,10 +467,10 @@ namespace web_core.Models.SMU
                             document.IssueOrgan = issuer.ToString();
 
 
-                        fioList.Add(document);
+                        documentList.Add(document);
                     }
 
-                    return fioList;
+                    return documentList;
                 }
 
                 #endregion
