@@ -200,7 +200,7 @@ namespace web_core.Models.SMU
 
 			private static tDocumentTitle GetTitle3(DataSet data)
 			{
-				tDocumentTitle val = new tDocumentTitle
+				tDocumentTitle title = new tDocumentTitle
 				{
 					CodeDocument = dAllDocuments.Item44,
 					Name = "Заявление о внесении в государственный кадастр недвижимости сведений о ранее учтённом объекте недвижимости",
@@ -210,11 +210,11 @@ namespace web_core.Models.SMU
 				};
 
 				// Опциональные поля.
-				object val2 = Utils.DataSetUtils.GetCellValue(data, 0, 0, "DocDesc");
-				if (!val2.IsNullOrDBNullOrEmpty())
-					val.Desc = val2.ToString();
+				object val = Utils.DataSetUtils.GetCellValue(data, 0, 0, "DocDesc");
+				if (!val.IsNullOrDBNullOrEmpty())
+					title.Desc = val.ToString();
 
-				return val;
+				return title;
 			}
 
 			private static List<KAISToGKNObject> GetObjects3(DataSet data, List<string> errors)
