@@ -111,8 +111,8 @@ namespace web_core.Models.SMU
 
 				// The agent block is added only when ExistAgent is exactly 1. Any other value, or
 				// an empty one that converts to 0, leaves Agent unset.
-				int declarentIsAgent = Utils.DataSetUtils.GetCellValue(data, 0, 0, "ExistAgent").To<int>();
-				if (declarentIsAgent == 1)
+				int existAgent = Utils.DataSetUtils.GetCellValue(data, 0, 0, "ExistAgent").To<int>();
+				if (existAgent == 1)
 					sender.Agent = GetAgent3(data);
 
 				return sender;

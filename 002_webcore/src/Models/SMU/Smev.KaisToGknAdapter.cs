@@ -509,8 +509,8 @@ namespace web_core.Models.SMU
                     };
                 // Only an ExistAgent value of exactly 1 adds the agent block. Any other number
                 // sends the declarant alone.
-                int agentFl = Allabex.SMU.Utils.Utils.DataSetUtils.GetCellValue(data, 0, 0, "ExistAgent").To<int>();
-                if (agentFl == 1)
+                int existAgent = Allabex.SMU.Utils.Utils.DataSetUtils.GetCellValue(data, 0, 0, "ExistAgent").To<int>();
+                if (existAgent == 1)
                     declarant.Agent = GetAgent5(data);
                 return declarant;
             }
