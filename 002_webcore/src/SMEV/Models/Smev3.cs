@@ -77,9 +77,8 @@ namespace web_core.SMEV.Models
             {
                 var sb = new StringBuilder();
                 sb.AppendFormat("<section><h5>{0}:</h5><ul>", protocol.Title);
-                var procs = errors.Select(error => "<li>" + error + "</li>");
-                var str = procs.Join(string.Empty);
-                sb.Append(str);
+                var listItems = errors.Select(error => "<li>" + error + "</li>");
+                sb.Append(listItems.Join(string.Empty));
                 sb.Append("</ul></section>");
                 htmlProtocol = sb.ToString();
             }
