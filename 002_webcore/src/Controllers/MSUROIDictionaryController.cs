@@ -136,15 +136,15 @@ public class MSUROIDictionaryController : ListDictController
     private List<object>? GetDictValues(DocumentListOutcome outcome)
     {
         var values = new List<object>();
-        var table = outcome.Data?.Tables;
-        if (table == null || table.Count == 0) return null;
+        var tables = outcome.Data?.Tables;
+        if (tables == null || tables.Count == 0) return null;
 
         foreach (DataRow row in outcome.Data.Tables[0].Rows)
         {
             if (row == null) continue;
             var rowDictionary = new Dictionary<string, object>()
             {
-                { "link", ((int)ObjectUtils.To<int>(row["link"])) },
+                { "link", ObjectUtils.To<int>(row["link"]) },
                 { "code", ObjectUtils.To<string>(row["code"]) },
                 { "name", ObjectUtils.To<string>(row["name"]) },
             };

@@ -111,8 +111,8 @@ namespace web_core.Models.SMU
 
 				// The agent block is added only when ExistAgent is exactly 1. Any other value, or
 				// an empty one that converts to 0, leaves Agent unset.
-				int declarentIsAgent = Utils.DataSetUtils.GetCellValue(data, 0, 0, "ExistAgent").To<int>();
-				if (declarentIsAgent == 1)
+				int existAgent = Utils.DataSetUtils.GetCellValue(data, 0, 0, "ExistAgent").To<int>();
+				if (existAgent == 1)
 					sender.Agent = GetAgent3(data);
 
 				return sender;
@@ -200,7 +200,7 @@ namespace web_core.Models.SMU
 
 			private static tDocumentTitle GetTitle3(DataSet data)
 			{
-				tDocumentTitle val = new tDocumentTitle
+				tDocumentTitle title = new tDocumentTitle
 				{
 					CodeDocument = dAllDocuments.Item44,
 					Name = "Заявление о внесении в государственный кадастр недвижимости сведений о ранее учтённом объекте недвижимости",
@@ -210,11 +210,11 @@ namespace web_core.Models.SMU
 				};
 
 				// Опциональные поля.
-				object val2 = Utils.DataSetUtils.GetCellValue(data, 0, 0, "DocDesc");
-				if (!val2.IsNullOrDBNullOrEmpty())
-					val.Desc = val2.ToString();
+				object val = Utils.DataSetUtils.GetCellValue(data, 0, 0, "DocDesc");
+				if (!val.IsNullOrDBNullOrEmpty())
+					title.Desc = val.ToString();
 
-				return val;
+				return title;
 			}
 
 			private static List<KAISToGKNObject> GetObjects3(DataSet data, List<string> errors)

@@ -62,8 +62,8 @@ namespace web_core.Models.SMU
             private static tOwner GetDeclarant(Smev2Data smev2Data)
             {
                 var settingsModel = SimpleModelProvider.ResolveModel<SmuSettingsModel>(smev2Data.DataSource);
-                var nastr = settingsModel.GetValueAsync(smev2Data.DataSource, smev2Data.ObjCode, "NASTR_DECLARANT_CERT_TYPE").GetAwaiter().GetResult();
-                var declarantKind = nastr == "Орган гос.власти субъектов РФ" ? dDeclarantKind.Item20 : dDeclarantKind.Item21;
+                var declarantCertType = settingsModel.GetValueAsync(smev2Data.DataSource, smev2Data.ObjCode, "NASTR_DECLARANT_CERT_TYPE").GetAwaiter().GetResult();
+                var declarantKind = declarantCertType == "Орган гос.власти субъектов РФ" ? dDeclarantKind.Item20 : dDeclarantKind.Item21;
                 
                 var owner = new tOwner
                 {
@@ -163,7 +163,7 @@ namespace web_core.Models.SMU
             /// </summary>
             private static List<tApplied_Document> GetAppliedDocuments()
             {
-                var appliedDoc = new tQuantityAttribute
+                var quantityAttribute = new tQuantityAttribute
                 {
                     Quantity = "1",
                     QuantitySheet = "1"
@@ -171,9 +171,9 @@ namespace web_core.Models.SMU
                 var quantity = new tQuantity
                 {
                     ItemElementName = tQuantityItemChoiceType3.QuantitySheet,
-                    Item = appliedDoc
+                    Item = quantityAttribute
                 };
-                var request = new tApplied_Document
+                var appliedDocument = new tApplied_Document
                 {
                     CodeDocument = dAllDocuments.Item74,
                     Name = "Запрос о предоставлении сведений, внесенных в государственный кадастр недвижимости",
@@ -181,30 +181,30 @@ namespace web_core.Models.SMU
                     Date = System.DateTime.Now,
                     Quantity = quantity
                 };
-                var appldedDocs = new List<tApplied_Document>
+                var appliedDocuments = new List<tApplied_Document>
                 {
-                    request
+                    appliedDocument
                 };
-                return appldedDocs;
+                return appliedDocuments;
             }
 
             private static MunicipalService GetMunicipalService(Smev2Data smev2Data)
             {
                 var municipalService = new MunicipalService();
-                var nastr = RosreestrAdapter.GetRosreestrServiceNastr(smev2Data);
+                var serviceNastr = RosreestrAdapter.GetRosreestrServiceNastr(smev2Data);
                 // The service element is set only when both the code and the name are configured,
                 // so a partial setting leaves Service unset. The normative act is set
                 // independently of them.
-                if (!string.IsNullOrEmpty(nastr.ServiceCode) && !string.IsNullOrEmpty(nastr.ServiceName))
+                if (!string.IsNullOrEmpty(serviceNastr.ServiceCode) && !string.IsNullOrEmpty(serviceNastr.ServiceName))
                 {
                     var service = new Service
                     {
-                        CodeService = nastr.ServiceCode,
-                        NameService = nastr.ServiceName
+                        CodeService = serviceNastr.ServiceCode,
+                        NameService = serviceNastr.ServiceName
                     };
                     municipalService.Service = service;
                 }
-                if (!string.IsNullOrEmpty(nastr.NormativeAct)) municipalService.NormativeAct = nastr.NormativeAct;
+                if (!string.IsNullOrEmpty(serviceNastr.NormativeAct)) municipalService.NormativeAct = serviceNastr.NormativeAct;
                 return municipalService;
             }
         }

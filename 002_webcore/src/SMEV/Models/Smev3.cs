@@ -35,12 +35,12 @@ namespace web_core.SMEV.Models
             {
                 // A request with any error, at its own level or in a nested protocol, shows the
                 // error list in red; otherwise it is marked green as ready to send.
-                var staus = GetProtocolErrors(data.Protocol, out var htmlProtocol) ? "<font color=#F00000>" + htmlProtocol + "</font>" : @"<font color=#008040>К отправке</font>";
+                var status = GetProtocolErrors(data.Protocol, out var htmlProtocol) ? "<font color=#F00000>" + htmlProtocol + "</font>" : @"<font color=#008040>К отправке</font>";
                 
                 build.Append(@"<TR class=""ODD"">"
                              + "<TD STYLE=\"\">" + string.Format("{0}", count) + "</TD>" +
                              "<TD STYLE=\"\">" + data.Link + "</TD>" +
-                             "<TD STYLE=\"\">" + staus +
+                             "<TD STYLE=\"\">" + status +
                              "</TD></TR>");
 
                 count++;
@@ -77,9 +77,8 @@ namespace web_core.SMEV.Models
             {
                 var sb = new StringBuilder();
                 sb.AppendFormat("<section><h5>{0}:</h5><ul>", protocol.Title);
-                var procs = errors.Select(error => "<li>" + error + "</li>");
-                var str = procs.Join(string.Empty);
-                sb.Append(str);
+                var listItems = errors.Select(error => "<li>" + error + "</li>");
+                sb.Append(listItems.Join(string.Empty));
                 sb.Append("</ul></section>");
                 htmlProtocol = sb.ToString();
             }
@@ -98,8 +97,7 @@ namespace web_core.SMEV.Models
             if (responseList == null || responseList.Count == 0)
                 return null;
             
-            var result = responseList[0].HtmlProtocol;
-            return result;
+            return responseList[0].HtmlProtocol;
         }
     }
 }
