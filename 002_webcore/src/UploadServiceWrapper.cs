@@ -36,7 +36,7 @@ namespace web_core
         private readonly ImagesListAdapter m_imagesListAdapter;
         private readonly ISessionStorage m_sessionStorage;
         /// <summary>
-        /// Never assigned in the shown code; settings are kept in the session storage instead.
+        /// Never assigned; settings are kept in the session storage instead.
         /// </summary>
         private static ImagesSettings m_settings;
 
