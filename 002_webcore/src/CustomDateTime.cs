@@ -22,8 +22,8 @@ namespace web_core
             {
                 if (date.Length == 8)
                 {
-                    string yyyy = date.Substring(0, 4), dd = date.Substring(4, 2), mm = date.Substring(6, 2);
-                    return $"{mm}{dd}{yyyy}";
+                    string yyyy = date.Substring(0, 4), mm = date.Substring(4, 2), dd = date.Substring(6, 2);
+                    return $"{dd}{mm}{yyyy}";
                 }
                 return "";
             }
@@ -33,8 +33,8 @@ namespace web_core
                 if (!(date.Length == 10 && date.IndexOf('.') == 4 && date.LastIndexOf('.') == 7))
                     return "";
 
-                string[] _d = date.Split('.');
-                return $"{_d[2]}{_d[1]}{_d[0]}";
+                string[] parts = date.Split('.');
+                return $"{parts[2]}{parts[1]}{parts[0]}";
             }
             return "";
         }
@@ -47,9 +47,9 @@ namespace web_core
             {
                 if (date.Length == 8)
                 {
-                    string yyyy = date.Substring(0, 4), dd = date.Substring(4, 2), mm = date.Substring(6, 2);
+                    string yyyy = date.Substring(0, 4), mm = date.Substring(4, 2), dd = date.Substring(6, 2);
 
-                    return $"{mm}.{dd}.{yyyy}";
+                    return $"{dd}.{mm}.{yyyy}";
 
                 }
                 return "";
@@ -60,8 +60,8 @@ namespace web_core
                 if (!(date.Length == 10 && date.IndexOf('.') == 4 && date.LastIndexOf('.') == 7))
                     return "";
 
-                string[] _d = date.Split('.');
-                return $"{_d[2]}.{_d[1]}.{_d[0]}";
+                string[] parts = date.Split('.');
+                return $"{parts[2]}.{parts[1]}.{parts[0]}";
             }
             return "";
         }
@@ -90,8 +90,8 @@ namespace web_core
             {
                 if (date.Length == 8)
                 {
-                    string yyyy = date.Substring(0, 2), dd = date.Substring(2, 2), mm = date.Substring(4, 4);
-                    return $"{mm}{dd}{yyyy}";
+                    string dd = date.Substring(0, 2), mm = date.Substring(2, 2), yyyy = date.Substring(4, 4);
+                    return $"{yyyy}{mm}{dd}";
                 }
                 return "";
             }
