@@ -89,8 +89,7 @@ namespace web_core
                 AddStyle(styles, key, true);
             }
 
-            var result = styles.Select(x => x.Value ?? "");
-            return result;
+            return styles.Select(x => x.Value ?? "");
         }
     }
 }

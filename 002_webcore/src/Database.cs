@@ -38,7 +38,7 @@ namespace web_core
             // the server.
             var dedicatedSection = string.Format("{0}.{1}", Server, Database);
 
-            var ret = new WebConfigProcessor.add()
+            return new WebConfigProcessor.add()
             {
                 group = "DatabaseList",
                 key = this.Name,
@@ -47,8 +47,6 @@ namespace web_core
                 value = dedicatedSection,
                 Value = dedicatedSection,
             };
-
-            return ret;
         }
 
         public string ToString(WebConfigProcessor.add add)

@@ -58,7 +58,7 @@ namespace web_core
             if (IsolationPolicyConfig != null) sbKey.AppendFormat("#isolationPolicy:{0}", IsolationPolicyConfig);
             if (RemovePolicyConfig != null) sbKey.AppendFormat("#removePolicy:{0}", RemovePolicyConfig);
 
-            var ret = new WebConfigProcessor.add()
+            return new WebConfigProcessor.add()
             {
                 group = "Storages",
                 Key = sbKey.ToString(),
@@ -66,8 +66,6 @@ namespace web_core
                 value = dedicatedSection,
                 Value = dedicatedSection  
             };
-
-            return ret;
         }
 
         /// <summary>

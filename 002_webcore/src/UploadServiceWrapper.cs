@@ -48,7 +48,7 @@ namespace web_core
 
         static ConnectionSettings GetOfflineConnection()
         {
-            ConnectionSettings cs = new ConnectionSettings
+            return new ConnectionSettings
             {
                 UserName = SystemSettings.Config.AuthorizationAccountLogin,
                 Password = SystemSettings.Config.AuthorizationAccountPassword,
@@ -56,7 +56,6 @@ namespace web_core
                 DataBase = SystemSettings.Config.DataBase,
                 Server = SystemSettings.Config.Server,
             };
-            return cs;
         }
 
         static async Task<string> GetCertPerformServiceUrlAsync(SettingsAdapter adapter)
@@ -65,8 +64,7 @@ namespace web_core
             {
                 Arguments = new object[] { null, true }
             };
-            string value = await UsersSettings.GetObjPropValueAsync(adapter, args, "NASTR_SERVICE_EDS", "CHAR_VALUE"); 
-            return value;
+            return await UsersSettings.GetObjPropValueAsync(adapter, args, "NASTR_SERVICE_EDS", "CHAR_VALUE"); 
         }
 
         static async Task<bool> CheckRevocationListAsync(SettingsAdapter adapter)
@@ -117,15 +115,13 @@ namespace web_core
             // created, on each call.
             ServerCertificateValidationHelper.AddTrustServerCertificates(settings.StorageAddress, settings.CheckRemoteCertificateHost, settings.CheckRemoteCertificateRevocationList);
 
-            var service = new UploadService(connectionParams, initBufferSize) //Создание сервиса
+            return new UploadService(connectionParams, initBufferSize) //Создание сервиса
             {
                 Credentials = new CredentialInfo
                 {
                     UserName = settings.UserPrefix
                 }
             };
-            
-            return service;
         }
       
         private async Task<ImagesSettings> GetCachedSettingsAsync(UserSession userSession, CancellationToken cancellationToken = default)

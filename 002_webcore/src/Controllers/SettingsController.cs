@@ -44,8 +44,7 @@ namespace web_core.Controllers
             // settled first and the check sees the real target user.
             uid = UsersSettings.CheckUserId(UserSession, uid);
             UsersSettings.CheckPermission(UserSession, uid);
-            var res = await UsersSettings.GetObjPropValueAsync(UserSession, OutcomeAdapter, nastr, prop, uid, cancellationToken);
-            return res;
+            return await UsersSettings.GetObjPropValueAsync(UserSession, OutcomeAdapter, nastr, prop, uid, cancellationToken);
         }
 
         /// <summary>

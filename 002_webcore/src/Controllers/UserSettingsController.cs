@@ -47,8 +47,7 @@ namespace web_core.Controllers
             var ArgumentsMax = CreateCommandArguments();
             var result = await OutcomeAdapter.LoadOutcomeAsync(ArgumentsMax, identifier);
             var tree = result.Tree;
-            var TreeHier = TreeNavigation.GetTree(tree.DirectChildren.Nodes);
-            return TreeHier;
+            return TreeNavigation.GetTree(tree.DirectChildren.Nodes);
         }
 
         /// <summary>
@@ -79,11 +78,10 @@ namespace web_core.Controllers
 
             var args = new CommandArguments(user.DataSource) { Arguments = new object[] { objCode, uid } };
             var setts = await OutcomeAdapter.GetPropertiesAsync(args, cancellationToken);
-            var result = setts.Items
+            return setts.Items
                 .Select(pair => pair.Value)
                 .Where(objProperty => objProperty.DataType != "DIRPATH")
                 .ToList();
-            return result;
         }
 
         /// <summary>
@@ -145,8 +143,7 @@ namespace web_core.Controllers
             uid = CheckUserId(uid);
             CheckPermission(uid);
             var arguments = CreateCommandArguments(objCode, propCode, uid, uids);
-            var result = await OutcomeAdapter.SetPropertyUsersAsync(arguments, cancellationToken);
-            return result;
+            return await OutcomeAdapter.SetPropertyUsersAsync(arguments, cancellationToken);
         }
 
         /// <summary>
@@ -171,8 +168,7 @@ namespace web_core.Controllers
             var addLinks = addedLinksStr.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             var removedLinks = removedLinksStr.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
-            var result = await SavePropertyRefer(cancellationToken, objCode, propCode, addLinks, removedLinks, dictCode, uid);
-            return result;
+            return await SavePropertyRefer(cancellationToken, objCode, propCode, addLinks, removedLinks, dictCode, uid);
         }
         /// <summary>
         /// Сохранение настроек для списков и справочников

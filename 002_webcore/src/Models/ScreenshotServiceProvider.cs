@@ -69,8 +69,7 @@ namespace web_core.Models
                 }
                 response.EnsureSuccessStatusCode();
 
-                var downloadUrl = await GetDownloadScreenshotUrlFromResponse(response);
-                return downloadUrl;
+                return await GetDownloadScreenshotUrlFromResponse(response);
             }
             catch (Exception ex)
             {
