@@ -550,7 +550,7 @@ namespace web_core
                 Begin = dates.BeginDate.ToString("dd.MM.yyyy"),
                 End = dates.EndDate.ToString("dd.MM.yyyy"),
                 Current = dates.CurrentDate.ToString("dd.MM.yyyy"),
-                SelectedPeriod = (SelectListPeriod) dates.SelectedPeriod,
+                SelectedPeriod = dates.SelectedPeriod,
                 ChangeDateEveryDay = dates.IsChangeDate ? "1" : "0"
             };
         }
