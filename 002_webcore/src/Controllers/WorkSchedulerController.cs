@@ -29,7 +29,7 @@ namespace web_core.Controllers
             // Both arrays are passed together as command arguments, so one call applies updates
             // and removals.
             CommandArguments args = CreateCommandArguments(updated, removed);
-            return await OutcomeAdapter.SaveChangesAsync(args, cancelToken); ;
+            return await OutcomeAdapter.SaveChangesAsync(args, cancelToken);
         }
     }
 }
