@@ -44,8 +44,8 @@ namespace web_core.Controllers
                                  User = uid
                              };
 
-            var ArgumentsMax = CreateCommandArguments();
-            var result = await OutcomeAdapter.LoadOutcomeAsync(ArgumentsMax, identifier);
+            var arguments = CreateCommandArguments();
+            var result = await OutcomeAdapter.LoadOutcomeAsync(arguments, identifier);
             var tree = result.Tree;
             return TreeNavigation.GetTree(tree.DirectChildren.Nodes);
         }
