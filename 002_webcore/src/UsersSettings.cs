@@ -200,10 +200,10 @@ namespace web_core
         /// <param name="idUser">ИД пользователя.</param>
         public static void CheckPermission(UserSession userSession, int idUser)
         {
-            var a = userSession.IsGeneralAdmin;
+            var isGeneralAdmin = userSession.IsGeneralAdmin;
             // uid 0 always passes. Any other uid passes only when it equals the session id or the
             // session is a general administrator.
-            if (idUser != 0 && !a && userSession.Id != idUser)
+            if (idUser != 0 && !isGeneralAdmin && userSession.Id != idUser)
             {
                 // Thrown without a message whenever a foreign uid is denied.
                 throw new InvalidOperationException();

@@ -250,8 +250,8 @@ namespace web_core.Controllers
         private void CheckPermission(int propertyUserId)
         {
             var user = UserSession;
-            var isAdm = user.IsGeneralAdmin;
-            if (propertyUserId != 0 && !isAdm && user.Id != propertyUserId)
+            var isGeneralAdmin = user.IsGeneralAdmin;
+            if (propertyUserId != 0 && !isGeneralAdmin && user.Id != propertyUserId)
             {
                 throw new Exception("Ошибка доступа");
             }
