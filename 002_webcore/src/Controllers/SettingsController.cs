@@ -146,14 +146,14 @@ namespace web_core.Controllers
         /// <returns></returns>
         public async Task<object> SaveUserSettingsPeriodData(DateTime current, DateTime begin, DateTime end, string changeDateEveryDay, int selectedPeriod, CancellationToken cancellationToken)
         {
-            var usd = new UserSqlDates(UserSession, OutcomeAdapter, GetAdapter<BusinessPeriodAdapter>());
+            var dates = new UserSqlDates(UserSession, OutcomeAdapter, GetAdapter<BusinessPeriodAdapter>());
             // Only the exact string "1" enables the daily date change; any other value, null
             // included, disables it.
-            await usd.SaveBuisnessPeriod(current, begin, end, changeDateEveryDay == "1", selectedPeriod, cancellationToken);
+            await dates.SaveBuisnessPeriod(current, begin, end, changeDateEveryDay == "1", selectedPeriod, cancellationToken);
 
             // The period is rebuilt from the same UserSqlDates after saving, so the response shows
             // the stored state.
-            return await UserSqlDatesPeriodData.CreateByUserSqlDatesAsync(usd, cancellationToken);
+            return await UserSqlDatesPeriodData.CreateByUserSqlDatesAsync(dates, cancellationToken);
         }
 
         /// <summary>
