@@ -42,10 +42,10 @@ namespace web_core
 
         public static bool IsStringEmpty(object stringA)
         {
-            var a = string.IsNullOrWhiteSpace(stringA?.ToString()) ? string.Empty : stringA.ToString().ToLower().Trim();
+            var text = string.IsNullOrWhiteSpace(stringA?.ToString()) ? string.Empty : stringA.ToString().ToLower().Trim();
             // null, whitespace, DBNull and the texts null, "null" in quotes, na and undefined, in
             // any case, all count as empty.
-            return (string.IsNullOrWhiteSpace(stringA?.ToString()) || stringA == DBNull.Value || a == "\"null\"" || a == "null" || a == "na") || a == "undefined";
+            return (string.IsNullOrWhiteSpace(stringA?.ToString()) || stringA == DBNull.Value || text == "\"null\"" || text == "null" || text == "na") || text == "undefined";
         }
 
         public static string CorrectClientString(string str) => IsStringEmpty(str) ? string.Empty : str;
@@ -107,10 +107,10 @@ namespace web_core
                 // Computed once and then kept. Two threads on first use may both compute it, with
                 // the same result.
                 if (m_cacheTypeInit) return m_cacheType;
-                var a = DataProvider.ExtractValues(CustomSettings<SystemSettings, PlatformConfigSection>.Config.SqlCache);
+                var values = DataProvider.ExtractValues(CustomSettings<SystemSettings, PlatformConfigSection>.Config.SqlCache);
                 // Thrown when the SqlCache setting yields no values.
-                if (a == null) throw new ArgumentNullException("SqlCache");
-                m_cacheType = a.DataSourceType == DataSourceTypes.PostgreSQL ? WebCache.PostgreSql : WebCache.SqlServer;
+                if (values == null) throw new ArgumentNullException("SqlCache");
+                m_cacheType = values.DataSourceType == DataSourceTypes.PostgreSQL ? WebCache.PostgreSql : WebCache.SqlServer;
                 m_cacheTypeInit = true;
                 return m_cacheType;
             }
@@ -285,9 +285,9 @@ namespace web_core
         public static int GetULink31()
         {
             var fast = new Allabex.Core.Utils.FastRandom();
-            var a = fast.Next(0, 2137483647);
-            fast.Reinitialise(a);
-            return a;
+            var link = fast.Next(0, 2137483647);
+            fast.Reinitialise(link);
+            return link;
         }
 
         private static string[] SplitSV(string value)
@@ -336,10 +336,10 @@ namespace web_core
 
                 // Integers are tried first, so an eight-digit value never reaches the yyyyMMdd
                 // format and stays an int.
-                if (int.TryParse(parValue, out var a))
-                    res.Add(parName, a);
-                else if (DateTime.TryParseExact(parValue, formats, new System.Globalization.CultureInfo("ru-RU"), System.Globalization.DateTimeStyles.None, out var b))
-                    res.Add(parName, b);
+                if (int.TryParse(parValue, out var intValue))
+                    res.Add(parName, intValue);
+                else if (DateTime.TryParseExact(parValue, formats, new System.Globalization.CultureInfo("ru-RU"), System.Globalization.DateTimeStyles.None, out var dateValue))
+                    res.Add(parName, dateValue);
                 else if (IsStringsEqual(parValue, "null"))
                     res.Add(parName, null);
                 else
