@@ -374,8 +374,8 @@ namespace web_core
 
             // Falls back to the current data source when nothing is stored under the key or the
             // stored item is not a DataSource.
-            if (!(sessionStorage.Get(clientId, key) is DataSource userSettings)) return new CommandArguments(currentDatasource);
-            return new CommandArguments(userSettings);
+            if (!(sessionStorage.Get(clientId, key) is DataSource storedDataSource)) return new CommandArguments(currentDatasource);
+            return new CommandArguments(storedDataSource);
         }
 
         public static bool IsInRange(string ipAddress, string cidRmask)
