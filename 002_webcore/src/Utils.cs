@@ -378,9 +378,9 @@ namespace web_core
             return new CommandArguments(storedDataSource);
         }
 
-        public static bool IsInRange(string ipAddress, string cidRmask)
+        public static bool IsInRange(string ipAddress, string cidrMask)
         {
-            var arr = cidRmask.Split('/');
+            var arr = cidrMask.Split('/');
             var network_prefix = arr[0];
             // Without a usable prefix length the default is 256. C# takes a 32-bit shift count mod
             // 32, so 32 - 256 = -224 acts as 0: the mask is all ones and only an exact address
