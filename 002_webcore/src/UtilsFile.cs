@@ -194,9 +194,9 @@ namespace web_core
         {
             try
             {
-                await using var backEvent1 = new StreamWriter(path, false, Encoding.UTF8);
-                await backEvent1.WriteAsync(content);
-                backEvent1.Close();
+                await using var writer = new StreamWriter(path, false, Encoding.UTF8);
+                await writer.WriteAsync(content);
+                writer.Close();
             }
             catch (Exception e)
             {
