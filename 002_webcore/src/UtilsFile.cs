@@ -50,8 +50,8 @@ namespace web_core
             response.Headers["Connection"] = "Keep-Alive";
 
             // Передача данных.
-            int bytesRead = 32768;
-            byte[] readBuffer = br.ReadBytes(bytesRead);
+            int packetSize = 32768;
+            byte[] readBuffer = br.ReadBytes(packetSize);
             var sw = new Stopwatch();
             // The loop stops when a read returns no bytes (end of file) or when the client aborts
             // the request.
@@ -61,14 +61,14 @@ namespace web_core
                 sw.Start();
                 response.Body.Write(readBuffer);
                 response.Body.Flush();
-                readBuffer = br.ReadBytes(bytesRead);
+                readBuffer = br.ReadBytes(packetSize);
                 sw.Stop();
                 var ts = sw.Elapsed;
                 // The chunk size adapts to throughput: a round under 300 ms grows the next read by
                 // 32768 bytes, a slower one shrinks it, never below 32768. For example 32768,
                 // 65536, 98304, then back to 65536 after a slow round.
-                if (ts.TotalMilliseconds < 300) bytesRead += 32768;
-                if (ts.TotalMilliseconds > 300 && bytesRead > 32768) bytesRead -= 32768;
+                if (ts.TotalMilliseconds < 300) packetSize += 32768;
+                if (ts.TotalMilliseconds > 300 && packetSize > 32768) packetSize -= 32768;
             }
             br.Close();
 
