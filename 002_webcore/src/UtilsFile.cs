@@ -157,14 +157,14 @@ namespace web_core
             return newFileName;
         }
 
-        public static async Task CopyFileWithBufferAsync(StreamReader Source, StreamWriter Destination)
+        public static async Task CopyFileWithBufferAsync(StreamReader source, StreamWriter destination)
         {
             char[] buffer = new char[0x1000];
             int numRead;
 
-            while ((numRead = await Source.ReadAsync(buffer, 0, buffer.Length)) != 0)
+            while ((numRead = await source.ReadAsync(buffer, 0, buffer.Length)) != 0)
             {
-                await Destination.WriteAsync(buffer, 0, numRead);
+                await destination.WriteAsync(buffer, 0, numRead);
             }
         }
 
