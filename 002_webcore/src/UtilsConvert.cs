@@ -73,10 +73,10 @@ namespace web_core
 
                 // Apostrophes in the key are doubled so the value stays one quoted literal inside
                 // the Select filter expression.
-                var client = dt.Select("LINK_SELF = '" + key.Replace("'", "''") + "'");  //добавляем child nodes
-                if (client.Length > 0)
+                var childRows = dt.Select("LINK_SELF = '" + key.Replace("'", "''") + "'");  //добавляем child nodes
+                if (childRows.Length > 0)
                 {
-                    var child = GetJsonTreeFromDataTableRows(dt, client, dc, depth + 1, expandNodeType, collapseCntZeroNode, idPrefix);
+                    var child = GetJsonTreeFromDataTableRows(dt, childRows, dc, depth + 1, expandNodeType, collapseCntZeroNode, idPrefix);
                     // A node is expanded for "first" only at depth 0, or for "all" at every depth.
                     // When collapseCntZeroNode is true, it also needs a positive child Count, so a
                     // parent whose children have zero cnt stays collapsed.
