@@ -70,7 +70,7 @@ namespace web_core.Controllers
 
 			await TryRestoreUserSession();
 
-			string PathToFile;
+			string pathToFile;
 			string mime;
 
 			try
@@ -79,8 +79,8 @@ namespace web_core.Controllers
 				string[] parts = fileName.Split('.');
 				string extension = parts[parts.Length - 1].ToLower();
 				mime = MimeTypes.GetMimeType2(extension);
-				PathToFile = Path.Combine(PathProvider.GetFolderByType(UserSession, Logger, type), fileName);
-				if (!System.IO.File.Exists(PathToFile))
+				pathToFile = Path.Combine(PathProvider.GetFolderByType(UserSession, Logger, type), fileName);
+				if (!System.IO.File.Exists(pathToFile))
 					return NotFound();
 			}
 			catch (Exception ex)
@@ -89,7 +89,7 @@ namespace web_core.Controllers
 				return NotFound();
 			}
 
-			FileInfo info = new FileInfo(PathToFile) { IsReadOnly = false };
+			FileInfo info = new FileInfo(pathToFile) { IsReadOnly = false };
 			return new FileActionResult(info.FullName, fileName, mime, Logger);
 		}
 
@@ -181,15 +181,15 @@ namespace web_core.Controllers
 		    var files = new [] {
 			    PathProvider.PhysicalClientAppPath + "/build/full_icons.css"
 		    };
-		    var p = files.Where(s => System.IO.File.Exists(s)).ToList();
-		    if (p.Count == 0)
+		    var existingFiles = files.Where(s => System.IO.File.Exists(s)).ToList();
+		    if (existingFiles.Count == 0)
 		    {
 			    var meta = CssBuilder.GetStyles();
 			    return new ContentResult{Content = string.Join("\n", meta), ContentType = "text/css"};
 		    }
 		    else
 		    {
-			    return PhysicalFile(p[0], "text/css", "full_icons.css");
+			    return PhysicalFile(existingFiles[0], "text/css", "full_icons.css");
 		    }
 	    }
 	}
