@@ -153,12 +153,12 @@ namespace web_core
 
 		public static string MapUserVirtual(UserSession user, string subFolder, ILogger logger)
 		{
-			string f = UserPhysical(user, logger) + "/" + subFolder;
+			string folder = UserPhysical(user, logger) + "/" + subFolder;
 			try
 			{
-				if (!Directory.Exists(f))
+				if (!Directory.Exists(folder))
 				{
-					Directory.CreateDirectory(f);
+					Directory.CreateDirectory(folder);
 				}
 			}
 			catch (Exception ex)
@@ -209,14 +209,14 @@ namespace web_core
 
 		public static string MapPhysical(string subFolder)
 		{
-			string p = PhysicalPath + "/" + subFolder;
+			string path = PhysicalPath + "/" + subFolder;
 
-			if (!Directory.Exists(p))
+			if (!Directory.Exists(path))
 			{
-				Directory.CreateDirectory(p);
+				Directory.CreateDirectory(path);
 			}
 
-			return p;
+			return path;
 		}
 
 		public static string BpmsTreeSettingsPath(UserSession user)
