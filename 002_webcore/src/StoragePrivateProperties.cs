@@ -24,11 +24,11 @@ namespace web_core
 
             switch (typeCode)
             {
-                case "Redis":
+                case Storage.TYPE_CODE_REDIS:
                     properties.Add("Server");
                     properties.Add("DefaultFormat");
                     break;
-                case "File":
+                case Storage.TYPE_CODE_FILE:
                     properties.Add("CacheKeys");
                     properties.Add("DefaultFormat");
                     break;
