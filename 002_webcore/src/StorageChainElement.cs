@@ -82,10 +82,10 @@ namespace web_core
             foreach(var part in parts)
             {
                 // Splitting on ':' means a value that itself contains ':' is cut at that point.
-                var attrubutesParts = part.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-                var attributeValue = attrubutesParts.Length > 1 ? attrubutesParts[1] : string.Empty;
+                var attributeParts = part.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+                var attributeValue = attributeParts.Length > 1 ? attributeParts[1] : string.Empty;
                 // Unknown keys are ignored, so only the two policy elements can be written.
-                switch(attrubutesParts[0])
+                switch(attributeParts[0])
                 {
                     case "removePolicy":
                         sb.Append(StorageChainRemovePolicyElement.ToXml(attributeValue));
@@ -124,10 +124,10 @@ namespace web_core
             return string.Format("{0}", MinutesTTL ?? string.Empty);
         }
 
-        public static string ToXml(string fdpPart)
+        public static string ToXml(string policyValue)
         {
             var sb = new StringBuilder();
-            if (!string.IsNullOrEmpty(fdpPart)) sb.AppendFormat("ttl=\"{0}\"", fdpPart);
+            if (!string.IsNullOrEmpty(policyValue)) sb.AppendFormat("ttl=\"{0}\"", policyValue);
 
             return string.Format("{0}<removePolicy {1} />\r\n", new string(' ', 16), sb);
         }
@@ -166,10 +166,10 @@ namespace web_core
                 KeyIsolationLevel ?? string.Empty);
         }
 
-        public static string ToXml(string fdpPart)
+        public static string ToXml(string policyValue)
         {
             var sb = new StringBuilder();
-            string[] attributeParts = fdpPart.Split(';');
+            string[] attributeParts = policyValue.Split(';');
             for (int i = 0; i < attributeParts.Length; i++)
             {
                 string part = attributeParts[i];
