@@ -137,15 +137,15 @@ namespace web_core
             {
                 // All adds that resolve to this type are written together, in their list order,
                 // replacing whatever the section held before.
-                var braches = FoundOldAdds.FindAll(a => string.Equals(ResolveChainTypeByElementName(a.label), storageType));
+                var typeAdds = FoundOldAdds.FindAll(a => string.Equals(ResolveChainTypeByElementName(a.label), storageType));
 
                 try
                 {
                     var sb = new StringBuilder();
 
-                    foreach (var adder in braches)
+                    foreach (var add in typeAdds)
                     {
-                        sb.AppendFormat("{0}\r\n", new StorageChainElement().ToString(adder));
+                        sb.AppendFormat("{0}\r\n", new StorageChainElement().ToString(add));
                     }
 
                     // Keeps text up to and including "<chain>" (section name length plus the two
