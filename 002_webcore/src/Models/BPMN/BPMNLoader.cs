@@ -25,10 +25,9 @@ namespace web_core.Models.BPMN
 
         public async Task<BPMNLoaderLoadResult> Load(CancellationToken cancellationToken)
         {
-            var user = _user;
-            var outcome = await ((DocumentEditAdapter)_adapter).LoadOutcomeAsync(new CommandArguments(user.DataSource), _identifier, cancellationToken);
+            var outcome = await _adapter.LoadOutcomeAsync(new CommandArguments(_user.DataSource), _identifier, cancellationToken);
 
-            var dataPreparer = new BPMNDataPreparer(_identifier, outcome, user, _settingsAdapter);
+            var dataPreparer = new BPMNDataPreparer(_identifier, outcome, _user, _settingsAdapter);
             await dataPreparer.PrepareOutcomeDataSet(cancellationToken);
 
             dataPreparer.PrepareData();
