@@ -57,8 +57,6 @@ namespace web_core.Controllers {
 		public async Task<object> LoadOutcome(string objCode, string link = "-1", string docCode = null, string documentMode = null, bool isShow = false, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) {
 			await CheckLicenseKeyAsync(cancellationToken);
 
-			var userid = UserSession;
-
 			var identifier = new BPMNIdentifier(objCode, link, docCode);
 			if(!string.IsNullOrEmpty(documentMode)) {
 				identifier.FilterData.CMode = documentMode;
@@ -67,7 +65,7 @@ namespace web_core.Controllers {
 				identifier.NotUpdateAfterSaving = true;       // #10789 загрузка маршрута в открытом режиме не должна менять адрес маршрута в адресной строке
 			}
 
-			BPMNLoader loader = new BPMNLoader(OutcomeAdapter, m_documentSettingsAdapter, userid, identifier);
+			BPMNLoader loader = new BPMNLoader(OutcomeAdapter, m_documentSettingsAdapter, UserSession, identifier);
 			var result = await loader.Load(cancellationToken);
 			if(isShow) {
 				identifier.FilterData.NoCheckAccess = false;
@@ -100,8 +98,7 @@ namespace web_core.Controllers {
 			if(objCode == null) throw new Exception("Не указан код источника");
 
 			CommandArguments args = CreateCommandArguments(objCode, true);
-			BPMNObject outcome = await OutcomeAdapter.GetObjTypeAsync(args, cancellationToken);
-			return outcome;
+			return await OutcomeAdapter.GetObjTypeAsync(args, cancellationToken);
 		}
 
 		/// <summary>
