@@ -107,7 +107,6 @@ namespace web_core.Controllers {
 		public async Task<ActionResult> ImportRouter(string objCode, System.Threading.CancellationToken cancellationToken) {
 			await DoPreImportInitialization(cancellationToken);
 
-			UserSession user = UserSession;
 			IFormFile[] files = GetImportFiles();
 
 			BPMNImportTaskModel model = new BPMNImportTaskModel(UserSession);
@@ -130,7 +129,7 @@ namespace web_core.Controllers {
 					Data = htmlResult.Data
 				};
 
-				BPMNDataPreparer dataPreparer = new BPMNDataPreparer(identifier, outcome, user, m_documentSettingsAdapter);
+				BPMNDataPreparer dataPreparer = new BPMNDataPreparer(identifier, outcome, UserSession, m_documentSettingsAdapter);
 				await dataPreparer.PrepareOutcomeDataSet(cancellationToken);
 				dataPreparer.SetOutcomeLink(routeLink);
 				dataPreparer.PrepareData();
