@@ -50,15 +50,15 @@ namespace web_core.Models.BPMN
 
         public bool IsSystemRoute()
         {
-            var is_sys_route = false;
+            var isSystemRoute = false;
             if (HeadRow != null && HeadTable.Columns.Contains("router_code"))
             {
                 string routerCode = HeadRow["router_code"].ToString();
                 int.TryParse(_identifier.Link, out var link);
 
-                is_sys_route = link > 0 && routerCode.ToUpper().StartsWith("sys_".ToUpper());
+                isSystemRoute = link > 0 && routerCode.ToUpper().StartsWith("sys_".ToUpper());
             }
-            return is_sys_route;
+            return isSystemRoute;
         }
 
         public async Task PrepareOutcomeDataSet(CancellationToken cancellationToken)
@@ -95,11 +95,10 @@ namespace web_core.Models.BPMN
 
         private void PrepareIdentifier()
         {
-            BPMNIdentifier identifier = _identifier;
-            if (identifier.FilterData.CMode == "copy")
+            if (_identifier.FilterData.CMode == "copy")
             {
-                identifier.FilterData.CMode = identifier.BPMNMode.ToString();
-                identifier.Link = "-1000";
+                _identifier.FilterData.CMode = _identifier.BPMNMode.ToString();
+                _identifier.Link = "-1000";
             }
         }
     }
