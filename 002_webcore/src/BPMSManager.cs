@@ -133,13 +133,11 @@ namespace web_core
         /// <returns>Результат мониторинга и данные дерева.</returns>
         public async Task<object> RefreshAsync(string maxLink, CancellationToken cancellationToken = default)
         {
-            var maxLinkResult = maxLink;
-
             // The tree is loaded first so that the monitor can copy changed rows into it before
             // both are returned.
             var treeDT = await GetTreeDataTableAsync(cancellationToken);
 
-            return await MonitorAsync(maxLinkResult, null, treeDT, cancellationToken);
+            return await MonitorAsync(maxLink, null, treeDT, cancellationToken);
         }
 
         /// <summary>
@@ -262,9 +260,7 @@ namespace web_core
 
 
             var loadCommandArguments = new CommandArguments(this.m_user.DataSource);
-            var outcome = await GetAdapter<DictionaryAdapter>().LoadOutcomeAsync(loadCommandArguments, identifier, cancellationToken);
-
-            return outcome;
+            return await GetAdapter<DictionaryAdapter>().LoadOutcomeAsync(loadCommandArguments, identifier, cancellationToken);
         }
     }
 }
