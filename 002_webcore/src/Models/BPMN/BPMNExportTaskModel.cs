@@ -32,7 +32,7 @@ namespace web_core.Models.BPMN
 
         private static List<string[]> ProcessEximObjectLinks(List<string[]> links)
         {
-            var verified_links = new List<string[]>();
+            var verifiedLinks = new List<string[]>();
             foreach (var link in links)
             {
                 var count = link.Length;
@@ -40,9 +40,9 @@ namespace web_core.Models.BPMN
                 var linkCode = count >= 2 ? link[1] : null;
                 var exportId = linkCode ?? Guid.NewGuid().ToString();
 
-                verified_links.Add(new[] { objCode, linkCode, exportId });
+                verifiedLinks.Add(new[] { objCode, linkCode, exportId });
             }
-            return verified_links;
+            return verifiedLinks;
         }
 
         private static string GetSingleExportFileName(BPMNExport type, List<string[]> links, string caption)
