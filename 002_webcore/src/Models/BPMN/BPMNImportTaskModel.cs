@@ -92,8 +92,8 @@ namespace web_core.Models.BPMN
 
                 await using (var fileStream = new FileStream(path, FileMode.Create))
                 {
-                    var nextBytes = stream.ReadFully();
-                    await fileStream.WriteAsync(nextBytes, 0, nextBytes.Length);
+                    var fileBytes = stream.ReadFully();
+                    await fileStream.WriteAsync(fileBytes, 0, fileBytes.Length);
                 }
 
                 filesList.Add(path);
