@@ -37,8 +37,8 @@ namespace web_core.Controllers
 			{
 				await using var transformedData = new MemoryStream();
 
-				await using var charge = new MemoryStream(Encoding.UTF8.GetBytes(SigningDbTextEncoding.GetString(Convert.FromBase64String(r.Data))));
-				SignedInfo.TransformData(r.SignedInfo, charge, transformedData);
+				await using var originalData = new MemoryStream(Encoding.UTF8.GetBytes(SigningDbTextEncoding.GetString(Convert.FromBase64String(r.Data))));
+				SignedInfo.TransformData(r.SignedInfo, originalData, transformedData);
 				r.Data = Convert.ToBase64String(transformedData.ToArray());
 			}
 			var certFilters = await Models.WebSigner.DataCommon.GetCertFilters(UserSession, cancellationToken);
