@@ -43,14 +43,14 @@ namespace web_core.Models {
                 // file document.
                 if (File.Exists(razorViewRendererParams.Path)) 
                 {
-                    using (RichEditDocumentServer worProcessor = new RichEditDocumentServer())
+                    using (RichEditDocumentServer wordProcessor = new RichEditDocumentServer())
                     {
-                        worProcessor.LoadDocument(razorViewRendererParams.Path);
+                        wordProcessor.LoadDocument(razorViewRendererParams.Path);
                         // The file is loaded through the document server and handed to the editor
                         // as UTF-8 RTF. The browser editor then gets one format whatever the file
                         // type on disk. The text is read here, since the callback runs after the
                         // server is disposed.
-                        var rtfText = worProcessor.RtfText;
+                        var rtfText = wordProcessor.RtfText;
                         richbuilder.Open(() => System.Text.Encoding.UTF8.GetBytes(rtfText), DevExpress.AspNetCore.RichEdit.DocumentFormat.Rtf);
 
                     }
@@ -280,7 +280,7 @@ namespace web_core.Models {
         }
 
         // заменяет часть свойств ленты, необходимых для редакторов отчетов
-        public static void GetButtons(SpreadsheetRibbonItemCollectionBuilder items, ReportEditMode mode, bool isTemplateManager, bool isStandalone, bool useSaveReports, bool UseSavePrim)
+        public static void GetButtons(SpreadsheetRibbonItemCollectionBuilder items, ReportEditMode mode, bool isTemplateManager, bool isStandalone, bool useSaveReports, bool useSavePrim)
         {
             // Новый (документ)
             if (isStandalone)
@@ -302,7 +302,7 @@ namespace web_core.Models {
             }
 
             // Сохранить в ОД из электронной формы
-            if (mode == ReportEditMode.Request | UseSavePrim)
+            if (mode == ReportEditMode.Request | useSavePrim)
                 items.AddButton()
                      .Text("Сохранить в ОД")
                      .CommandName("btnSaveOD")
