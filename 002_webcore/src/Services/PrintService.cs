@@ -52,7 +52,7 @@ namespace web_core.Services
     private LongTaskHandler m_longTaskHandler;
 
         private readonly ISessionStorage SessionStorage;
-        private readonly IUserSessionStorage UserIdStorage;
+        private readonly IUserSessionStorage UserSessionStorage;
         private readonly ModelProvider<ReportManagerModel> ReportManagerModelProvider;
     /// <summary>
     /// Модель, управляющая генерацией документов и печатью
@@ -67,10 +67,10 @@ namespace web_core.Services
         /// <summary>
         /// Конструктор
         /// </summary>
-        public PrintService(ModelProvider<ReportManagerModel> reportManagerModelProvider, ISessionStorage sessionStorage, IUserSessionStorage userIdStorage, ILogger<PrintService> logger)
+        public PrintService(ModelProvider<ReportManagerModel> reportManagerModelProvider, ISessionStorage sessionStorage, IUserSessionStorage userSessionStorage, ILogger<PrintService> logger)
         {
             SessionStorage = sessionStorage;
-            UserIdStorage = userIdStorage;
+            UserSessionStorage = userSessionStorage;
             Logger = logger;
             ReportManagerModelProvider = reportManagerModelProvider;
         }
@@ -94,7 +94,7 @@ namespace web_core.Services
 
             // The output folder is per user; the report generator writes there, and GetFiles
             // places downloaded files there too.
-            var user = await UserSession.GetCurrentUserAsync(m_clientId, UserIdStorage);
+            var user = await UserSession.GetCurrentUserAsync(m_clientId, UserSessionStorage);
             var userRepGenPhysical = PathProvider.UserRepGenPhysical(user, Logger);
             printServiceParam.PrintOutcome.TaskArguments.ReportBaseParameters.OutputDir = userRepGenPhysical;
 
