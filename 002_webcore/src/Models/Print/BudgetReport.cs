@@ -54,7 +54,7 @@ namespace web_core.Models.Print
                 };
             }
 
-            var outcome2 = await UtilsReport.RestoreOutcomeAsync(user, outcome, identifier, cancellationToken);
+            var restoredOutcome = await UtilsReport.RestoreOutcomeAsync(user, outcome, identifier, cancellationToken);
             var compare = new ReportCompare
             {
                 ObjCode = outcome.ReportControls.Code,
@@ -63,7 +63,7 @@ namespace web_core.Models.Print
             };
 
             var model = SimpleModelProvider.ResolveModel<BudgetPrintModel>(user.DataSource);
-            var tuple = model.GetNastrCompareReport(Handler, compare, outcome2.ReportControls);
+            var tuple = model.GetNastrCompareReport(Handler, compare, restoredOutcome.ReportControls);
 
             if (!string.IsNullOrEmpty(tuple.Item1.FileMask))
             {
