@@ -56,10 +56,9 @@ namespace web_core.Controllers.Report
 		/// </summary>
 		public async Task<IOutcome> LoadSchema(DocumentSchemaIdentifier identifier, DateTime? modificationTime)
 		{
-			var user = UserSession;
 			// A missing modification time becomes DateTime.MinValue, which makes the verification
 			// treat any stored schema as newer.
-			var args = new CommandArguments(user.DataSource) { NeedVerification = true, ModificationTime = modificationTime ?? DateTime.MinValue };
+			var args = new CommandArguments(UserSession.DataSource) { NeedVerification = true, ModificationTime = modificationTime ?? DateTime.MinValue };
 			var baseSchema = await GetAdapter<DocumentListSchemaAdapter>().LoadOutcomeAsync(args, identifier);
 			// The loaded schema keeps its other settings, but its columns are replaced by this
 			// fixed set of five.
