@@ -196,7 +196,7 @@ namespace web_core.Models
                     // rendering before the return completes.
                     using (var book = Helper.CreateWorkbook())
                     {
-                        Helper.SetSystemStyle(book as DevExpress.Spreadsheet.IWorkbook);
+                        Helper.SetSystemStyle(book);
                         await book.LoadDocumentAsync(fi.FullName);
                         // The description shows the display name without the stored prefix; the
                         // full path goes into a custom property only on Unix.
@@ -206,7 +206,7 @@ namespace web_core.Models
 
                         renderParams.WorkBook = book;
                         // A feedback report overrides any mode the caller set.
-                        if (SqlParser.IsFeedBackReport(book as DevExpress.Spreadsheet.IWorkbook))
+                        if (SqlParser.IsFeedBackReport(book))
                         {
                             renderParams.Mode = ReportEditMode.FeedBack;
                         }
@@ -266,15 +266,12 @@ namespace web_core.Models
             // it.
             using (var workBook = Helper.CreateWorkbook())
             {
-                Helper.SetSystemStyle(workBook as DevExpress.Spreadsheet.IWorkbook);
-                var mode = ReportEditMode.SaveAs;
-                var useSaveReports = false;
-                var isTemplateManager = false;
+                Helper.SetSystemStyle(workBook);
                 return await Render(SPREADSHEET_VIEW, new RazorViewRendererParams(user)
                 {
-                    Mode = mode
-                    , UseSaveReports = useSaveReports
-                    , IsTemplateManager = isTemplateManager
+                    Mode = ReportEditMode.SaveAs
+                    , UseSaveReports = false
+                    , IsTemplateManager = false
                     , WorkBook = workBook
                     , New = true, IsStandalone = true
                 });
