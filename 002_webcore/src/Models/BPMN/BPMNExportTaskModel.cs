@@ -48,9 +48,9 @@ namespace web_core.Models.BPMN
         private static string GetSingleExportFileName(BPMNExport type, List<string[]> links, string caption)
         {
             var ext = GetFileExtByType(type);
-            var one = links[0];
+            var firstLink = links[0];
 
-            return (one[1] ?? caption) + ext;
+            return (firstLink[1] ?? caption) + ext;
         }
 
         private static string GetFileExtByType(BPMNExport type)
