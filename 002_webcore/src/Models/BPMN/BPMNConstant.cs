@@ -326,11 +326,7 @@ namespace web_core.Models.BPMN
         public const String BPMS_SCHEDULES_ACTIVE_START_TIME = "active_start_time"; //  время первого выполнения 
         public const String BPMS_SCHEDULES_ACTIVE_END_DATE = "active_end_date"; //  запускать календарь до даты
         public const String BPMS_SCHEDULES_ACTIVE_END_TIME = "active_end_time"; //  запускать календарь до времени
-        /// <summary>
-        /// The identifier itself contains a Cyrillic letter, so code that refers to it must use the
-        /// same character.
-        /// </summary>
-        public const String BPMS_SCHEDULES_SСHED_NAME = "sched_name"; //  наименовение расписания
+        public const String BPMS_SCHEDULES_SCHED_NAME = "sched_name"; //  наименовение расписания
         public const String BPMS_SCHEDULES_DELAY_TIME = "delay_time"; //  время запаздывания запуска
         /// <summary>
         /// The three delay parts apply only together with a delayed schedule, according to the note
