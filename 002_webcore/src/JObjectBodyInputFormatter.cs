@@ -12,9 +12,9 @@ namespace web_core
     /// <summary>
     /// Parses the body into a JObject instead of handing on the text.
     /// </summary>
-    public class RawJsonBodyInputFormatter2 : InputFormatter
+    public class JObjectBodyInputFormatter : InputFormatter
     {
-        public RawJsonBodyInputFormatter2()
+        public JObjectBodyInputFormatter()
         {
             SupportedMediaTypes.Add("application/json");
         }
