@@ -14,7 +14,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace web_core.Extensions
 {
-    public static class VTSRExts
+    public static class ViewToStringRendererServiceExtensions
     {
         /// <summary>
         /// The renderer depends on the HTTP and action context accessors. TryAdd keeps an existing
