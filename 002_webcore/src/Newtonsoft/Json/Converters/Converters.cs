@@ -76,7 +76,7 @@ namespace Newtonsoft.Json.Converters
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            bool flag = true;
+            bool isNullable = true;
             if (objectType == (Type)null)
             {
                 throw new ArgumentNullException("objectType");
@@ -85,12 +85,12 @@ namespace Newtonsoft.Json.Converters
             // always accept it.
             if (objectType.IsValueType)
             {
-                flag = (objectType.IsGenericType && objectType.GetGenericTypeDefinition() == typeof(Nullable<>));
+                isNullable = (objectType.IsGenericType && objectType.GetGenericTypeDefinition() == typeof(Nullable<>));
             }
 
             if (reader.TokenType == JsonToken.Null)
             {
-                if (!flag)
+                if (!isNullable)
                 {
                     throw new JsonSerializationException(string.Format(CultureInfo.InvariantCulture, "Cannot convert null value to {0}.", objectType));
                 }
@@ -111,7 +111,7 @@ namespace Newtonsoft.Json.Converters
             string text = ((object)reader.Value).ToString();
             // An empty string becomes null for a nullable target. For DateTime it goes on to
             // parsing and fails there.
-            if (string.IsNullOrEmpty(text) & flag)
+            if (string.IsNullOrEmpty(text) & isNullable)
             {
                 return (DateTime?)null;
             }
@@ -149,7 +149,7 @@ namespace Newtonsoft.Json.Converters
         {
             DataTable table = (DataTable)value;
 
-            DataRowXConverter drcv = new DataRowXConverter();
+            DataRowXConverter rowConverter = new DataRowXConverter();
 
             StringBuilder sb = new StringBuilder();
             StringWriter sw = new StringWriter(sb);
@@ -171,7 +171,7 @@ namespace Newtonsoft.Json.Converters
             writer.WriteStartArray();
             foreach (DataRow row in table.Rows)
             {
-                drcv.WriteJson(writer, row, serializer);
+                rowConverter.WriteJson(writer, row, serializer);
             }
             writer.WriteEndArray();
             writer.WriteEndArray();
@@ -202,14 +202,14 @@ namespace Newtonsoft.Json.Converters
         {
             DataSet dataSet = (DataSet)value;
 
-            DataTableXConverter dtcv = new DataTableXConverter();
+            DataTableXConverter tableConverter = new DataTableXConverter();
 
             StringBuilder sb = new StringBuilder();
             StringWriter sw = new StringWriter(sb);
             JsonWriter writer = new JsonTextWriter(sw);
             writer.WriteStartArray();
             foreach (DataTable table in dataSet.Tables)
-                dtcv.WriteJson(writer, table, serializer);
+                tableConverter.WriteJson(writer, table, serializer);
             writer.WriteEndArray();
             string jsonText = sw.ToString();
             writer.Close();
@@ -323,7 +323,7 @@ namespace Newtonsoft.Json.Converters
             int columnSize = Convert.ToInt32(reader.Value);
             reader.Read(); reader.Read();
             // A type name that cannot be resolved gives null here instead of throwing.
-            System.Type fileType = System.Type.GetType((string)reader.Value ?? string.Empty);
+            System.Type dataType = System.Type.GetType((string)reader.Value ?? string.Empty);
             reader.Read(); reader.Read();
             string dataTypeName = (string)reader.Value;
             reader.Read(); reader.Read();
@@ -334,7 +334,7 @@ namespace Newtonsoft.Json.Converters
             int providerType = Convert.ToInt32(reader.Value);
             // Moves onto the EndObject so the caller continues after this object.
             reader.Read();
-            return new ColumnSchema(columnName, columnOrdinal, columnSize, numericPrecision, numericScale, providerType, fileType, dataTypeName);
+            return new ColumnSchema(columnName, columnOrdinal, columnSize, numericPrecision, numericScale, providerType, dataType, dataTypeName);
         }
 
         public override bool CanConvert(Type valueType) => valueType == typeof(ColumnSchema);
