@@ -77,7 +77,7 @@ namespace Newtonsoft.Json.Converters
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
             bool isNullable = true;
-            if (objectType == (Type)null)
+            if (objectType == null)
             {
                 throw new ArgumentNullException("objectType");
             }
@@ -108,7 +108,7 @@ namespace Newtonsoft.Json.Converters
             {
                 throw new JsonSerializationException(string.Format(CultureInfo.InvariantCulture, "Unexpected token parsing date. Expected String, got {0}.", reader.TokenType));
             }
-            string text = ((object)reader.Value).ToString();
+            string text = reader.Value.ToString();
             // An empty string becomes null for a nullable target. For DateTime it goes on to
             // parsing and fails there.
             if (string.IsNullOrEmpty(text) & isNullable)
