@@ -41,8 +41,8 @@ namespace web_core.Extensions
                         // Both "x/realm" and "x/realm/" become "x/realm/". Without the trailing
                         // slash, a relative request URI would replace the last path segment
                         // instead of appending to it.
-                        var adress = openIdConnectOptionsConfig.Authority.TrimEnd('/') + "/";
-                        client.BaseAddress = new System.Uri(adress);
+                        var address = openIdConnectOptionsConfig.Authority.TrimEnd('/') + "/";
+                        client.BaseAddress = new System.Uri(address);
                     })
                     .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
                     {
@@ -50,7 +50,7 @@ namespace web_core.Extensions
                         ServerCertificateCustomValidationCallback = ServerCertificateValidationHelper.ServerCertificateValidationCallback
                     });
                 var proxy = WebProxyProvider.DefineProxy(null);
-                var hch = new HttpClientHandler
+                var backchannelHandler = new HttpClientHandler
                 {
                     ClientCertificateOptions = ClientCertificateOption.Manual,
                     ServerCertificateCustomValidationCallback = ServerCertificateValidationHelper.ServerCertificateValidationCallback
@@ -60,8 +60,8 @@ namespace web_core.Extensions
                     // HttpClient.DefaultProxy is process-wide, so every HttpClient without its own
                     // proxy now goes through this one too.
                     HttpClient.DefaultProxy = proxy;
-                    hch.UseProxy = true;
-                    hch.Proxy = proxy;
+                    backchannelHandler.UseProxy = true;
+                    backchannelHandler.Proxy = proxy;
                 }
                 services.AddAuthentication(o =>
                 {
@@ -71,7 +71,7 @@ namespace web_core.Extensions
                 {
                     // This handler carries the metadata, token and userinfo requests to the
                     // identity provider.
-                    opts.BackchannelHttpHandler = hch;
+                    opts.BackchannelHttpHandler = backchannelHandler;
                     // This bounds the lifetime of the correlation cookie; exceeding it surfaces as
                     // the "Correlation failed" case in OnRemoteFailure.
                     opts.RemoteAuthenticationTimeout = openIdConnectOptionsConfig.RemoteAuthenticationTimeout;
@@ -181,9 +181,9 @@ namespace web_core.Extensions
                 var basePath = request.PathBase.Value;
                 foreach (string key in form.Keys)
                 {
-                    var param = UrlEncoder.Default.Encode(key);
-                    var param20 = UrlEncoder.Default.Encode(form[key]);
-                    queryParamDetail.Add(param + "=" + param20);
+                    var encodedKey = UrlEncoder.Default.Encode(key);
+                    var encodedValue = UrlEncoder.Default.Encode(form[key]);
+                    queryParamDetail.Add(encodedKey + "=" + encodedValue);
                 }
                 return queryParamDetail.Count > 0 ? basePath + $"/{ERROR_URL}/?" + string.Join("&", queryParamDetail) : basePath + $"/{ERROR_URL}";
             }
