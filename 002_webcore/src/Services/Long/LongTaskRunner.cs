@@ -27,12 +27,12 @@ namespace web_core.Services.Long
 
         public LongTaskInfo Execute<T>(Func<T, LongTaskInfo, CancellationTokenSource, Task> action, string description = null, bool polling = false)
         {
-            var description1 = !string.IsNullOrEmpty(description) ? description : "Запуск задачи";
+            var taskDescription = !string.IsNullOrEmpty(description) ? description : "Запуск задачи";
 
             var longTaskInfo = new LongTaskInfo
             {
-                Description = description1,
-                Progress = description1,
+                Description = taskDescription,
+                Progress = taskDescription,
                 Polling = polling
             };
 
@@ -75,12 +75,12 @@ namespace web_core.Services.Long
 
         public LongTaskInfo Execute(Func<LongTaskInfo, CancellationTokenSource, Task> action, string description = null, bool polling = false)
         {
-            var description1 = !string.IsNullOrEmpty(description) ? description : "Запуск задачи";
+            var taskDescription = !string.IsNullOrEmpty(description) ? description : "Запуск задачи";
 
             var longTaskInfo = new LongTaskInfo
             {
-                Description = description1,
-                Progress = description1,
+                Description = taskDescription,
+                Progress = taskDescription,
                 Polling = polling
             };
 
