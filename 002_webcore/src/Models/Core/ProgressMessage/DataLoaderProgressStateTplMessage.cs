@@ -11,11 +11,11 @@ namespace web_core.Models.Core.ProgressMessage
     /// </summary>
     public class DataLoaderProgressStateTplMessage : IBuilderMessage
     {
-        readonly PushProgressChangedEventArgs m_agrArgs;
+        readonly PushProgressChangedEventArgs m_args;
         readonly DataLoaderProgressStateTPL<DocumentListOutcome> m_DataLoaderProgressStateTPL;
         public DataLoaderProgressStateTplMessage(PushProgressChangedEventArgs args)
         {
-            m_agrArgs = args;
+            m_args = args;
             // UserState must be an object array whose first element is a
             // DataLoaderProgressStateTPL<DocumentListOutcome>. Any other shape throws here, in the
             // constructor, not later.
@@ -26,7 +26,7 @@ namespace web_core.Models.Core.ProgressMessage
             var message = m_DataLoaderProgressStateTPL.Message;
             var allRows = m_DataLoaderProgressStateTPL.AllRowsCount;
             var rows = m_DataLoaderProgressStateTPL.RowsCount;
-            var percent = m_agrArgs.ProgressPercentage;
+            var percent = m_args.ProgressPercentage;
 
             // With no known total, the event's own percentage and the state's message pass through
             // unchanged. This also avoids dividing by zero.
@@ -42,7 +42,7 @@ namespace web_core.Models.Core.ProgressMessage
             }
             // The two row counts are appended after the text so that position 0 to 2 matches the
             // other builders.
-            return new object[] { m_agrArgs.TaskID, percent, message, allRows, rows };
+            return new object[] { m_args.TaskID, percent, message, allRows, rows };
         }
     }
 }

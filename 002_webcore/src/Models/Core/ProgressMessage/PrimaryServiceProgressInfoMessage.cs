@@ -11,11 +11,11 @@ namespace web_core.Models.Core.ProgressMessage
     /// </summary>
     public class PrimaryServiceProgressInfoMessage : IBuilderMessage
     {
-        readonly PushProgressChangedEventArgs m_agrArgs;
+        readonly PushProgressChangedEventArgs m_args;
         readonly PrimaryServiceProgressInfo m_primaryServiceProgressInfo;
         public PrimaryServiceProgressInfoMessage(PushProgressChangedEventArgs args)
         {
-            m_agrArgs = args;
+            m_args = args;
             // UserState is expected to be the progress info itself, not wrapped in an array.
             // FabricMessage routes only that case here.
             m_primaryServiceProgressInfo = (PrimaryServiceProgressInfo)args.UserState;
@@ -30,7 +30,7 @@ namespace web_core.Models.Core.ProgressMessage
                 case (PrimaryServiceProgressInfo.Actions.Speed):
                     result = new Object[]
                         {
-                            m_agrArgs.TaskID,
+                            m_args.TaskID,
                             m_primaryServiceProgressInfo.Speed,
                             "Скорость"
                         };
@@ -41,7 +41,7 @@ namespace web_core.Models.Core.ProgressMessage
                     // while there is no figure to show.
                     result = new Object[]
                         {
-                            m_agrArgs.TaskID,
+                            m_args.TaskID,
                             "",
                             "Сохранение изменений"
                         };
@@ -49,7 +49,7 @@ namespace web_core.Models.Core.ProgressMessage
                 case (PrimaryServiceProgressInfo.Actions.UploadSaveEnd):
                     result = new Object[]
                         {
-                            m_agrArgs.TaskID,
+                            m_args.TaskID,
                             "",
                             "Сохранение заврешено"
                         };
@@ -62,7 +62,7 @@ namespace web_core.Models.Core.ProgressMessage
 
                     result = new Object[]
                         {
-                            m_agrArgs.TaskID,
+                            m_args.TaskID,
                             string.Format("{0} ({1} kb/s)", progressInfo.Percent, progressInfo.Speed),
                             string.Format("{0} ({1} byte)", Path.GetFileName(progressInfo.FileName), progressInfo.FileSize)
                         };
@@ -85,8 +85,8 @@ namespace web_core.Models.Core.ProgressMessage
                     // Any other action falls back to the event's own percentage.
                     result = new Object[]
                         {
-                            m_agrArgs.TaskID,
-                            m_agrArgs.ProgressPercentage,
+                            m_args.TaskID,
+                            m_args.ProgressPercentage,
                             "Загрузка файла"
                         };
                     break;
