@@ -34,10 +34,10 @@ namespace web_core.Models.Core.ProgressMessage
             {
                 // The ratio gives the percent; the message shows the loaded and total rows. For
                 // example, 25 of 200 rows gives 0.125.
-                var persentRows = (double)rows / allRows;
+                var rowsRatio = (double)rows / allRows;
                 // Math.Round defaults to round-half-to-even, so 25 of 200 rows (12.5) shows 12,
                 // while 27 of 200 rows (13.5) shows 14.
-                percent = Convert.ToInt32(Math.Round(persentRows * 100, 0));
+                percent = Convert.ToInt32(Math.Round(rowsRatio * 100, 0));
                 message = String.Format(LocalizableResources.Загружено_записей___0__1_, rows, allRows);
             }
             // The two row counts are appended after the text so that position 0 to 2 matches the
