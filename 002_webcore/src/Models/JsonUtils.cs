@@ -21,21 +21,18 @@ namespace web_core.Models {
 
         public static string SerializeCompress(object obj) {
             var serializedObj = JsonConvert.SerializeObject(obj, Formatting.None, new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Ignore });
-            var compressedText = CompressString(serializedObj);
-            return compressedText;
+            return CompressString(serializedObj);
         }
 
         public static T DeserializeDecompressFile<T>(string fileName) {
             var compressText = File.ReadAllText(fileName);
             var text = DecompressString(compressText);
-            var obj = JsonConvert.DeserializeObject<T>(text);
-            return obj;
+            return JsonConvert.DeserializeObject<T>(text);
         }
 
         public static T DeserializeDecompressString<T>(string str) {
             var text = DecompressString(str);
-            var obj = JsonConvert.DeserializeObject<T>(text);
-            return obj;
+            return JsonConvert.DeserializeObject<T>(text);
         }
 
         public static string CompressString(string text) {
