@@ -9,17 +9,13 @@ namespace web_core
     {
         public static async Task<DataSource> GetDataSource(string key, string clientId, ISessionStorage sessionStorage)
         {
-            var dataSource = !string.IsNullOrEmpty(key) && sessionStorage.ContainsKey(clientId, key) ? await sessionStorage.GetAsync<DataSource>(clientId, key) : null;
-
-            return dataSource;
+            return !string.IsNullOrEmpty(key) && sessionStorage.ContainsKey(clientId, key) ? await sessionStorage.GetAsync<DataSource>(clientId, key) : null;
         }
 
         public static async Task<DataSource> GetFileArchiveDataSource(UserSession user, string clientId, ISessionStorage sessionStorage)
         {
             // The session entry is keyed by the mask value written out as a decimal string.
-            var ds = user.DataSource.Connection.ComplexMask == 137438953472L ? user.DataSource : await sessionStorage.GetAsync<DataSource>(clientId, Convert.ToString(137438953472L));
-
-            return ds;
+            return user.DataSource.Connection.ComplexMask == 137438953472L ? user.DataSource : await sessionStorage.GetAsync<DataSource>(clientId, Convert.ToString(137438953472L));
         }
         /// <summary>
         /// Arguments are passed through unchanged, and the connection and licensing mode come from
