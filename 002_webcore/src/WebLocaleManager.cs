@@ -21,8 +21,7 @@ namespace web_core
             // Reads the locale through Startup.Configuration, so this works only after that
             // configuration is built; an absent section or key yields an empty string.
             IConfigurationSection systemSettingsSection = Startup.Configuration.GetSection("SystemSettings");
-            string locale = ConfigurationUtils.Get(systemSettingsSection, "AppLocale", string.Empty);
-            return locale;
+            return ConfigurationUtils.Get(systemSettingsSection, "AppLocale", string.Empty);
         }
     }
 }
