@@ -352,12 +352,10 @@ namespace web_core {
 
             if (!string.IsNullOrWhiteSpace(bugzillaServiceUrl)) {
                 var clientHanderConfigureHandler = new Func<HttpMessageHandler>(() => {
-                    var handler = new HttpClientHandler {
+                    return new HttpClientHandler {
                         ClientCertificateOptions = ClientCertificateOption.Manual,
                         ServerCertificateCustomValidationCallback = ServerCertificateValidationHelper.ServerCertificateValidationCallback,
                     };
-
-                    return handler;
                 });
 
                 var clientConfigureCallback = new Action<HttpClient>(client => {
