@@ -111,8 +111,7 @@ namespace Newtonsoft.Json.Converters
                     return new ReportTree(iLink, iLinkState, strCode, strName, iOrders, iSelectedLink, strSelectedName,
                         iLinkForSave, strElements, iUserId, bIsSystem, bIsBase);
                 case "group":
-                    var grp = new ReportsGroup() { Link = iLink, LinkState = iLinkState, Name = strName, Enabled = bEnabled, IsBase = bIsBase, IsSystem = bIsSystem, IsChanged = bIsChanged };
-                    return grp;
+                    return new ReportsGroup() { Link = iLink, LinkState = iLinkState, Name = strName, Enabled = bEnabled, IsBase = bIsBase, IsSystem = bIsSystem, IsChanged = bIsChanged };
                 default:
                     // Among unlisted kinds, only IsSysControl=true yields a ReportSystemControls,
                     // which alone carries User and DisablePosition.
