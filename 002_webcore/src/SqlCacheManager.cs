@@ -30,7 +30,7 @@ namespace web_core
             // queries to the cache carry its client application id and the trace's mode, so the trace sees them.
             if (user?.DataCacheSniffMode is SqlSniffMode sniffMode)
             {
-                settings.ClientAppId = user.СlientAppId;
+                settings.ClientAppId = user.ClientAppId;
                 settings.SniffMode = sniffMode;
             }
             return new CommandArguments(settings, user?.CurrentLicensingMode);

@@ -207,7 +207,7 @@ namespace web_core
         /// Идентификатор клиентского приложения, который подключения сессии передают серверу базы
         /// данных (по нему трассировка SQL отбирает запросы клиента).
         /// </summary>
-        public string СlientAppId { get; private set; }
+        public string ClientAppId { get; private set; }
 
         #endregion
 
@@ -357,7 +357,7 @@ namespace web_core
             AuthorizationType = authorizationType;
             // A new connection needs a new login before the session is authorized again.
             Authorized = false;
-            СlientAppId = string.IsNullOrEmpty(clientAppId) ? Guid.NewGuid().ToString("N") : clientAppId;
+            ClientAppId = string.IsNullOrEmpty(clientAppId) ? Guid.NewGuid().ToString("N") : clientAppId;
             RealServerAddress = ResolveRealServerAddress(context, realServerAddress);
             CultureName = CultureInfo.CurrentUICulture.Name;
 
@@ -377,7 +377,7 @@ namespace web_core
                 DataBase = dataBase,
                 UserHostAddress = remoteIp?.ToString(),
                 MasterDatabase = masterDatabase,
-                ClientAppId = СlientAppId
+                ClientAppId = ClientAppId
             };
             MainDataSource = new DataSource(settings);
             DataSource = MainDataSource;

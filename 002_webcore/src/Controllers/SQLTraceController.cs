@@ -42,7 +42,7 @@ namespace web_core.Controllers
 		public object InitCacheTrace(string gid)
 		{
 			var settings = SqlCacheManager.GetConnectionSettings();
-			settings.ClientAppId = UserSession.СlientAppId;
+			settings.ClientAppId = UserSession.ClientAppId;
 			var dataSource = new DataSource(settings) { Name = "DataCache" };            
 			return Init(gid, dataSource);
 		}
@@ -58,7 +58,7 @@ namespace web_core.Controllers
 			var id = BuildTraceId(gid);
 			var identifier = new SqlTraceIdentifier
 			{
-				ClientAppId = UserSession.СlientAppId,
+				ClientAppId = UserSession.ClientAppId,
 				IsRemote = true
 			};
 			var model = GetModel(dataSource, identifier);
@@ -80,7 +80,7 @@ namespace web_core.Controllers
 			if (newModel && identifier == null)
 				identifier = new SqlTraceIdentifier()
 				{
-					ClientAppId = UserSession.СlientAppId,
+					ClientAppId = UserSession.ClientAppId,
 					IsRemote = true
 				};
 			SingletonSqlTrace.Source.SetIdentifier(id, identifier);
