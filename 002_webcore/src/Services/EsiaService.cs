@@ -34,12 +34,12 @@ namespace web_core.Services
 
         #region Constructors
 
-        public EsiaService(ILogger<EsiaService> logger, AuthorizationManagerAdapter authorizationManagerAdapter, IMemoryCache memoryCache, ILoginAttemptManager mLoginAttemptManager)
+        public EsiaService(ILogger<EsiaService> logger, AuthorizationManagerAdapter authorizationManagerAdapter, IMemoryCache memoryCache, ILoginAttemptManager loginAttemptManager)
         {
             m_logger = logger;
             m_authorizationManagerAdapter = authorizationManagerAdapter;
             m_memoryCache = memoryCache;
-            m_loginAttemptManager = mLoginAttemptManager;
+            m_loginAttemptManager = loginAttemptManager;
         }
 
         #endregion
@@ -50,8 +50,8 @@ namespace web_core.Services
         {
             try
             {
-                var abientInfo = AuthorizationServiceHelper.GetEsiaAuthorizationUrl(server, database, redirectUri);
-                if (string.IsNullOrEmpty(abientInfo))
+                var authInfoJson = AuthorizationServiceHelper.GetEsiaAuthorizationUrl(server, database, redirectUri);
+                if (string.IsNullOrEmpty(authInfoJson))
                     return null;
                 var success = true;
                 // The error handler marks the parse as failed and lets it go on, so a malformed or
@@ -66,14 +66,14 @@ namespace web_core.Services
                     },
                     MissingMemberHandling = MissingMemberHandling.Error
                 };
-                var eai = JsonConvert.DeserializeObject<EsiaAuthInfo>(abientInfo, serializeSettings);
+                var esiaAuthInfo = JsonConvert.DeserializeObject<EsiaAuthInfo>(authInfoJson, serializeSettings);
                 // Cached before the success check, so even a partly parsed reply with a State
                 // stays in the cache. The entry has no expiry set here.
-                if (!string.IsNullOrEmpty(eai?.State))
+                if (!string.IsNullOrEmpty(esiaAuthInfo?.State))
                 {
-                    m_memoryCache.Set(eai.State, eai);
+                    m_memoryCache.Set(esiaAuthInfo.State, esiaAuthInfo);
                 }
-                return success ? eai : null;
+                return success ? esiaAuthInfo : null;
             }
             catch (Exception e)
             {
@@ -140,10 +140,10 @@ namespace web_core.Services
         /// </summary>
         public AccountDescription GetAccountDescription(IEnumerable<Claim> claims)
         {
-            var ad = claims?.FirstOrDefault(c => c.Type == "AccountDescription");
-            if (!string.IsNullOrEmpty(ad?.Value))
+            var claim = claims?.FirstOrDefault(c => c.Type == "AccountDescription");
+            if (!string.IsNullOrEmpty(claim?.Value))
             {
-                if (m_memoryCache.TryGetValue(ad.Value, out AccountDescription accountDescription))
+                if (m_memoryCache.TryGetValue(claim.Value, out AccountDescription accountDescription))
                 {
                     return accountDescription;
                 }
