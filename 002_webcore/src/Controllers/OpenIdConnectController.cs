@@ -53,10 +53,10 @@ namespace web_core.Controllers
         #region Конструкторы
 
         /// <inheritdoc />
-        public OpenIdConnectController(ILogger<OpenIdConnectController> logger, IUserSessionStorage userIdStorage,
+        public OpenIdConnectController(ILogger<OpenIdConnectController> logger, IUserSessionStorage userSessionStorage,
             ListCacheModel listCacheModel, AuthenticationClient authenticationClient,
             ModelProvider<ProjectClassModel> modelProviderProjectClass, ModelProvider<ActivationModel> modelProviderActivation)
-            : base(logger, userIdStorage)
+            : base(logger, userSessionStorage)
         {
             #region Валидация конструктора
             // An empty UserName switches OpenID Connect off, so construction fails and no action
@@ -113,19 +113,19 @@ namespace web_core.Controllers
         /// </summary>
         public async Task SignOut()
         {
-            var redirect_uri = GetRedirectUri();
+            var redirectUri = GetRedirectUri();
             //Обязательное удаление локальной информации
             await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme,
                 new AuthenticationProperties
                 {
-                    RedirectUri = redirect_uri
+                    RedirectUri = redirectUri
                 });
 
             //Отъезжай Увидимся Удаление куков СЕРВИС провайдера
             await HttpContext.SignOutAsync(OpenIdConnectDefaults.AuthenticationScheme,
                 new AuthenticationProperties
                 {
-                    RedirectUri = redirect_uri
+                    RedirectUri = redirectUri
                 });
 
             #region Чистка кук опцией idsrv
@@ -144,7 +144,7 @@ namespace web_core.Controllers
         {
             if (HttpContext.User.Identity.IsAuthenticated)
             {
-                DateTime exp = DateTime.UtcNow;
+                DateTime now = DateTime.UtcNow;
                 string expClaim = HttpContext.User.Claims.FirstOrDefault(x => x.Type == "exp")?.Value;
 
                 if (expClaim != null)
@@ -153,7 +153,7 @@ namespace web_core.Controllers
                     // unspecified-kind DateTime holding UTC. For example, 1700000000 becomes
                     // 2023-11-14 22:13:20, which can be compared directly with DateTime.UtcNow.
                     var tokenDateTime = DateTimeOffset.FromUnixTimeSeconds((long)Convert.ToDouble(expClaim)).DateTime;
-                    if (exp > tokenDateTime)
+                    if (now > tokenDateTime)
                     {
                         return true;
                     }
@@ -276,19 +276,19 @@ namespace web_core.Controllers
                 {
                     if (user.Identity?.IsAuthenticated ?? false)
                     {
-                        var exp = DateTime.UtcNow;
+                        var now = DateTime.UtcNow;
                         string expClaim = user.Claims.FirstOrDefault(x => x.Type == "exp")?.Value;
                         if (expClaim != null)
                         {
                             var tokenDateTime =
                                 DateTimeOffset.FromUnixTimeSeconds((long)Convert.ToDouble(expClaim)).DateTime;
-                            if (exp > tokenDateTime)
+                            if (now > tokenDateTime)
                                 return TokenStatus.Expired;
                             // This is a five-minute refresh window. With "exp" at 12:00 UTC, 11:56
                             // gives NeedRefresh, 11:54 gives Authenticated, and 12:01 gives
                             // Expired.
                             const int diffMinute = 5;
-                            if (exp.AddMinutes(diffMinute) > tokenDateTime)
+                            if (now.AddMinutes(diffMinute) > tokenDateTime)
                             {
                                 return TokenStatus.NeedRefresh;
                             }
