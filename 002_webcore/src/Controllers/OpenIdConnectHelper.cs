@@ -21,8 +21,7 @@ namespace web_core.Controllers
                 var now = DateTime.UtcNow;
             try
             {
-                var tokenDateTime = DateTimeOffset.FromUnixTimeSeconds((long)Convert.ToDouble(exp)).DateTime;
-                return tokenDateTime;
+                return DateTimeOffset.FromUnixTimeSeconds((long)Convert.ToDouble(exp)).DateTime;
             }
             catch
             {

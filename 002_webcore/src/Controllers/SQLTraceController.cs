@@ -35,8 +35,7 @@ namespace web_core.Controllers
 			identifier.DatabaseName = dataSource.Connection.DataBase;
 			identifier.ServerName = dataSource.Connection.Server;
 			identifier.UserName = dataSource.Connection.UserName;
-			var model = SimpleModelProvider.ResolveModel<SqlTraceModel>(dataSource, identifier);
-			return model;
+			return SimpleModelProvider.ResolveModel<SqlTraceModel>(dataSource, identifier);
 		}
 
 		public object InitCacheTrace(string gid)

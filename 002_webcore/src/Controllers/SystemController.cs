@@ -37,8 +37,7 @@ namespace web_core.Controllers
             // Values arrive joined by the literal "_sep_"; "a_sep_b" is stored as ["a","b"], and
             // empty parts are kept.
             var arr = str.Split(new[] {"_sep_"}, StringSplitOptions.None);
-            var cid = ClientId;
-            await m_sessionStorage.PutAsync(cid, refs, arr);
+            await m_sessionStorage.PutAsync(ClientId, refs, arr);
             return new EmptyResult();
         }
 
