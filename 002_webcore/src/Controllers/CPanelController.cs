@@ -48,7 +48,7 @@ namespace web_core.Controllers
             var clientId = ClientId;
             var httpContext = HttpContext;
 
-            var accessToken = await m_sessionStorage.GetAsync<AccessToken>(clientId, "AdminKey");
+            var accessToken = await m_sessionStorage.GetAsync<AccessToken>(clientId, SESSION_STORAGE_ACCESS_TOKEN_KEY);
             bool hasAccessToken = accessToken != null;
 
             // Access requires all three: an allowed address, a stored admin token for this client,
@@ -58,7 +58,7 @@ namespace web_core.Controllers
             {
                 if (hasAccessToken)
                 {
-                    await m_sessionStorage.RemoveAsync(clientId, "AdminKey");
+                    await m_sessionStorage.RemoveAsync(clientId, SESSION_STORAGE_ACCESS_TOKEN_KEY);
                 }
 
                 // Callers catch this exception and return their own error result.
@@ -83,7 +83,7 @@ namespace web_core.Controllers
                     var accessToken = new AccessToken();
                     // Each successful sign-in replaces the stored token for this client. Only the
                     // newest key then passes CheckAccess.
-                    await m_sessionStorage.PutAsync(ClientId, "AdminKey", accessToken);
+                    await m_sessionStorage.PutAsync(ClientId, SESSION_STORAGE_ACCESS_TOKEN_KEY, accessToken);
                     return new { success = accessToken.Key };
                 }
                 else
@@ -120,7 +120,7 @@ namespace web_core.Controllers
             await CheckAccess(key);
 
             var clientId = ClientId;
-            await m_sessionStorage.RemoveAsync(clientId, "AdminKey");
+            await m_sessionStorage.RemoveAsync(clientId, SESSION_STORAGE_ACCESS_TOKEN_KEY);
 
             return new QueryResult(0);
         }
