@@ -21,36 +21,36 @@ namespace web_core.Controllers
 		public SingletonSqlTrace()
 		{ }
 
-		public SqlTraceModel GetModel(string ClientID)
+		public SqlTraceModel GetModel(string traceId)
 		{
-			m_dictSqlTraceModel.TryGetValue(ClientID, out SqlTraceModel model);
+			m_dictSqlTraceModel.TryGetValue(traceId, out SqlTraceModel model);
 			return model;
 		}
-		public void SetModel(string ClientID, SqlTraceModel model)
+		public void SetModel(string traceId, SqlTraceModel model)
 		{
-			m_dictSqlTraceModel.AddOrUpdate(key: ClientID, model, (_, _) => model);
+			m_dictSqlTraceModel.AddOrUpdate(key: traceId, model, (_, _) => model);
 		}
 
-		public SqlTraceIdentifier GetIdentifier(string ClientID)
+		public SqlTraceIdentifier GetIdentifier(string traceId)
 		{
-			m_dictSqlTraceIdentifier.TryGetValue(ClientID, out SqlTraceIdentifier model);
-			return model;
+			m_dictSqlTraceIdentifier.TryGetValue(traceId, out SqlTraceIdentifier identifier);
+			return identifier;
 		}
-		public void SetIdentifier(string ClientID, SqlTraceIdentifier identifier)
+		public void SetIdentifier(string traceId, SqlTraceIdentifier identifier)
 		{
-			m_dictSqlTraceIdentifier.AddOrUpdate(key: ClientID, identifier, (_, _) => identifier);
+			m_dictSqlTraceIdentifier.AddOrUpdate(key: traceId, identifier, (_, _) => identifier);
 		}
 
 		public HashSet<string> Clients => new HashSet<string>(m_dictSqlTraceModel.Keys);
 
 		public int Count => m_dictSqlTraceModel.Count;
 
-		public void DeleteModelFromStorage(string ClientID)
+		public void DeleteModelFromStorage(string traceId)
 		{
-			if (ClientID != null && m_dictSqlTraceModel.ContainsKey(ClientID))
+			if (traceId != null && m_dictSqlTraceModel.ContainsKey(traceId))
 			{
-				m_dictSqlTraceModel.TryRemove(ClientID, out var _);
-				m_dictSqlTraceIdentifier.TryRemove(ClientID, out var _);
+				m_dictSqlTraceModel.TryRemove(traceId, out var _);
+				m_dictSqlTraceIdentifier.TryRemove(traceId, out var _);
 			}
 		}
 	}
