@@ -45,10 +45,10 @@ namespace web_core.Controllers
                     res.Data.Tables.Add(filteredDataTable);
                 }
             }
-            var ToolbarAccess = await m_usersGroupsTreeAdapter.BuildNavigationTreeOutcomeAsync(args, ugi, res.Data, 0, null, cancellationToken);
-            var inodes = ToolbarAccess.Tree.DirectChildren.Nodes;
-            var TreeGroups = TreeNavigation.GetTree(inodes, string.Empty);
-            return Json(new { header = TreeGroups });
+            var treeOutcome = await m_usersGroupsTreeAdapter.BuildNavigationTreeOutcomeAsync(args, ugi, res.Data, 0, null, cancellationToken);
+            var inodes = treeOutcome.Tree.DirectChildren.Nodes;
+            var treeGroups = TreeNavigation.GetTree(inodes, string.Empty);
+            return Json(new { header = treeGroups });
         }
     }
 }
