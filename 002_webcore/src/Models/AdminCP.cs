@@ -100,8 +100,8 @@ namespace web_core.Models
             fullPath = Path.GetFullPath(fullPath);
             // Resolving the full path first collapses ".." segments before the folder check; the
             // folder is matched with its separator, so a sibling folder with a longer name is outside.
-            var isFileExists = fullPath.StartsWith(rootDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal);
-            if (!isFileExists)
+            var isInsideRoot = fullPath.StartsWith(rootDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal);
+            if (!isInsideRoot)
             {
                 throw new Exception("Некорректный путь");
             }
@@ -134,11 +134,11 @@ namespace web_core.Models
         /// </summary>
         public static List<LoginNews> ConvertMailOutcomeToNews(RelationalOutcome outcome)
         {
-            var table = outcome.Data;
+            var dataSet = outcome.Data;
 
             var news = new List<LoginNews>();
 
-            foreach (DataRow row in table.Tables[0].Rows)
+            foreach (DataRow row in dataSet.Tables[0].Rows)
             {
                 var type = (MailType)Convert.ToInt32(row["TYPE"]);
                 if (type != MailType.Default)
