@@ -34,8 +34,7 @@ namespace web_core.DbList
             char separator = normalBackupPath.IndexOf(System.IO.Path.AltDirectorySeparatorChar) >= 0 ? System.IO.Path.AltDirectorySeparatorChar: System.IO.Path.DirectorySeparatorChar;
             normalBackupPath = normalBackupPath.TrimEnd(new char[] { System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar });
             normalBackupPath += separator;
-            normalBackupPath = System.IO.Path.Combine(normalBackupPath, normalBackupFilename);
-            return normalBackupPath;
+            return System.IO.Path.Combine(normalBackupPath, normalBackupFilename);
         }
     }
 
@@ -77,8 +76,7 @@ namespace web_core.DbList
             var commandArguments = new CommandArguments(m_dataSource) { Arguments = new object[] { backupFilePath } };
             RelationalOutcome dataResult = m_adapter.GetBackUpInfo(commandArguments);
             // Only Data is null-checked here, so a null result from the adapter throws.
-            DataTable dbBackupInfo = dataResult.Data?.Tables[0];
-            return dbBackupInfo;
+            return dataResult.Data?.Tables[0];
         }
         /// <summary>
         /// Получает список имен логических файлов из бэкапа
@@ -114,8 +112,7 @@ namespace web_core.DbList
         /// <returns></returns>
         public object RestoreDatabase(RestoreDataBaseParams restoreDbParams)
         {
-            var restoreResult = m_adapter.RestoreDataBase(restoreDbParams.CreateRestoreDbCommandArguments(m_dataSource));
-            return restoreResult;
+            return m_adapter.RestoreDataBase(restoreDbParams.CreateRestoreDbCommandArguments(m_dataSource));
         }
     }
 }

@@ -449,9 +449,7 @@ namespace web_core.DbList
 
 			// The model methods take a handler, an out result and the parameter array; the out
 			// result comes back in slot 1 of the argument array.
-			var result = methodInvokeArguments[1] ?? new SaveResult();
-
-			return result;
+			return methodInvokeArguments[1] ?? new SaveResult();
 		}
 
 		public string BuildFullServerBackupDbPath(string fileName)
