@@ -109,15 +109,15 @@ namespace web_core.Controllers
 					continue;
 				}
 				string connectionId = parts[parts.Length - 1];
-				var cl = SignalRHub.GetClientProxy(connectionId);
-				if (cl == null)
+				var clientProxy = SignalRHub.GetClientProxy(connectionId);
+				if (clientProxy == null)
 				{
 					// The trace of a client that is gone is dropped by its own id: this controller's
 					// client id may be another client's.
 					model.StopTrace();
 					SingletonSqlTrace.Source.DeleteModelFromStorage(key);
 				}
-				else cl.SendAsync("SQLTrace", CollectionUtils.Copy(dataDto), modelKey);
+				else clientProxy.SendAsync("SQLTrace", CollectionUtils.Copy(dataDto), modelKey);
 			}
 		}
 
