@@ -69,12 +69,12 @@ namespace web_core.DbList
 				// quotes swapped for underscores, becomes the suffix.
 				var postfix = outcome.Data.Tables.Count > 1 ? table.TableName.Replace("\"", "_") : "0";
 				var trueName = "ERRORLOG" + (postfix == "0" ? "" : "." + postfix);
-				var pathFilePath = GetErrorLogTextFilePath(trueName, archiveName);
+				var filePath = GetErrorLogTextFilePath(trueName, archiveName);
 
 				var text = table.GetText(false);
-				File.WriteAllText(pathFilePath, text);
+				File.WriteAllText(filePath, text);
 
-				files.Add(pathFilePath);
+				files.Add(filePath);
 			}
 
 			string arcName = GetErrorLogArchiveFilePath(archiveName);
