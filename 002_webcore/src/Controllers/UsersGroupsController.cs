@@ -38,7 +38,7 @@ namespace web_core.Controllers
             {
                 if (res.Data.Tables.Count > 0 && res.Data.Tables[0].Columns.Contains("user_type"))
                 {
-                    var groupRows = res.Data.Tables[0].Select($"user_type = {1}");
+                    var groupRows = res.Data.Tables[0].Select("user_type = 1");
                     // CopyToDataTable throws on no rows: a user who sees no group gets an empty table.
                     DataTable filteredDataTable = groupRows.Length > 0 ? groupRows.CopyToDataTable() : res.Data.Tables[0].Clone();
                     res.Data.Tables.Clear();
