@@ -63,7 +63,7 @@ namespace web_core.Models
             if (ip == "127.0.0.1" || ip == "::1")
                 return true;
 
-            var ipConfig = ((CollectionConfigSection)CustomSettings<SystemSettings, PlatformConfigSection>.Config).Settings["AdminCPAllowedIP"];
+            var ipConfig = CustomSettings<SystemSettings, PlatformConfigSection>.Config.Settings["AdminCPAllowedIP"];
             if (string.IsNullOrEmpty(ipConfig))
                 return true;
 
