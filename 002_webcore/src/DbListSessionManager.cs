@@ -61,12 +61,12 @@ namespace web_core
             dbName = dbName.Replace(".", "_");
 
             // The time of day down to the tick (the date's digits cut off) keeps keys of the same database name apart.
-            string randDigits = System.DateTime.Now.ToString("yyMMddHHmmssfffffff");
-            if (randDigits.Length > 6)
+            string timeDigits = System.DateTime.Now.ToString("yyMMddHHmmssfffffff");
+            if (timeDigits.Length > 6)
             {
-                randDigits = randDigits.Substring(6);
+                timeDigits = timeDigits.Substring(6);
             }
-            return string.Format("db_{0}_{1}", dbName, randDigits);
+            return string.Format("db_{0}_{1}", dbName, timeDigits);
         }
 
         public DbAccessMask GetDbAccess(string key)
