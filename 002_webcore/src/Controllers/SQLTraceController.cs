@@ -35,14 +35,13 @@ namespace web_core.Controllers
 			identifier.DatabaseName = dataSource.Connection.DataBase;
 			identifier.ServerName = dataSource.Connection.Server;
 			identifier.UserName = dataSource.Connection.UserName;
-			var model = SimpleModelProvider.ResolveModel<SqlTraceModel>(dataSource, identifier);
-			return model;
+			return SimpleModelProvider.ResolveModel<SqlTraceModel>(dataSource, identifier);
 		}
 
 		public object InitCacheTrace(string gid)
 		{
 			var settings = SqlCacheManager.GetConnectionSettings();
-			settings.ClientAppId = UserSession.СlientAppId;
+			settings.ClientAppId = UserSession.ClientAppId;
 			var dataSource = new DataSource(settings) { Name = "DataCache" };            
 			return Init(gid, dataSource);
 		}
@@ -58,7 +57,7 @@ namespace web_core.Controllers
 			var id = BuildTraceId(gid);
 			var identifier = new SqlTraceIdentifier
 			{
-				ClientAppId = UserSession.СlientAppId,
+				ClientAppId = UserSession.ClientAppId,
 				IsRemote = true
 			};
 			var model = GetModel(dataSource, identifier);
@@ -80,7 +79,7 @@ namespace web_core.Controllers
 			if (newModel && identifier == null)
 				identifier = new SqlTraceIdentifier()
 				{
-					ClientAppId = UserSession.СlientAppId,
+					ClientAppId = UserSession.ClientAppId,
 					IsRemote = true
 				};
 			SingletonSqlTrace.Source.SetIdentifier(id, identifier);
@@ -110,15 +109,15 @@ namespace web_core.Controllers
 					continue;
 				}
 				string connectionId = parts[parts.Length - 1];
-				var cl = SignalRHub.GetClientProxy(connectionId);
-				if (cl == null)
+				var clientProxy = SignalRHub.GetClientProxy(connectionId);
+				if (clientProxy == null)
 				{
 					// The trace of a client that is gone is dropped by its own id: this controller's
 					// client id may be another client's.
 					model.StopTrace();
 					SingletonSqlTrace.Source.DeleteModelFromStorage(key);
 				}
-				else cl.SendAsync("SQLTrace", CollectionUtils.Copy(dataDto), modelKey);
+				else clientProxy.SendAsync("SQLTrace", CollectionUtils.Copy(dataDto), modelKey);
 			}
 		}
 

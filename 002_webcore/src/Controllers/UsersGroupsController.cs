@@ -38,17 +38,17 @@ namespace web_core.Controllers
             {
                 if (res.Data.Tables.Count > 0 && res.Data.Tables[0].Columns.Contains("user_type"))
                 {
-                    var groupRows = res.Data.Tables[0].Select($"user_type = {1}");
+                    var groupRows = res.Data.Tables[0].Select("user_type = 1");
                     // CopyToDataTable throws on no rows: a user who sees no group gets an empty table.
                     DataTable filteredDataTable = groupRows.Length > 0 ? groupRows.CopyToDataTable() : res.Data.Tables[0].Clone();
                     res.Data.Tables.Clear();
                     res.Data.Tables.Add(filteredDataTable);
                 }
             }
-            var ToolbarAccess = await m_usersGroupsTreeAdapter.BuildNavigationTreeOutcomeAsync(args, ugi, res.Data, 0, null, cancellationToken);
-            var inodes = ToolbarAccess.Tree.DirectChildren.Nodes;
-            var TreeGroups = TreeNavigation.GetTree(inodes, string.Empty);
-            return Json(new { header = TreeGroups });
+            var treeOutcome = await m_usersGroupsTreeAdapter.BuildNavigationTreeOutcomeAsync(args, ugi, res.Data, 0, null, cancellationToken);
+            var inodes = treeOutcome.Tree.DirectChildren.Nodes;
+            var treeGroups = TreeNavigation.GetTree(inodes, string.Empty);
+            return Json(new { header = treeGroups });
         }
     }
 }
