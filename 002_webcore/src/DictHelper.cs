@@ -28,9 +28,8 @@ namespace web_core
             {
                 case "adminotbor":
                     di.FilterData.SPName = "dbo.admin_otbor_show";
-                    // Casts di to DocumentIdentifier, so this alias fails for any other identifier
-                    // type. A null ObjectCode becomes an empty string.
-                    di.FilterData.SPInputParams = Utils.StringDictionaryBySv("@cObjCode", ((Allabex.Meta.DomainObjects.OutcomeIdentifiers.DocumentIdentifier)di).ObjectCode ?? "");
+                    // A null ObjectCode becomes an empty string.
+                    di.FilterData.SPInputParams = Utils.StringDictionaryBySv("@cObjCode", di.ObjectCode ?? "");
                     break;
                 case "armotbor":
                     di.FilterData.SPName = "dbo.dict_arm_list";
@@ -42,8 +41,8 @@ namespace web_core
                     di.FilterData.SPInputParams.Add("@cMode", "get_squery_user_filter_variant");
                     // LinkVar moves into the procedure parameters. It is cleared after that so it
                     // is not applied a second time.
-                    di.FilterData.SPInputParams.Add("@nLinkNode", ((Allabex.Meta.DomainObjects.OutcomeIdentifiers.DocumentListIdentifier)di).LinkVar);
-                    ((Allabex.Meta.DomainObjects.OutcomeIdentifiers.DocumentListIdentifier)di).LinkVar = null;
+                    di.FilterData.SPInputParams.Add("@nLinkNode", di.LinkVar);
+                    di.LinkVar = null;
                     break;
                 case "gsuv":
                     di.FilterData.SPName = "dbo.navigator_manage";
@@ -59,7 +58,7 @@ namespace web_core
                 case "union_squerys":
                     di.FilterData.SPName = "dbo.union_report_select_squery_variant";
                     di.FilterData.SPInputParams = new SerializableStringDictionary();
-                    di.FilterData.SPInputParams.Add("@Otbor_link", ((Allabex.Meta.DomainObjects.OutcomeIdentifiers.DocumentListIdentifier)di).LinkVar);
+                    di.FilterData.SPInputParams.Add("@Otbor_link", di.LinkVar);
                     break;
                 case "dict_doc_real_restrict":
                     di.FilterData.SPName = "dbo.Dict_Doc_Real_Restrict";
@@ -68,7 +67,7 @@ namespace web_core
                 case "maket_manage":
                     di.FilterData.SPName = "dbo.maket_manage";
                     // The value list is split on the comma, so ObjectCode must not contain commas.
-                    di.FilterData.SPInputParams = Utils.StringDictionaryBySv("@cMode, @maket_code", "get_all_variants_units, " + ((Allabex.Meta.DomainObjects.OutcomeIdentifiers.DocumentIdentifier)di).ObjectCode);
+                    di.FilterData.SPInputParams = Utils.StringDictionaryBySv("@cMode, @maket_code", "get_all_variants_units, " + di.ObjectCode);
                     break;
                 case "fullreportlist":
                     di.FilterData.SPName = "dbo.select_dict_varcalc";
@@ -80,15 +79,15 @@ namespace web_core
                     if (userSession.ConnectionSettings.UserIsSysAdmin)
                     {
                         di.FilterData.SPName = "dbo.admin_jobs";
-                        di.FilterData.SPInputParams = Utils.StringDictionaryBySv("@nMode, @uJob_Id", "8, " + ((Allabex.Meta.DomainObjects.OutcomeIdentifiers.DocumentListIdentifier)di).GridKey);
+                        di.FilterData.SPInputParams = Utils.StringDictionaryBySv("@nMode, @uJob_Id", "8, " + di.GridKey);
                     }
                     break;
                 case "bpms_router_object_list":
                     di.FilterData.SPName = "dbo.bpms_router_object_list";
                     // ObjectParameters become the procedure inputs and are then cleared so they
                     // are not sent twice.
-                    di.FilterData.SPInputParams = ((Allabex.Meta.DomainObjects.OutcomeIdentifiers.DocumentListIdentifier)di).ObjectParameters;
-                    ((Allabex.Meta.DomainObjects.OutcomeIdentifiers.DocumentListIdentifier)di).ObjectParameters = null;
+                    di.FilterData.SPInputParams = di.ObjectParameters;
+                    di.ObjectParameters = null;
                     break;
                 // These names already match real procedures and go through unchanged, which
                 // bypasses the AssertSpName check in default.
@@ -102,8 +101,8 @@ namespace web_core
                     break;
                 case "dbo.fa_folder_controller":
                     di.FilterData.SPName = "dbo.fa_folder_controller";
-                    di.FilterData.SPInputParams = ((Allabex.Meta.DomainObjects.OutcomeIdentifiers.DocumentListIdentifier)di).ObjectParameters;
-                    ((Allabex.Meta.DomainObjects.OutcomeIdentifiers.DocumentListIdentifier)di).ObjectParameters = null;
+                    di.FilterData.SPInputParams = di.ObjectParameters;
+                    di.ObjectParameters = null;
                     break;
                 default:
                     // Any other explicit dbo. name has to pass DictionaryAdapter.AssertSpName, and
@@ -117,9 +116,9 @@ namespace web_core
                     {
                         // A bare alias is taken as a service mode of the document. It runs through
                         // EXECUTE_SERVICE_MODES with DocCode and CustomQueryMode, an @Result
-                        // output and 5 ref cursors. FilterData must be DocumentFilterData.
+                        // output and 5 ref cursors.
                         di.FilterData.SPName = "dbo.EXECUTE_SERVICE_MODES";
-                        di.FilterData.SPInputParams = Utils.StringDictionaryBySv("@cDocCode,@cModeCode", ((Allabex.Meta.DomainObjects.OutcomeFilters.DocumentFilterData)di.FilterData).DocCode + "," + di.FilterData.CustomQueryMode);
+                        di.FilterData.SPInputParams = Utils.StringDictionaryBySv("@cDocCode,@cModeCode", di.FilterData.DocCode + "," + di.FilterData.CustomQueryMode);
                         di.FilterData.SPOutputParams = Utils.StringDictionaryBySv("@Result", "0");
                         di.FilterData.RefCursors = 5;
                     }
@@ -133,16 +132,15 @@ namespace web_core
             if (!bUseRefNastr.HasValue)
                 return;
 
-            var listIdentifier = (Allabex.Meta.DomainObjects.OutcomeIdentifiers.DocumentListIdentifier)identifier;
             // Makes sure a dictionary exists before the keys are added.
-            listIdentifier.ObjectParameters = listIdentifier.ObjectParameters?.Dictionary == null ? new SerializableStringDictionary() : listIdentifier.ObjectParameters;
-            var objectParams = listIdentifier.ObjectParameters;
+            identifier.ObjectParameters = identifier.ObjectParameters?.Dictionary == null ? new SerializableStringDictionary() : identifier.ObjectParameters;
+            var objectParams = identifier.ObjectParameters;
 
             // Any positive value passes the document code; a negative value skips this even if
             // bits are set.
             if (bUseRefNastr > 0 && !objectParams.Dictionary.ContainsKey("@used_doc_code"))
             {
-                objectParams.Dictionary.Add("@used_doc_code", ((Allabex.Meta.DomainObjects.OutcomeFilters.DocumentFilterData)identifier.FilterData).DocCode);
+                objectParams.Dictionary.Add("@used_doc_code", identifier.FilterData.DocCode);
             }
 
             if ((bUseRefNastr & 1) == 1 &&
