@@ -37,8 +37,7 @@ namespace web_core.Controllers
         /// </summary>
         public async Task<DocumentSettingsOutcome> GetListSettings(string objCode, CancellationToken cancellationToken = default)
         {
-            var settings = await Models.SchemaInner.GetSettingsAsync(objCode, OutcomeAdapter, UserSession, cancellationToken);
-            return settings;
+            return await Models.SchemaInner.GetSettingsAsync(objCode, OutcomeAdapter, UserSession, cancellationToken);
         }
 
         #region Проверка доступа на объект (Разрешено/Запрещено)

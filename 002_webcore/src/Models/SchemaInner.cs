@@ -251,9 +251,7 @@ namespace web_core.Models
                 if (!result.IsSuccessStatusCode) throw new Exception($"Service {BaseServiceSchemaUrl} not success. {result.StatusCode}");
 
                 var outcomeString = await result.Content.ReadAsStringAsync();
-                var outcome =
-                    JsonConvert.DeserializeObject<List<TreeNavigation.WebAccessNode>>(outcomeString);
-                return outcome;
+                return JsonConvert.DeserializeObject<List<TreeNavigation.WebAccessNode>>(outcomeString);
             }
         }
 
@@ -290,8 +288,7 @@ namespace web_core.Models
 
                 var outcomeString = await result.Content.ReadAsStringAsync();
                 // The JSON is read as the outcome type the caller expects.
-                var outcome = (IOutcome) JsonConvert.DeserializeObject<TOutcome>(outcomeString);
-                return outcome;
+                return JsonConvert.DeserializeObject<TOutcome>(outcomeString);
             }
         }
         
@@ -325,8 +322,7 @@ namespace web_core.Models
                     throw new Exception($"Service {BaseServiceSchemaUrl} not success. {result.StatusCode}");
 
                 var outcomeString = await result.Content.ReadAsStringAsync();
-                var outcome = JsonConvert.DeserializeObject<ToolbarOutcome>(outcomeString);
-                return outcome;
+                return JsonConvert.DeserializeObject<ToolbarOutcome>(outcomeString);
             }
         }
 
