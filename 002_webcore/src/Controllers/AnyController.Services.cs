@@ -101,8 +101,7 @@ namespace web_core.Controllers
 				identifier.DictLinks = rows.Cast<DataRow>().Select(row => row[cacheDict.LinkColumn].ToString()).ToList();
 			}
 			var commandArguments = new CommandArguments(this.DataSource);
-			var resultOutcome = await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, identifier, cancellationToken);
-			return resultOutcome;
+			return await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, identifier, cancellationToken);
 		}
 
 		/// <summary>
@@ -128,8 +127,7 @@ namespace web_core.Controllers
 				identifier.DictLinks = await ListInner<DictionaryAdapter>.GetCheckedLinks(m_listCacheModel, m_sessionStorage, UserSession, cacheDict, cancellationToken);
 			}
 			var commandArguments = CreateCommandArguments();
-			var resultOutcome = await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, identifier, cancellationToken);
-			return resultOutcome;
+			return await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, identifier, cancellationToken);
 		}
 
 		public async Task<Object> ServiceModuleFormDoc(ServiceModuleIdentifier identifier, string cacheList)

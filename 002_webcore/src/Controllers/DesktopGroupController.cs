@@ -68,8 +68,7 @@ namespace web_core.Controllers
             var buffer = await LoadImageBytes(link, cancellationToken);
             if (buffer != null)
             {
-                string urlBase = "data:image/png;base64," + Convert.ToBase64String(buffer);
-                return (urlBase);
+                return "data:image/png;base64," + Convert.ToBase64String(buffer);
             }
             return null;
         }

@@ -37,11 +37,9 @@ namespace web_core.Controllers
 			Dictionary<string, bool> groupingColumns = subTotalFields.ToDictionary(groupField => groupField, groupField => true);
 			groupingColumns = CollectionUtils.AddRange(groupingColumns, groupFields.ToDictionary(groupField => groupField, groupField => false));
 			SummaryBuilder.PREFIX_COL_SUM = "";
-			UserSession userid = UserSession;
-			var checkedData = await cache.GetCheckedLinksAsync(userid, ClientId, true);
-			var summary =  SummaryBuilder.BuildSummary(outcome, dbName, cacheTable, groupingColumns,
+			var checkedData = await cache.GetCheckedLinksAsync(UserSession, ClientId, true);
+			return SummaryBuilder.BuildSummary(outcome, dbName, cacheTable, groupingColumns,
 					sumFields, checkedData, clCode);
-			return summary;
 		}
 	} 
 }

@@ -26,8 +26,7 @@ namespace web_core.Controllers.Lists
       // This local is never read afterwards.
       var userid = UserSession;
       //если есть что записывать:
-      var result = insLinks.Count > 0 || delLinks.Count > 0 ? await OutcomeAdapter.SetAccessAsync(CreateCommandArguments(objCode, rid, insLinks, delLinks, mode), cancellationToken) : new SaveResult();
-      return result;
+      return insLinks.Count > 0 || delLinks.Count > 0 ? await OutcomeAdapter.SetAccessAsync(CreateCommandArguments(objCode, rid, insLinks, delLinks, mode), cancellationToken) : new SaveResult();
 
     }
   }
