@@ -60,8 +60,7 @@ namespace web_core {
                         await Process(await GetTaskResultAsync(task), noCallBack);
                         return;
                     } else {
-                        string json = JsonConvert.SerializeObject(value, new JsonDataSetConverter());
-                        value = json;
+                        value = JsonConvert.SerializeObject(value, new JsonDataSetConverter());
                     }
                 }
                 Result = value;
@@ -80,8 +79,7 @@ namespace web_core {
                 // Any other failure becomes an error record in Result and is still sent, so the
                 // browser always gets an answer for this rid unless the run was cancelled or
                 // aborted.
-                var error = await ErrorManager.CreateAndLogErrorAsync(ex, m_logger, UserSession, "", "", ExceptionGroup.Dialog, null);
-                Result = error;
+                Result = await ErrorManager.CreateAndLogErrorAsync(ex, m_logger, UserSession, "", "", ExceptionGroup.Dialog, null);
                 if (!noCallBack)
                     await CallBack();
             }

@@ -52,7 +52,7 @@ namespace web_core
         {
             var cancellationToken = TokenSource.Token;
             Watch = Stopwatch.StartNew();
-            var myTask = Task.Run(async () =>
+            return Task.Run(async () =>
                 {
                     // Если ClientId не указан то не возвращаем никакого результата
                     if (string.IsNullOrEmpty(ClientID))
@@ -258,8 +258,6 @@ namespace web_core
                     // with a __newAccessTokenValue flag. Otherwise the bare result is returned.
                     return UserSession != null && UserSession.NeedUpdateAccessToken() ? new { result = Result, __newAccessTokenValue = true } : Result;
                 }, cancellationToken);
-
-            return myTask;
         }
 
         /// <summary>
@@ -299,7 +297,7 @@ namespace web_core
                 m_logger.LogInformation("InitTask Cancel:{O}", Url);
                 return;
             }
-            var obj = await (dynamic)res;
+            var obj = await res;
             await Process(obj);
 
         }
