@@ -56,8 +56,7 @@ namespace web_core
         string GetValue(DataRow row, string field)
         {
             // A missing row gives an empty string, so callers can treat it like an empty cell.
-            string val = row == null ? "" : row.CellValue(field);
-            return val;
+            return row == null ? "" : row.CellValue(field);
         }
 
         void Calc(ControlSchema2 cs)
@@ -332,7 +331,7 @@ namespace web_core
 
             // Any other mode gives labelled descriptive text with a leading space; the item name
             // takes priority over the expense name.
-            string bk =
+            return
                 (GetValue(row, "cdep").IsStringEmpty() ? "" : " Вед: " + GetValue(row, "cdep"))
                 + (GetValue(row, "cdiv").IsStringEmpty() ? "" : " Подр: " + GetValue(row, "cdiv"))
                 + (GetValue(row, "ctgt").IsStringEmpty() ? "" : " ЦСт: " + GetValue(row, "ctgt"))
@@ -345,7 +344,6 @@ namespace web_core
                 + (GetValue(row, "inc_n").IsStringEmpty() ? "" : " (" + GetValue(row, "inc_n") + ")")
                 + (GetValue(row, "src_n").IsStringEmpty() ? "" : " (" + GetValue(row, "src_n") + ")")
             ;
-            return bk;
         }
 
     }

@@ -82,10 +82,8 @@ namespace web_core.Models
                 Arguments = new object[] { "DOCUMENTS_MONITOR", "USE_TYPE_DOC", 0 }
             };
 
-            var settvalue = await user.GetAdapter<SettingsAdapter>()
+            return await user.GetAdapter<SettingsAdapter>()
                 .GetLinksAsync(args);
-
-            return settvalue;
         }
     }
 }
