@@ -109,8 +109,7 @@ namespace web_core
                     // its result replaces SPName.
                     if (di.FilterData.SPName.StartsWith("dbo.", StringComparison.OrdinalIgnoreCase))
                     {
-                        string result = DictionaryAdapter.AssertSpName(CoreManager.CreateCommandArguments(userSession), di);
-                        di.FilterData.SPName = result;
+                        di.FilterData.SPName = DictionaryAdapter.AssertSpName(CoreManager.CreateCommandArguments(userSession), di);
                     }
                     else
                     {
