@@ -350,19 +350,17 @@ namespace web_core
             throw new Exception("Файл поврежден или имеет некорректный формат");
         }
 
-        public static async Task<object> GetDesktopListAsync(DesktopHierarchyAdapter OutcomeAdapter, UserSession userSession, string sourceNodeName, bool chekExists = false, bool all = false, CancellationToken cancellationToken = default)
+        public static async Task<object> GetDesktopListAsync(DesktopHierarchyAdapter desktopHierarchyAdapter, UserSession userSession, string sourceNodeName, bool chekExists = false, bool all = false, CancellationToken cancellationToken = default)
         {
-            var adapter = OutcomeAdapter;
-
             CommandArguments args = CoreManager.CreateCommandArguments(userSession, chekExists);
-            DataSet treeDataSet = (await adapter.GetTreeDataSetAsync(args, cancellationToken)).Data;
+            DataSet treeDataSet = (await desktopHierarchyAdapter.GetTreeDataSetAsync(args, cancellationToken)).Data;
 
             if (!all)
             {
                 TryExcludeServiceDesktops(treeDataSet, sourceNodeName);
             }
 
-            return await adapter.BuildNavigationTreeOutcomeAsync(args, null, treeDataSet, 0, null, cancellationToken);
+            return await desktopHierarchyAdapter.BuildNavigationTreeOutcomeAsync(args, null, treeDataSet, 0, null, cancellationToken);
         }
 
         private static void TryExcludeServiceDesktops(DataSet treeDataSet, string sourceNodeName)
