@@ -302,11 +302,11 @@ namespace web_core
             var outcomes = new List<DesktopGroupOutcome>();
             var error = string.Empty;
 
-            var upu = PathProvider.GetUserPhysicalUploads(user);
+            var dataPath = PathProvider.GetUserPhysicalUploads(user);
 
-            var dir = Directory.CreateDirectory(Path.Combine(upu, "Desktops"));
+            var dir = Directory.CreateDirectory(Path.Combine(dataPath, "Desktops"));
 
-            IOHelper.RemoveFiles(upu, "*", true);
+            IOHelper.RemoveFiles(dataPath, "*", true);
 
             var fullName = await GetImportFileAsync(context, user, dir);
 
@@ -327,7 +327,7 @@ namespace web_core
                 }
             }
 
-            IOHelper.RemoveFiles(upu, "*", true); 
+            IOHelper.RemoveFiles(dataPath, "*", true); 
             
             return outcomes;
         }
