@@ -83,10 +83,10 @@ namespace web_core.Controllers
 
                 // The first table is copied because a DataTable can belong to only one DataSet;
                 // the copy is appended under the name "Table8".
-                DataTable docInfoDataSet = docInfo.Tables[0].Copy();
-                docInfoDataSet.TableName = "Table8";
+                DataTable docInfoTable = docInfo.Tables[0].Copy();
+                docInfoTable.TableName = "Table8";
 
-                outcome.Data.Tables.Add(docInfoDataSet);
+                outcome.Data.Tables.Add(docInfoTable);
             }
             
             return outcome;
