@@ -54,17 +54,17 @@ namespace web_core
             dynamic treeNodeObjectDictionary = UtilsConvert.DictionaryToObject(treeNodeObject.DataRow.ToDictionary());
             // Child presence comes from the "___has_child" column first, then "haschild", and only
             // then from node.HasChild; a column value counts only when it reads "1".
-            var leaf = treeNodeObject.DataRow.Table.Columns.Contains("___has_child") ? treeNodeObject.DataRow["___has_child"]?.ToString() == "1" : treeNodeObject.DataRow.Table.Columns.Contains("haschild") ? treeNodeObject.DataRow["haschild"]?.ToString() == "1" : node.HasChild;
+            var hasChild = treeNodeObject.DataRow.Table.Columns.Contains("___has_child") ? treeNodeObject.DataRow["___has_child"]?.ToString() == "1" : treeNodeObject.DataRow.Table.Columns.Contains("haschild") ? treeNodeObject.DataRow["haschild"]?.ToString() == "1" : node.HasChild;
             treeNodeObjectDictionary.id = treeNodeObject.NodeId ?? "";
             treeNodeObjectDictionary.text = treeNodeObject.Name.Replace("'", "\"").Replace("\r", " ").Replace("\n", "") ?? "";
             treeNodeObjectDictionary.qtip = treeNodeObjectDictionary.text;
             treeNodeObjectDictionary.iconCls = string.IsNullOrEmpty(treeNodeObject.Image) ? null : "ks-icon-" + treeNodeObject.Image.ToLower();
             treeNodeObjectDictionary.ExtractData = true;
-            treeNodeObjectDictionary.expandable = leaf;
+            treeNodeObjectDictionary.expandable = hasChild;
             treeNodeObjectDictionary.x_Code = treeNodeObject.Code;
             // A node with children is expandable and not a leaf, so leaf is always the inverse of
             // expandable.
-            treeNodeObjectDictionary.leaf = !leaf;
+            treeNodeObjectDictionary.leaf = !hasChild;
             treeNodeObjectDictionary.INode = treeNodeObject;
             return treeNodeObjectDictionary;
         }
