@@ -141,7 +141,7 @@ namespace web_core
                         // token source written below is the one CancelTasks will find. Without a
                         // SignalRRid the pipe stays local and the request cannot be cancelled from
                         // outside.
-                        if (PipeLine.TryGetValue(SignalRRid, out var pip)) pipe = pip[0];
+                        if (PipeLine.TryGetValue(SignalRRid, out var pipes)) pipe = pipes[0];
                     }
 
                     // Инициа передачи токена отмены процедуры
@@ -321,9 +321,9 @@ namespace web_core
                 {
                     foreach (var pipe in pipes)
                     {
-                        var cancelToken = (CancellationTokenSource)pipe[2];
-                        cancelToken.Cancel();
-                        pipe[2] = cancelToken;
+                        var tokenSource = (CancellationTokenSource)pipe[2];
+                        tokenSource.Cancel();
+                        pipe[2] = tokenSource;
                         PipeLine.TryUpdate(rid, pipes, pipes);
                     }
                 }
