@@ -144,9 +144,9 @@ namespace web_core.Controllers
 			// The ContainsKey filter is evaluated lazily inside the loop below, so a mode code
 			// that repeats across rows is looked up only once. Rows without a modecode column
 			// value are skipped.
-			var modesCod = dtRows.Cast<DataRow>().Select(dataRow => dataRow?["modecode"]?.ToString()).Where(modeCode => modeCode != null).Where(modeCode => !macroList.ContainsKey(modeCode));
+			var modeCodes = dtRows.Cast<DataRow>().Select(dataRow => dataRow?["modecode"]?.ToString()).Where(modeCode => modeCode != null).Where(modeCode => !macroList.ContainsKey(modeCode));
 
-			foreach (var modeCode in modesCod)
+			foreach (var modeCode in modeCodes)
 			{
 				// EXECUTE_METHOD holds the serialized Functions list for the mode; the
 				// deserializer below receives it as stored, with no check for null or empty.
@@ -210,14 +210,14 @@ namespace web_core.Controllers
 
 		public Object GetInfoWB ()
 		{
-			var u = this.UserSession;
+			var user = this.UserSession;
 			return new
 			{
 				cFileVersion = Startup.FileVersion,
-				cVersion = u.DBVersion,
-				cBase = u.DataBase,
-				cServer = u.SqlServer,
-				cPRJname = u.ProjectClass.Name
+				cVersion = user.DBVersion,
+				cBase = user.DataBase,
+				cServer = user.SqlServer,
+				cPRJname = user.ProjectClass.Name
 			};
 		}
 
@@ -230,7 +230,7 @@ namespace web_core.Controllers
 				UserSession = await web_core.UserSession.GetCurrentUserAsync(ClientId, UserSessionStorage, false, Logger);
 			}
 
-			var bdoi = new DocumentOutcomeInfo()
+			var outcomeInfo = new DocumentOutcomeInfo()
 			{
 				Key = ModelKey.Resolve<BaseModel>(this.UserSession.DataSource)
 			};
@@ -241,7 +241,7 @@ namespace web_core.Controllers
 			{
 				return Utils.IsStringEmpty(ccObj.Condition)
 					? 1
-					: LogicalAnalyzer.ParseConditionEx(ccObj.Condition, bdoi, null);
+					: LogicalAnalyzer.ParseConditionEx(ccObj.Condition, outcomeInfo, null);
 			}
 			catch (Exception) { }
 
