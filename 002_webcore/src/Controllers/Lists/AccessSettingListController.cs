@@ -24,7 +24,7 @@ namespace web_core.Controllers.Lists
     public async Task<object> SaveAccessSettings(CancellationToken cancellationToken, string rid, List<int> insLinks, List<int> delLinks, string mode, string objCode)
     {
       // This local is never read afterwards.
-      var userid = UserSession;
+      var userSession = UserSession;
       //если есть что записывать:
       return insLinks.Count > 0 || delLinks.Count > 0 ? await OutcomeAdapter.SetAccessAsync(CreateCommandArguments(objCode, rid, insLinks, delLinks, mode), cancellationToken) : new SaveResult();
 
