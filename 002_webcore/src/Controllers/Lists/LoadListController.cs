@@ -53,12 +53,12 @@ namespace web_core.Controllers.Lists
 			identifier.ObjectParameters ??= new SerializableStringDictionary();
 			// Add throws if the caller already supplied @SRID.
 			identifier.ObjectParameters.Dictionary.Add("@SRID", res.GuidResult);
-			var ListOutcome = await OutcomeAdapter.LoadOutcomeAsync(ca, identifier, cancellationToken);
+			var listOutcome = await OutcomeAdapter.LoadOutcomeAsync(ca, identifier, cancellationToken);
 			// Rid is set to the same key, so the client can refer to the stored links.
-			ListOutcome.Rid = res.GuidResult;
+			listOutcome.Rid = res.GuidResult;
 			// Default settings are returned because no cached structure is registered for this
 			// list.
-			return new ListResult { Settings = new DocumentSettingsOutcome(), DataModel = ListOutcome, Identifier = identifier };
+			return new ListResult { Settings = new DocumentSettingsOutcome(), DataModel = listOutcome, Identifier = identifier };
 		}
 	}
 }
