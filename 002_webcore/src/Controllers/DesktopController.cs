@@ -43,12 +43,12 @@ namespace web_core.Controllers
             {
                 // The filter is a DataTable expression, so a single quote is doubled to keep it
                 // inside the string literal. A null SourceLink becomes link = ''.
-                var t = dt.Select($"link = '{child.SourceLink?.Replace("'", "''")}'");
+                var rows = dt.Select($"link = '{child.SourceLink?.Replace("'", "''")}'");
                 // Only the first matching row is used. Nodes with no match keep their current
                 // Name, and the same list is returned.
-                if (t.Any())
+                if (rows.Any())
                 {
-                    child.Name = t[0]["name"].ToString();
+                    child.Name = rows[0]["name"].ToString();
                 }
             }
 
@@ -149,7 +149,7 @@ namespace web_core.Controllers
                     throw new ArgumentException("Недопустимое имя архива.", nameof(archiveName));
                 }
 
-                var sZip = new ZipBuiltinArchiver();
+                var archiver = new ZipBuiltinArchiver();
                 foreach (var outcome in result.Outcomes)
                 {
                     // Strips every character that is invalid in a file name on the host OS. For
@@ -159,11 +159,11 @@ namespace web_core.Controllers
                             current.Replace(c.ToString(), string.Empty));
                     // The link prefix keeps file names distinct when two desktops share a display
                     // name.
-                    var fn = Path.Combine(di.FullName, $"{outcome.Link}.{safeName}.desktop");
-                    await System.IO.File.WriteAllTextAsync(fn, InternalSerializer.JsonSerialize(outcome), cancellationToken);
+                    var filePath = Path.Combine(di.FullName, $"{outcome.Link}.{safeName}.desktop");
+                    await System.IO.File.WriteAllTextAsync(filePath, InternalSerializer.JsonSerialize(outcome), cancellationToken);
                 }
 
-                sZip.PackDir(di.FullName, fullPath, false, false);
+                archiver.PackDir(di.FullName, fullPath, false, false);
 
                 // The zip is loaded into memory before the cleanup on the next line, so the
                 // response does not depend on a file that is about to be deleted.
