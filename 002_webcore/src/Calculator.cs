@@ -46,7 +46,7 @@ namespace web_core
         /// Finds a control by table order and column name; the first match wins, and null comes
         /// back when nothing matches, which Calc treats as nothing to do.
         /// </summary>
-        ControlSchema2 ControlSchema2(string alias, string field)
+        ControlSchema2 FindControl(string alias, string field)
         {
             foreach (ControlSchema2 x in schemas)
                 if (alias.IsStringsEqual(x.TableOrder) && field.IsStringsEqual(x.ColumnName)) return x;
@@ -72,7 +72,7 @@ namespace web_core
             if (calcString.IsStringEmpty()) return;
             // True when the string formula is used (the numeric one is missing or empty): referenced
             // values are then quoted as text and never defaulted to "0".
-            bool noPlusgetbktext = !cs.Attributes.ContainsKey("autonumcalculation") || cs.Attributes["autonumcalculation"].IsStringEmpty();
+            bool isStringFormula = !cs.Attributes.ContainsKey("autonumcalculation") || cs.Attributes["autonumcalculation"].IsStringEmpty();
             // Recognises getbktext(n), column(...), gridrow(...), gridrowh(...), gridallrow(...),
             // gridgrouprow(...) and gridallrowexcept(...). An argument may carry a table prefix
             // such as '2.sum'.
@@ -88,9 +88,9 @@ namespace web_core
             if (!myTable.Columns.Contains(cs.ColumnName)) return;
             for (int i = 0; i < myTable.Rows.Count; i++)
             {
-                DataRow excludeRow = myTable.Rows[i];
+                DataRow currentRow = myTable.Rows[i];
 
-                bool isgetbkcalc = false;
+                bool isBKText = false;
                 // The formula is lower-cased before matching, so the function names in the switch
                 // below must be lower case as well.
                 string expression = calcString.ToLower();
@@ -110,7 +110,7 @@ namespace web_core
                         case "gridrow":
                         case "gridrowh":
                             // Пройти рекурсивно. Если расчетное поле, значит надо пересчитать предыдущее перед его использованием
-                            var ctrl = ControlSchema2(tableOrder, column);
+                            var ctrl = FindControl(tableOrder, column);
                             // Referenced calculated fields are computed first, so a field that
                             // depends on another sees fresh values. Nothing guards against cycles,
                             // so two fields that refer to each other would recurse without end.
@@ -119,7 +119,7 @@ namespace web_core
                             // Определяем, что это вычисляемая колонка в текущей таблице. Если да, то берем значения из той же строки;
                             if (tableOrder.IsStringsEqual(myTableIndex + 1))
                             {
-                                val = GetValue(excludeRow, column);
+                                val = GetValue(currentRow, column);
                             }
                             else
                             {
@@ -131,11 +131,11 @@ namespace web_core
                                 val = GetValue(rowL, column);
                             }
 
-                            val = val.IsStringEmpty() && !noPlusgetbktext ? "0" : val;
-                            val = noPlusgetbktext ? $"'{val}'" : val;
+                            val = val.IsStringEmpty() && !isStringFormula ? "0" : val;
+                            val = isStringFormula ? $"'{val}'" : val;
                             break;
                         case "gridallrow":
-                            var ctrlL = ControlSchema2(tableOrder, column);
+                            var ctrlL = FindControl(tableOrder, column);
                             Calc(ctrlL);
 
                             decimal sum = 0;
@@ -178,7 +178,7 @@ namespace web_core
                                     // parent key. Both are compared as text, so an empty or textual
                                     // key is a valid filter too.
                                     if ((myTableIndex + 1).IsStringsEqual(al.Relation.ParentTableOrder))
-                                        condition += $" AND Convert({al.Relation.ChildColumnName}, 'System.String')='{GetValue(excludeRow, al.Relation.ParentColumnName).Replace("'", "''")}'";
+                                        condition += $" AND Convert({al.Relation.ChildColumnName}, 'System.String')='{GetValue(currentRow, al.Relation.ParentColumnName).Replace("'", "''")}'";
                                 }
                                 DataRow[] rows = deo.Data.Tables[Convert.ToInt32(gcola[0]) - 1].Select(condition);
                                 decimal sma = 0;
@@ -193,8 +193,8 @@ namespace web_core
                             }
                             break;
                         case "getbktext":
-                            isgetbkcalc = true;
-                            val = CalcBKText(cs, column, excludeRow);
+                            isBKText = true;
+                            val = CalcBKText(cs, column, currentRow);
                             break;
                         default:
                             break;
@@ -205,15 +205,15 @@ namespace web_core
                 }
                 // A getbktext result is text, so it is stored directly without going through
                 // Compute.
-                if (isgetbkcalc)
+                if (isBKText)
                 {
                     // заполняем целевое поле
-                    excludeRow[cs.ColumnName] = expression;
+                    currentRow[cs.ColumnName] = expression;
                     continue;
                 }
                 // Numeric results are given invariant decimal points and stripped of quotes so
                 // Compute can parse them; for example, "1,5+'2'" becomes "1.5+2".
-                expression = noPlusgetbktext ? expression : expression.Replace(',', '.').Replace("'", "");
+                expression = isStringFormula ? expression : expression.Replace(',', '.').Replace("'", "");
                 // A formula that fails to evaluate leaves the cell as it was, and the remaining
                 // rows are still processed.
                 try
