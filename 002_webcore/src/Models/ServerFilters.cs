@@ -31,11 +31,11 @@ namespace web_core.Models {
 
                 // Records the session's database, server and login on the report object before the
                 // XML is built from it.
-                var recconnection = userSession.DataSource.Connection;
+                var connection = userSession.DataSource.Connection;
                 rou.Info = new ReportObjectInfo() {
-                    DBName = recconnection.DataBase,
-                    ServerName = recconnection.Server,
-                    LoginName = recconnection.UserName
+                    DBName = connection.DataBase,
+                    ServerName = connection.Server,
+                    LoginName = connection.UserName
                 };
 
                 var isFaVariant = "SYS_MAKET_FA_SEARCH".Equals(rou.Variant.ParentCode, StringComparison.OrdinalIgnoreCase);
