@@ -37,8 +37,8 @@ namespace web_core
                 if (dto != null)
                 {
                     dto.SetBackgroundImage(Utils.IsStringEmpty(dto.BackgroundImageBase64) ? null : SKBitmap.Decode(Convert.FromBase64String(dto.BackgroundImageBase64)));
-                    DesktopSaveResult dts = await desktopGroupAdapter.DesktopOperationAsync(new CommandArguments(user.DataSource), new DesktopSaveIdentifier(DesktopEnum.Save2Table, dto, null), cancellationToken);
-                    return new object[] { "DESKTOP", GetClientDesktop(context, user, dts.Outcome) };
+                    DesktopSaveResult saveResult = await desktopGroupAdapter.DesktopOperationAsync(new CommandArguments(user.DataSource), new DesktopSaveIdentifier(DesktopEnum.Save2Table, dto, null), cancellationToken);
+                    return new object[] { "DESKTOP", GetClientDesktop(context, user, saveResult.Outcome) };
                 }
             }
             catch (Exception e)
@@ -341,8 +341,8 @@ namespace web_core
                 foreach (DesktopGroupOutcome outcome in outcomes)
                 {
                     outcome.Link = "-1"; //чтобы был INSERT
-                    DesktopSaveResult dts = await desktopGroupAdapter.DesktopOperationAsync(new CommandArguments(user.DataSource), new DesktopSaveIdentifier(DesktopEnum.Save2Table, outcome, null), cancellationToken);
-                    savedOutcomes.Add(dts.Outcome);
+                    DesktopSaveResult saveResult = await desktopGroupAdapter.DesktopOperationAsync(new CommandArguments(user.DataSource), new DesktopSaveIdentifier(DesktopEnum.Save2Table, outcome, null), cancellationToken);
+                    savedOutcomes.Add(saveResult.Outcome);
                 }
                 if (savedOutcomes.Count > 0)
                     return GetClientDesktop(context, user, savedOutcomes[0]); 

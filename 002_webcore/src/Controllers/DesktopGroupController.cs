@@ -39,8 +39,8 @@ namespace web_core.Controllers
                 }
             }
 
-            var dts = await OutcomeAdapter.DesktopOperationAsync(CreateCommandArguments(), new DesktopSaveIdentifier(target: Allabex.Core.DomainObjects.Bookmark.DesktopEnum.Workspace, desktop: desktop), cancellationToken);
-            return new object[] { "DESKTOP", Desktop.GetClientDesktop(HttpContext, UserSession, dts.Outcome)};
+            var saveResult = await OutcomeAdapter.DesktopOperationAsync(CreateCommandArguments(), new DesktopSaveIdentifier(target: Allabex.Core.DomainObjects.Bookmark.DesktopEnum.Workspace, desktop: desktop), cancellationToken);
+            return new object[] { "DESKTOP", Desktop.GetClientDesktop(HttpContext, UserSession, saveResult.Outcome)};
         }
 
         private async Task<byte[]> LoadImageBytes(string link, CancellationToken cancellationToken = default)
