@@ -39,11 +39,11 @@ namespace web_core.Controllers
                 HttpContext context = HttpContext;
                 if (context.Request.Form.Files.Count == 0)
                     throw new Exception("Нет файла [Request.Form.Files=0]");
-                IFormFile f = context.Request.Form.Files[0];
-				using (StreamReader stream = new StreamReader(f.OpenReadStream()))
+                IFormFile file = context.Request.Form.Files[0];
+				using (StreamReader reader = new StreamReader(file.OpenReadStream()))
                 {
-                    string str = await stream.ReadToEndAsync();
-					var filters = JavaScriptDeserializer.DeserializeFromJson<List<ClientFilter>>(str);
+                    string json = await reader.ReadToEndAsync();
+					var filters = JavaScriptDeserializer.DeserializeFromJson<List<ClientFilter>>(json);
 					return Json(new { success = true, filters });
                 }
             }
