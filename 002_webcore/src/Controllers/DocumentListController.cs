@@ -112,14 +112,14 @@ namespace web_core.Controllers
                 }
             }
 
-            var columnFilters = DocumentListControllerFilters(filters);
+            var columnFilters = GetExtColumnFilter(filters);
             var sort = sorters?.Select(sorter => new web_core.Sorter { property = sorter.property, direction = sorter.direction }).ToArray();
             var (records, totalCount, filteredCount) = await ListInner<TOutcomeAdapter>.GetRecords(ListCacheModel, UserSession, cache.Id, 0, 0, columnFilters,
                 filtersUnion, sort, cancelToken);
             return new { success = true, records, totalCount, filteredCount };
         }
 
-        private static Dictionary<string, ExtColumnFilter> DocumentListControllerFilters(string filters)
+        private static Dictionary<string, ExtColumnFilter> GetExtColumnFilter(string filters)
         {
             return string.IsNullOrWhiteSpace(filters) ? null : Allabex.Core.Serialization.Json.JavaScriptDeserializer.DeserializeFromJson<Dictionary<string, ExtColumnFilter>>(filters);
         }
