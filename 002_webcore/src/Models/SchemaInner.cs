@@ -46,12 +46,12 @@ namespace web_core.Models
             //Проверяем пришел ли ответ из веб-сервиса - Если не пришел получаем напрямую
             if (answer == null)
             {
-                var args1 = new CommandArguments(userSession.DataSource) {NeedVerification = false};
+                var args = new CommandArguments(userSession.DataSource) {NeedVerification = false};
                 //получение схемы объекта документа
                 var identifier = new DocumentSchemaIdentifier(ObjCode) {FilterData = new DocumentListFilterData {DocCode = DocCode}, Link = Link};
                 // This database fallback runs without verification, so it always returns a full
                 // schema.
-                answer = await documentListSchemaAdapter.LoadOutcomeAsync(args1, identifier, cancellationToken);
+                answer = await documentListSchemaAdapter.LoadOutcomeAsync(args, identifier, cancellationToken);
             }
             
             // The time is stamped on the result whether it came from the service or the database.
@@ -119,14 +119,14 @@ namespace web_core.Models
             if (outcome == null)
             {
                 //Получение списка настроек в БД
-                var dls = new DocumentSchemaIdentifier(objCode);
-                var args1 = new CommandArguments(userSession.DataSource) {NeedVerification = false};
+                var identifier = new DocumentSchemaIdentifier(objCode);
+                var args = new CommandArguments(userSession.DataSource) {NeedVerification = false};
                 if (modificationTime != null)
                 {
-                    args1.NeedVerification = true;
-                    args1.ModificationTime = modificationTime.Value;
+                    args.NeedVerification = true;
+                    args.ModificationTime = modificationTime.Value;
                 }
-                outcome = await documentSettingsAdapter.LoadOutcomeAsync(args1, dls, cancellationToken);
+                outcome = await documentSettingsAdapter.LoadOutcomeAsync(args, identifier, cancellationToken);
             }
 
             // Only full loads without a modificationTime and with Properties are cached, so
