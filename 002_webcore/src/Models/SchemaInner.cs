@@ -180,15 +180,14 @@ namespace web_core.Models
                 answer = await toolbarAdapter.LoadOutcomeAsync(args, identifier, cancellationToken);
             }
             
-            var outcome = answer;
             // A null result becomes an empty toolbar marked not modified, so callers never receive
             // null.
-            if (outcome == null)
+            if (answer == null)
             {
-                outcome = new ToolbarOutcome();
-                outcome.IsNotModified = true;
+                answer = new ToolbarOutcome();
+                answer.IsNotModified = true;
             }
-            return outcome;
+            return answer;
         }
 
         /// <summary>
