@@ -40,8 +40,8 @@ namespace web_core
                 using (TextReader reader = new StringReader(sb.ToString()))
                 using (XmlReader xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
                 {
-                    var mSerializer = new XmlSerializer(typeof(Attr));
-                    var attr = (Attr)mSerializer.Deserialize(xmlReader);
+                    var serializer = new XmlSerializer(typeof(Attr));
+                    var attr = (Attr)serializer.Deserialize(xmlReader);
                     // Ctrl is never null on return, and it always holds an extra "unused"
                     // property.
                     attr.Ctrl = attr.Ctrl ?? new AttrProperties();
