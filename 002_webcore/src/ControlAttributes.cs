@@ -91,8 +91,7 @@ namespace web_core
 
                     result += $"{propName}={propValue},";
                 }
-                result = result.TrimEnd(',');
-                return result;
+                return result.TrimEnd(',');
             }
             catch (Exception ex)
             {
