@@ -204,10 +204,10 @@ namespace web_core.Models
         /// <summary>
         /// Строки таблицы как словари "столбец → значение" (null вместо DBNull).
         /// </summary>
-        public static List<Dictionary<string, object>> ToRecords(DataTable rows)
+        public static List<Dictionary<string, object>> ToRecords(DataTable table)
         {
-            return rows.Rows.Cast<DataRow>()
-                .Select(row => rows.Columns.Cast<DataColumn>().ToDictionary(column => column.ColumnName, column => row[column] == DBNull.Value ? null : row[column]))
+            return table.Rows.Cast<DataRow>()
+                .Select(row => table.Columns.Cast<DataColumn>().ToDictionary(column => column.ColumnName, column => row[column] == DBNull.Value ? null : row[column]))
                 .ToList();
         }
 
