@@ -196,7 +196,7 @@ namespace web_core.Controllers
 			// links is a comma-separated list, e.g. "5,7" gives ["5", "7"]; an empty string gives
 			// one empty link, and a null string throws. The single record link travels as the
 			// @nLink parameter.
-			var smi = new ServiceModuleIdentifier
+			var identifier = new ServiceModuleIdentifier
 			{
 				ObjectCode = objCode,
 				Mode = modeCode,
@@ -204,7 +204,7 @@ namespace web_core.Controllers
 				ObjectParameters = Utils.StringDictionaryBySv("@nLink", link)
 			};
 			var commandArguments = CreateCommandArguments();
-			var report = await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, smi);
+			var report = await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, identifier);
 			return UtilsConvert.ConvertJsonNs(report.Data);
 		}
 
