@@ -37,8 +37,8 @@ namespace web_core
                 if (dto != null)
                 {
                     dto.SetBackgroundImage(Utils.IsStringEmpty(dto.BackgroundImageBase64) ? null : SKBitmap.Decode(Convert.FromBase64String(dto.BackgroundImageBase64)));
-                    DesktopSaveResult dts = await desktopGroupAdapter.DesktopOperationAsync(new CommandArguments(user.DataSource), new DesktopSaveIdentifier(DesktopEnum.Save2Table, dto, null), cancellationToken);
-                    return new object[] { "DESKTOP", GetClientDesktop(context, user, dts.Outcome) };
+                    DesktopSaveResult saveResult = await desktopGroupAdapter.DesktopOperationAsync(new CommandArguments(user.DataSource), new DesktopSaveIdentifier(DesktopEnum.Save2Table, dto, null), cancellationToken);
+                    return new object[] { "DESKTOP", GetClientDesktop(context, user, saveResult.Outcome) };
                 }
             }
             catch (Exception e)
@@ -302,11 +302,11 @@ namespace web_core
             var outcomes = new List<DesktopGroupOutcome>();
             var error = string.Empty;
 
-            var upu = PathProvider.GetUserPhysicalUploads(user);
+            var dataPath = PathProvider.GetUserPhysicalUploads(user);
 
-            var dir = Directory.CreateDirectory(Path.Combine(upu, "Desktops"));
+            var dir = Directory.CreateDirectory(Path.Combine(dataPath, "Desktops"));
 
-            IOHelper.RemoveFiles(upu, "*", true);
+            IOHelper.RemoveFiles(dataPath, "*", true);
 
             var fullName = await GetImportFileAsync(context, user, dir);
 
@@ -327,7 +327,7 @@ namespace web_core
                 }
             }
 
-            IOHelper.RemoveFiles(upu, "*", true); 
+            IOHelper.RemoveFiles(dataPath, "*", true); 
             
             return outcomes;
         }
@@ -341,8 +341,8 @@ namespace web_core
                 foreach (DesktopGroupOutcome outcome in outcomes)
                 {
                     outcome.Link = "-1"; //чтобы был INSERT
-                    DesktopSaveResult dts = await desktopGroupAdapter.DesktopOperationAsync(new CommandArguments(user.DataSource), new DesktopSaveIdentifier(DesktopEnum.Save2Table, outcome, null), cancellationToken);
-                    savedOutcomes.Add(dts.Outcome);
+                    DesktopSaveResult saveResult = await desktopGroupAdapter.DesktopOperationAsync(new CommandArguments(user.DataSource), new DesktopSaveIdentifier(DesktopEnum.Save2Table, outcome, null), cancellationToken);
+                    savedOutcomes.Add(saveResult.Outcome);
                 }
                 if (savedOutcomes.Count > 0)
                     return GetClientDesktop(context, user, savedOutcomes[0]); 
@@ -350,19 +350,17 @@ namespace web_core
             throw new Exception("Файл поврежден или имеет некорректный формат");
         }
 
-        public static async Task<object> GetDesktopListAsync(DesktopHierarchyAdapter OutcomeAdapter, UserSession userSession, string sourceNodeName, bool chekExists = false, bool all = false, CancellationToken cancellationToken = default)
+        public static async Task<object> GetDesktopListAsync(DesktopHierarchyAdapter desktopHierarchyAdapter, UserSession userSession, string sourceNodeName, bool chekExists = false, bool all = false, CancellationToken cancellationToken = default)
         {
-            var adapter = OutcomeAdapter;
-
             CommandArguments args = CoreManager.CreateCommandArguments(userSession, chekExists);
-            DataSet treeDataSet = (await adapter.GetTreeDataSetAsync(args, cancellationToken)).Data;
+            DataSet treeDataSet = (await desktopHierarchyAdapter.GetTreeDataSetAsync(args, cancellationToken)).Data;
 
             if (!all)
             {
                 TryExcludeServiceDesktops(treeDataSet, sourceNodeName);
             }
 
-            return await adapter.BuildNavigationTreeOutcomeAsync(args, null, treeDataSet, 0, null, cancellationToken);
+            return await desktopHierarchyAdapter.BuildNavigationTreeOutcomeAsync(args, null, treeDataSet, 0, null, cancellationToken);
         }
 
         private static void TryExcludeServiceDesktops(DataSet treeDataSet, string sourceNodeName)

@@ -52,7 +52,7 @@ namespace web_core
         {
             var cancellationToken = TokenSource.Token;
             Watch = Stopwatch.StartNew();
-            var myTask = Task.Run(async () =>
+            return Task.Run(async () =>
                 {
                     // Если ClientId не указан то не возвращаем никакого результата
                     if (string.IsNullOrEmpty(ClientID))
@@ -141,7 +141,7 @@ namespace web_core
                         // token source written below is the one CancelTasks will find. Without a
                         // SignalRRid the pipe stays local and the request cannot be cancelled from
                         // outside.
-                        if (PipeLine.TryGetValue(SignalRRid, out var pip)) pipe = pip[0];
+                        if (PipeLine.TryGetValue(SignalRRid, out var pipes)) pipe = pipes[0];
                     }
 
                     // Инициа передачи токена отмены процедуры
@@ -258,8 +258,6 @@ namespace web_core
                     // with a __newAccessTokenValue flag. Otherwise the bare result is returned.
                     return UserSession != null && UserSession.NeedUpdateAccessToken() ? new { result = Result, __newAccessTokenValue = true } : Result;
                 }, cancellationToken);
-
-            return myTask;
         }
 
         /// <summary>
@@ -299,7 +297,7 @@ namespace web_core
                 m_logger.LogInformation("InitTask Cancel:{O}", Url);
                 return;
             }
-            var obj = await (dynamic)res;
+            var obj = await res;
             await Process(obj);
 
         }
@@ -323,9 +321,9 @@ namespace web_core
                 {
                     foreach (var pipe in pipes)
                     {
-                        var cancelToken = (CancellationTokenSource)pipe[2];
-                        cancelToken.Cancel();
-                        pipe[2] = cancelToken;
+                        var tokenSource = (CancellationTokenSource)pipe[2];
+                        tokenSource.Cancel();
+                        pipe[2] = tokenSource;
                         PipeLine.TryUpdate(rid, pipes, pipes);
                     }
                 }

@@ -101,8 +101,7 @@ namespace web_core.Controllers
 				identifier.DictLinks = rows.Cast<DataRow>().Select(row => row[cacheDict.LinkColumn].ToString()).ToList();
 			}
 			var commandArguments = new CommandArguments(this.DataSource);
-			var resultOutcome = await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, identifier, cancellationToken);
-			return resultOutcome;
+			return await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, identifier, cancellationToken);
 		}
 
 		/// <summary>
@@ -128,8 +127,7 @@ namespace web_core.Controllers
 				identifier.DictLinks = await ListInner<DictionaryAdapter>.GetCheckedLinks(m_listCacheModel, m_sessionStorage, UserSession, cacheDict, cancellationToken);
 			}
 			var commandArguments = CreateCommandArguments();
-			var resultOutcome = await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, identifier, cancellationToken);
-			return resultOutcome;
+			return await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, identifier, cancellationToken);
 		}
 
 		public async Task<Object> ServiceModuleFormDoc(ServiceModuleIdentifier identifier, string cacheList)
@@ -146,9 +144,9 @@ namespace web_core.Controllers
 			// The ContainsKey filter is evaluated lazily inside the loop below, so a mode code
 			// that repeats across rows is looked up only once. Rows without a modecode column
 			// value are skipped.
-			var modesCod = dtRows.Cast<DataRow>().Select(dataRow => dataRow?["modecode"]?.ToString()).Where(modeCode => modeCode != null).Where(modeCode => !macroList.ContainsKey(modeCode));
+			var modeCodes = dtRows.Cast<DataRow>().Select(dataRow => dataRow?["modecode"]?.ToString()).Where(modeCode => modeCode != null).Where(modeCode => !macroList.ContainsKey(modeCode));
 
-			foreach (var modeCode in modesCod)
+			foreach (var modeCode in modeCodes)
 			{
 				// EXECUTE_METHOD holds the serialized Functions list for the mode; the
 				// deserializer below receives it as stored, with no check for null or empty.
@@ -198,7 +196,7 @@ namespace web_core.Controllers
 			// links is a comma-separated list, e.g. "5,7" gives ["5", "7"]; an empty string gives
 			// one empty link, and a null string throws. The single record link travels as the
 			// @nLink parameter.
-			var smi = new ServiceModuleIdentifier
+			var identifier = new ServiceModuleIdentifier
 			{
 				ObjectCode = objCode,
 				Mode = modeCode,
@@ -206,20 +204,20 @@ namespace web_core.Controllers
 				ObjectParameters = Utils.StringDictionaryBySv("@nLink", link)
 			};
 			var commandArguments = CreateCommandArguments();
-			var report = await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, smi);
+			var report = await this.OutcomeAdapter.ServiceModuleAsync(commandArguments, identifier);
 			return UtilsConvert.ConvertJsonNs(report.Data);
 		}
 
 		public Object GetInfoWB ()
 		{
-			var u = this.UserSession;
+			var user = this.UserSession;
 			return new
 			{
 				cFileVersion = Startup.FileVersion,
-				cVersion = u.DBVersion,
-				cBase = u.DataBase,
-				cServer = u.SqlServer,
-				cPRJname = u.ProjectClass.Name
+				cVersion = user.DBVersion,
+				cBase = user.DataBase,
+				cServer = user.SqlServer,
+				cPRJname = user.ProjectClass.Name
 			};
 		}
 
@@ -232,7 +230,7 @@ namespace web_core.Controllers
 				UserSession = await web_core.UserSession.GetCurrentUserAsync(ClientId, UserSessionStorage, false, Logger);
 			}
 
-			var bdoi = new DocumentOutcomeInfo()
+			var outcomeInfo = new DocumentOutcomeInfo()
 			{
 				Key = ModelKey.Resolve<BaseModel>(this.UserSession.DataSource)
 			};
@@ -243,7 +241,7 @@ namespace web_core.Controllers
 			{
 				return Utils.IsStringEmpty(ccObj.Condition)
 					? 1
-					: LogicalAnalyzer.ParseConditionEx(ccObj.Condition, bdoi, null);
+					: LogicalAnalyzer.ParseConditionEx(ccObj.Condition, outcomeInfo, null);
 			}
 			catch (Exception) { }
 

@@ -39,8 +39,8 @@ namespace web_core.Controllers
                 }
             }
 
-            var dts = await OutcomeAdapter.DesktopOperationAsync(CreateCommandArguments(), new DesktopSaveIdentifier(target: Allabex.Core.DomainObjects.Bookmark.DesktopEnum.Workspace, desktop: desktop), cancellationToken);
-            return new object[] { "DESKTOP", Desktop.GetClientDesktop(HttpContext, UserSession, dts.Outcome)};
+            var saveResult = await OutcomeAdapter.DesktopOperationAsync(CreateCommandArguments(), new DesktopSaveIdentifier(target: Allabex.Core.DomainObjects.Bookmark.DesktopEnum.Workspace, desktop: desktop), cancellationToken);
+            return new object[] { "DESKTOP", Desktop.GetClientDesktop(HttpContext, UserSession, saveResult.Outcome)};
         }
 
         private async Task<byte[]> LoadImageBytes(string link, CancellationToken cancellationToken = default)
@@ -68,8 +68,7 @@ namespace web_core.Controllers
             var buffer = await LoadImageBytes(link, cancellationToken);
             if (buffer != null)
             {
-                string urlBase = "data:image/png;base64," + Convert.ToBase64String(buffer);
-                return (urlBase);
+                return "data:image/png;base64," + Convert.ToBase64String(buffer);
             }
             return null;
         }
